@@ -1,0 +1,8 @@
+namespace LandeRia.Wpf;
+
+/// <summary>
+/// This class has no members yet.
+/// </summary>
+public static class DeviceFactsCollector
+{
+}

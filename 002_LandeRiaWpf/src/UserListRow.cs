@@ -1,0 +1,51 @@
+namespace LandeRia.Wpf;
+
+/// <summary>ユーザー一覧の一行。セルの翻訳はここで行う。</summary>
+public sealed record UserListRow(
+    int Id,
+    string UserName,
+    string DisplayName,
+    string RoleText,
+    string StatusText,
+    string? LastLoginText,
+    Guid? NotificationId,
+    string NotificationState,
+    string InviteSentText = "—",
+    string ConnectionText = "—")
+{
+    public string ShownName => BrilevioUserDetailWindow.ShownName(DisplayName, UserName);
+
+    public override string ToString() => ShownName + "（" + StatusText + "）";
+
+    /// 管理者を上に。同じなら登録の古い順
+    public int RoleRank => RoleText == "管理者" ? 0 : 1;
+
+    /// <summary>
+    /// Ids of zero or below sort after every real Id, since they map to int.MaxValue.
+    /// </summary>
+    public int RegisteredOrder => Id <= 0 ? int.MaxValue : Id;
+
+    /// <summary>
+    /// Without a notification the id stays null and the state reads "対象外". The invite and
+    /// connection cells keep their "—" defaults.
+    /// </summary>
+    public static UserListRow From(
+        Storage.StoredUser user,
+        DateTime now,
+        Storage.UserRegistrationNotificationView? notification = null)
+        => new(
+            user.Id,
+            user.UserName,
+            user.DisplayName,
+            user.Role == UserRole.Administrator ? "管理者" : "利用者",
+            user.StatusTextAt(now),
+            LocalTimeText(user.LastLoginAt),
+            notification?.NotificationId,
+            notification?.State.ToString() ?? "対象外");
+
+    /// 一覧へ書く日時。DBは協定時刻（UTC）で持つので、見え方へ変えるのはここだけ。無い時は「—」
+    public static string? LocalTimeText(DateTime? at)
+        => at is not { } t ? "—"
+            : DateTime.SpecifyKind(t, t.Kind == DateTimeKind.Local ? DateTimeKind.Local : DateTimeKind.Utc)
+                      .ToLocalTime().ToString("yyyy-MM-dd HH:mm");
+}
