@@ -1,5 +1,3 @@
-using LandeRia.Kernel;
-
 namespace LandeRia.Storage;
 
 public sealed class AiAccessPolicyAdministrationService
@@ -63,7 +61,7 @@ public sealed class AiAccessPolicyAdministrationService
         if (!result.Allowed
             || result.User is null
             || result.User.Id != actorSession.UserId
-            || result.User.Role != UserRole.Administrator
+            || result.User.Role != UserRole.Admin
             || !_centralScope.Allows(actorSession, tenantId, targetUserId)
             || !_mappings.IsActiveUserInTenant(actorSession.ExpectedAppId, tenantId, result.User.Id)
             || !_mappings.IsActiveUserInTenant(actorSession.ExpectedAppId, tenantId, targetUserId))

@@ -3,17 +3,6 @@ using System.Text;
 using Microsoft.Data.Sqlite;
 namespace LandeRia.Storage;
 
-public enum AuthenticationPolicySaveStatus
-{
-    Committed,
-    Replayed,
-    Conflict,
-    ValidationFailed,
-    Denied
-}
-
-public sealed record AuthenticationPolicyVersions(long Auth, long Mfa, long Lockout);
-public sealed record AuthenticationPolicyPayload(bool MfaRequired, int MaxFailedAttempts, int LockoutMinutes);
 public sealed record AuthenticationPolicySnapshot(
     string TenantId,
     AuthenticationPolicyVersions Versions,

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using LandeRia.Application;
 
 namespace LandeRia.Storage;
 public sealed record CompanyAiPromptReceipt(bool Allowed,bool Replay,string Code,CompanyAiPrompt? Value);

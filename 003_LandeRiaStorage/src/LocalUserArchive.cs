@@ -195,7 +195,11 @@ public static class LocalUserArchive
         {
             using var cmd = Cmd(c, tx, $"PRAGMA foreign_key_list(\"{t}\")");
             using var r = cmd.ExecuteReader();
-            while (r.Read()) pairs.Add((t, r.GetString(3), r.GetString(2), r.IsDBNull(4) ? "Id" : r.GetString(4)));
+            var keys = new List<(long id, string from, string refTable, string idCol)>();
+            while (r.Read()) keys.Add((r.GetInt64(0), $"\"{r.GetString(3)}\"", r.GetString(2), r.IsDBNull(4) ? "\"Id\"" : $"\"{r.GetString(4)}\""));
+            // The columns of one key (one id) stay together and are matched as one row value.
+            foreach (var k in keys.GroupBy(k => k.id))
+                pairs.Add((t, string.Join(",", k.Select(x => x.from)), k.First().refTable, string.Join(",", k.Select(x => x.idCol))));
         }
         // A table's rows are chosen by an OR of one IN-subquery for each foreign key that leads,
         // directly or through other tables, to the user's Users row.
@@ -211,14 +215,14 @@ public static class LocalUserArchive
             // itself.
             foreach (var p in pairs.Where(p => conds.ContainsKey(p.refTable) && p.table != p.refTable))
             {
-                var pred = $"\"{p.from}\" IN (SELECT \"{p.idCol}\" FROM \"{p.refTable}\" WHERE {Join(p.refTable)})";
+                var pred = $"({p.from}) IN (SELECT {p.idCol} FROM \"{p.refTable}\" WHERE {Join(p.refTable)})";
                 // A table's depth is the longest path back to Users. Sorting by it places child
                 // tables before their parents.
                 if (!conds.TryGetValue(p.table, out var set)) { conds[p.table] = set = []; depth[p.table] = depth[p.refTable] + 1; }
                 else depth[p.table] = Math.Max(depth[p.table], depth[p.refTable] + 1);
                 // A condition built for the same key in an earlier pass is replaced by the newer
                 // one, which includes the referenced table's wider condition.
-                set.RemoveWhere(x => x.StartsWith($"\"{p.from}\" IN (SELECT \"{p.idCol}\" FROM \"{p.refTable}\" WHERE ", StringComparison.Ordinal) && x != pred);
+                set.RemoveWhere(x => x.StartsWith($"({p.from}) IN (SELECT {p.idCol} FROM \"{p.refTable}\" WHERE ", StringComparison.Ordinal) && x != pred);
                 if (set.Add(pred)) changed = true;
             }
             if (!changed) break;

@@ -41,6 +41,11 @@ public sealed class OfflineLoginCache
         return ProtectedData.Unprotect(data, null, DataProtectionScope.CurrentUser);
     }
 
+    public OfflineLoginCache(string? path = null, Func<DateTime>? clock = null)
+        : this(path ?? DefaultPath(), clock ?? (() => DateTime.UtcNow), ProtectForCurrentWindowsUser, UnprotectForCurrentWindowsUser)
+    {
+    }
+
     internal OfflineLoginCache(string path, Func<DateTime> clock, Func<byte[], byte[]> protect, Func<byte[], byte[]> unprotect)
     {
         _path = path; _clock = clock; _protect = protect; _unprotect = unprotect;

@@ -27,12 +27,12 @@ public sealed class ProvisionUserService
         // One timestamp is used for authorization, the snapshot and the commit so they agree.
         var now = clock();
         ProvisionUserAuthorityReceipt receipt;
-        // Any failure to reauthorize is reported as Unavailable, not Denied; only the known
+        // Any failure to reauthorize is reported as AuthorityUnavailable, not Denied; only the known
         // unavailable exception passes its message through, other exceptions expose just their
         // type name.
         try { receipt = authority.Reauthorize(request.Session); }
-        catch (ProvisionAuthorityUnavailableException ex) { return new(ProvisionUserStatus.Unavailable, Reason: ex.Message); }
-        catch (Exception ex) { return new(ProvisionUserStatus.Unavailable, Reason: ex.GetType().Name); }
+        catch (ProvisionAuthorityUnavailableException ex) { return new(ProvisionUserStatus.AuthorityUnavailable, Reason: ex.Message); }
+        catch (Exception ex) { return new(ProvisionUserStatus.AuthorityUnavailable, Reason: ex.GetType().Name); }
         if (!IsAuthorized(request.Session, receipt, now))
             return new(ProvisionUserStatus.Denied, Reason: "admin-authority-denied");
 

@@ -1,5 +1,4 @@
 using Microsoft.Data.Sqlite;
-using LandeRia.Application;
 using AltaRo;
 
 namespace LandeRia.Storage;
