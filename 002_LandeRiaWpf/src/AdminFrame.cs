@@ -180,7 +180,7 @@ public static class AdminFrame
                 Width = chatWidth,
                 Margin = new(4, 12, 16, 16),
                 VerticalAlignment = VerticalAlignment.Bottom,
-                Child = AiChat.BuildPanel(info.Title, HelpKeyOf(w), appCode ?? "project-management", info.Greeting, message: null, header: !info.Bar),
+                Child = AiChat.BuildPanel(info.Title, HelpKeyOf(w), appCode ?? "project-management", info.Greeting, prefill: null, forStaff: !info.Bar),
             };
             AutomationProperties.SetAutomationId(panel, "ADMINFRAME-AICHAT");
             var col = new Grid();

@@ -6,8 +6,8 @@ public sealed record AdminNotice(
     string Title,
     string Why,
     string Short,
-    NoticeAction Action,
-    string ActionLabel);
+    NoticeAction Action = NoticeAction.None,
+    string ActionLabel = "");
 
 /// <summary>
 /// ホーム画面の「お知らせ」に出す項目の集計（project-management 版の Jm に合わせる）。

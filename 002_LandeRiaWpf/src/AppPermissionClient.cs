@@ -5,7 +5,7 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
-using DesktopStatus;
+using static LandeRia.Wpf.DesktopStatus;
 
 namespace LandeRia.Wpf;
 
@@ -106,7 +106,7 @@ public sealed class AppPermissionClient
         "NWSサーバーにつながっていないため、利用者と権限は変えられません。つながってから、もう一度開いてください。";
 
     public async Task<AppPermissionResult<AppPermissionPage>> LoadAsync(
-        string appCode, CancellationToken cancellationToken)
+        string appCode, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -200,14 +200,14 @@ public sealed class AppPermissionClient
         string appCode,
         Guid userId,
         bool uses,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
         => PostAsync(appCode, "uses", new { userId, uses }, cancellationToken);
 
     public Task<AppPermissionResult<string>> SavePermissionsAsync(
         string appCode,
         Guid userId,
         IReadOnlyCollection<string> granted,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
         => PostAsync(appCode, "permissions", new { userId, granted }, cancellationToken);
 
     public async Task<AppPermissionResult<RegisteredEmployee>> RegisterEmployeeAsync(
@@ -304,7 +304,7 @@ public sealed class AppPermissionClient
     }
 
     public async Task<AppPermissionResult<string>> ResendInviteAsync(
-        string email, CancellationToken cancellationToken)
+        string email, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -340,7 +340,7 @@ public sealed class AppPermissionClient
     /// <summary>
     /// その社員に付ける AI への注を取る。取れない時は null。
     /// </summary>
-    public async Task<string?> EmployeeAiPromptAsync(string email, CancellationToken cancellationToken)
+    public async Task<string?> EmployeeAiPromptAsync(string email, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -360,7 +360,7 @@ public sealed class AppPermissionClient
     }
 
     public async Task<AppPermissionResult<string>> SaveEmployeeAiPromptAsync(
-        string email, string prompt, CancellationToken cancellationToken)
+        string email, string prompt, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -388,7 +388,7 @@ public sealed class AppPermissionClient
     }
 
     public async Task<AppPermissionResult<string>> UnlockAsync(
-        string email, CancellationToken cancellationToken)
+        string email, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -419,7 +419,7 @@ public sealed class AppPermissionClient
     }
 
     public async Task<IReadOnlyList<string>?> LoadStoppedEmployeesAsync(
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         try
         {
@@ -437,7 +437,7 @@ public sealed class AppPermissionClient
     }
 
     public async Task<EmployeeRowReply?> LoadEmployeeRowAsync(
-        string email, CancellationToken cancellationToken)
+        string email, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -452,7 +452,7 @@ public sealed class AppPermissionClient
     }
 
     public async Task<IReadOnlyList<Connection>?> LoadConnectionsAsync(
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         try
         {
@@ -466,7 +466,7 @@ public sealed class AppPermissionClient
     }
 
     public async Task<IReadOnlyList<string>?> LoadLockedEmployeesAsync(
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         try
         {
@@ -484,7 +484,7 @@ public sealed class AppPermissionClient
     /// 止める / 使えるようにする — 一人ずつ設定する。
     /// </summary>
     public Task<AppPermissionResult<string>> SetEmployeeActiveAsync(
-        string email, bool active, CancellationToken cancellationToken)
+        string email, bool active, CancellationToken cancellationToken = default)
         => PostEmployeeAsync("api/v3/admin/employees/status",
             new { email, active },
             active ? "使えるように戻しました。" : "止めました。",
@@ -492,7 +492,7 @@ public sealed class AppPermissionClient
 
     public async Task<AppPermissionResult<string>> CancelEmployeeAsync(
         string email, string operationId, string registrationOperationId,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         try
         {
@@ -652,12 +652,12 @@ public sealed class AppPermissionClient
     }
 
     public async Task<ConditionalChange> SetEmployeeAdminIfAsync(
-        string email, bool admin, bool expectedAdmin, CancellationToken cancellationToken)
+        string email, bool admin, bool expectedAdmin, CancellationToken cancellationToken = default)
         => await PostConditionalAsync("api/v3/admin/employees/role",
             new { email, admin, expectedAdmin }, cancellationToken);
 
     public async Task<ConditionalChange> SetEmployeeActiveIfAsync(
-        string email, bool active, bool expectedActive, CancellationToken cancellationToken)
+        string email, bool active, bool expectedActive, CancellationToken cancellationToken = default)
         => await PostConditionalAsync("api/v3/admin/employees/status",
             new { email, active, expectedActive }, cancellationToken);
 
@@ -745,7 +745,7 @@ public sealed class AppPermissionClient
 
     /// <summary>社員一覧の「名前」欄だけ直す。使用権・権限・日付・役割には触れない。</summary>
     public Task<AppPermissionResult<string>> SetEmployeeNameAsync(
-        string email, string? displayName, CancellationToken cancellationToken,
+        string email, string? displayName, CancellationToken cancellationToken = default,
         string? expectedDisplayName = null)
         => expectedDisplayName is null
             ? PostEmployeeAsync("api/v3/admin/employees/name",
@@ -760,7 +760,7 @@ public sealed class AppPermissionClient
             new { email, admin }, admin ? "管理者にしました。" : "利用者にしました。", cancellationToken);
 
     public async Task<AppPermissionResult<string>> ReissueFirstCodeAsync(
-        string email, CancellationToken cancellationToken)
+        string email, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -807,7 +807,7 @@ public sealed class AppPermissionClient
     /// 使われるのを防ぐ）。証明や端末の登録には触れない。
     /// </summary>
     public Task<AppPermissionResult<string>> RevokeEmployeeFirstCodeAsync(
-        string email, CancellationToken cancellationToken)
+        string email, CancellationToken cancellationToken = default)
         => PostEmployeeAsync("api/v3/admin/employees/first-code/revoke",
             new { email }, "この社員の初回コードを使えなくしました。", cancellationToken);
 
@@ -949,7 +949,7 @@ public sealed class AppPermissionClient
             ? value.ToLocalTime()
             : null;
 
-    public async Task<AppPermissionResult<MobileSwitches>> LoadMobileAsync(CancellationToken cancellationToken)
+    public async Task<AppPermissionResult<MobileSwitches>> LoadMobileAsync(CancellationToken cancellationToken = default)
     {
         try
         {
@@ -978,7 +978,7 @@ public sealed class AppPermissionClient
             cancellationToken);
 
     public Task<AppPermissionResult<string>> SetMobileUserAsync(
-        Guid userId, bool enabled, CancellationToken cancellationToken)
+        Guid userId, bool enabled, CancellationToken cancellationToken = default)
         => PutMobileAsync("api/v3/admin/mobile/users", new { userId, enabled },
             enabled ? "この社員はスマホを使えるようになりました。" : "この社員はスマホを使えなくなりました。次の操作から使えません。",
             cancellationToken);
@@ -1034,7 +1034,7 @@ public sealed class AppPermissionClient
         }, cancellationToken);
 
     public async Task<AppPermissionResult<AppOptions>> LoadOptionsAsync(
-        string appCode, CancellationToken cancellationToken)
+        string appCode, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -1059,7 +1059,7 @@ public sealed class AppPermissionClient
 
     public Task<AppPermissionResult<string>> SaveOptionsAsync(
         string appCode, bool useNotebookLm, IReadOnlyList<SaveTarget> targets,
-        CancellationToken cancellationToken, bool? useAiWorkspace = null)
+        CancellationToken cancellationToken = default, bool? useAiWorkspace = null)
         => PostAsync(appCode, "options", new
         {
             useNotebookLm,
@@ -1095,7 +1095,7 @@ public sealed class AppPermissionClient
         => PostAbsoluteAsync("api/v3/admin/company/resident-ai-prompt",
             new { prompt, aiProvider, prohibitions }, cancellationToken);
 
-    public async Task<AppPermissionResult<SkillPage>> LoadSkillsAsync(CancellationToken cancellationToken)
+    public async Task<AppPermissionResult<SkillPage>> LoadSkillsAsync(CancellationToken cancellationToken = default)
     {
         try
         {
@@ -1120,14 +1120,14 @@ public sealed class AppPermissionClient
         }
     }
 
-    public Task<AppPermissionResult<string>> RetireSkillAsync(Guid skillId, CancellationToken cancellationToken)
+    public Task<AppPermissionResult<string>> RetireSkillAsync(Guid skillId, CancellationToken cancellationToken = default)
         => PostAbsoluteAsync($"api/v3/admin/skills/{skillId:D}/retire", new { }, cancellationToken);
 
     public Task<AppPermissionResult<string>> EditSkillAsync(
-        Guid skillId, string text, CancellationToken cancellationToken)
+        Guid skillId, string text, CancellationToken cancellationToken = default)
         => PostAbsoluteAsync($"api/v3/admin/skills/{skillId:D}/edit", new { text }, cancellationToken);
 
-    public Task<AppPermissionResult<string>> SetSkillsEnabledAsync(bool enabled, CancellationToken cancellationToken)
+    public Task<AppPermissionResult<string>> SetSkillsEnabledAsync(bool enabled, CancellationToken cancellationToken = default)
         => PostAbsoluteAsync("api/v3/admin/skills/enabled", new { enabled }, cancellationToken);
 
     private async Task<AppPermissionResult<string>> PostAbsoluteAsync(

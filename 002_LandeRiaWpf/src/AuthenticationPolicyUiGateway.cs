@@ -26,7 +26,7 @@ public sealed class AuthenticationPolicyUiGateway : IAuthenticationPolicyUiGatew
         var result = _administration.Save(_context, new AuthenticationPolicyVersions(request.ExpectedAuthPolicyVersion, request.ExpectedMfaPolicyVersion, request.ExpectedLockoutPolicyVersion),
             request.OperationId.ToString("D"), new AuthenticationPolicyPayload(request.RequireMfa, request.MaxFailedAttempts, request.LockoutMinutes));
         // Snapshot may be null, and only a present one is mapped back to UI state.
-        return new AuthenticationPolicyUiSaveResult(result.Status == AuthenticationPolicySaveStatus.Committed, result.Status == AuthenticationPolicySaveStatus.VersionConflict, Message(result.SafeReasonCode), result.Snapshot is null ? null : ToUi(result.Snapshot));
+        return new AuthenticationPolicyUiSaveResult(result.Status == AuthenticationPolicySaveStatus.Committed, result.Status == AuthenticationPolicySaveStatus.Conflict, Message(result.SafeReasonCode), result.Snapshot is null ? null : ToUi(result.Snapshot));
     }
     private static AuthenticationPolicyUiState ToUi(AuthenticationPolicySnapshot value) => new(value.Payload.MfaRequired, value.Payload.MaxFailedAttempts, value.Payload.LockoutMinutes, value.Versions.Auth, value.Versions.Mfa, value.Versions.Lockout);
     /// <summary>

@@ -126,7 +126,7 @@ public partial class BrilevioAdminTopWindow : Window, IOnboardingHost
         var blocked = SetupStages.Blocked(Stage, what);
         if (blocked == null) return false;
         // 社員の段で一覧を読めなかった時は、そのことも添える。
-        if (Stage == SetupStep.Employees && BrilevioUsersWindow.LastServerReadFailed)
+        if (Stage == SetupStep.Employees && BrilevioUsersWindow.LastServerReadFailed == true)
             blocked += "\n（NWSサーバーから社員の一覧を読めませんでした。つながっている時に、もう一度管理者トップを開いてください。）";
         CompanyFolderGate.Notify(this, blocked);
         return true;

@@ -217,5 +217,5 @@ public static class BrilevioDialog
 
     /// <summary>One Show() request, carried into the window creation (test seam).</summary>
     public sealed record Request(Window? Owner, string Text, string Caption, MessageBoxButton Buttons,
-        MessageBoxImage Image, MessageBoxResult Default);
+        MessageBoxImage Image, MessageBoxResult Default = MessageBoxResult.None);
 }

@@ -64,7 +64,7 @@ public partial class BrilevioUserDetailWindow : Window
         TitleText.Text = "社員の詳細：" + ShownName(who.DisplayName, who.UserName);
         NameText.Text = NameOf(who.DisplayName, who.UserName);
         EmailText.Text = who.UserName;
-        RoleText.Text = who.Role == UserRole.Administrator ? "管理者" : "利用者";
+        RoleText.Text = who.Role == UserRole.Admin ? "管理者" : "利用者";
         StateText.Text = who.StatusTextAt(database.Clock());
         DevicesButton.IsEnabled = true;
         DevicesText.Text = "端末の一覧と承認で、この社員の PC を確かめて承認できます。";

@@ -67,7 +67,7 @@ public partial class BrilevioUserEditWindow : Window
         this.profiles = new UserProfileRepository(users.Database);
         InitializeComponent();
         if (!passwordOnly)
-            AdminFrame.Apply(this, operationLabel: editingUser is null ? null : "社員を直す");
+            AdminFrame.Apply(this, last: editingUser is null ? null : "社員を直す");
         FillProfileChoices();
 
         if (passwordOnly)
@@ -548,7 +548,7 @@ public partial class BrilevioUserEditWindow : Window
     {
         ProvisionUserStatus.Conflict => "このメールアドレスか名前は、もう登録されています。別のメールアドレスか名前にしてください。",
         ProvisionUserStatus.Denied => DeniedText,
-        ProvisionUserStatus.LedgerUnavailable => "この PC の台帳を読めませんでした。少し待ってから、もう一度お試しください。",
+        ProvisionUserStatus.AuthorityUnavailable => "この PC の台帳を読めませんでした。少し待ってから、もう一度お試しください。",
         _ => "入れた内容では登録できませんでした。メールアドレスと名前を確かめてください。",
     };
 

@@ -1298,7 +1298,7 @@ public partial class BrilevioUsersWindow : Window
         var notification = SelectedNotification;
         PreviewRegistrationMailButton.IsEnabled = notification is not null;
         SendRegistrationMailButton.IsEnabled = notification?.State is
-            Storage.UserRegistrationNotificationState.Unsent or Storage.UserRegistrationNotificationState.FailedTemporary;
+            Storage.UserRegistrationNotificationState.Pending or Storage.UserRegistrationNotificationState.Failed;
 
         ToggleEnabledButton.Content = ToggleLabel(UsersGrid.SelectedItem as UserListRow, selected);
 
@@ -1333,7 +1333,7 @@ public partial class BrilevioUsersWindow : Window
             new SqliteProvisionUserAtomicRepository(database),
             new CryptographicTemporaryCredentialGenerator(),
             () => database.Clock().ToUniversalTime());
-        var window = new BrilevioUserEditWindow(users, policy, provision: service, provisionSession: session)
+        var window = new BrilevioUserEditWindow(users, policy, provisioning: service, provisionSession: session)
         {
             Owner = this,
         };
@@ -1518,7 +1518,7 @@ public partial class BrilevioUsersWindow : Window
             return;
         }
 
-        var window = new BrilevioUserEditWindow(users, policy, user, resetOnly: true)
+        var window = new BrilevioUserEditWindow(users, policy, user, passwordOnly: true)
         {
             Owner = this,
         };

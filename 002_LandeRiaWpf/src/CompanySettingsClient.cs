@@ -40,7 +40,7 @@ public sealed partial class CompanySettingsClient
     }
 
     /// <summary>管理画面を1ページ描く材料を1回の往復で受けます。</summary>
-    public async Task<AppPermissionResult<CompanySettingsPage>> LoadAsync(CancellationToken cancellationToken)
+    public async Task<AppPermissionResult<CompanySettingsPage>> LoadAsync(CancellationToken cancellationToken = default)
     {
         try
         {
@@ -67,7 +67,7 @@ public sealed partial class CompanySettingsClient
     /// <summary>会社設定を保存します。</summary>
     public Task<AppPermissionResult<string>> SaveAsync(
         string dataFolder, bool registeredPcOnly, string enrollmentMethod,
-        int windowMinutes, string windowScope, int? windowMaxDevices, CancellationToken cancellationToken)
+        int windowMinutes, string windowScope, int? windowMaxDevices, CancellationToken cancellationToken = default)
         => PostAsync(
             "api/v3/admin/company/settings",
             new
@@ -82,12 +82,12 @@ public sealed partial class CompanySettingsClient
             cancellationToken);
 
     /// <summary>回線の番号を登録します。</summary>
-    public Task<AppPermissionResult<string>> AddNetworkAsync(string cidr, CancellationToken cancellationToken)
+    public Task<AppPermissionResult<string>> AddNetworkAsync(string cidr, CancellationToken cancellationToken = default)
         => PostAsync("api/v3/admin/company/networks", new { cidr, remove = false }, cancellationToken);
 
     /// <summary>今つないでいる回線の番号と「出先の回線か」。判定はサーバー
     /// に任せます。</summary>
-    public async Task<AppPermissionResult<(string Address, bool Outer)>> MyAddressAsync(CancellationToken cancellationToken)
+    public async Task<AppPermissionResult<(string Cidr, bool Outer)>> MyAddressAsync(CancellationToken cancellationToken = default)
     {
         try
         {
@@ -117,12 +117,12 @@ public sealed partial class CompanySettingsClient
     }
 
     /// <summary>回線の番号を除きます。</summary>
-    public Task<AppPermissionResult<string>> RemoveNetworkAsync(string cidr, CancellationToken cancellationToken)
+    public Task<AppPermissionResult<string>> RemoveNetworkAsync(string cidr, CancellationToken cancellationToken = default)
         => PostAsync("api/v3/admin/company/networks", new { cidr, remove = true }, cancellationToken);
 
     /// <summary>最初のPCに渡すコードを作ります。</summary>
     public async Task<AppPermissionResult<IssuedFirstCode>> IssueFirstCodeAsync(
-        string givenTo, CancellationToken cancellationToken)
+        string givenTo, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -158,17 +158,17 @@ public sealed partial class CompanySettingsClient
     }
 
     /// <summary>発行したコードを取り消します。</summary>
-    public Task<AppPermissionResult<string>> RevokeFirstCodeAsync(string codeId, CancellationToken cancellationToken)
+    public Task<AppPermissionResult<string>> RevokeFirstCodeAsync(string codeId, CancellationToken cancellationToken = default)
         => PostAsync(
             "api/v3/admin/company/first-code/" + Uri.EscapeDataString(codeId) + "/revoke",
             new { }, cancellationToken);
 
     /// <summary>窓を開きます。</summary>
-    public Task<AppPermissionResult<string>> OpenWindowAsync(CancellationToken cancellationToken)
+    public Task<AppPermissionResult<string>> OpenWindowAsync(CancellationToken cancellationToken = default)
         => PostAsync("api/v3/admin/company/window/open", new { }, cancellationToken);
 
     /// <summary>窓を閉じます。</summary>
-    public async Task<AppPermissionResult<WindowClosed>> CloseWindowAsync(CancellationToken cancellationToken)
+    public async Task<AppPermissionResult<WindowClosed>> CloseWindowAsync(CancellationToken cancellationToken = default)
     {
         try
         {

@@ -93,7 +93,7 @@ public static class DesktopStatus
     /// 今の状態を NWSサーバーへ送る（POST /api/v3/desktop/status-report）。届いたら
     /// true、つながらない・古いサーバー・途中で止まったなら false。
     /// </summary>
-    public static async Task<bool> SendPresenceAsync(bool projectManagementOpen, bool signedOut)
+    public static async Task<bool> SendPresenceAsync(bool projectManagementOpen, bool signedOut = false)
     {
         var session = BrilevioLoginWindow.LastCentralSession;
         // With no central session there is no handle to report under, so this returns false

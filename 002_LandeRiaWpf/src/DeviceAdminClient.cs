@@ -37,7 +37,7 @@ public sealed class DeviceAdminClient
     /// <summary>この管理者のテナントのデバイスと、方針の一覧を読む（§4.15.7）。
     /// 一覧に出す利用者の呼び名は、CC が約款と個人情報の方針で方針に集める項目だけを使う——
     /// 居場所になる名前は、規約に書いて同意を取ったものだけ（§8.1）。</summary>
-    public async Task<AppPermissionResult<DevicePage>> LoadAsync(CancellationToken cancellationToken)
+    public async Task<AppPermissionResult<DevicePage>> LoadAsync(CancellationToken cancellationToken = default)
     {
         try
         {
@@ -120,7 +120,7 @@ public sealed class DeviceAdminClient
 
     /// <summary>方針を保存する。台数上限と個人 PC の可否の置き場は、この確認だけなので CC の決定（§4.15.6）。</summary>
     public Task<AppPermissionResult<string>> SetPolicyAsync(
-        Guid? userId, int? maxDevices, bool personalPcAllowed, CancellationToken cancellationToken) =>
+        Guid? userId, int? maxDevices, bool personalPcAllowed, CancellationToken cancellationToken = default) =>
         PostAsync("api/v3/admin/devices/policy",
             new { userId, maxDevices, personalPcAllowed }, cancellationToken);
 

@@ -37,7 +37,7 @@ public static class DiskLog
         return f.Length >= 6
             && DateTimeOffset.TryParse(f[0], out var at)
             && long.TryParse(f[3], out var free)
-                ? new DiskRecord(at, f[1], f[2] == "share" ? DiskTarget.Share : DiskTarget.SystemDrive, free, f[4], f[5])
+                ? new DiskRecord(at, f[1], f[2] == "share" ? DiskTarget.Share : DiskTarget.C, free, f[4], f[5])
                 : null;
     }
 
@@ -80,14 +80,14 @@ public static class DiskLog
                .DistinctBy(Line).OrderByDescending(r => r.At)];
 
     public static string TargetText(DiskRecord r) =>
-        r.Target == DiskTarget.SystemDrive
+        r.Target == DiskTarget.C
             ? $"PC（{r.Pc}）の C ドライブ"
             : "データの保存領域";
 
     /// ホームの「知らせ」へ出す行
     public static IReadOnlyList<AdminNotice> Notices(IEnumerable<DiskRecord> records) =>
         [.. records.Take(3).Select(r => new AdminNotice(
-            NoticeLevel.Warn,
+            NoticeLevel.Orange,
             $"{r.At.ToLocalTime():MM/dd HH:mm} に、{TargetText(r)}の空きが無くなっていました",
             $"その時の残り {r.FreeMb:#,0} MB。押したボタン：{(r.Buttons.Length == 0 ? "なし" : r.Buttons)}。消した物：{(r.Removed.Length == 0 ? "なし" : r.Removed)}。",
             "空きの記録"))];

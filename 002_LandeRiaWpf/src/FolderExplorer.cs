@@ -196,12 +196,12 @@ public sealed class FolderExplorer
     private void PaintFor(string folder, long free)
     {
         var reading = new DiskReading(DiskTarget.Share, folder, free, DiskWatch.ClassifyShare(free));
-        var color = DiskWatch.StatusInk(reading, shareFolder: true);
+        var color = DiskWatch.StatusInk([reading], admin: true);
         // Only the Red status turns the whole card red. Other non-normal colours show just the
         // warning line, drawn in their own ink.
         Paint(color == DiskWatch.Red);
         if (color == DiskWatch.Normal) return;
-        warnText.Text = DiskWatch.StatusText(reading, shareFolder: true);
+        warnText.Text = DiskWatch.StatusText([reading], admin: true);
         warnText.Foreground = new SolidColorBrush(color);
         warnText.Visibility = Visibility.Visible;
     }

@@ -40,6 +40,36 @@ public static class IdleReloginRules
 
     public sealed record ReadyMark(DateTime ReloginAtUtc, string State, DateTime AtUtc);
 
+    /// <summary>
+    /// プロジェクト管理が folder に置く「再ログインの用意」（<see cref="ReadyFile"/>：reloginAtUtc・state・atUtc）を読む。
+    /// 無い・読めない・中身がおかしい時は null（印なしと同じに扱う）。
+    /// </summary>
+    public static ReadyMark? ReadMark(string folder)
+    {
+        try
+        {
+            var path = System.IO.Path.Combine(folder, ReadyFile);
+            if (!System.IO.File.Exists(path)) return null;
+            // Web defaults read the names without regard to case (reloginAtUtc or ReloginAtUtc).
+            var wire = System.Text.Json.JsonSerializer.Deserialize<MarkWire>(
+                System.IO.File.ReadAllText(path).TrimStart('\uFEFF'), MarkJson);
+            static DateTime? Utc(string? text) =>
+                DateTime.TryParse(text, null, System.Globalization.DateTimeStyles.RoundtripKind, out var d) ? d.ToUniversalTime() : null;
+            return wire is not null && Utc(wire.ReloginAtUtc) is { } relogin && wire.State is { Length: > 0 } state && Utc(wire.AtUtc) is { } at
+                ? new ReadyMark(relogin, state, at)
+                : null;
+        }
+        catch (Exception e) when (e is System.IO.IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        {
+            return null;
+        }
+    }
+
+    private static readonly System.Text.Json.JsonSerializerOptions MarkJson = new(System.Text.Json.JsonSerializerDefaults.Web);
+
+    /// <summary>再ログインの用意のファイルの中身（時刻は UTC の文字）。</summary>
+    private sealed record MarkWire(string? ReloginAtUtc, string? State, string? AtUtc);
+
     public static Decision Decide(bool pmOpen, ReadyMark? mark, DateTime scheduledAtUtc, ServerState server)
     {
         // When PM is not open, the server's answer alone decides. An unknown state is asked again

@@ -309,7 +309,7 @@ public static class IdleReloginWatch
                    && v.ValueKind == System.Text.Json.JsonValueKind.String
                    && DateTime.TryParse(v.GetString(), null, System.Globalization.DateTimeStyles.RoundtripKind, out var d)
                    && Math.Abs((d.ToUniversalTime() - atUtc).TotalSeconds) < 1
-                   ? IdleReloginRules.ServerState.Agrees : IdleReloginRules.ServerState.IxvofenOnly;
+                   ? IdleReloginRules.ServerState.Scheduled : IdleReloginRules.ServerState.NotScheduled;
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException
                                    or System.Text.Json.JsonException or InvalidOperationException)

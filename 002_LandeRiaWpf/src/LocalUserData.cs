@@ -12,4 +12,9 @@ public static class LocalUserData
         => Environment.GetEnvironmentVariable("IXVOFEN_TEST_LOCAL") is { Length: > 0 } f1
             ? f1
             : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+
+    /// <summary>
+    /// この PC の中の置き場を表す短い名前（置き場を選ぶ部品の名札「RADIO-CODE-…」に付ける）。
+    /// </summary>
+    public static string LocalCode => "local";
 }

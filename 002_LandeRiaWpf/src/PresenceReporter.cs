@@ -59,7 +59,7 @@ public static class PresenceReporter
         if (BrilevioLoginWindow.LastCentralSession?.SessionHandle is not { Length: > 0 }) return;
         // The wait is capped at 2 seconds; if it times out, sign-out goes ahead without the report
         // being confirmed.
-        try { _ = DesktopStatus.SendPresenceAsync(managementOpen: false, loggedOut: true).Wait(TimeSpan.FromSeconds(2)); }
+        try { _ = DesktopStatus.SendPresenceAsync(projectManagementOpen: false, signedOut: true).Wait(TimeSpan.FromSeconds(2)); }
         catch (Exception e) when (e is AggregateException or TimeoutException or InvalidOperationException)
         { AppLog.Write($"ログアウトの知らせを送る途中で止まった：{e.GetType().Name}"); }
     }

@@ -6,7 +6,7 @@ public sealed record ServerEmployeeNoticeCredentials(string OrganizationCode, st
 /// returns null.
 /// </summary>
 public sealed class ServerEmployeeNoticeClient { private readonly HttpClient http; public ServerEmployeeNoticeClient(HttpClient http) => this.http = http; public static ServerEmployeeNoticeClient? FromEnvironment() => Uri.TryCreate(Environment.GetEnvironmentVariable("BRILEVIO_SERVER_URL"), UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps || uri?.IsLoopback == true ? new ServerEmployeeNoticeClient(new HttpClient { BaseAddress = uri!, Timeout = TimeSpan.FromSeconds(20) }) : null;
-public async Task<ServerEmployeeNoticeResponse> QueueAndSendAsync(ServerEmployeeNoticeCredentials credentials, string operationId, string recipient, string displayName, string expectedBody, CancellationToken token) {
+public async Task<ServerEmployeeNoticeResponse> QueueAndSendAsync(ServerEmployeeNoticeCredentials credentials, string operationId, string recipient, string displayName, string expectedBody, CancellationToken token = default) {
  // Blank ids or recipients are rejected before any request is made.
  if (string.IsNullOrWhiteSpace(operationId) || string.IsNullOrWhiteSpace(recipient)) return new(false,"NOTICE_INVALID");
  // The body itself is not sent, only its SHA-256 of the UTF-8 bytes as 64 uppercase hex

@@ -34,7 +34,7 @@ namespace LandeRia.Wpf
         }
 
         // セッションの状態（"ok" / "deleted" など）。問えなかった時は null
-        public static async Task<string?> CheckAsync(HttpClient http, string? handle, CancellationToken cancellationToken)
+        public static async Task<string?> CheckAsync(HttpClient http, string? handle, CancellationToken cancellationToken = default)
         {
             if (string.IsNullOrWhiteSpace(handle)) return null;
             try

@@ -538,7 +538,7 @@ public static class SharedUpdate
         }
     }
 
-    public static async Task<(bool Started, string? Message)> DownloadAndRunAsync(CentralSessionContext session, CancellationToken cancel)
+    public static async Task<(bool Started, string? Message)> DownloadAndRunAsync(CentralSessionContext session, CancellationToken cancel = default)
     {
         var expected = session?.ProjectManagementSetupSha256;
         if (expected == null || expected.Length != 64)

@@ -87,7 +87,7 @@ public sealed class TokenUsageClient
     /// 自分の AI 使用量を取る（`/api/v3/me/token-usage`）。作業メニューの下の表示に使う。
     /// 取れない時（つながらない・まだ返せない）は null。表示が出ないだけで作業は止めない。
     /// </summary>
-    public async Task<TokenOwnUsage?> OwnAsync(CancellationToken cancellationToken)
+    public async Task<TokenOwnUsage?> OwnAsync(CancellationToken cancellationToken = default)
     {
         // Any failure here, including a malformed body, returns null, so the menu simply hides the
         // line.
@@ -125,7 +125,7 @@ public sealed class TokenUsageClient
     }
 
     /// <summary>会社全体と人ごとの利用状況を取る。つながらない・管理者でないは Fail。</summary>
-    public async Task<AppPermissionResult<TokenUsagePage>> LoadAsync(string appCode, CancellationToken cancellationToken)
+    public async Task<AppPermissionResult<TokenUsagePage>> LoadAsync(string appCode, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -145,11 +145,11 @@ public sealed class TokenUsageClient
     }
 
     /// <summary>一人分の上限を保存する。管理者でない・つながらないは理由つきの失敗。</summary>
-    public Task<AppPermissionResult<string>> SaveUserLimitAsync(string appCode, TokenUserLimit limit, CancellationToken cancellationToken) =>
+    public Task<AppPermissionResult<string>> SaveUserLimitAsync(string appCode, TokenUserLimit limit, CancellationToken cancellationToken = default) =>
         PostAsync(appCode, "token-limits", limit, cancellationToken);
 
     /// <summary>会社全体の上限超過の上限を保存する。</summary>
-    public Task<AppPermissionResult<string>> SaveCompanyCapAsync(string appCode, long overageCap, CancellationToken cancellationToken) =>
+    public Task<AppPermissionResult<string>> SaveCompanyCapAsync(string appCode, long overageCap, CancellationToken cancellationToken = default) =>
         PostAsync(appCode, "token-company", new { OverageCap = overageCap }, cancellationToken);
 
     /// <summary>

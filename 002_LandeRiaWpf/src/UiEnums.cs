@@ -34,4 +34,7 @@ public enum NoticeLevel { Red, Orange, Blue }
 
 public enum SetupStep { Folder, Employees, Ready }
 
-public enum StatusColor { Ok, Unknown, Bad }
+/// <summary>
+/// Warn is a caution (for example a contract that ends within 7 days); only Bad raises a notice.
+/// </summary>
+public enum StatusColor { Ok, Unknown, Bad, Warn }

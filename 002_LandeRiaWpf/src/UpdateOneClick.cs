@@ -237,7 +237,7 @@ public static class UpdateOneClick
         (owner, check) => ConfirmDialog.Show(owner, "今、IXVOFEN を使っている PC があります",
             UpdateDecision.SecondLines(check),
             "このまま更新すると、その PC で保存していない入力が失われることがあります。",
-            "それでも更新する", "やめる", new SolidColorBrush(Color.FromRgb(0xc2, 0x41, 0x0c)), danger: true);
+            "それでも更新する", "やめる", new SolidColorBrush(Color.FromRgb(0xc2, 0x41, 0x0c)), backIsDefault: true);
 
     /// <summary>いま止まっているかを見るためだけの照会（止め先へ送らない）。</summary>
     public static Func<CancellationToken, Task<UpdateHoldGate.HoldState>> ReadHold { get; set; } =

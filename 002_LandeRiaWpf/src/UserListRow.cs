@@ -37,7 +37,7 @@ public sealed record UserListRow(
             user.Id,
             user.UserName,
             user.DisplayName,
-            user.Role == UserRole.Administrator ? "管理者" : "利用者",
+            user.Role == UserRole.Admin ? "管理者" : "利用者",
             user.StatusTextAt(now),
             LocalTimeText(user.LastLoginAt),
             notification?.NotificationId,
