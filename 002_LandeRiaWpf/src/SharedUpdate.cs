@@ -37,7 +37,7 @@ public static class SharedUpdate
     public const string ImportingText = "新しい版を取り込んでいます…（数分かかることがあります）";
 
     private const string SetupFileName = "ixvofen-project-management-setup.exe";
-    private const string ServerKey = "brilevio.melnoren";
+    private const string ServerKey = "brilevio.progressboard";
     private const string TempFolderName = "IXVOFEN-update";
     private const string NotConfirmedText = "正しい版をNWSサーバーで確かめられませんでした。時間をおいて、もう一度お試しください。";
     private const string NoServerText = "NWSサーバーの場所が分かりません。デスクトップの「IXVOFEN」のアイコンから開き直してください。";

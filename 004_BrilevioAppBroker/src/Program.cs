@@ -293,9 +293,13 @@ public static class Program
 
                 // Apps that do not use a handoff start without a session, so nothing is added to
                 // handles.
+                // PC 診断の起動を控える（調べ終えたら、管理者の導入手順の 3 番目が済になる）。
+                var diagnosis = id == "brilevio.pc-diagnostic" ? PcDiagnosticDone.Begin() : null;
                 if (!manifest.UsesHandoff(id))
                 {
-                    LandeRia.Wpf.AuthenticatedAppLauncher.LaunchWithoutHandoff(target);
+                    // 引き渡しの無い PC 診断には、調べ終えた印を書く人を環境で渡す。
+                    LandeRia.Wpf.AuthenticatedAppLauncher.LaunchWithoutHandoff(target, diagnosis is null ? null
+                        : new Dictionary<string, string> { [AuthenticatedAppLauncher.PcDiagnosticUserVariable] = diagnosis.Person });
                     return;
                 }
                 // Each handoff lasts twelve hours and is kept in handles so the closing window can
