@@ -291,10 +291,10 @@ public static class Program
                     return;
                 }
 
-                // Apps that do not use a handoff start without a session, so nothing is added to
-                // handles.
                 // PC 診断の起動を控える（調べ終えたら、管理者の導入手順の 3 番目が済になる）。
                 var diagnosis = id == "brilevio.pc-diagnostic" ? PcDiagnosticDone.Begin() : null;
+                // Apps that do not use a handoff start without a session, so nothing is added to
+                // handles.
                 if (!manifest.UsesHandoff(id))
                 {
                     // 引き渡しの無い PC 診断には、調べ終えた印を書く人を環境で渡す。
