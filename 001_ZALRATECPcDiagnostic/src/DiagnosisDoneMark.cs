@@ -22,11 +22,20 @@ namespace ZALRATEC.PcDiagnostic
 
         public static string FileName(Guid userId) { return "PC診断_調べ終えた_"+userId.ToString("D")+".txt"; }
 
+        /// <summary>The broker names the user here when it starts the diagnostic without a handoff.</summary>
+        public const string UserVariable="IXVOFEN_PC_DIAG_USER";
+
         /// <summary>
-        /// Writes the mark for the user the handoff names. Without a handoff, or when the folder
-        /// cannot be written, nothing is marked and false is returned.
+        /// Writes the mark for the user the handoff names, or without a handoff the user the broker
+        /// put in <see cref="UserVariable"/>. Without either, or when the folder cannot be written,
+        /// nothing is marked and false is returned.
         /// </summary>
-        public static bool Write(BrilevioSession session,DateTimeOffset now) { return WriteTo(DefaultFolder,session,now); }
+        public static bool Write(BrilevioSession session,DateTimeOffset now)
+        {
+            Guid user;
+            if(session==null && Guid.TryParse(Environment.GetEnvironmentVariable(UserVariable),out user)) session=new BrilevioSession{UserId=user};
+            return WriteTo(DefaultFolder,session,now);
+        }
 
         internal static bool WriteTo(string folder,BrilevioSession session,DateTimeOffset now)
         {
