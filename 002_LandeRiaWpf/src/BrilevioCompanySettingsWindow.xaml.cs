@@ -1,0 +1,308 @@
+using System.Windows;
+using System.Windows.Controls;
+using Microsoft.Win32;
+
+namespace LandeRia.Wpf;
+
+/// <summary>
+/// IXVOFEN 設定。データの保存領域（会社の共有フォルダー）を決めて NWSサーバーとこの PC に保存し、
+/// 会社としてスマホを使うかと、ネットワークと PC の登録（<see cref="DeviceRulesPanel"/>）を扱う。
+/// </summary>
+public partial class BrilevioCompanySettingsWindow : Window
+{
+    private const string ReadOnlyHint = "いまは見るだけです。つながってから、もう一度この画面を開いてください。";
+    private const string LocalText =
+        "社員のパソコンからも届くよう、ほかのパソコンか NAS の共有フォルダーを選んでください。このパソコンの中のフォルダー（C: など）は選べません。";
+    private const string FarText =
+        "この場所に届きません。IP アドレスと共有名（フォルダーの名前）、社内のネットワーク、NAS の電源とケーブルを確かめてください。";
+    private const string MoveText =
+        "データの保存領域を新しい場所に変えます。今の場所のファイルは、新しい場所へ移りません（元のフォルダーは残ります）。\n\n変えますか？";
+
+    /// <summary>つながるか・書けるか・空きを待つ長さ。</summary>
+    private static readonly TimeSpan CheckLimit = TimeSpan.FromSeconds(20);
+
+    private readonly CompanySettingsClient? settings;
+    private readonly AppPermissionClient? client;
+    /// <summary>NWSサーバーに保存してある場所（読めた時だけ）。</summary>
+    private string? savedFolder;
+    private bool canSave;
+    private bool tested;
+
+    /// <summary>フォルダーを選ぶ窓が閉じない時、［参照…］を戻すまでの長さ。</summary>
+    public static TimeSpan PickLimit { get; } = TimeSpan.FromMinutes(3);
+
+    public BrilevioCompanySettingsWindow(CompanySettingsClient? settings = null, AppPermissionClient? client = null)
+    {
+        this.settings = settings ?? CompanySettingsClient.FromEnvironment();
+        this.client = client ?? AppPermissionClient.FromEnvironment();
+        InitializeComponent();
+        AdminFrame.Apply(this);
+        AdminBar.Crumb = "管理者トップ ＞ IXVOFEN 設定";
+        UnsavedGuard.Attach(this, () => FolderChanged || Rules.HasChanges);
+        Loaded += async (_, _) => await LoadAsync();
+    }
+
+    /// <summary>［TEST］を押して確かめ終えたか（バックアップ先はこの画面に無いので、いつも false）。</summary>
+    public bool Tested(bool backup) => !backup && tested;
+
+    /// <summary>保存した場所を持たせた中央のセッション。セッションが無い・場所が空の時はそのまま返す。</summary>
+    public static CentralSessionContext? WithSavedFolder(CentralSessionContext? session, string? folder) =>
+        session is null || string.IsNullOrWhiteSpace(folder) ? session : session with { DataFolder = folder.Trim() };
+
+    /// <summary>
+    /// フォルダーを選ぶ窓を別の STA の糸で出す。届かない共有を開いて固まっても、この画面は止まらない。
+    /// </summary>
+    public static Task<string?> PickOffUiThreadAsync(Func<string?> pick)
+    {
+        var done = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var thread = new Thread(() =>
+        {
+            // An exception left on this thread would end the whole process, so any failure is
+            // logged and read as "nothing chosen".
+            try { done.SetResult(pick()); }
+            catch (Exception ex) { AppLog.Error("フォルダーを選ぶ", ex); done.TrySetResult(null); }
+        })
+        { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return done.Task;
+    }
+
+    /// <summary>読み込んだ時と見比べて、変わった所があるか（場所は大文字小文字と末尾の \ を見ない）。</summary>
+    public static bool IsDirty(CompanySettings saved, string? dataFolder, bool registeredPcOnly, string method,
+        string windowMinutes, string windowScope, string windowMax) =>
+        !SameFolder(saved.DataFolder, dataFolder)
+        || saved.RegisteredPcOnly != registeredPcOnly
+        // Unknown or missing methods read as FirstCode, and scopes other than Selected as All,
+        // the same way DeviceRulesPanel shows them.
+        || (saved.EnrollmentMethod is "PreRegistered" or "Provisional" or "Window" ? saved.EnrollmentMethod : "FirstCode") != method
+        || (int.TryParse(windowMinutes.Trim(), out var minutes) ? minutes : 0) != saved.WindowMinutes
+        || (saved.WindowScope == "Selected" ? "Selected" : "All") != windowScope
+        || (int.TryParse(windowMax.Trim(), out var max) ? max : (int?)null) != saved.WindowMaxDevices;
+
+    private static bool SameFolder(string? a, string? b) =>
+        string.Equals((a ?? "").Trim().TrimEnd('\\'), (b ?? "").Trim().TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
+
+    private bool FolderChanged => canSave && !SameFolder(savedFolder, FolderBox.Text);
+
+    private async Task LoadAsync()
+    {
+        FolderBox.Text = CompanyFolderGate.CurrentFolder() ?? "";
+        var others = Task.WhenAll(Rules.LoadAsync(settings), LoadMobileAsync());
+        if (settings is null)
+        {
+            ShowNotice(CompanySettingsClient.OfflineMessage, ReadOnlyHint);
+        }
+        else
+        {
+            var page = await settings.LoadAsync();
+            if (!page.Succeeded || page.Value is null)
+            {
+                ShowNotice(page.Message, page.Failure == AppPermissionFailure.Offline ? ReadOnlyHint : "");
+            }
+            else
+            {
+                savedFolder = page.Value.Settings.DataFolder;
+                canSave = true;
+                // The server's place wins; a place chosen only on this PC stays in the box so it
+                // can be saved to the server.
+                if (!string.IsNullOrWhiteSpace(savedFolder)) FolderBox.Text = savedFolder;
+            }
+        }
+        SaveButton.IsEnabled = canSave;
+        await others;
+    }
+
+    private async Task LoadMobileAsync()
+    {
+        var loaded = client is null ? null : await client.LoadMobileAsync();
+        if (loaded is { Succeeded: true, Value: { } mobile })
+        {
+            MobileBox.IsChecked = mobile.CompanyEnabled;
+            MobileBox.IsEnabled = true;
+            return;
+        }
+        MobileBox.IsChecked = null;
+        MobileHint.Text = BrilevioUserDetailWindow.MobileUserUnknown;
+    }
+
+    /// <summary>押すとすぐ保存する（右下の［保存］は要らない）。だめなら元に戻す。</summary>
+    private async void Mobile_Click(object sender, RoutedEventArgs e)
+    {
+        if (client is null) return;
+        var want = MobileBox.IsChecked == true;
+        MobileBox.IsEnabled = false;
+        var saved = await client.SetMobileCompanyAsync(want, CancellationToken.None);
+        if (!saved.Succeeded) MobileBox.IsChecked = !want;
+        MobileHint.Text = saved.Succeeded ? saved.Value ?? "" : saved.Message;
+        MobileBox.IsEnabled = true;
+    }
+
+    private void Folder_Changed(object sender, TextChangedEventArgs e)
+    {
+        tested = false;
+        TestResultText.Visibility = Visibility.Collapsed;
+        PlaceText.Text = FolderBox.Text.Trim().Length == 0 ? "" : CompanyFolderRules.Describe(FolderBox.Text);
+    }
+
+    private async void Pick_Click(object sender, RoutedEventArgs e)
+    {
+        string start = FolderBox.Text.Trim();
+        PickButton.IsEnabled = false;
+        var asking = PickOffUiThreadAsync(() =>
+        {
+            var dialog = new OpenFolderDialog
+            {
+                Title = "データの保存領域にする共有フォルダーを選んでください",
+                InitialDirectory = start.Length > 0 && Directory.Exists(start) ? start : ""
+            };
+            return dialog.ShowDialog() == true ? dialog.FolderName : null;
+        });
+        // A dialog that never closes must not keep the button off for good.
+        bool timedOut = await Task.WhenAny(asking, Task.Delay(PickLimit)) != asking;
+        PickButton.IsEnabled = true;
+        Activate();
+        if (!timedOut && await asking is { Length: > 0 } picked) FolderBox.Text = ShareFormOf(picked);
+    }
+
+    /// <summary>割り当てたドライブ（Z: など）は、社員の PC でも同じに読める共有の名前に直す。</summary>
+    private static string ShareFormOf(string text)
+    {
+        try { return CompanyFolderRules.ToShare(text).Folder; }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { return text.Trim(); }
+    }
+
+    private async void Test_Click(object sender, RoutedEventArgs e)
+    {
+        FolderBox.Text = ShareFormOf(FolderBox.Text);
+        await TestAsync(FolderBox.Text);
+    }
+
+    /// <summary>確かめて、結果を［TEST］のすぐ下に出す（緑＝つながった・赤＝つながらない）。</summary>
+    private async Task<bool> TestAsync(string folder)
+    {
+        TestButton.IsEnabled = false;
+        ShowResult("InkSub", "確かめています…");
+        try
+        {
+            var (ok, text) = await CheckAsync(folder);
+            ShowResult(ok ? "OkInk" : "NgInk", text);
+            tested = true;
+            return ok;
+        }
+        finally { TestButton.IsEnabled = true; }
+    }
+
+    private void ShowResult(string ink, string text)
+    {
+        TestResultText.Text = text;
+        TestResultText.SetResourceReference(TextBlock.ForegroundProperty, ink);
+        TestResultText.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>共有フォルダーか・つながるか・書けるか・空き（500 GB 以上）。</summary>
+    private async Task<(bool Ok, string Text)> CheckAsync(string folder)
+    {
+        if (folder.Length == 0) return (false, "データの保存領域を入れてください。");
+        if (DiskWatch.IsLocalPlace(folder)) return (false, LocalText);
+        var seen = await ReachAsync(folder);
+        // Only a place that answered "not there" may need a user name and password; a place that
+        // did not answer in time is reported as out of reach without asking.
+        if (seen == false)
+        {
+            if (!ShareCredentials.EnsureAccess(this, folder)) return (false, ShareCredentials.NeedText);
+            seen = await ReachAsync(folder);
+        }
+        if (seen != true) return (false, FarText);
+        var look = Task.Run(() => (Write: DiskWatch.ProbeWrite(folder), Free: CompanyFolderRules.FreeBytes(folder)));
+        if (await Task.WhenAny(look, Task.Delay(CheckLimit)) != look) return (false, FarText);
+        var (write, free) = await look;
+        if (!write) return (false, "この場所に書けません。NAS の管理画面で、この共有フォルダーを「読み書きできる」にしてください。");
+        if (free is not { } bytes) return (false, "空きを確かめられませんでした。もう一度［TEST］を押してください。");
+        if (bytes < DiskWatch.AdminOrangeBytes)
+            return (false, $"空きが足りません（残り {FolderExplorer.Size(bytes)}）。500 GB 以上が必要です（1 TB 以上をおすすめします）。");
+        return (true, $"{NextHereGuide.WritableResult}（空き {FolderExplorer.Size(bytes)}）。" +
+            (bytes < 1_000_000_000_000 ? "空きは 1 TB 以上をおすすめします。" : ""));
+    }
+
+    /// <summary>その場所が見えるか。時間内に返事が無ければ null。</summary>
+    private static async Task<bool?> ReachAsync(string folder)
+    {
+        var seen = Task.Run(() => Directory.Exists(folder));
+        return await Task.WhenAny(seen, Task.Delay(CheckLimit)) == seen ? await seen : null;
+    }
+
+    private async void Save_Click(object sender, RoutedEventArgs e)
+    {
+        if (!canSave) return;
+        SaveButton.IsEnabled = false;
+        try
+        {
+            // The rules go first: the panel sends the data folder it loaded, so it must not run
+            // after a new folder was saved.
+            var rules = Rules.HasChanges;
+            if (rules && !await Rules.SaveAsync())
+            {
+                Tabs.SelectedItem = RulesTab;
+                StatusText.Text = "ネットワークと PC の登録を保存できませんでした。";
+                return;
+            }
+            if (FolderChanged) await SaveFolderAsync();
+            else StatusText.Text = rules ? "保存しました。次のログインから効きます。" : "変わった所はありません。";
+        }
+        finally { SaveButton.IsEnabled = canSave; }
+    }
+
+    /// <summary>確かめてから NWSサーバーとこの PC に保存し、新しい場所で開き直す。</summary>
+    private async Task<bool> SaveFolderAsync()
+    {
+        var folder = ShareFormOf(FolderBox.Text);
+        FolderBox.Text = folder;
+        if (!string.IsNullOrWhiteSpace(savedFolder) &&
+            BrilevioDialog.Show(this, MoveText, "IXVOFEN 設定", MessageBoxButton.YesNo, MessageBoxImage.Warning,
+                MessageBoxResult.No) != MessageBoxResult.Yes) return false;
+        if (!await TestAsync(folder)) return false;
+        // The other settings are read again just before saving, so this save keeps what the rules
+        // tab holds on the server.
+        var now = await settings!.LoadAsync();
+        if (!now.Succeeded || now.Value is null) { ShowNotice(now.Message, ""); return false; }
+        var s = now.Value.Settings;
+        var saved = await settings.SaveAsync(folder, s.RegisteredPcOnly, s.EnrollmentMethod ?? "FirstCode",
+            s.WindowMinutes, s.WindowScope, s.WindowMaxDevices);
+        if (!saved.Succeeded) { ShowNotice(saved.Message, ""); return false; }
+        savedFolder = folder;
+        HideNotice();
+        BrilevioLoginWindow.LastCentralSession = WithSavedFolder(BrilevioLoginWindow.LastCentralSession, folder);
+        bool moved;
+        try
+        {
+            moved = !SameFolder(AltaRo.BrilevioPaths.ChosenRoot, folder);
+            AltaRo.BrilevioPaths.SetChosenRoot(folder);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            AppLog.Error("データの保存領域をこの PC に覚えさせる", ex);
+            ShowNotice("NWSサーバーには保存しましたが、この PC に場所を覚えさせられませんでした。", "もう一度［保存］を押してください。");
+            // Forgetting the saved place keeps [保存] meaningful, so pressing it again retries.
+            savedFolder = null;
+            return false;
+        }
+        AppLog.Write("データの保存領域を保存した");
+        StatusText.Text = "保存しました。次のログインから効きます。";
+        await Rules.LoadAsync(settings);
+        if (moved) AuthFolderRecheck.ReopenNow(this);
+        return true;
+    }
+
+    private void Close_Click(object sender, RoutedEventArgs e) => Close();
+
+    private void ShowNotice(string message, string next)
+    {
+        NoticeText.Text = message;
+        NoticeNextText.Text = next;
+        NoticeNextText.Visibility = string.IsNullOrWhiteSpace(next) ? Visibility.Collapsed : Visibility.Visible;
+        NoticeBox.Visibility = Visibility.Visible;
+    }
+
+    private void HideNotice() => NoticeBox.Visibility = Visibility.Collapsed;
+}
