@@ -90,6 +90,8 @@ public static class Program
         // With OnExplicitShutdown, closing the login window does not end the process; every exit
         // path in Start must call app.Shutdown itself.
         var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        // 画面で取りこぼした例外は記録して、案内を出す（落とさない）
+        StartupGuard.Attach(app.Dispatcher);
         // Start runs through BeginInvoke so that it executes once the message loop from app.Run is
         // pumping; the login window and message boxes it opens need that loop.
         app.Dispatcher.BeginInvoke(new System.Action(() => Start(app, args)));
@@ -103,6 +105,14 @@ public static class Program
             var manifest = AppLaunchManifest.Load(System.AppContext.BaseDirectory);
             var version = BrilevioVersion.Current;
             QuestionButton.Install();
+            // 版のフォルダから動いた時は、開いた時刻の印を書く
+            VersionedOpenMark.Write(System.AppContext.BaseDirectory);
+            // 空きが無い時は、ログインの前に一度だけ困った時の窓を出す。戻らずに閉じたら終える
+            if (!BrilevioRescueWindow.RunAtStartup())
+            {
+                app.Shutdown();
+                return;
+            }
             var authRoot = FixtureAuthRoot(args) ?? BrilevioPaths.AuthFolder;
             var user = BrilevioLoginWindow.RequireLogin(LoginTitle, authRoot, subtitle: LoginSubtitle, versionText: "Ver " + version);
             if (MustShutdownAfterLogin(user))
@@ -115,6 +125,10 @@ public static class Program
             authDb.Initialize();
             var authority = new SqliteAuthSessionAuthority(authDb);
             var handles = new List<IssuedAuthSession>();
+            // 開いたプロジェクト管理（引き渡しと動いている処理）。止めの見張り・再ログイン・存在の知らせが見る
+            var pm = new List<(IssuedAuthSession Handoff, System.Diagnostics.Process Process)>();
+            bool PmOpen() => pm.Any(x => !x.Process.HasExited);
+            bool isAdmin = user.Role == UserRole.Admin;
             var window = new BrilevioMenuWindow(user.DisplayName);
             window.Loaded += async (_, _) =>
             {
@@ -147,6 +161,14 @@ public static class Program
                         allowed
                             ? "このアプリを使えるか確かめられませんでした。時間をおいて、もう一度お試しください。"
                             : "このアプリを使う許可がありません。会社の管理者にご相談ください。");
+                    return;
+                }
+                // 止めが出ている間（社員の PC のプロジェクト管理だけ）は待ちの小窓を出し、止めが下りたら開く。
+                // 会期が無くて待てない時は、開けないことだけを知らせる。
+                if (UpdateHoldGate.BlocksOpen(id, isAdmin, UpdateHoldGate.LastHolding))
+                {
+                    if (!UpdateHoldWait.Start(window, MenuLabel(id), () => DoLaunch(id)) && !UpdateHoldWait.IsWaiting)
+                        UpdateHoldGate.ShowBlocked(window, MenuLabel(id));
                     return;
                 }
                 AppLaunchTarget? target = null;
@@ -300,17 +322,22 @@ public static class Program
                     // 引き渡しの無い PC 診断には、調べ終えた印を書く人を環境で渡す。
                     LandeRia.Wpf.AuthenticatedAppLauncher.LaunchWithoutHandoff(target, diagnosis is null ? null
                         : new Dictionary<string, string> { [AuthenticatedAppLauncher.PcDiagnosticUserVariable] = diagnosis.Person });
+                    LaunchBusyNotice.Show(app.MainWindow, AppLaunchReport.Opened(MenuLabel(id)));
                     return;
                 }
                 // Each handoff lasts twelve hours and is kept in handles so the closing window can
                 // revoke it.
                 var handoff = authority.Issue(user.Id, id, System.TimeSpan.FromHours(12));
                 handles.Add(handoff);
-                AuthenticatedAppLauncher.Launch(target, handoff, central);
+                var child = AuthenticatedAppLauncher.Launch(target, handoff, central);
+                if (id == "brilevio.progressboard") pm.Add((handoff, child));
+                LaunchBusyNotice.Show(app.MainWindow, AppLaunchReport.Opened(MenuLabel(id)));
             }
             var visible = VisibleAppIds(Allowed, BrilevioLoginWindow.LastCentralSession, System.DateTimeOffset.UtcNow);
             foreach (var id in visible)
                 window.AddApp(MenuLabel(id), DesktopLoginContract.AppCodeOf(id) == "pc-diagnostic" ? "パソコンを調べる（無料）" : "", () => DoLaunch(id));
+            // AIレスキューはサーバーにも台帳にも頼らないので、いつも出す
+            window.AddApp(RescueEntry.Label, RescueEntry.Note, () => _ = RescueEntry.OpenAsync(window));
             if (visible is { Count: 0 })
                 window.SetNote(NoAppsMessage);
             else if (OnlyFreeApps(visible))
@@ -320,6 +347,60 @@ public static class Program
             window.ShowPersonalButtons = BrilevioLoginWindow.LastCentralSession is not null;
             window.PasswordRequested += OpenPassword;
             window.AiPromptRequested += OpenAiPrompt;
+
+            // 空き容量の見張り（帯・知らせ・自動の報告・古い記録の掃除）
+            DiskWatch.Start(isAdmin);
+            // 消された社員には一度だけ知らせて閉じる（閉じる時に引き渡しを取り消して終える）
+            SessionGate.Deleted += text => app.Dispatcher.BeginInvoke(() =>
+            {
+                BrilevioDialog.Show(text, "IXVOFEN", MessageBoxButton.OK, MessageBoxImage.Warning);
+                app.MainWindow?.Close();
+            });
+            // NWSサーバーの会期がある時だけ、会期で動く見張りを始める
+            if (BrilevioLoginWindow.LastCentralSession is { } session)
+            {
+                PresenceReporter.Start(app.Dispatcher, PmOpen);
+                // 社員の PC だけ（管理者は StartWatch がすぐ戻る）
+                UpdateHoldGate.StartWatch(app.Dispatcher, isAdmin, PmOpen,
+                    () => { foreach (var x in pm) authority.Revoke(x.Handoff.Handle); },
+                    () => app.MainWindow);
+                IdleReloginWatch.Start(app.Dispatcher, () => ServerHttp.CurrentHandle(), PmOpen,
+                    () => pm.Select(x => x.Process).ToList(),
+                    () =>
+                    {
+                        foreach (var handoff in handles)
+                            authority.Revoke(handoff.Handle);
+                        PresenceReporter.SendSignedOut();
+                    },
+                    () =>
+                    {
+                        AuthFolderRecheck.Relaunch(args);
+                        app.MainWindow?.Close();
+                    });
+                MobileSync.StartPolling(() => BrilevioLoginWindow.LastCentralSession, authRoot);
+                // この PC の今を一度送る（古いプロジェクト管理の片付けも同じ通信で）
+                DesktopStatus.ReportInBackground(session);
+                // ほかの PC で消された社員を、この PC の台帳からも控えを取って消す（自分は消さない）
+                _ = System.Threading.Tasks.Task.Run(async () =>
+                {
+                    try
+                    {
+                        using var http = ServerHttp.Create();
+                        if (await SessionGate.DeletedEmailHashesAsync(http, ServerHttp.CurrentHandle(), System.Threading.CancellationToken.None) is { } hashes)
+                            LocalUserArchive.CleanUp(authDb, hashes, user.UserName, System.DateTime.UtcNow);
+                    }
+                    catch (System.Exception ex) when (ex is System.InvalidOperationException or IOException
+                                                          or System.UnauthorizedAccessException or System.Data.Common.DbException)
+                    {
+                        AppLog.Write("消された社員の片付けで止まった：" + ex.GetType().Name);
+                    }
+                });
+            }
+            else
+            {
+                // 会期が無い時は、古いプロジェクト管理の片付けだけを裏で行う
+                _ = System.Threading.Tasks.Task.Run(OldProjectManagement.RunHere);
+            }
 
             if (user.Role == UserRole.Admin)
             {
@@ -335,6 +416,8 @@ public static class Program
                 // ends the app.
                 admin.Closed += (_, _) =>
                 {
+                    IdleReloginWatch.Stop();
+                    PresenceReporter.SendSignedOut();
                     // 発行した引き渡しを、閉じるときにすべて取り消す
                     foreach (var session in handles)
                         authority.Revoke(session.Handle);
@@ -347,6 +430,8 @@ public static class Program
 
             window.Closed += (_, _) =>
             {
+                IdleReloginWatch.Stop();
+                PresenceReporter.SendSignedOut();
                 // 発行した引き渡しを、閉じるときにすべて取り消す
                 foreach (var session in handles)
                     authority.Revoke(session.Handle);
