@@ -58,9 +58,13 @@ public partial class BrilevioUsersWindow : Window
         int loggedInUserId = 0)
     {
         this.loggedInUserId = loggedInUserId;
+        // 結果の文の Note は A01Theme にあるので、XAML を読む前に取り込む。
+        Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("/LandeRia.Wpf;component/A01Theme.xaml", UriKind.Relative) });
         InitializeComponent();
 
         AdminFrame.Apply(this);
+        AiChatSendRequested += (_, text) => SendToAiChat(text);
+        AiWorkspaceOpenRequested += (_, name) => OpenWorkspace(name);
 
         IsAuthorized = CanOpen(loggedInRole);
         UsersGrid.ItemsSource = rows;
@@ -1109,6 +1113,11 @@ public partial class BrilevioUsersWindow : Window
         }
         if (ServerEmployeeNoticeClient.FromEnvironment() is not { } client)
         {
+            // NWSサーバーが無くても、メール（SMTP）の設定が揃っていれば、この PC から送る。
+            if (await SendBySmtpAsync(notification))
+            {
+                return;
+            }
             BrilevioDialog.Show(this, "NWSサーバーの場所が設定されていないため、送信していません。管理者に連絡してください。",
                 "登録メール", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None);
             return;
@@ -1204,6 +1213,61 @@ public partial class BrilevioUsersWindow : Window
         return smtp.IsValid && promotion.Verify();
     }
 
+    /// <summary>
+    /// Sends through UserRegistrationNotificationService with the SMTP settings of
+    /// ReadMailConfiguration. Returns false, having done nothing, when those settings are not
+    /// complete. Each press gets a new send operation id; the outbox state (Pending/Failed only)
+    /// keeps one notification from going out twice.
+    /// </summary>
+    private async Task<bool> SendBySmtpAsync(UserRegistrationNotificationView notification)
+    {
+        if (registrationNotifications is null)
+        {
+            return false;
+        }
+
+        var sending = false;
+        try
+        {
+            if (!ReadMailConfiguration(out var smtp, out var promotion))
+            {
+                return false;
+            }
+            if (BrilevioDialog.Show(this,
+                $"この PC からメールで {notification.RecipientEmail} へ登録メールを送信しますか？",
+                "登録メールの送信確認", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.None) != MessageBoxResult.Yes)
+            {
+                return true;
+            }
+
+            SendRegistrationMailButton.IsEnabled = false;
+            sending = true;
+            var result = await registrationNotifications.SendAsync(
+                notification.NotificationId, "smtp-send-" + Guid.NewGuid().ToString("N"), smtp!, promotion!, System.Threading.CancellationToken.None);
+            BrilevioDialog.Show(this,
+                result.Accepted ? "メールのサーバーが送信を受け付け、登録メール一覧を更新しました。" : "送れませんでした。番号：" + result.SafeCode,
+                "登録メール", MessageBoxButton.OK, result.Accepted ? MessageBoxImage.Information : MessageBoxImage.Warning, MessageBoxResult.None);
+        }
+        catch (Exception e) when (e is System.IO.IOException or UnauthorizedAccessException or Microsoft.Data.Sqlite.SqliteException)
+        {
+            AppLog.Write("社員の一覧：登録メールをメールで送れなかった " + e.GetType().Name);
+            BrilevioDialog.Show(this, sending
+                    ? "送れたか確かめられませんでした。送り直さずに、画面を開き直してご確認ください。"
+                    : "メールの設定で決めたファイルを読めなかったため、送信していません。",
+                "登録メール", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None);
+        }
+        finally
+        {
+            // Only after a send was tried: the row then shows the state that was stored.
+            if (sending)
+            {
+                _ = RefreshOneOrAllAsync(notification.RecipientEmail, notification.UserId);
+            }
+        }
+
+        return true;
+    }
+
     private void Close_Click(object sender, RoutedEventArgs e)
     {
         Close();
@@ -1220,6 +1284,58 @@ public partial class BrilevioUsersWindow : Window
     private void AiWorkspaceOpen_Click(object sender, RoutedEventArgs e)
     {
         AiWorkspaceOpenRequested?.Invoke(this, AiWorkspaceInput.Text);
+    }
+
+    /// <summary>
+    /// Puts the text into the AI chat that AdminFrame.Apply added beside the list and sends it
+    /// there, so the answer and the history stay in one place.
+    /// </summary>
+    private void SendToAiChat(string text)
+    {
+        if (string.IsNullOrWhiteSpace(text) || FindChat(this) is not { } chat)
+        {
+            return;
+        }
+
+        chat.Input.Text = text.Trim();
+        chat.SendButton.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+        AiChatInput.Clear();
+    }
+
+    private static AltaRo.Wpf.Controls.BrilevioChatView? FindChat(DependencyObject root)
+    {
+        if (root is AltaRo.Wpf.Controls.BrilevioChatView chat)
+        {
+            return chat;
+        }
+
+        foreach (var child in LogicalTreeHelper.GetChildren(root))
+        {
+            if (child is DependencyObject element && FindChat(element) is { } hit)
+            {
+                return hit;
+            }
+        }
+
+        return null;
+    }
+
+    /// <summary>
+    /// 作業場＝会社のデータの保存領域（DiskWatch.ShareRoot）を開く。欄に名前があれば、その中のフォルダー。
+    /// Only an existing folder is handed to the shell, so the box cannot start a program.
+    /// </summary>
+    private void OpenWorkspace(string name)
+    {
+        var root = DiskWatch.ShareRoot();
+        var folder = string.IsNullOrWhiteSpace(root) ? null
+            : string.IsNullOrWhiteSpace(name) ? root : System.IO.Path.Combine(root, name.Trim());
+        if (folder is null || !System.IO.Directory.Exists(folder))
+        {
+            ActionResultText.Text = "作業場のフォルダーが見つかりませんでした。データの保存領域が決まっているか、名前が合っているかを確かめてください。";
+            return;
+        }
+
+        DiskWatch.OpenShareFolder(folder);
     }
 
     public static string ToggleDoneText(string name, bool stopped)

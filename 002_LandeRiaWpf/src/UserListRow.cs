@@ -25,6 +25,29 @@ public sealed record UserListRow(
     /// </summary>
     public int RegisteredOrder => Id <= 0 ? int.MaxValue : Id;
 
+    /// 社員番号＝この PC の台帳の番号。NWSサーバーにだけいる行（Id 0）は「—」
+    public string EmployeeCode => Id > 0 ? Id.ToString() : "—";
+
+    /// 所属部門・役職・席・打合せ開始・最終条件の確定は、一覧の行が持たないので「—」
+    public string Department => "—";
+    public string PositionTitle => "—";
+    public string SeatNumber => "—";
+    public string StartedText => "—";
+    public string FinalizedText => "—";
+
+    /// 登録メールの状態（NotificationState）を画面の言葉に。登録メールが無ければ「対象外」のまま
+    public string RoleLabel => NotificationState switch
+    {
+        nameof(Storage.UserRegistrationNotificationState.Pending) => "まだ送っていない",
+        nameof(Storage.UserRegistrationNotificationState.Sending) => "送っている途中",
+        nameof(Storage.UserRegistrationNotificationState.Sent) => "送った",
+        nameof(Storage.UserRegistrationNotificationState.Failed) => "送れなかった",
+        _ => NotificationState,
+    };
+
+    /// NWSサーバーから見た、この社員のつながり（DesktopStatus.WithConnections が入れる）
+    public string IdentityStatus => ConnectionText;
+
     /// <summary>
     /// Without a notification the id stays null and the state reads "対象外". The invite and
     /// connection cells keep their "—" defaults.
