@@ -16,7 +16,7 @@ public static class OptionalScreen
             ["④ トークン"] = "LandeRia.Wpf.BrilevioTokenUsageWindow",
             ["⑥ 常駐AIのプロンプト"] = "LandeRia.Wpf.BrilevioResidentAiPromptWindow",
             ["⑦ オプション"] = "LandeRia.Wpf.BrilevioAppOptionsWindow",
-            ["⑧ バックアップの設定"] = "LandeRia.Wpf.BrilevioCompanySettingsWindow",
+            ["⑧ バックアップの設定"] = "LandeRia.Wpf.BrilevioBackupSettingsWindow",
             ["⑨ スキル"] = "LandeRia.Wpf.BrilevioSkillsWindow"
         };
 
