@@ -154,9 +154,13 @@ public partial class BrilevioAdminTopWindow : Window, IOnboardingHost
         // 契約の終わりが近い時は先に告げる。
         if (BrilevioLoginWindow.LastCentralSession is { } admCentral)
             ContractLine.Apply(ContractText, ContractLine.ForAdmin(admCentral.ContractKind, admCentral.ContractEndDate, admCentral.ContractDaysLeft));
+        // お知らせに添える契約の知らせは、NWSサーバーのログインが返した文を使う。
+        ContractNotice = BrilevioLoginWindow.LastCentralSession?.ContractNotice;
         AdminBar.ShowVersion = true;                          // 管理者の上段だけは版を見せる
         Loaded += async (_, _) => await UpdateOneClick.ReleaseLeftoverHoldAsync();
         AddRescueButton();
+        // 社員のプロジェクト管理を止める／止めるのをやめるボタンも、同じアプリの欄に置く。
+        AddUpdateHoldButton();
         // パスワード変更ボタンは下段から外し、上段に置く。
         if (ChangePasswordButton.Parent is Panel bottomPanel) bottomPanel.Children.Remove(ChangePasswordButton);
         ChangePasswordButton.Margin = new Thickness(0);
@@ -540,7 +544,7 @@ public partial class BrilevioAdminTopWindow : Window, IOnboardingHost
         var 置き場 = CompanyFolderGate.NoticeNow();
         var updateNotice = await UpdateNotice.CheckAsync(CompanyFolderGate.CurrentFolder());
         var pcNotice = PcDiagnosticNotice.NoticeNow(置き場 != null ? SetupStep.Folder : SetupStep.Employees);
-        var 承認待ちの読み = Task.FromResult<AdminNotice>(null);
+        var 承認待ちの読み = DevicesNoticeAsync();
         var 版の読み = DesktopUpdate.CheckAsync(AltaRo.BrilevioVersion.Current, CancellationToken.None);
         IReadOnlyList<AdminNotice> 全部 =
         [

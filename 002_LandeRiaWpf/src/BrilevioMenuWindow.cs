@@ -13,6 +13,7 @@ public sealed class BrilevioMenuWindow : Window
 {
     private readonly StackPanel _apps = new();
     private readonly TextBlock _note = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 8), Visibility = Visibility.Collapsed };
+    private readonly TextBlock _server = new() { TextWrapping = TextWrapping.Wrap, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 6, 0, 0), Visibility = Visibility.Collapsed };
     private readonly TextBlock _usage = new() { TextWrapping = TextWrapping.Wrap, FontSize = 12, Margin = new Thickness(0, 6, 0, 0), Visibility = Visibility.Collapsed };
     private readonly WrapPanel _personal = new() { Margin = new Thickness(0, 14, 0, 0), Visibility = Visibility.Collapsed };
 
@@ -40,6 +41,9 @@ public sealed class BrilevioMenuWindow : Window
         var contract = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
         ContractLine.Apply(contract, ContractLine.ForStaff(central?.ContractKind, central?.ContractEndDate, central?.ContractDaysLeft));
         body.Children.Add(contract);
+        // NWSサーバーからの社員へのお知らせ（SessionGate が掲示板に入れた物）は、前に出るたびに読み直す。
+        body.Children.Add(_server);
+        Activated += (_, _) => ShowServerNotices();
         _usage.SetResourceReference(TextBlock.ForegroundProperty, "InkSub");
         body.Children.Add(_usage);
 
@@ -102,6 +106,14 @@ public sealed class BrilevioMenuWindow : Window
     {
         _usage.Text = text ?? "";
         _usage.Visibility = string.IsNullOrEmpty(text) ? Visibility.Collapsed : Visibility.Visible;
+    }
+
+    /// <summary>掲示板（EmployeeNoticeBoard）のサーバーからの知らせを出す。無ければ隠す。</summary>
+    private void ShowServerNotices()
+    {
+        var texts = EmployeeNoticeBoard.Server.Select(n => n.Text).Where(t => t.Length > 0).ToList();
+        _server.Text = string.Join("\n", texts);
+        _server.Visibility = texts.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
     }
 
     private static Button Small(string label, string automationId, Action click)
