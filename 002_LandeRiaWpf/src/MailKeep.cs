@@ -514,6 +514,150 @@ public static class MailKeep
         return false;
     }
 
+    // ==================== 見張り（--mail-only） ====================
+
+    // 中央へ「今も行ってよいか」を聞く。札が無い・札の期限が切れた時は聞かずに denied（NO_TICKET）。
+    public static async Task<(string state, string code)> CheckAsync(HttpClient http, Ticket? t, CancellationToken ct)
+    {
+        if (t is null || t.ExpiresAtUtc <= DateTime.UtcNow) return ("denied", "NO_TICKET");
+        try
+        {
+            using var r = await http.PostAsJsonAsync(CheckPath,
+                new { ticket = t.Value, deviceProof = t.DeviceProof }, Json, ct);
+            using var doc = JsonDocument.Parse(await r.Content.ReadAsStringAsync(ct));
+            string? Read(string name) => doc.RootElement.TryGetProperty(name, out var v)
+                && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+            // 断られた時は denied。中央の不調（5xx）は unknown（動いている物はそのまま）。
+            if (!r.IsSuccessStatusCode)
+                return ((int)r.StatusCode >= 500 ? "unknown" : "denied", Read("code") ?? "DENIED");
+            return (Read("state") ?? "unknown", Read("code") ?? "OK");
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException
+            or JsonException or InvalidOperationException)
+        {
+            return ("unknown", "UNREACHABLE");
+        }
+    }
+
+    // ログインの後。中央の会期が AIメール を許す時だけ札をもらって置き、見張り（--mail-only）を起こす。
+    // 見張りがもう動いていれば、新しい方は引受証を取れずにすぐ終わる（札は次の回から使われる）。
+    public static async Task AfterLoginAsync(CentralSessionContext session, int localUserId, string[] args)
+    {
+        if (!session.CanLaunch(BrilevioAppIds.CustomerMailAi, DateTimeOffset.UtcNow)) return;
+        try
+        {
+            using var http = ServerHttp.Create();
+            var (reply, code) = await IssueAsync(http, session.SessionHandle, CancellationToken.None);
+            if (reply is null) { AppLog.Write("AIメール：許可の札をもらえなかった " + code); return; }
+            SaveTicket(new Ticket(reply.Ticket!, session.DeviceProof, localUserId,
+                reply.ExpiresAtUtc ?? DateTime.UtcNow + LocalLifetime));
+            var psi = new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false };
+            psi.ArgumentList.Add(MailOnlyArg);
+            foreach (var a in args) psi.ArgumentList.Add(a);
+            Process.Start(psi)?.Dispose();
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException
+            or CryptographicException or System.ComponentModel.Win32Exception)
+        {
+            AppLog.Write("AIメール：見張りを起こせなかった " + ex.GetType().Name);
+        }
+    }
+
+    // --mail-only で起こされた時の本体（画面は出さない）。引受証を取れた 1 本だけが 5 分ごとに見る。
+    // 札が無い・断られた時は終える（その時 AIメール の専用会期はもう取り消してある）。
+    public static void RunResident(string authRoot)
+    {
+        using var resident = new Mutex(true, ResidentMutexName, out var first);
+        if (!first) return;
+        try
+        {
+            var db = new AuthDatabase(authRoot);
+            db.Initialize();
+            var authority = new SqliteAuthSessionAuthority(db);
+            using var http = ServerHttp.Create();
+            while (true)
+            {
+                var outcome = Outcome.Unknown;
+                try { outcome = RoundAsync(http, authority, CancellationToken.None).GetAwaiter().GetResult(); }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException
+                    or CryptographicException or System.Data.Common.DbException)
+                { AppLog.Write("AIメールの見張り：この回は止まった " + ex.GetType().Name); }
+                if (outcome is Outcome.NoTicket or Outcome.Denied) return;
+                Thread.Sleep(CheckEvery);
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException
+            or System.Data.Common.DbException)
+        {
+            AppLog.Write("AIメールの見張り：始められなかった " + ex.GetType().Name);
+        }
+        finally { resident.ReleaseMutex(); }
+    }
+
+    // 見張りの 1 回。ここが起こした AIメール がまだ動き、中央の期限まで SwapBefore より余裕がある時は
+    // 聞くだけ（denied なら落とす）。それ以外は交代する（更新待ちの印がある間は起こさない）。
+    public static async Task<Outcome> RoundAsync(HttpClient http, SqliteAuthSessionAuthority authority, CancellationToken ct)
+    {
+        var ticket = LoadTicket();
+        var old = LoadRunning();
+        Running? fresh = null;
+        var o = new Ops(
+            () => CheckAsync(http, ticket, ct),
+            async () => ticket is not null && await RevokeSessionsAsync(http, ticket, ct),
+            () => { if (old is not null) authority.Revoke(old.LocalHandle); ForgetRunning(); },
+            wait => WaitGone(old?.A09Pid, wait),
+            async () => ticket is null ? null : await OpenSessionAsync(http, ticket, ct),
+            () =>
+            {
+                try { return authority.Issue(ticket!.LocalUserId, BrilevioAppIds.CustomerMailAi, LocalLifetime); }
+                catch (Exception ex) when (ex is UnauthorizedAccessException or System.Data.Common.DbException) { return null; }
+            },
+            (central, local) =>
+            {
+                using var p = AuthenticatedAppLauncher.Launch(Target(), local, central,
+                    extraEnvironment: new Dictionary<string, string> { [NoBrowserVariable] = "1" });
+                fresh = new Running(local.Handle, p.Id, Environment.ProcessId, central.ExpiresAtUtc.UtcDateTime);
+                return p.Id;
+            },
+            WaitHealthy,
+            local => authority.Revoke(local.Handle),
+            (state, code) => WriteStatus(state, code, DateTime.UtcNow),
+            line => AppLog.Write(line));
+
+        if (old is not null && old.ParentPid == Environment.ProcessId && ExeOfPid(old.A09Pid) is not null
+            && old.CentralExpiresAtUtc - DateTime.UtcNow > SwapBefore)
+        {
+            var (state, code) = await o.Check();
+            o.WriteStatus(state, code);
+            if (state != "denied") return state == "allowed" ? Outcome.Started : Outcome.Unknown;
+            await o.RevokeCentral();
+            o.RevokeLocal();
+            o.Log("AIメールの見張り：denied＝動いている AIメール の専用会期（中央・手元）を取り消した");
+            return code == "NO_TICKET" ? Outcome.NoTicket : Outcome.Denied;
+        }
+        if (UpdatePending([.. AppInstallPlaces.Roots(AppContext.BaseDirectory)]))
+        {
+            o.Log("AIメールの見張り：更新待ちの印がある＝起こさない（5 分後にもう一度）");
+            return Outcome.Unknown;
+        }
+        var outcome = await RunUnderHandoffLock(() => HandoffAsync(o, static () => true, static () => { }));
+        if (outcome == Outcome.Started && fresh is not null) SaveRunning(fresh);
+        return outcome;
+    }
+
+    // 起こす AIメール。置き場所を順に確かめ、最初に確かめられた物（どれも駄目なら交代が捕まえる例外）。
+    private static AppLaunchTarget Target()
+    {
+        var manifest = AppLaunchManifest.Load(AppContext.BaseDirectory);
+        Exception? last = null;
+        foreach (var root in AppInstallPlaces.Roots(AppContext.BaseDirectory))
+        {
+            try { return manifest.ValidateTarget(root, BrilevioAppIds.CustomerMailAi); }
+            catch (Exception ex) when (ex is InvalidDataException or IOException or UnauthorizedAccessException) { last = ex; }
+        }
+        throw new InvalidDataException("consumer-executable-missing", last);
+    }
+
     public enum Outcome
     {
         Started = 0,

@@ -87,6 +87,12 @@ public static class Program
     [System.STAThread]
     public static void Main(string[] args)
     {
+        // --mail-only：画面を出さず、AIメールの見張りだけを続ける（ログインの後に起こされる）
+        if (args.Contains(MailKeep.MailOnlyArg))
+        {
+            MailKeep.RunResident(FixtureAuthRoot(args) ?? BrilevioPaths.AuthFolder);
+            return;
+        }
         // With OnExplicitShutdown, closing the login window does not end the process; every exit
         // path in Start must call app.Shutdown itself.
         var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
@@ -378,6 +384,8 @@ public static class Program
                         app.MainWindow?.Close();
                     });
                 MobileSync.StartPolling(() => BrilevioLoginWindow.LastCentralSession, authRoot);
+                // AIメールを許された人だけ、許可の札を置いて見張り（--mail-only）を起こす
+                _ = MailKeep.AfterLoginAsync(session, user.Id, args);
                 // この PC の今を一度送る（古いプロジェクト管理の片付けも同じ通信で）
                 DesktopStatus.ReportInBackground(session);
                 // ほかの PC で消された社員を、この PC の台帳からも控えを取って消す（自分は消さない）
