@@ -491,7 +491,7 @@ public sealed class WpfBackgroundTests : IDisposable
     [Fact]
     public async Task W24_ImportNoticeComparesTheServerVersionWithTheShare()
     {
-        using var loopback = new Loopback(path => path.EndsWith(".version.txt", StringComparison.Ordinal) ? (200, "A03.1001.A0001\n") : (404, ""));
+        using var loopback = new LoopbackServer((call, _) => call.EndsWith(".version.txt", StringComparison.Ordinal) ? (200, "A03.1001.A0001\n") : (404, ""));
         Server(loopback.Address.ToString(), "local-pilot");
         var share = Path.Combine(temp, "share");
         var versionFile = Path.Combine(share, SharedUpdate.UpdateFolderName, AppInstallPlaces.ProgressBoardSetupFile + SharedUpdate.VersionSuffix);
@@ -500,7 +500,7 @@ public sealed class WpfBackgroundTests : IDisposable
         var notice = await UpdateNotice.CheckAsync(share);
         Assert.Equal((NoticeAction.ImportUpdate, UpdateNotice.ActionLabel), (notice!.Action, notice.ActionLabel));
         Assert.Contains("A03.1001.A0001", notice.Title);
-        Assert.Equal("/download/" + AppInstallPlaces.ProgressBoardSetupFile + SharedUpdate.VersionSuffix, loopback.Seen.Single().Path);
+        Assert.Equal("GET /download/" + AppInstallPlaces.ProgressBoardSetupFile + SharedUpdate.VersionSuffix, loopback.Seen.Single().Call);
         // Nothing imported and this PC already current: no notice. A share behind the server: a notice either way.
         UpdateNotice.LocalVersion = () => "A03.1001.A0001";
         Assert.Null(await UpdateNotice.CheckAsync(share));
@@ -515,7 +515,7 @@ public sealed class WpfBackgroundTests : IDisposable
     [Fact]
     public async Task W25_DesktopUpdateReadsTheServerVersionWithTheSessionAndNamesTheNextStep()
     {
-        using var loopback = new Loopback(path => path == "/" + DesktopUpdate.SetupPath + SharedUpdate.VersionSuffix ? (200, "A01.0001.A0001\n") : (404, ""));
+        using var loopback = new LoopbackServer((call, _) => call == "GET /" + DesktopUpdate.SetupPath + SharedUpdate.VersionSuffix ? (200, "A01.0001.A0001\n") : (404, ""));
         Server(loopback.Address.ToString(), "local-pilot");
         ServerHttp.CurrentHandle = () => "h-1";
         var check = await DesktopUpdate.CheckAsync("A01.0002.A0001", default);
@@ -627,40 +627,4 @@ public sealed class WpfBackgroundTests : IDisposable
         Assert.Equal((true, true), (Exists(Path.Combine(moved.MovedTo!, "pb.exe")), Exists(newExe)));
         Assert.Equal((OldProjectManagement.State.AlreadyDone, OldProjectManagement.DoneText), (Run().State, Run().Report));
     }
-}
-
-[CollectionDefinition("static-hooks", DisableParallelization = true)]
-public sealed class StaticHooksCollection { }
-
-/// <summary>A loopback server for code that builds its own client from BRILEVIO_SERVER_URL.</summary>
-internal sealed class Loopback : IDisposable
-{
-    private readonly HttpListener listener = new();
-    public Loopback(Func<string, (int Status, string Body)> reply)
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Address = new Uri($"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/");
-        probe.Stop();
-        listener.Prefixes.Add(Address.ToString());
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (true)
-            {
-                HttpListenerContext c;
-                try { c = await listener.GetContextAsync(); }
-                catch (Exception e) when (e is HttpListenerException or ObjectDisposedException or InvalidOperationException) { return; }
-                lock (Seen) Seen.Add((c.Request.Url!.AbsolutePath, c.Request.Headers["Authorization"]));
-                var (status, body) = reply(c.Request.Url.AbsolutePath);
-                c.Response.StatusCode = status;
-                await c.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
-                c.Response.Close();
-            }
-        });
-    }
-
-    public Uri Address { get; }
-    public List<(string Path, string? Authorization)> Seen { get; } = [];
-    public void Dispose() => listener.Close();
 }
