@@ -20,7 +20,7 @@ public sealed class AuthenticationPolicyUiGateway : IAuthenticationPolicyUiGatew
     public AuthenticationPolicyUiState Read() => ToUi(_administration.Read(_context));
     public AuthenticationPolicyUiSaveResult Save(AuthenticationPolicyUiSaveRequest request)
     {
-        // The three expected versions let the store answer VersionConflict instead of overwriting
+        // The three expected versions let the store answer Conflict instead of overwriting
         // newer values. The operation id goes in "D" format, so a repeated save can come back as a
         // replay.
         var result = _administration.Save(_context, new AuthenticationPolicyVersions(request.ExpectedAuthPolicyVersion, request.ExpectedMfaPolicyVersion, request.ExpectedLockoutPolicyVersion),

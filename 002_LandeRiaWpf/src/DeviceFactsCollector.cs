@@ -3,7 +3,7 @@ using System.Net.NetworkInformation;
 namespace LandeRia.Wpf;
 
 /// <summary>
-/// This class has no members yet.
+/// What this PC is, for the login request (DesktopLoginRequest.Device).
 /// </summary>
 public static class DeviceFactsCollector
 {
