@@ -49,7 +49,8 @@ namespace ZALRATEC.PcDiagnostic
         /// <summary>
         /// The checks of LandeRia.Wpf.HandoffLoginResolver: same issuer pid, this app id, contract
         /// version 2 or higher, no older than HandoffWait, and the hash of this binary. An envelope
-        /// without a central session carries nothing to expose and gives null.
+        /// without a central session carries nothing to expose and gives null, as does a central
+        /// session that is not usable now (revoked, expired or incomplete).
         /// </summary>
         internal static BrilevioSession Accept(string json,int parentPid,DateTime nowUtc,string ownHash)
         {
@@ -59,7 +60,7 @@ namespace ZALRATEC.PcDiagnostic
                 using(var m=new MemoryStream(Encoding.UTF8.GetBytes(json))) e=new DataContractJsonSerializer(typeof(HandoffEnvelope)).ReadObject(m) as HandoffEnvelope;
                 if(e==null || e.IssuerPid!=parentPid || e.TargetAppId!=AppId || e.ContractVersion<2
                     || nowUtc-DateTime.Parse(e.IssuedAtUtc,CultureInfo.InvariantCulture,DateTimeStyles.AdjustToUniversal|DateTimeStyles.AssumeUniversal)>HandoffWait) return null;
-                if(!string.Equals(e.TargetBinarySha256,ownHash,StringComparison.OrdinalIgnoreCase) || e.CentralSession==null) return null;
+                if(!string.Equals(e.TargetBinarySha256,ownHash,StringComparison.OrdinalIgnoreCase) || e.CentralSession==null || !e.CentralSession.IsUsable(nowUtc)) return null;
                 var c=e.CentralSession;
                 return new BrilevioSession{SessionHandle=c.SessionHandle,TenantId=c.TenantId,UserId=c.UserId,DeviceId=c.DeviceId,ServerUrl=Environment.GetEnvironmentVariable("BRILEVIO_SERVER_URL")};
             }

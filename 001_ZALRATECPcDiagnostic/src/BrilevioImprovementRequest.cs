@@ -3,7 +3,7 @@ using System.Runtime.Serialization;
 namespace ZALRATEC.PcDiagnostic
 {
     /// <summary>
-    /// 質問・不具合の送信内容。JSON の名前は中央サーバーの既定（先頭小文字）に合わせる。
+    /// 質問・不具合の送信内容。JSON の名前は共通ログインの質問（LandeRia.Wpf.QuestionClient）が同じ api/v3/improvements へ送る名前に合わせる。
     /// </summary>
     [DataContract]
     public sealed class BrilevioImprovementRequest
@@ -14,12 +14,12 @@ namespace ZALRATEC.PcDiagnostic
         [DataMember(Name="deviceId")] public string DeviceId { get; set; }
         [DataMember(Name="operationId")] public string OperationId { get; set; }
         [DataMember(Name="productId")] public string ProductId { get; set; }
-        [DataMember(Name="screenId")] public string ScreenId { get; set; }
-        [DataMember(Name="occurredAtUtc")] public string OccurredAtUtc { get; set; }
+        [DataMember(Name="brilevioStatus")] public string ScreenId { get; set; }
+        [DataMember(Name="userOccurredAt")] public string OccurredAtUtc { get; set; }
         [DataMember(Name="category")] public string Category { get; set; }
-        [DataMember(Name="body")] public string Body { get; set; }
-        [DataMember(Name="appName")] public string AppName { get; set; }
-        [DataMember(Name="screenName")] public string ScreenName { get; set; }
+        [DataMember(Name="bodyText")] public string Body { get; set; }
+        [DataMember(Name="titleName")] public string AppName { get; set; }
+        [DataMember(Name="windowCaption")] public string ScreenName { get; set; }
         [DataMember(Name="appVersion")] public string AppVersion { get; set; }
     }
 }

@@ -18,7 +18,7 @@ namespace ZALRATEC.PcDiagnostic
         /// The body is cut to MaxBody characters (UTF-16 units) to match the window's MaxLength. A
         /// null body becomes empty. Any category other than "不具合" is sent as "質問".
         /// </summary>
-        public static BrilevioImprovementRequest Build(BrilevioSession s,string screenId,string category,string body,DateTime nowUtc,Guid operationId,string appVersion)
+        public static BrilevioImprovementRequest Build(BrilevioSession s,string screenId,string screenName,string category,string body,DateTime nowUtc,Guid operationId,string appVersion)
         {
             var text=body??"";
             if(text.Length>MaxBody) text=text.Substring(0,MaxBody);
@@ -27,7 +27,7 @@ namespace ZALRATEC.PcDiagnostic
                 SessionHandle=s.SessionHandle,TenantId=s.TenantId.ToString("D"),UserId=s.UserId.ToString("D"),DeviceId=s.DeviceId.ToString("D"),
                 OperationId=operationId.ToString("N"),ProductId="pc-diagnostic",ScreenId=screenId,
                 OccurredAtUtc=DateTime.SpecifyKind(nowUtc,DateTimeKind.Utc).ToString("o",CultureInfo.InvariantCulture),
-                Category=category=="不具合"?"不具合":"質問",Body=text,AppName="PC診断",ScreenName=screenId,AppVersion=appVersion
+                Category=category=="不具合"?"不具合":"質問",Body=text,AppName="PC診断",ScreenName=screenName,AppVersion=appVersion
             };
         }
         public static string ToJson(BrilevioImprovementRequest r)
@@ -146,7 +146,7 @@ namespace ZALRATEC.PcDiagnostic
             send.IsEnabled=false; // 二重送信を防ぐ
             try
             {
-                var r=BrilevioQuestionClient.Build(s,screenId,bug.IsChecked==true?"不具合":"質問",text.Text,DateTime.UtcNow,Guid.NewGuid(),BrilevioQuestionClient.AppVersion);
+                var r=BrilevioQuestionClient.Build(s,screenId,Owner.Title,bug.IsChecked==true?"不具合":"質問",text.Text,DateTime.UtcNow,Guid.NewGuid(),BrilevioQuestionClient.AppVersion);
                 bool ok; var message=BrilevioQuestionClient.Describe(BrilevioQuestionClient.Post(s.ServerUrl,r),out ok);
                 MessageBox.Show(this,message,"ZALRATEC 質問");
                 // The window stays open on failure so the text can be sent again.

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Runtime.Serialization;
 
 namespace ZALRATEC.PcDiagnostic
@@ -26,5 +27,16 @@ namespace ZALRATEC.PcDiagnostic
         [DataMember] public Guid TenantId { get; set; }
         [DataMember] public Guid UserId { get; set; }
         [DataMember] public Guid DeviceId { get; set; }
+        [DataMember] public long SessionGeneration { get; set; }
+        [DataMember] public long DeviceGeneration { get; set; }
+        [DataMember] public string ExpiresAtUtc { get; set; }
+        [DataMember] public string DeviceProof { get; set; }
+        [DataMember] public bool Revoked { get; set; }
+
+        /// <summary>LandeRia.Wpf.CentralSessionContext.IsUsable: every part present, not revoked, and before its expiry.</summary>
+        internal bool IsUsable(DateTime nowUtc) =>
+            !string.IsNullOrWhiteSpace(SessionHandle) && !string.IsNullOrWhiteSpace(DeviceProof) && !Revoked
+            && TenantId!=Guid.Empty && UserId!=Guid.Empty && DeviceId!=Guid.Empty && SessionGeneration>0 && DeviceGeneration>0
+            && nowUtc<DateTimeOffset.Parse(ExpiresAtUtc,CultureInfo.InvariantCulture).UtcDateTime;
     }
 }

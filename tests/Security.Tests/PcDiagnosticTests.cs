@@ -1,10 +1,10 @@
-using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using ZALRATEC.PcDiagnostic;
+using Wpf = LandeRia.Wpf;
 
 namespace Security.Tests;
 
@@ -205,20 +205,27 @@ public sealed class PcDiagnosticTests : IDisposable
     };
 
     [Fact]
-    public void P5_QuestionRequestIsBuiltAndSerialized()
+    public void P5_QuestionRequestIsBuiltFromTheSession()
     {
         var s = Session();
         var now = new DateTime(2025, 3, 4, 5, 6, 7, DateTimeKind.Unspecified);
         var op = Guid.NewGuid();
-        var r = BrilevioQuestionClient.Build(s, "PcDiagnosticWindow", "要望", new string('あ', 4001), now, op, "1.2.3.4");
+        var r = BrilevioQuestionClient.Build(s, "PcDiagnosticWindow", "ZALRATEC PC診断", "要望", new string('あ', 4001), now, op, "1.2.3.4");
         Assert.Equal((s.TenantId.ToString("D"), s.UserId.ToString("D"), s.DeviceId.ToString("D"), op.ToString("N")), (r.TenantId, r.UserId, r.DeviceId, r.OperationId));
         Assert.Equal(("質問", 4000, "2025-03-04T05:06:07.0000000Z", "pc-diagnostic"), (r.Category, r.Body.Length, r.OccurredAtUtc, r.ProductId));
-        Assert.Equal("不具合", BrilevioQuestionClient.Build(s, "x", "不具合", null!, now, op, "1").Category);
-        Assert.Equal("", BrilevioQuestionClient.Build(s, "x", "不具合", null!, now, op, "1").Body);
+        Assert.Equal("不具合", BrilevioQuestionClient.Build(s, "x", "x", "不具合", null!, now, op, "1").Category);
+        Assert.Equal("", BrilevioQuestionClient.Build(s, "x", "x", "不具合", null!, now, op, "1").Body);
+    }
 
-        using var json = JsonDocument.Parse(BrilevioQuestionClient.ToJson(r));
-        Assert.Equal("h-1", json.RootElement.GetProperty("sessionHandle").GetString());
-        Assert.Equal("PcDiagnosticWindow", json.RootElement.GetProperty("screenId").GetString());
+    [Fact]
+    public void QuestionGoesOutUnderTheNamesTheCommonLoginSendsToTheSameRoute()
+    {
+        var r = BrilevioQuestionClient.Build(Session(), "PcDiagnosticWindow", "ZALRATEC PC診断", "質問", "本文", new DateTime(2025, 3, 4, 5, 6, 7, DateTimeKind.Utc), Guid.NewGuid(), "1");
+        var sent = JsonDocument.Parse(BrilevioQuestionClient.ToJson(r)).RootElement.EnumerateObject().ToDictionary(p => p.Name, p => p.Value.GetString());
+        // LandeRia.Wpf.QuestionClient.SendAsync: brilevioStatus = screen id, userOccurredAt, bodyText, titleName = app name, windowCaption = window title.
+        Assert.Equal(["appVersion", "bodyText", "brilevioStatus", "category", "deviceId", "operationId", "productId", "sessionHandle", "tenantId", "titleName", "userId", "userOccurredAt", "windowCaption"], sent.Keys.Order());
+        Assert.Equal(("PcDiagnosticWindow", "2025-03-04T05:06:07.0000000Z", "本文", "PC診断", "ZALRATEC PC診断"),
+            (sent["brilevioStatus"], sent["userOccurredAt"], sent["bodyText"], sent["titleName"], sent["windowCaption"]));
     }
 
     [Theory]
@@ -253,7 +260,7 @@ public sealed class PcDiagnosticTests : IDisposable
             stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 403 Forbidden\r\nContent-Type: application/json\r\nConnection: close\r\nContent-Length: " + body.Length + "\r\n\r\n"));
             stream.Write(body);
         });
-        var reply = BrilevioQuestionClient.Post("http://127.0.0.1:" + port + "/", BrilevioQuestionClient.Build(Session(), "s", "質問", "本文", DateTime.UtcNow, Guid.NewGuid(), "1"));
+        var reply = BrilevioQuestionClient.Post("http://127.0.0.1:" + port + "/", BrilevioQuestionClient.Build(Session(), "s", "s", "質問", "本文", DateTime.UtcNow, Guid.NewGuid(), "1"));
         await server.WaitAsync(TimeSpan.FromSeconds(20));
         listener.Stop();
         Assert.StartsWith("POST /api/v3/improvements ", got);
@@ -264,23 +271,13 @@ public sealed class PcDiagnosticTests : IDisposable
     // ---- P6 handoff receiver
     private const string OwnHash = "00AB";
 
-    /// <summary>The envelope as the broker's System.Text.Json writes LandeRia.Wpf.HandoffEnvelope.</summary>
-    private static string Envelope(Guid user, int pid = 4242, string app = "brilevio.pc-diagnostic", int age = 5, string hash = "00ab", int version = 2, bool central = true)
-        => JsonSerializer.Serialize(new
-        {
-            Handle = "local-h", UserId = 7, Generation = "g1", IssuerPid = pid, TargetAppId = app,
-            IssuedAtUtc = new DateTime(2025, 1, 1, 12, 0, 0, DateTimeKind.Utc).AddSeconds(-age), TargetBinarySha256 = hash, ContractVersion = version,
-            CentralSession = central ? new
-            {
-                SessionHandle = "central-h", TenantId = Guid.Parse("11111111-1111-1111-1111-111111111111"), UserId = user, DeviceId = Guid.Parse("33333333-3333-3333-3333-333333333333"),
-                SessionGeneration = 1L, DeviceGeneration = 1L, ExpiresAtUtc = new DateTimeOffset(2025, 1, 2, 0, 0, 0, TimeSpan.Zero),
-                AuthorizedAppCode = "pc-diagnostic", DeviceProof = "p", Revoked = false, AuthorizedAppCodes = new[] { "pc-diagnostic" },
-                GrantedPermissions = new Dictionary<string, string[]> { ["pc-diagnostic"] = new[] { "run" } }, DeviceState = (string?)null,
-            } : null,
-            GrantedPermissionCodes = new[] { "run" },
-        });
-
     private static readonly DateTime Now = new(2025, 1, 1, 12, 0, 0, DateTimeKind.Utc);
+
+    /// <summary>The broker's envelope (LandeRia.Wpf.HandoffEnvelope) as AuthenticatedAppLauncher writes it.</summary>
+    private static string Envelope(Guid user, int pid = 4242, string app = "brilevio.pc-diagnostic", int age = 5, string hash = "00ab", int version = 2, bool central = true, bool revoked = false, int hoursLeft = 12)
+        => JsonSerializer.Serialize(new Wpf.HandoffEnvelope("local-h", 7, "g1", pid, app, Now.AddSeconds(-age), hash, version,
+            central ? new Wpf.CentralSessionContext("central-h", Guid.Parse("11111111-1111-1111-1111-111111111111"), user, Guid.Parse("33333333-3333-3333-3333-333333333333"),
+                1, 1, new DateTimeOffset(Now).AddHours(hoursLeft), "pc-diagnostic", "p", revoked, ["pc-diagnostic"]) : null, ["run"]));
 
     [Fact]
     public void P6_EnvelopeFromTheBrokerGivesTheCentralSession()
@@ -307,6 +304,8 @@ public sealed class PcDiagnosticTests : IDisposable
     [InlineData("hash")]
     [InlineData("version")]
     [InlineData("no-central")]
+    [InlineData("revoked")]
+    [InlineData("expired")]
     [InlineData("not-json")]
     public void EnvelopeIsRefused(string fault)
     {
@@ -319,6 +318,8 @@ public sealed class PcDiagnosticTests : IDisposable
             "hash" => Envelope(u, hash: "00AC"),
             "version" => Envelope(u, version: 1),
             "no-central" => Envelope(u, central: false),
+            "revoked" => Envelope(u, revoked: true),
+            "expired" => Envelope(u, hoursLeft: 0),
             _ => "not json",
         };
         Assert.Null(BrilevioHandoffReceiver.Accept(json, 4242, Now, OwnHash));
@@ -330,26 +331,26 @@ public sealed class PcDiagnosticTests : IDisposable
     {
         var exe = Path.Combine(temp, "BrilevioPcDiagnostic.exe");
         File.WriteAllBytes(exe, new byte[] { 1, 2, 3 });
-        Assert.Equal(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(new byte[] { 1, 2, 3 })), BrilevioHandoffReceiver.BinaryHash(exe));
+        Assert.Equal(Wpf.AuthenticatedAppLauncher.BinaryHash(exe), BrilevioHandoffReceiver.BinaryHash(exe));
         File.WriteAllBytes(Path.ChangeExtension(exe, ".dll"), new byte[] { 4 });
-        Assert.Equal(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(new byte[] { 4 })), BrilevioHandoffReceiver.BinaryHash(exe));
+        Assert.Equal(Wpf.AuthenticatedAppLauncher.BinaryHash(exe), BrilevioHandoffReceiver.BinaryHash(exe));
     }
 
     // ---- P7 done mark
     [Fact]
     public void P7_DoneMarkIsWrittenAsPcDiagnosticDoneReadsIt()
     {
-        var user = Guid.NewGuid();
-        var now = new DateTimeOffset(2025, 6, 1, 9, 30, 15, TimeSpan.FromHours(9));
+        var (user, now) = (Guid.NewGuid(), new DateTimeOffset(2025, 6, 1, 9, 30, 15, TimeSpan.FromHours(9)));
+        var person = user.ToString("D");
+        // The broker notes the mark at launch (none yet) and counts the run once the mark has moved on.
+        var launch = new Wpf.PcDiagnosticDone.Launch(person, Wpf.PcDiagnosticDone.ReadMark(temp, person), person);
         Assert.True(DiagnosisDoneMark.WriteTo(temp, new BrilevioSession { UserId = user }, now));
-        // PcDiagnosticDone: file "PC診断_調べ終えた_{userId:D}.txt", trimmed text, a line starting with "調べ終えた日時=".
-        var text = File.ReadAllText(Path.Combine(temp, $"PC診断_調べ終えた_{user:D}.txt")).Trim();
-        var value = text.Split('\n').Select(l => l.Trim()).First(l => l.StartsWith("調べ終えた日時=", StringComparison.Ordinal))["調べ終えた日時=".Length..];
-        Assert.True(DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out var stamp));
-        Assert.Equal(now.UtcDateTime, stamp.UtcDateTime);
-        // A second run changes the mark, so the broker sees it as new.
+        Assert.True(Wpf.PcDiagnosticDone.FinishedAfter(temp, launch, now.UtcDateTime));
+        // The next launch notes this mark: only a second run's mark counts.
+        var next = new Wpf.PcDiagnosticDone.Launch(person, Wpf.PcDiagnosticDone.ReadMark(temp, person), person);
+        Assert.False(Wpf.PcDiagnosticDone.FinishedAfter(temp, next, now.UtcDateTime));
         Assert.True(DiagnosisDoneMark.WriteTo(temp, new BrilevioSession { UserId = user }, now.AddMinutes(1)));
-        Assert.NotEqual(text, File.ReadAllText(Path.Combine(temp, $"PC診断_調べ終えた_{user:D}.txt")).Trim());
+        Assert.True(Wpf.PcDiagnosticDone.FinishedAfter(temp, next, now.UtcDateTime.AddMinutes(1)));
     }
 
     [Fact]

@@ -24,8 +24,8 @@ public sealed class WpfBackgroundTests : IDisposable
     private static readonly DateTime Now = new(2026, 12, 14, 10, 0, 0, DateTimeKind.Utc);
     private readonly string temp = Path.Combine(Path.GetTempPath(), "wpf-background-" + Guid.NewGuid().ToString("N"));
     private readonly (string?, string?) server = (Environment.GetEnvironmentVariable("BRILEVIO_SERVER_URL"), Environment.GetEnvironmentVariable("BRILEVIO_SERVER_PROFILE"));
-    private readonly (Func<string?>, string, Func<DateTimeOffset>, Func<string?>, Func<object, Task<bool>>, NasEscrow.Outcome, Func<string>) saved =
-        (ServerHttp.CurrentHandle, AppLog.Folder, DiskReport.Now, UpdateNotice.LocalVersion, DesktopStatus.Send, NasEscrow.LastOutcome, OldProjectManagement.LocalFolder);
+    private readonly (Func<string?>, string, Func<DateTimeOffset>, Func<object, Task<bool>>, NasEscrow.Outcome, Func<string>) saved =
+        (ServerHttp.CurrentHandle, AppLog.Folder, DiskReport.Now, DesktopStatus.Send, NasEscrow.LastOutcome, OldProjectManagement.LocalFolder);
     private readonly List<string> told = [];
 
     public WpfBackgroundTests()
@@ -38,13 +38,12 @@ public sealed class WpfBackgroundTests : IDisposable
     public void Dispose()
     {
         Server(server.Item1, server.Item2);
-        (ServerHttp.CurrentHandle, AppLog.Folder, DiskReport.Now, UpdateNotice.LocalVersion, DesktopStatus.Send, NasEscrow.LastOutcome, OldProjectManagement.LocalFolder) = saved;
+        (ServerHttp.CurrentHandle, AppLog.Folder, DiskReport.Now, DesktopStatus.Send, NasEscrow.LastOutcome, OldProjectManagement.LocalFolder) = saved;
         (RescueMode.IsOn, UpdateHoldGate.LastHolding, UpdateHoldGate.CloseAtUtc, DesktopStatus.PendingUpdateResult) = (false, null, null, null);
         SessionGate.Deleted -= told.Add;
         SessionGate.ResetForTest();
         EmployeeNoticeBoard.SetServer([]);
         DiskReport.ResetMemory();
-        UpdateNotice.Forget();
         Directory.Delete(temp, true);
     }
 
@@ -299,6 +298,38 @@ public sealed class WpfBackgroundTests : IDisposable
     }
 
     [Fact]
+    public async Task W27_KeepAliveAsksWithTheTicketAndARoundWithoutOneIsDeniedAndEndsTheWatch()
+    {
+        var replies = new Queue<HttpResponseMessage>([
+            ReplyHandler.Json(HttpStatusCode.OK, """{"state":"allowed"}"""),
+            ReplyHandler.Json(HttpStatusCode.Forbidden, """{"code":"STOPPED"}"""),
+            ReplyHandler.Json(HttpStatusCode.BadGateway, "{}")]);
+        var paths = new List<string>();
+        var handler = new ReplyHandler((request, _) => { paths.Add(request.RequestUri!.AbsolutePath); return replies.Dequeue(); });
+        var client = ReplyHandler.Client(handler);
+        var ticket = new MailKeep.Ticket(new string('t', 64), "p", 1, DateTime.UtcNow.AddHours(1));
+        // Allowed keeps the running AI mail, a refusal denies it, a server fault leaves it as it is.
+        Assert.Equal([("allowed", "OK"), ("denied", "STOPPED"), ("unknown", "DENIED")],
+            [await MailKeep.CheckAsync(client, ticket, default), await MailKeep.CheckAsync(client, ticket, default), await MailKeep.CheckAsync(client, ticket, default)]);
+        var sent = JsonDocument.Parse(handler.Bodies[0]).RootElement;
+        Assert.Equal(("/" + MailKeep.CheckPath, ticket.Value, "p"), (paths[0], sent.GetProperty("ticket").GetString(), sent.GetProperty("deviceProof").GetString()));
+        Assert.Equal(("denied", "NO_TICKET"), await MailKeep.CheckAsync(client, ticket with { ExpiresAtUtc = DateTime.UtcNow }, default));
+        // The resident watch's round with no ticket kept on this PC hands off, is denied without asking, and says so.
+        var local = Environment.GetEnvironmentVariable("IXVOFEN_TEST_LOCAL");
+        Environment.SetEnvironmentVariable("IXVOFEN_TEST_LOCAL", temp);
+        try
+        {
+            var db = new AuthDatabase(temp);
+            db.Initialize();
+            Assert.Equal(MailKeep.Outcome.NoTicket, await MailKeep.RoundAsync(client, new SqliteAuthSessionAuthority(db), default));
+            var status = JsonDocument.Parse(ReadAllText(Path.Combine(MailKeep.Folder(), MailKeep.StatusFile))).RootElement;
+            Assert.Equal(("denied", "NO_TICKET"), (status.GetProperty("state").GetString(), status.GetProperty("code").GetString()));
+        }
+        finally { Environment.SetEnvironmentVariable("IXVOFEN_TEST_LOCAL", local); }
+        Assert.Equal(3, handler.Bodies.Count);
+    }
+
+    [Fact]
     public void UpdateWaitMarkerCountsOnlyForTheLiveUpdaterWithinTenMinutes()
     {
         var exe = Path.Combine(temp, "updater.exe");
@@ -486,30 +517,6 @@ public sealed class WpfBackgroundTests : IDisposable
         UpdateHoldGate.LastHolding = true;
         Assert.Null(await SessionGate.CheckAsync(client, "h-1"));
         Assert.Null(UpdateHoldGate.LastHolding);
-    }
-
-    [Fact]
-    public async Task W24_ImportNoticeComparesTheServerVersionWithTheShare()
-    {
-        using var loopback = new LoopbackServer((call, _) => call.EndsWith(".version.txt", StringComparison.Ordinal) ? (200, "A03.1001.A0001\n") : (404, ""));
-        Server(loopback.Address.ToString(), "local-pilot");
-        var share = Path.Combine(temp, "share");
-        var versionFile = Path.Combine(share, SharedUpdate.UpdateFolderName, AppInstallPlaces.ProgressBoardSetupFile + SharedUpdate.VersionSuffix);
-        UpdateNotice.Forget();
-        UpdateNotice.LocalVersion = () => "A03.0930.A0035";
-        var notice = await UpdateNotice.CheckAsync(share);
-        Assert.Equal((NoticeAction.ImportUpdate, UpdateNotice.ActionLabel), (notice!.Action, notice.ActionLabel));
-        Assert.Contains("A03.1001.A0001", notice.Title);
-        Assert.Equal("GET /download/" + AppInstallPlaces.ProgressBoardSetupFile + SharedUpdate.VersionSuffix, loopback.Seen.Single().Call);
-        // Nothing imported and this PC already current: no notice. A share behind the server: a notice either way.
-        UpdateNotice.LocalVersion = () => "A03.1001.A0001";
-        Assert.Null(await UpdateNotice.CheckAsync(share));
-        Directory.CreateDirectory(Path.GetDirectoryName(versionFile)!);
-        WriteAllText(versionFile, "\uFEFFA03.0930.A0035\r\n");
-        Assert.NotNull(await UpdateNotice.CheckAsync(share));
-        WriteAllText(versionFile, "A03.1001.A0001");
-        Assert.Equal([null, null], [await UpdateNotice.CheckAsync(share), await UpdateNotice.CheckAsync(" ")]);
-        Assert.Single(loopback.Seen); // the server version is kept for 10 minutes
     }
 
     [Fact]
