@@ -835,7 +835,7 @@ public partial class BrilevioAdminTopWindow : Window, IOnboardingHost
                 }
                 break;
             case NoticeAction.Devices:
-                new BrilevioDevicesWindow(database, null, null, null) { Owner = this }.ShowDialog();
+                new BrilevioDevicesWindow(database) { Owner = this }.ShowDialog();
                 await RefreshAsync();
                 break;
             case NoticeAction.AppUsers:
@@ -953,7 +953,7 @@ public partial class BrilevioAdminTopWindow : Window, IOnboardingHost
     private async void Devices_Click(object sender, RoutedEventArgs e)
     {
         if (Gate("devices")) return;
-        new BrilevioDevicesWindow(database, null, null, null) { Owner = this }.ShowDialog();
+        new BrilevioDevicesWindow(database) { Owner = this }.ShowDialog();
         await RefreshAsync();
     }
 

@@ -615,7 +615,7 @@ public partial class BrilevioUserDetailWindow : Window
             openDevices();
             return;
         }
-        var window = new BrilevioDevicesWindow(database, null, who.UserName, null) { Owner = this };
+        var window = new BrilevioDevicesWindow(database, null, who.UserName) { Owner = this };
         window.ShowDialog();
         // Not awaited. It reloads after the device dialog closes, so the counts and policy reflect
         // any approvals made there.

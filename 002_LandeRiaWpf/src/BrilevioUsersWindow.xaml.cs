@@ -58,8 +58,6 @@ public partial class BrilevioUsersWindow : Window
         int loggedInUserId = 0)
     {
         this.loggedInUserId = loggedInUserId;
-        // 結果の文の Note は A01Theme にあるので、XAML を読む前に取り込む。
-        Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("/LandeRia.Wpf;component/A01Theme.xaml", UriKind.Relative) });
         InitializeComponent();
 
         AdminFrame.Apply(this);
@@ -1287,19 +1285,30 @@ public partial class BrilevioUsersWindow : Window
     }
 
     /// <summary>
-    /// Puts the text into the AI chat that AdminFrame.Apply added beside the list and sends it
-    /// there, so the answer and the history stay in one place.
+    /// Puts the text into the AI chat that AdminFrame.Apply added beside the list (or beside the
+    /// edit window that sent it) and sends it there, so the answer and the history stay in one place.
     /// </summary>
-    private void SendToAiChat(string text)
+    private void SendToAiChat(string text, Window? host = null, TextBox? input = null)
     {
-        if (string.IsNullOrWhiteSpace(text) || FindChat(this) is not { } chat)
+        if (string.IsNullOrWhiteSpace(text) || FindChat(host ?? this) is not { } chat)
         {
             return;
         }
 
         chat.Input.Text = text.Trim();
         chat.SendButton.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
-        AiChatInput.Clear();
+        (input ?? AiChatInput).Clear();
+    }
+
+    /// <summary>
+    /// 直す窓の［社員の一覧］［送る］［開く］を、一覧の同じボタンと同じ所へつなぐ（［社員の一覧］は窓を閉じて一覧へ戻る）。
+    /// </summary>
+    private BrilevioUserEditWindow Joined(BrilevioUserEditWindow window)
+    {
+        window.OpenUsersRequested += (_, _) => window.Close();
+        window.AiChatSendRequested += (_, text) => SendToAiChat(text, window, window.AiChatInput);
+        window.AiWorkspaceOpenRequested += (_, name) => OpenWorkspace(name);
+        return window;
     }
 
     private static AltaRo.Wpf.Controls.BrilevioChatView? FindChat(DependencyObject root)
@@ -1449,10 +1458,10 @@ public partial class BrilevioUsersWindow : Window
             new SqliteProvisionUserAtomicRepository(database),
             new CryptographicTemporaryCredentialGenerator(),
             () => database.Clock().ToUniversalTime());
-        var window = new BrilevioUserEditWindow(users, policy, provisioning: service, provisionSession: session)
+        var window = Joined(new BrilevioUserEditWindow(users, policy, provisioning: service, provisionSession: session)
         {
             Owner = this,
-        };
+        });
         if (email is null)
         {
             // Known employees are passed only for a new addition, so the edit window can recognize
@@ -1598,11 +1607,11 @@ public partial class BrilevioUsersWindow : Window
             return;
         }
 
-        var window = new BrilevioUserEditWindow(users, policy, target, false,
+        var window = Joined(new BrilevioUserEditWindow(users, policy, target, false,
             WouldRemoveLastEnabledAdmin(users.GetAll(), target, UserRole.User))
         {
             Owner = this,
-        };
+        });
 
         if (window.ShowDialog() == true)
         {
@@ -1634,10 +1643,10 @@ public partial class BrilevioUsersWindow : Window
             return;
         }
 
-        var window = new BrilevioUserEditWindow(users, policy, user, passwordOnly: true)
+        var window = Joined(new BrilevioUserEditWindow(users, policy, user, passwordOnly: true)
         {
             Owner = this,
-        };
+        });
 
         if (window.ShowDialog() == true)
         {

@@ -112,9 +112,8 @@ public sealed class FolderExplorer
             Margin = new Thickness(0, 10, 0, 0),
         };
         // The style is looked up by resource key, so it follows the theme at run time. The button
-        // stays collapsed until a caller shows it.
+        // sits in the "unset" view, so it shows only while no data folder is chosen.
         OpenCompanyButton.SetResourceReference(FrameworkElement.StyleProperty, "A01SettingsButton");
-        OpenCompanyButton.Visibility = Visibility.Collapsed;
         AutomationProperties.SetAutomationId(OpenCompanyButton, OpenCompanyId);
         unset.Children.Add(OpenCompanyButton);
 
