@@ -25,8 +25,9 @@ public sealed class AuthenticationPolicyUiGateway : IAuthenticationPolicyUiGatew
         // replay.
         var result = _administration.Save(_context, new AuthenticationPolicyVersions(request.ExpectedAuthPolicyVersion, request.ExpectedMfaPolicyVersion, request.ExpectedLockoutPolicyVersion),
             request.OperationId.ToString("D"), new AuthenticationPolicyPayload(request.RequireMfa, request.MaxFailedAttempts, request.LockoutMinutes));
-        // Snapshot may be null, and only a present one is mapped back to UI state.
-        return new AuthenticationPolicyUiSaveResult(result.Status == AuthenticationPolicySaveStatus.Committed, result.Status == AuthenticationPolicySaveStatus.Conflict, Message(result.SafeReasonCode), result.Snapshot is null ? null : ToUi(result.Snapshot));
+        // A replay is a save that already went through. Snapshot may be null, and only a present
+        // one is mapped back to UI state.
+        return new AuthenticationPolicyUiSaveResult(result.Status is AuthenticationPolicySaveStatus.Committed or AuthenticationPolicySaveStatus.Replayed, result.Status == AuthenticationPolicySaveStatus.Conflict, Message(result.SafeReasonCode), result.Snapshot is null ? null : ToUi(result.Snapshot));
     }
     private static AuthenticationPolicyUiState ToUi(AuthenticationPolicySnapshot value) => new(value.Payload.MfaRequired, value.Payload.MaxFailedAttempts, value.Payload.LockoutMinutes, value.Versions.Auth, value.Versions.Mfa, value.Versions.Lockout);
     /// <summary>

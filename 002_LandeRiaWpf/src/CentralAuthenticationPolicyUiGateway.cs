@@ -33,7 +33,7 @@ public sealed class CentralAuthenticationPolicyUiGateway : IAuthenticationPolicy
             (baseUri.Scheme != Uri.UriSchemeHttps && !baseUri.IsLoopback)) return null;
         var http = new HttpClient { BaseAddress = baseUri, Timeout = TimeSpan.FromSeconds(15) };
         var hash = AuthenticatedAppLauncher.BinaryHash(Environment.ProcessPath ?? throw new InvalidOperationException("process-path-missing"));
-        var sid = SidFingerprint();
+        var sid = Sid();
         var r = new { sessionHandle = session.SessionHandle, tenantId = session.TenantId, userId = session.UserId,
             deviceId = session.DeviceId, sessionGeneration = session.SessionGeneration,
             deviceGeneration = session.DeviceGeneration, deviceProof = session.DeviceProof,
@@ -88,7 +88,7 @@ public sealed class CentralAuthenticationPolicyUiGateway : IAuthenticationPolicy
         // Only 409 is reported as a concurrent edit by another administrator. Every other failure,
         // including server errors, is shown as a permission denial.
         if (!response.IsSuccessStatusCode || save?.Setting is null)
-            return new AuthenticationPolicyUiSaveResult(false, false,
+            return new AuthenticationPolicyUiSaveResult(false, response.StatusCode == HttpStatusCode.Conflict,
                 response.StatusCode == HttpStatusCode.Conflict ? "別の管理者が更新しました。再読込してください。" : "この認証設定を変更する権限がありません。", null);
         // Setting.Value is a JSON string in its own right, so it is parsed again. A missing
         // property or a wrong type throws instead of returning a failed result.
@@ -97,10 +97,15 @@ public sealed class CentralAuthenticationPolicyUiGateway : IAuthenticationPolicy
         var state = new AuthenticationPolicyUiState(
             root.GetProperty("requireMfa").GetBoolean(), root.GetProperty("maxFailedAttempts").GetInt32(), root.GetProperty("lockoutMinutes").GetInt32(),
             save.Setting.Version, save.Setting.Version, save.Setting.Version);
-        return new AuthenticationPolicyUiSaveResult(true, save.Replayed,
+        // A replay is the earlier save answered again: saved, and no conflict.
+        return new AuthenticationPolicyUiSaveResult(true, false,
             save.Replayed ? "保存済みの結果を確認しました。" : "認証設定を保存しました。", state);
     }
 
+    /// <summary>
+    /// The SID fingerprint the receipt request carries; a hook, since a Windows SID exists only on Windows.
+    /// </summary>
+    internal static Func<string> Sid { get; set; } = SidFingerprint;
     private void EnsureAuthorized() { if (!CanWrite) throw new UnauthorizedAccessException("SETTINGS_MANAGE_DENIED"); }
     private sealed record CentralPolicy(bool RequireMfa, int MaxFailedAttempts, int LockoutMinutes, long Version);
     private sealed record CentralSetting(string Value, long Version);

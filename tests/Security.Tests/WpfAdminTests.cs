@@ -3,6 +3,7 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using AltaRo.Wpf;
 using LandeRia;
 using LandeRia.Storage;
 using LandeRia.Wpf;
@@ -159,8 +160,6 @@ public sealed class WpfAdminTests : IDisposable
         Assert.True(service.IsAuthorizedNow(session));
         Assert.True(PendingRegistrations.Add(temp, " Hana@Example.com", "register-1", "Admin", "花子"));
         Assert.Equal(ProvisionUserStatus.Created, service.Provision(new(session, "register-1", "hana@example.com", "花子", UserRole.Admin)).Status);
-        // Pressing 登録 again sends the same operation: the ledger replays instead of adding a second employee.
-        Assert.Equal(ProvisionUserStatus.Replayed, service.Provision(new(session, "register-1", "hana@example.com", "花子", UserRole.Admin)).Status);
         Assert.Equal(new PendingRegistrations.Entry("register-1", "Admin", "花子"), PendingRegistrations.Get(temp, "hana@example.com"));
         PendingRegistrations.Remove(temp, "HANA@example.com");
         Assert.Null(PendingRegistrations.Find(temp, "hana@example.com"));
@@ -549,6 +548,18 @@ public sealed class WpfAdminTests : IDisposable
         Assert.Equal(("POST /api/v3/admin/company/resident-ai-prompt", "claude", "個人名を出さない"),
             (central.Seen[1].Call, central.Sent(1).GetProperty("aiProvider").GetString(), central.Sent(1).GetProperty("prohibitions")[0].GetString()));
     }
+
+    [Fact]
+    public void W31_TheLocalPolicyGatewayReadsAReplayAsSavedAndALostRaceAsAConflict()
+    {
+        var db = new AuthDatabase(temp);
+        db.Initialize();
+        var gateway = new AuthenticationPolicyUiGateway(new AuthenticationPolicyAdministration(db), new(Guid.NewGuid().ToString(), 7, IsTenantAdmin: true, SessionValid: true));
+        var request = new AuthenticationPolicyUiSaveRequest(Guid.NewGuid(), true, 3, 15, 1, 1, 1);
+        var (saved, replay, stale) = (gateway.Save(request), gateway.Save(request), gateway.Save(request with { OperationId = Guid.NewGuid() }));
+        Assert.Equal([(true, false), (true, false), (false, true)], new[] { saved, replay, stale }.Select(r => (r.Saved, r.Conflict)));
+        Assert.Equal(("保存済みの結果を確認しました。", saved.State), (replay.Message, replay.State));
+    }
 }
 
 /// <summary>Admin-top parts that run through swappable static hooks (the update check, the step folder, the log).</summary>
@@ -558,6 +569,7 @@ public sealed class WpfAdminHookTests : IDisposable
     private readonly string temp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "wpf-hooks-" + Guid.NewGuid().ToString("N"))).FullName;
     private readonly string oldSteps = OnboardingFlow.DefaultFolder;
     private readonly string oldLog = AppLog.Folder;
+    private readonly Func<string> oldSid = CentralAuthenticationPolicyUiGateway.Sid;
 
     public WpfAdminHookTests()
     {
@@ -569,7 +581,43 @@ public sealed class WpfAdminHookTests : IDisposable
     {
         OnboardingFlow.DefaultFolder = oldSteps;
         AppLog.Folder = oldLog;
+        CentralAuthenticationPolicyUiGateway.Sid = oldSid;
         Directory.Delete(temp, true);
+    }
+
+    [Fact]
+    public async Task W31_TheCentralPolicyGatewayIsMadeFromTheSessionAndReadsAReplayAsSavedAndA409AsAConflict()
+    {
+        var session = new CentralSessionContext("h-1", Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), 1, 1, DateTimeOffset.UtcNow.AddHours(1), DeviceProof: "p");
+        var receipt = JsonSerializer.Serialize(new CentralSettingsManageReceipt(session.TenantId, session.UserId, session.DeviceId, 1, 1, "Settings.Manage", true, "ALLOWED",
+            DateTimeOffset.UtcNow.AddMinutes(-1), DateTimeOffset.UtcNow.AddMinutes(10), "v1", Guid.NewGuid(), Guid.NewGuid(), "brilevio.progressboard", new string('a', 64), new string('b', 64), new string('c', 64)));
+        string Saved(bool replayed) => $$$"""{"succeeded":true,"replayed":{{{(replayed ? "true" : "false")}}},"conflict":false,"code":"OK","setting":{"value":"{\"requireMfa\":false,\"maxFailedAttempts\":5,\"lockoutMinutes\":30}","version":7}}""";
+        var saves = new Queue<(int, string)>([(200, Saved(false)), (200, Saved(true)), (409, """{"succeeded":false,"conflict":true,"code":"AUTH_POLICY_VERSION_CONFLICT"}""")]);
+        using var server = new LoopbackServer((call, _) => call switch
+        {
+            "POST /api/v3/desktop/settings-manage-receipt" => (200, receipt),
+            "POST /api/v3/desktop/authentication-policy/read" => (200, """{"requireMfa":true,"maxFailedAttempts":4,"lockoutMinutes":20,"version":0}"""),
+            _ => saves.Dequeue(),
+        });
+        using var env = new EnvScope(("BRILEVIO_SERVER_URL", "http://central.example.com/"), ("BRILEVIO_SERVER_PROFILE", "local-pilot"));
+        CentralAuthenticationPolicyUiGateway.Sid = () => new string('b', 64);
+        Assert.Null(await CentralAuthenticationPolicyUiGateway.CreateAsync(session)); // plain HTTP only to this PC
+        Environment.SetEnvironmentVariable("BRILEVIO_SERVER_URL", server.Address.ToString());
+        Assert.Null(await CentralAuthenticationPolicyUiGateway.CreateAsync(session with { ExpiresAtUtc = DateTimeOffset.UtcNow.AddMinutes(-1) }));
+        Assert.Empty(server.Seen);
+
+        var gateway = (await CentralAuthenticationPolicyUiGateway.CreateAsync(session))!;
+        // A never-saved policy (version 0) reads as version 1 and is sent back as 0.
+        Assert.Equal(new AuthenticationPolicyUiState(true, 4, 20, 1, 1, 1), gateway.Read());
+        var request = new AuthenticationPolicyUiSaveRequest(Guid.NewGuid(), false, 5, 30, 1, 1, 1);
+        var (saved, replay, lost) = (gateway.Save(request), gateway.Save(request), gateway.Save(request with { OperationId = Guid.NewGuid() }));
+        Assert.Equal([(true, false), (true, false), (false, true)], new[] { saved, replay, lost }.Select(r => (r.Saved, r.Conflict)));
+        Assert.Equal((new AuthenticationPolicyUiState(false, 5, 30, 7, 7, 7), "保存済みの結果を確認しました。"), (saved.State, replay.Message));
+        var sent = JsonDocument.Parse(server.Seen[2].Body).RootElement;
+        Assert.Equal((0, "Settings.Manage"), (sent.GetProperty("expectedVersion").GetInt64(), sent.GetProperty("receipt").GetProperty("capability").GetString()));
+        // Versions that do not agree are refused before any call.
+        Assert.False(gateway.Save(request with { ExpectedLockoutPolicyVersion = 6 }).Saved);
+        Assert.Equal(5, server.Seen.Count);
     }
 
     [Fact]

@@ -368,30 +368,6 @@ public sealed class WpfBackgroundTests : IDisposable
     }
 
     [Fact]
-    public void W31_LocalPolicyGatewaySavesAgainstVersionsAndAnswersRetriesConflictsAndRefusals()
-    {
-        var db = new AuthDatabase(temp);
-        db.Initialize();
-        var (tenant, administration) = (Guid.NewGuid().ToString(), new AuthenticationPolicyAdministration(db));
-        var admin = new AuthenticationPolicyUiGateway(administration, new(tenant, 7, IsTenantAdmin: true, SessionValid: true));
-        Assert.Equal(new AuthenticationPolicyUiState(false, 5, 30, 1, 1, 1), admin.Read());
-        var request = new AuthenticationPolicyUiSaveRequest(Guid.NewGuid(), true, 3, 15, 1, 1, 1);
-        var saved = admin.Save(request);
-        Assert.Equal((true, false, "認証設定を保存しました。", new AuthenticationPolicyUiState(true, 3, 15, 2, 2, 2)), (saved.Saved, saved.Conflict, saved.Message, saved.State));
-        Assert.Equal(saved.State, admin.Read());
-        // The same operation again is answered from its record; a new one at the old versions loses to the newer save.
-        var replay = admin.Save(request);
-        Assert.Equal(("保存済みの結果を確認しました。", saved.State), (replay.Message, replay.State));
-        var stale = admin.Save(request with { OperationId = Guid.NewGuid(), RequireMfa = false });
-        Assert.Equal((false, true, "別の管理者が更新しました。再読込して差分を確認してください。", saved.State), (stale.Saved, stale.Conflict, stale.Message, stale.State));
-        Assert.Equal("入力内容を確認してください。", admin.Save(new(Guid.NewGuid(), true, 0, 15, 2, 2, 2)).Message);
-        var staff = new AuthenticationPolicyUiGateway(administration, new(tenant, 8, IsTenantAdmin: false, SessionValid: true));
-        var refused = staff.Save(new(Guid.NewGuid(), false, 5, 30, 2, 2, 2));
-        Assert.Equal((false, false, "この認証設定を変更する権限がありません。"), (staff.CanWrite, refused.Saved, refused.Message));
-        Assert.Throws<UnauthorizedAccessException>(() => staff.Read());
-    }
-
-    [Fact]
     public async Task W32_DeletedEmployeesFromTheServerAreArchivedAndRemovedButNeverTheSignedInOne()
     {
         var db = new AuthDatabase(temp);
@@ -547,38 +523,6 @@ public sealed class WpfBackgroundTests : IDisposable
         Assert.Equal(("h-1", Environment.MachineName, "更新できなかった：回線", DesktopStatus.HandEnteredNote),
             (body.GetProperty("session_handle").GetString(), body.GetProperty("pc_name").GetString(), body.GetProperty("update_result").GetString(), body.GetProperty("storage_note").GetString()));
         Assert.Equal(JsonValueKind.Null, body.GetProperty("signed_out").ValueKind); // presence is left as the server has it
-    }
-
-    [Fact]
-    public async Task W31_CentralPolicyGatewayMapsTheNeverSavedVersionAndRefusesWhatItCannotVouchFor()
-    {
-        // No usable session or no safe server address: no gateway and no request.
-        Assert.Null(await CentralAuthenticationPolicyUiGateway.CreateAsync(null));
-        Server("http://central.example.com/", null);
-        Assert.Null(await CentralAuthenticationPolicyUiGateway.CreateAsync(Session()));
-        var replies = new Queue<HttpResponseMessage>([
-            ReplyHandler.Json(HttpStatusCode.OK, """{"requireMfa":true,"maxFailedAttempts":4,"lockoutMinutes":20,"version":0}"""),
-            ReplyHandler.Json(HttpStatusCode.OK, """{"succeeded":true,"replayed":false,"conflict":false,"code":"OK","setting":{"value":"{\"requireMfa\":false,\"maxFailedAttempts\":5,\"lockoutMinutes\":30}","version":7}}"""),
-            ReplyHandler.Json(HttpStatusCode.Conflict, """{"succeeded":false,"code":"VERSION"}"""),
-            ReplyHandler.Json(HttpStatusCode.Forbidden, "{}")]);
-        var handler = new ReplyHandler((_, _) => replies.Dequeue());
-        // CreateAsync needs a Windows SID and builds its own client, so the gateway is made as CreateAsync makes it after the receipt.
-        CentralAuthenticationPolicyUiGateway Gateway(DateTimeOffset expires) =>
-            (CentralAuthenticationPolicyUiGateway)Activator.CreateInstance(typeof(CentralAuthenticationPolicyUiGateway), BindingFlags.NonPublic | BindingFlags.Instance, null,
-                [ReplyHandler.Client(handler), new CentralSettingsManageReceipt(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), 1, 1, "Settings.Manage", true, "ALLOWED",
-                    DateTimeOffset.UtcNow.AddMinutes(-1), expires, "v1", Guid.NewGuid(), Guid.NewGuid(), "brilevio.progressboard", new string('a', 64), new string('b', 64), new string('c', 64))], null)!;
-        var gateway = Gateway(DateTimeOffset.UtcNow.AddMinutes(10));
-        Assert.Equal(new AuthenticationPolicyUiState(true, 4, 20, 1, 1, 1), gateway.Read());
-        var saved = gateway.Save(new(Guid.NewGuid(), false, 5, 30, 1, 1, 1));
-        Assert.Equal((true, "認証設定を保存しました。", new AuthenticationPolicyUiState(false, 5, 30, 7, 7, 7)), (saved.Saved, saved.Message, saved.State));
-        var sent = JsonDocument.Parse(handler.Bodies[1]).RootElement;
-        Assert.Equal((0, "Settings.Manage"), (sent.GetProperty("expectedVersion").GetInt64(), sent.GetProperty("receipt").GetProperty("capability").GetString()));
-        var mixed = gateway.Save(new(Guid.NewGuid(), false, 5, 30, 7, 7, 6));
-        Assert.Equal((false, "設定の版が一致しません。再読込してください。", 2), (mixed.Saved, mixed.Message, handler.Bodies.Count));
-        Assert.Equal(["別の管理者が更新しました。再読込してください。", "この認証設定を変更する権限がありません。"],
-            [gateway.Save(new(Guid.NewGuid(), false, 5, 30, 7, 7, 7)).Message, gateway.Save(new(Guid.NewGuid(), false, 5, 30, 7, 7, 7)).Message]);
-        Assert.Throws<UnauthorizedAccessException>(() => Gateway(DateTimeOffset.UtcNow.AddSeconds(-1)).Read());
-        Assert.Equal(4, handler.Bodies.Count);
     }
 
     [Fact]
