@@ -5,6 +5,11 @@ namespace LandeRia.Wpf;
 
 public sealed class AuthenticationPolicyUiGateway : IAuthenticationPolicyUiGateway
 {
+    /// <summary>
+    /// The local ledger holds one company, so its policy is kept under this one tenant id; the
+    /// local login reads its LoginPolicy from the same row.
+    /// </summary>
+    public const string LocalTenantId = "00000000-0000-0000-0000-000000000001";
     private readonly AuthenticationPolicyAdministration _administration;
     private readonly AuthenticationPolicyAdminContext _context;
     public AuthenticationPolicyUiGateway(AuthenticationPolicyAdministration administration, AuthenticationPolicyAdminContext context)

@@ -803,7 +803,7 @@ public partial class BrilevioAdminTopWindow : Window, IOnboardingHost
                 if (app != null) OpenSettings(app);
                 break;
             case NoticeAction.Backup:
-                new BrilevioCompanySettingsWindow(null, client) { Owner = this }.ShowDialog();
+                new BrilevioCompanySettingsWindow(null, client, database, who) { Owner = this }.ShowDialog();
                 await RefreshAsync();
                 break;
             case NoticeAction.ImportUpdate:
@@ -847,7 +847,7 @@ public partial class BrilevioAdminTopWindow : Window, IOnboardingHost
                 await RefreshAsync();
                 break;
             case NoticeAction.Company:
-                new BrilevioCompanySettingsWindow(null, client) { Owner = this }.ShowDialog();
+                new BrilevioCompanySettingsWindow(null, client, database, who) { Owner = this }.ShowDialog();
                 await RefreshAsync();
                 break;
             case NoticeAction.Users:
@@ -959,7 +959,7 @@ public partial class BrilevioAdminTopWindow : Window, IOnboardingHost
 
     private async void Company_Click(object sender, RoutedEventArgs e)
     {
-        new BrilevioCompanySettingsWindow(null, client) { Owner = this }.ShowDialog();
+        new BrilevioCompanySettingsWindow(null, client, database, who) { Owner = this }.ShowDialog();
         await RefreshAsync();
     }
 

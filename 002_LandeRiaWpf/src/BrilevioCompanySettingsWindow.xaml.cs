@@ -1,12 +1,15 @@
 using System.Windows;
 using System.Windows.Controls;
+using AltaRo.Wpf;
+using LandeRia.Storage;
 using Microsoft.Win32;
 
 namespace LandeRia.Wpf;
 
 /// <summary>
 /// IXVOFEN 設定。データの保存領域（会社の共有フォルダー）を決めて NWSサーバーとこの PC に保存し、
-/// 会社としてスマホを使うかと、ネットワークと PC の登録（<see cref="DeviceRulesPanel"/>）を扱う。
+/// 右のバックアップ先、会社としてスマホを使うか、ログインの決まり（<see cref="SignInPolicyWindow"/>）と、
+/// ネットワークと PC の登録（<see cref="DeviceRulesPanel"/>）を扱う。
 /// </summary>
 public partial class BrilevioCompanySettingsWindow : Window
 {
@@ -21,8 +24,18 @@ public partial class BrilevioCompanySettingsWindow : Window
     /// <summary>つながるか・書けるか・空きを待つ長さ。</summary>
     private static readonly TimeSpan CheckLimit = TimeSpan.FromSeconds(20);
 
+    /// <summary>バックアップを取るアプリ（管理者トップのバックアップの知らせも、このアプリの設定を読む）。</summary>
+    private const string BackupApp = "project-management";
+
     private readonly CompanySettingsClient? settings;
     private readonly AppPermissionClient? client;
+    /// <summary>ログインした台帳と本人（ローカルのログインの決まりと、スマホの設定の置き場所に使う）。</summary>
+    private readonly AuthDatabase? ledger;
+    private readonly StoredUser? who;
+    private readonly BackupCalendar calendar = new();
+    /// <summary>読み込んだ時のバックアップの設定（読めた時だけ。曜日と時間は画面に出した形）。</summary>
+    private BackupSettings? backupSaved;
+    private bool backupTested;
     /// <summary>NWSサーバーに保存してある場所（読めた時だけ）。</summary>
     private string? savedFolder;
     private bool canSave;
@@ -31,19 +44,24 @@ public partial class BrilevioCompanySettingsWindow : Window
     /// <summary>フォルダーを選ぶ窓が閉じない時、［参照…］を戻すまでの長さ。</summary>
     public static TimeSpan PickLimit { get; } = TimeSpan.FromMinutes(3);
 
-    public BrilevioCompanySettingsWindow(CompanySettingsClient? settings = null, AppPermissionClient? client = null)
+    public BrilevioCompanySettingsWindow(CompanySettingsClient? settings = null, AppPermissionClient? client = null,
+        AuthDatabase? ledger = null, StoredUser? who = null)
     {
         this.settings = settings ?? CompanySettingsClient.FromEnvironment();
         this.client = client ?? AppPermissionClient.FromEnvironment();
+        this.ledger = ledger;
+        this.who = who;
         InitializeComponent();
         AdminFrame.Apply(this);
         AdminBar.Crumb = "管理者トップ ＞ IXVOFEN 設定";
-        UnsavedGuard.Attach(this, () => FolderChanged || Rules.HasChanges);
+        calendar.Editable = false;
+        BackupCalendarHost.Child = calendar.Root;
+        UnsavedGuard.Attach(this, () => FolderChanged || Rules.HasChanges || BackupChanged);
         Loaded += async (_, _) => await LoadAsync();
     }
 
-    /// <summary>［TEST］を押して確かめ終えたか（バックアップ先はこの画面に無いので、いつも false）。</summary>
-    public bool Tested(bool backup) => !backup && tested;
+    /// <summary>［TEST］を押して確かめ終えたか（backup が true なら、右のバックアップ先の［TEST］）。</summary>
+    public bool Tested(bool backup) => backup ? backupTested : tested;
 
     /// <summary>保存した場所を持たせた中央のセッション。セッションが無い・場所が空の時はそのまま返す。</summary>
     public static CentralSessionContext? WithSavedFolder(CentralSessionContext? session, string? folder) =>
@@ -85,10 +103,16 @@ public partial class BrilevioCompanySettingsWindow : Window
 
     private bool FolderChanged => canSave && !SameFolder(savedFolder, FolderBox.Text);
 
+    private bool BackupChanged => backupSaved is { } b && (b.Enabled != (BackupBox.IsChecked == true)
+        || !SameFolder(b.Destination, BackupFolderBox.Text) || !b.Slots.SequenceEqual(calendar.Slots));
+
+    /// <summary>スマホの設定と照会の状態を置く、台帳のフォルダー。</summary>
+    private string? AuthFolder => ledger is null ? null : Path.GetDirectoryName(ledger.DatabasePath);
+
     private async Task LoadAsync()
     {
         FolderBox.Text = CompanyFolderGate.CurrentFolder() ?? "";
-        var others = Task.WhenAll(Rules.LoadAsync(settings), LoadMobileAsync());
+        var others = Task.WhenAll(Rules.LoadAsync(settings), LoadMobileAsync(), LoadBackupAsync());
         if (settings is null)
         {
             ShowNotice(CompanySettingsClient.OfflineMessage, ReadOnlyHint);
@@ -113,8 +137,31 @@ public partial class BrilevioCompanySettingsWindow : Window
         await others;
     }
 
+    /// <summary>バックアップの設定を読む。まだ曜日と時間が無ければ、初めの「毎週土曜 24:00」を出す。読めない間は触れない。</summary>
+    private async Task LoadBackupAsync()
+    {
+        var loaded = client is null ? null : await client.LoadBackupAsync(BackupApp, CancellationToken.None);
+        if (loaded is not { Succeeded: true, Value: { } b })
+        {
+            BackupHint.Text = loaded?.Message ?? ReadOnlyHint;
+            return;
+        }
+        BackupBox.IsChecked = b.Enabled;
+        BackupFolderBox.Text = b.Destination ?? "";
+        calendar.Editable = BackupBox.IsEnabled = BackupFolderBox.IsEnabled = BackupPickButton.IsEnabled = BackupTestButton.IsEnabled = true;
+        if (b.Slots.Count > 0) calendar.Set(b.Slots);
+        else calendar.Preset("saturday24");
+        backupSaved = b with { Slots = calendar.Slots };
+    }
+
+    private void BackupPreset_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is Button { Tag: string preset }) calendar.Preset(preset);
+    }
+
     private async Task LoadMobileAsync()
     {
+        MobileStatusText.Text = AuthFolder is { } folder ? MobileSync.StatusText(MobileSync.ReadState(folder), DateTime.UtcNow) : "";
         var loaded = client is null ? null : await client.LoadMobileAsync();
         if (loaded is { Succeeded: true, Value: { } mobile })
         {
@@ -136,6 +183,40 @@ public partial class BrilevioCompanySettingsWindow : Window
         if (!saved.Succeeded) MobileBox.IsChecked = !want;
         MobileHint.Text = saved.Succeeded ? saved.Value ?? "" : saved.Message;
         MobileBox.IsEnabled = true;
+        // プロジェクト管理は、共有フォルダーの設定.json でスマホを使うかを読む。
+        if (saved.Succeeded && AuthFolder is { } folder && BrilevioLoginWindow.LastCentralSession is { } central)
+        {
+            try { MobileSync.WriteSetting(folder, central.TenantId, want, true, DateTime.UtcNow); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                AppLog.Error("スマホの設定を共有フォルダーに書く", ex);
+                MobileHint.Text = "NWSサーバーには保存しましたが、共有フォルダーに書けませんでした。つながっているかを確かめて、もう一度押してください。";
+            }
+        }
+    }
+
+    /// <summary>
+    /// ログインの決まりを開く。NWSサーバーのログインなら NWSサーバーの決まり、そうでなければこの台帳の決まり。
+    /// </summary>
+    private async void Policy_Click(object sender, RoutedEventArgs e)
+    {
+        PolicyButton.IsEnabled = false;
+        IAuthenticationPolicyUiGateway? gateway = null;
+        try
+        {
+            gateway = BrilevioLoginWindow.LastCentralSession is { } central
+                ? await CentralAuthenticationPolicyUiGateway.CreateAsync(central)
+                : ledger is null || who is null ? null
+                : new AuthenticationPolicyUiGateway(new AuthenticationPolicyAdministration(ledger),
+                    new(AuthenticationPolicyUiGateway.LocalTenantId, who.Id, who.Role == UserRole.Admin, SessionValid: true));
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException or InvalidOperationException)
+        {
+            AppLog.Error("ログインの決まりを開く", ex);
+        }
+        PolicyButton.IsEnabled = true;
+        if (gateway is null || !gateway.CanRead) { StatusText.Text = "ログインの決まりを開けませんでした（管理者として NWSサーバーか台帳につながっている時だけ開けます）。"; return; }
+        SignInPolicyWindow.Open(this, gateway);
     }
 
     private void Folder_Changed(object sender, TextChangedEventArgs e)
@@ -145,24 +226,34 @@ public partial class BrilevioCompanySettingsWindow : Window
         PlaceText.Text = FolderBox.Text.Trim().Length == 0 ? "" : CompanyFolderRules.Describe(FolderBox.Text);
     }
 
+    private void BackupFolder_Changed(object sender, TextChangedEventArgs e)
+    {
+        backupTested = false;
+        BackupTestResultText.Visibility = Visibility.Collapsed;
+        BackupPlaceText.Text = BackupFolderBox.Text.Trim().Length == 0 ? "" : CompanyFolderRules.Describe(BackupFolderBox.Text);
+    }
+
+    /// <summary>左の［参照…］はデータの保存領域、右の［参照…］はバックアップ先の欄へ入れる。</summary>
     private async void Pick_Click(object sender, RoutedEventArgs e)
     {
-        string start = FolderBox.Text.Trim();
-        PickButton.IsEnabled = false;
+        var backup = sender == BackupPickButton;
+        var (box, button) = backup ? (BackupFolderBox, BackupPickButton) : (FolderBox, PickButton);
+        string start = box.Text.Trim();
+        button.IsEnabled = false;
         var asking = PickOffUiThreadAsync(() =>
         {
             var dialog = new OpenFolderDialog
             {
-                Title = "データの保存領域にする共有フォルダーを選んでください",
+                Title = backup ? "バックアップ先にする共有フォルダーを選んでください" : "データの保存領域にする共有フォルダーを選んでください",
                 InitialDirectory = start.Length > 0 && Directory.Exists(start) ? start : ""
             };
             return dialog.ShowDialog() == true ? dialog.FolderName : null;
         });
         // A dialog that never closes must not keep the button off for good.
         bool timedOut = await Task.WhenAny(asking, Task.Delay(PickLimit)) != asking;
-        PickButton.IsEnabled = true;
+        button.IsEnabled = true;
         Activate();
-        if (!timedOut && await asking is { Length: > 0 } picked) FolderBox.Text = ShareFormOf(picked);
+        if (!timedOut && await asking is { Length: > 0 } picked) box.Text = ShareFormOf(picked);
     }
 
     /// <summary>割り当てたドライブ（Z: など）は、社員の PC でも同じに読める共有の名前に直す。</summary>
@@ -178,26 +269,34 @@ public partial class BrilevioCompanySettingsWindow : Window
         await TestAsync(FolderBox.Text);
     }
 
-    /// <summary>確かめて、結果を［TEST］のすぐ下に出す（緑＝つながった・赤＝つながらない）。</summary>
-    private async Task<bool> TestAsync(string folder)
+    private async void BackupTest_Click(object sender, RoutedEventArgs e)
     {
-        TestButton.IsEnabled = false;
-        ShowResult("InkSub", "確かめています…");
-        try
-        {
-            var (ok, text) = await CheckAsync(folder);
-            ShowResult(ok ? "OkInk" : "NgInk", text);
-            tested = true;
-            return ok;
-        }
-        finally { TestButton.IsEnabled = true; }
+        BackupFolderBox.Text = ShareFormOf(BackupFolderBox.Text);
+        await TestAsync(BackupFolderBox.Text, backup: true);
     }
 
-    private void ShowResult(string ink, string text)
+    /// <summary>確かめて、結果を［TEST］のすぐ下に出す（緑＝つながった・赤＝つながらない）。backup なら右のバックアップ先。</summary>
+    private async Task<bool> TestAsync(string folder, bool backup = false)
     {
-        TestResultText.Text = text;
-        TestResultText.SetResourceReference(TextBlock.ForegroundProperty, ink);
-        TestResultText.Visibility = Visibility.Visible;
+        var (button, result) = backup ? (BackupTestButton, BackupTestResultText) : (TestButton, TestResultText);
+        button.IsEnabled = false;
+        ShowResult(result, "InkSub", "確かめています…");
+        try
+        {
+            var (ok, text) = backup && folder.Length == 0 ? (false, "バックアップ先を入れてください。") : await CheckAsync(folder);
+            ShowResult(result, ok ? "OkInk" : "NgInk", text);
+            if (backup) backupTested = true;
+            else tested = true;
+            return ok;
+        }
+        finally { button.IsEnabled = true; }
+    }
+
+    private static void ShowResult(TextBlock result, string ink, string text)
+    {
+        result.Text = text;
+        result.SetResourceReference(TextBlock.ForegroundProperty, ink);
+        result.Visibility = Visibility.Visible;
     }
 
     /// <summary>共有フォルダーか・つながるか・書けるか・空き（500 GB 以上）。</summary>
@@ -247,10 +346,29 @@ public partial class BrilevioCompanySettingsWindow : Window
                 StatusText.Text = "ネットワークと PC の登録を保存できませんでした。";
                 return;
             }
+            var backup = BackupChanged;
+            if (backup && !await SaveBackupAsync()) return;
             if (FolderChanged) await SaveFolderAsync();
-            else StatusText.Text = rules ? "保存しました。次のログインから効きます。" : "変わった所はありません。";
+            else StatusText.Text = rules || backup ? "保存しました。次のログインから効きます。" : "変わった所はありません。";
         }
         finally { SaveButton.IsEnabled = canSave; }
+    }
+
+    /// <summary>とる時は、データの保存領域と同じに確かめてから、バックアップの設定を NWSサーバーに保存する。</summary>
+    private async Task<bool> SaveBackupAsync()
+    {
+        var folder = ShareFormOf(BackupFolderBox.Text);
+        BackupFolderBox.Text = folder;
+        var enabled = BackupBox.IsChecked == true;
+        if (enabled && !await TestAsync(folder, backup: true))
+        {
+            StatusText.Text = "バックアップ先を確かめられなかったので、バックアップの設定は保存していません。";
+            return false;
+        }
+        var saved = await client!.SaveBackupAsync(BackupApp, enabled, calendar.Slots, folder, CancellationToken.None);
+        if (!saved.Succeeded) { ShowNotice(saved.Message, ""); return false; }
+        backupSaved = backupSaved! with { Enabled = enabled, Destination = folder, Slots = calendar.Slots };
+        return true;
     }
 
     /// <summary>確かめてから NWSサーバーとこの PC に保存し、新しい場所で開き直す。</summary>

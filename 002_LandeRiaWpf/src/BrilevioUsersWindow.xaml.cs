@@ -32,6 +32,7 @@ public partial class BrilevioUsersWindow : Window
 
     private readonly AuthDatabase? database;
     private readonly UserRepository? users;
+    private readonly UserProfileRepository? profiles;
     private readonly int loggedInUserId;
     private readonly UserRegistrationNotificationService? registrationNotifications;
     private int listGen;
@@ -102,6 +103,7 @@ public partial class BrilevioUsersWindow : Window
         database = new AuthDatabase(dataFolder, "landeria.db");
         database.Initialize();
         users = new UserRepository(database);
+        profiles = new UserProfileRepository(database);
         registrationNotifications = new UserRegistrationNotificationService(
             database, new SmtpUserRegistrationNotificationProvider(), new EnvironmentSmtpCredentialResolver());
 
@@ -663,7 +665,7 @@ public partial class BrilevioUsersWindow : Window
         rows.Clear();
         foreach (var user in users.GetAll())
         {
-            rows.Add(UserListRow.From(user, database.Clock(), registrationNotifications?.PreviewForUser(user.Id)));
+            rows.Add(UserListRow.From(user, database.Clock(), registrationNotifications?.PreviewForUser(user.Id), profiles?.Get(user.UserName)));
         }
 
         if (selectId is not null)
@@ -1001,7 +1003,7 @@ public partial class BrilevioUsersWindow : Window
         }
 
         var local = users.Find(key) is { } found
-            ? UserListRow.From(found, database.Clock(), registrationNotifications?.PreviewForUser(found.Id))
+            ? UserListRow.From(found, database.Clock(), registrationNotifications?.PreviewForUser(found.Id), profiles?.Get(found.UserName))
             : null;
         var dirOne = System.IO.Path.GetDirectoryName(database.DatabasePath ?? "") ?? "";
         var row = RowFor(local, key, r, pending: mail => PendingRegistrations.Find(dirOne, mail) is not null, nowUtc: DateTime.UtcNow);

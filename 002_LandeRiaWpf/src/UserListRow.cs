@@ -11,7 +11,8 @@ public sealed record UserListRow(
     Guid? NotificationId,
     string NotificationState,
     string InviteSentText = "—",
-    string ConnectionText = "—")
+    string ConnectionText = "—",
+    string PositionTitle = "—")
 {
     public string ShownName => BrilevioUserDetailWindow.ShownName(DisplayName, UserName);
 
@@ -28,12 +29,8 @@ public sealed record UserListRow(
     /// 社員番号＝この PC の台帳の番号。NWSサーバーにだけいる行（Id 0）は「—」
     public string EmployeeCode => Id > 0 ? Id.ToString() : "—";
 
-    /// 所属部門・役職・席・打合せ開始・最終条件の確定は、一覧の行が持たないので「—」
-    public string Department => "—";
-    public string PositionTitle => "—";
-    public string SeatNumber => "—";
-    public string StartedText => "—";
-    public string FinalizedText => "—";
+    // 役職（PositionTitle）は台帳のプロフィールの役職。所属部門・席・打合せ開始・最終条件の確定は台帳に無いので、
+    // 一覧の欄の FallbackValue の「—」が出る。
 
     /// 登録メールの状態（NotificationState）を画面の言葉に。登録メールが無ければ「対象外」のまま
     public string RoleLabel => NotificationState switch
@@ -50,12 +47,13 @@ public sealed record UserListRow(
 
     /// <summary>
     /// Without a notification the id stays null and the state reads "対象外". The invite and
-    /// connection cells keep their "—" defaults.
+    /// connection cells keep their "—" defaults, and so does 役職 when the profile has none.
     /// </summary>
     public static UserListRow From(
         Storage.StoredUser user,
         DateTime now,
-        Storage.UserRegistrationNotificationView? notification = null)
+        Storage.UserRegistrationNotificationView? notification = null,
+        Storage.UserProfile? profile = null)
         => new(
             user.Id,
             user.UserName,
@@ -64,7 +62,8 @@ public sealed record UserListRow(
             user.StatusTextAt(now),
             LocalTimeText(user.LastLoginAt),
             notification?.NotificationId,
-            notification?.State.ToString() ?? "対象外");
+            notification?.State.ToString() ?? "対象外",
+            PositionTitle: profile is { Title.Length: > 0 } p ? p.Title : "—");
 
     /// 一覧へ書く日時。DBは協定時刻（UTC）で持つので、見え方へ変えるのはここだけ。無い時は「—」
     public static string? LocalTimeText(DateTime? at)

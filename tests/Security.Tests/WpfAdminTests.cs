@@ -114,22 +114,28 @@ public sealed class WpfAdminTests : IDisposable
     }
 
     [Fact]
-    public void W3_EmployeeRowsShowRoleStatusAndLocalLoginTimeAndSortAdminsFirstThenByRegistration()
+    public void W3_EmployeeRowsShowRoleStatusTitleAndLocalLoginTimeAndSortAdminsFirstThenByRegistration()
     {
         var now = new DateTime(2026, 3, 2, 9, 0, 0, DateTimeKind.Utc);
+        var db = new AuthDatabase(temp);
+        db.Initialize();
+        var profiles = new UserProfileRepository(db);
+        Assert.Null(profiles.Save(new("boss@example.com", null, "", null, "部長")));
         var loginUtc = new DateTime(2026, 3, 1, 23, 30, 0, DateTimeKind.Utc);
         var notice = new UserRegistrationNotificationView(Guid.NewGuid(), 2, "hana@example.com", "件名", "本文", "fp",
             UserRegistrationNotificationState.Pending, 0, "", now, now);
         // The ledger hands back UTC times without a kind.
         var admin = UserListRow.From(new StoredUser { Id = 5, UserName = "boss@example.com", DisplayName = "Boss", Role = UserRole.Admin, IsEnabled = true,
-            LastLoginAt = DateTime.SpecifyKind(loginUtc, DateTimeKind.Unspecified) }, now);
-        var stopped = UserListRow.From(new StoredUser { Id = 2, UserName = "hana@example.com", DisplayName = "花子", Role = UserRole.User, IsEnabled = false }, now, notice);
+            LastLoginAt = DateTime.SpecifyKind(loginUtc, DateTimeKind.Unspecified) }, now, null, profiles.Get("boss@example.com"));
+        var stopped = UserListRow.From(new StoredUser { Id = 2, UserName = "hana@example.com", DisplayName = "花子", Role = UserRole.User, IsEnabled = false }, now, notice, profiles.Get("hana@example.com"));
         var serverOnly = new UserListRow(0, "new@example.com", "", "利用者", "案内を送った", null, null, "対象外");
 
         Assert.Equal(("管理者", StoredUser.StatusActive, loginUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm"), "対象外", (Guid?)null),
             (admin.RoleText, admin.StatusText, admin.LastLoginText, admin.NotificationState, admin.NotificationId));
         Assert.Equal(("利用者", StoredUser.StatusStopped, "—", "Pending", (Guid?)notice.NotificationId),
             (stopped.RoleText, stopped.StatusText, stopped.LastLoginText, stopped.NotificationState, stopped.NotificationId));
+        // 役職 comes from the ledger's profile; an employee without one shows "—".
+        Assert.Equal(("部長", "—"), (admin.PositionTitle, stopped.PositionTitle));
         // The list sorts by RoleRank, then RegisteredOrder: rows known only to the server come last.
         Assert.Equal([admin, stopped, serverOnly],
             new[] { serverOnly, stopped, admin }.OrderBy(r => r.RoleRank).ThenBy(r => r.RegisteredOrder));
@@ -550,11 +556,21 @@ public sealed class WpfAdminTests : IDisposable
     }
 
     [Fact]
+    public void W28_TheSavedMobileSwitchIsWrittenWhereTheProjectManagementAppReadsIt()
+    {
+        var tenant = Guid.NewGuid();
+        MobileSync.WriteSetting(temp, tenant, true, true, DateTime.UtcNow);
+        var setting = JsonDocument.Parse(File.ReadAllText(Path.Combine(temp, "スマホ", "設定.json"))).RootElement;
+        Assert.Equal((tenant.ToString("D"), 1, true, true), (setting.GetProperty("tenantId").GetString(), setting.GetProperty("contractVersion").GetInt32(),
+            setting.GetProperty("enabled").GetBoolean(), setting.GetProperty("saveConfirmed").GetBoolean()));
+    }
+
+    [Fact]
     public void W31_TheLocalPolicyGatewayReadsAReplayAsSavedAndALostRaceAsAConflict()
     {
         var db = new AuthDatabase(temp);
         db.Initialize();
-        var gateway = new AuthenticationPolicyUiGateway(new AuthenticationPolicyAdministration(db), new(Guid.NewGuid().ToString(), 7, IsTenantAdmin: true, SessionValid: true));
+        var gateway = new AuthenticationPolicyUiGateway(new AuthenticationPolicyAdministration(db), new(AuthenticationPolicyUiGateway.LocalTenantId, 7, IsTenantAdmin: true, SessionValid: true));
         var request = new AuthenticationPolicyUiSaveRequest(Guid.NewGuid(), true, 3, 15, 1, 1, 1);
         var (saved, replay, stale) = (gateway.Save(request), gateway.Save(request), gateway.Save(request with { OperationId = Guid.NewGuid() }));
         Assert.Equal([(true, false), (true, false), (false, true)], new[] { saved, replay, stale }.Select(r => (r.Saved, r.Conflict)));
