@@ -123,6 +123,7 @@ public static class Admin
             var row = new DeletedRow(Guid.NewGuid(), e, DateTime.UtcNow, me.Email);
             s.Employees.Remove(e);
             s.Deleted.Add(row);
+            foreach (var x in s.Sessions.Values.Where(x => x.UserId == e.Id)) x.Revoked = true;
             return Results.Ok(new { deletionId = row.DeletionId, message = "消しました。" });
         }));
         web.MapGet(E + "/deleted", (HttpContext c) => h.Admin(c, _ => Results.Ok(new

@@ -11,8 +11,6 @@ namespace CentralServer;
 
 public static class Desktop
 {
-    const int MaxFailures = 5;
-
     public static void Map(WebApplication web, Http h)
     {
         var s = h.S;
@@ -37,7 +35,7 @@ public static class Desktop
             }
             else if (e.Password != password)
             {
-                e.Locked = ++e.Failures >= MaxFailures;
+                e.Locked = Policy(s)["maxFailedAttempts"]!.GetValue<long>() is > 0 and var most && ++e.Failures >= most;
                 return e.Locked ? Refuse(401, "ACCOUNT_LOCKED", "続けて間違えたため、止めました。")
                     : Refuse(401, "INVALID_CREDENTIALS", "メールアドレスかパスワードが違います。");
             }
@@ -297,7 +295,8 @@ public static class Desktop
             p["requireMfa"] = Bool(b, "requireMfa") ?? false;
             p["maxFailedAttempts"] = Long(b, "maxFailedAttempts") ?? 0;
             p["lockoutMinutes"] = Long(b, "lockoutMinutes") ?? 0;
-            p["version"] = p["version"]!.GetValue<long>() + 1;
+            // クライアントは版 1 を 0 として送り返す（まだ保存していない印）。だから保存した版は 2 から数える。
+            p["version"] = Math.Max(2, p["version"]!.GetValue<long>() + 1);
             p["operationId"] = op;
             s.Save("auth-policy", p);
             return Results.Ok(Reply(false, false, "SAVED"));
@@ -317,7 +316,7 @@ public static class Desktop
     {
         var p = s.Doc("auth-policy");
         p["requireMfa"] ??= false;
-        p["maxFailedAttempts"] ??= MaxFailures;
+        p["maxFailedAttempts"] ??= 5L;
         p["lockoutMinutes"] ??= 0;
         p["version"] ??= 0L;
         return p;

@@ -81,7 +81,8 @@ public static class Staff
             if (row is null)
                 s.Questions.Add(row = new QuestionRow(Guid.NewGuid(), x.UserId, Str(b, "productId") ?? "",
                     Str(b, "windowCaption") ?? Str(b, "screenName") ?? "", Str(b, "brilevioStatus") ?? Str(b, "screenId") ?? "",
-                    DateTime.UtcNow, Str(b, "category") ?? "質問", text, op));
+                    DateTime.TryParse(Str(b, "userOccurredAt") ?? Str(b, "occurredAtUtc"), null, System.Globalization.DateTimeStyles.RoundtripKind, out var at) ? at.ToUniversalTime() : DateTime.UtcNow,
+                    Str(b, "category") ?? "質問", text, op));
             return Results.Ok(new { allowed = true, code = "ACCEPTED", improvementId = row.Id, message = "受け付けました（スタンドインの NWSサーバーが控えました）。" });
         }));
 
