@@ -994,7 +994,7 @@ public partial class BrilevioAdminTopWindow : Window, IOnboardingHost
         }
     }
 
-    private void ChangePassword_Click(object sender, RoutedEventArgs e) => ChangeOwnPassword.Open(this);
+    private void ChangePassword_Click(object sender, RoutedEventArgs e) => ChangeOwnPassword.Open(this, database, who.UserName);
 
     /// <summary>中身だけを描くボタンの型。</summary>
     private static ControlTemplate PlainButtonTemplate()

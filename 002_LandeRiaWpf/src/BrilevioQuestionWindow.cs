@@ -193,7 +193,6 @@ public sealed class BrilevioQuestionWindow : Window
         Title = "質問";
         Width = 900;
         Height = 860;
-        Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("/LandeRia.Wpf;component/A01Theme.xaml", UriKind.Relative) });
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         SetResourceReference(BackgroundProperty, "PageBg");
         Content = Build();

@@ -303,11 +303,7 @@ public partial class BrilevioSkillsWindow : Window
             ResizeMode = ResizeMode.NoResize,
             Content = panel,
         };
-        // 子窓は Owner の資料を引き継がないので、色と形を自分で読み込む
-        dialog.Resources.MergedDictionaries.Add(new ResourceDictionary
-        {
-            Source = new Uri("/LandeRia.Wpf;component/A01Theme.xaml", UriKind.Relative),
-        });
+        // 色と形はアプリの資源（起動時に取り込んだ A01Theme）から引く
         dialog.SetResourceReference(BackgroundProperty, "PageBg");
         // Setting DialogResult on a window opened with ShowDialog closes it and makes ShowDialog
         // return true.

@@ -9,7 +9,7 @@ namespace LandeRia.Wpf;
 /// POST api/v3/desktop/login.
 /// 免費：TLS、資料最小化、短 timeout，證書釘扎另案；只在 MainWindow 啟動時跑。
 /// 不驗證站台的密碼有沒有寫進 log/UI/telemetry：失敗只可能回連線錯誤、409 或 401(被拒)。
-/// 與 CentralAccessClient 同一把尺；兩個都不 throw，壞輸入回 null。
+/// 與 CentralAccessClient 同一把尺；壞輸入回 null。站台沒答（連線錯誤、逾時、5xx）才 throw，呼叫端改在這台 PC 確認。
 /// </summary>
 public sealed class CentralDesktopLoginClient
 {
@@ -80,6 +80,9 @@ public sealed class CentralDesktopLoginClient
             LastCompanyChoices = ParseCompanyChoices(body);   // 拿清單走；clone 是包在外層的同一種 code
             return null;
         }
+        // A 5xx is no answer to the login: it throws like a network error. Any other status is
+        // the server's answer and returns null.
+        if ((int)response.StatusCode >= 500) response.EnsureSuccessStatusCode();
         if (!response.IsSuccessStatusCode) return null;
 
         var json = await response.Content.ReadAsStringAsync(cancellationToken);
@@ -113,8 +116,8 @@ public sealed class CentralDesktopLoginClient
         return received;
     }
 
-    /// <summary>這次沒授權的人化原因；network／server／organization_required 都回 null，
-    /// 呼叫端就顯示原本泛訊息（合約訪談 F2：不編造原因）。</summary>
+    /// <summary>這次沒授權的人化原因；不在清單的碼、organization_required 都回 null，
+    /// 呼叫端就顯示原本泛訊息（合約訪談 F2：不編造原因）。network／5xx 不到這裡：LoginAsync 會 throw。</summary>
     public string? LastRefusal { get; private set; }
 
     // ── 裝置身分（任務 V1-4）──

@@ -8,21 +8,22 @@ namespace LandeRia.Wpf;
 /// <summary>窓の見た目をそろえる。色は A01Theme.xaml の値に置く。</summary>
 public static class Theme
 {
-    public static void Apply(Window window)
-    {
-        // Each call merges one more copy of the dictionary into this window's resources.
-        window.Resources.MergedDictionaries.Add(new ResourceDictionary
+    /// <summary>起動時に一度だけ、A01Theme をアプリの資源に取り込む。どの窓もそこから色と形を引く。</summary>
+    public static void Install(Application app) =>
+        app.Resources.MergedDictionaries.Add(new ResourceDictionary
         {
             Source = new Uri("/LandeRia.Wpf;component/A01Theme.xaml", UriKind.Relative),
         });
+
+    public static void Apply(Window window)
+    {
         // This is a resource reference, so the background follows PageBg as found from this
-        // window.
+        // window (the application's resources, merged once by Install).
         window.SetResourceReference(System.Windows.Controls.Control.BackgroundProperty, "PageBg");
     }
 
     /// <summary>
-    /// The style key resolves through the window's resources, so it needs a window where Apply ran
-    /// or app resources holding the key.
+    /// The style key resolves through the application's resources, where Install merged the theme.
     /// </summary>
     public static void Primary(Button button) =>
         button.SetResourceReference(System.Windows.FrameworkElement.StyleProperty, "BrilevioButtonPrimary");

@@ -6,6 +6,27 @@ public sealed class LoginPolicy
     public int MaxFailedAttempts { get; init; } = 5;
     public int LockMinutes { get; init; } = 30;
     public int SessionHours { get; init; } = 12;
+
+    /// <summary>The AuthenticationPolicies.TenantId under which this PC's ledger keeps its own sign-in policy.</summary>
+    public const string LocalTenantId = "00000000-0000-0000-0000-000000000001";
+
+    /// <summary>
+    /// The policy saved in the ledger (failed attempts before the lock, lock minutes). With nothing saved, or a
+    /// ledger that cannot be opened (the offline cache answers that login), the defaults stay.
+    /// </summary>
+    public static LoginPolicy Saved(AuthDatabase database, string tenantId = LocalTenantId)
+    {
+        try
+        {
+            var saved = new AuthenticationPolicyAdministration(database)
+                .Read(new AuthenticationPolicyAdminContext(tenantId, 0, IsTenantAdmin: true, SessionValid: true)).Payload;
+            return new LoginPolicy { MaxFailedAttempts = saved.MaxFailedAttempts, LockMinutes = saved.LockoutMinutes };
+        }
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException or Microsoft.Data.Sqlite.SqliteException)
+        {
+            return new LoginPolicy();
+        }
+    }
 }
 
 /// <summary>Stored by name in LoginLogs.Result.</summary>

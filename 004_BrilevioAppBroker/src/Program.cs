@@ -96,6 +96,8 @@ public static class Program
         // With OnExplicitShutdown, closing the login window does not end the process; every exit
         // path in Start must call app.Shutdown itself.
         var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        // 窓の色と形（A01Theme）は、ここで一度だけアプリの資源に取り込む
+        Theme.Install(app);
         // 画面で取りこぼした例外は記録して、案内を出す（落とさない）
         StartupGuard.Attach(app.Dispatcher);
         // Start runs through BeginInvoke so that it executes once the message loop from app.Run is
@@ -119,7 +121,15 @@ public static class Program
                 app.Shutdown();
                 return;
             }
-            var authRoot = FixtureAuthRoot(args) ?? BrilevioPaths.AuthFolder;
+            // 共通ログインのフォルダ（会社の保存先・NAS の下）を、時間を限って決める。届かない時は案内して終える
+            var fixture = FixtureAuthRoot(args);
+            var authRoot = StartupGuard.ResolveFolder(() => Directory.CreateDirectory(fixture ?? BrilevioPaths.AuthFolder).FullName);
+            if (authRoot is null)
+            {
+                BrilevioDialog.Show(StartupGuard.NasUnreachableText, "IXVOFEN", MessageBoxButton.OK, MessageBoxImage.Warning);
+                app.Shutdown();
+                return;
+            }
             var user = BrilevioLoginWindow.RequireLogin(LoginTitle, authRoot, subtitle: LoginSubtitle, versionText: "Ver " + version);
             if (MustShutdownAfterLogin(user))
             {
@@ -127,8 +137,20 @@ public static class Program
                 return;
             }
 
-            var authDb = new AuthDatabase(authRoot);
-            authDb.Initialize();
+            AuthDatabase authDb;
+            try
+            {
+                authDb = new AuthDatabase(authRoot);
+                authDb.Initialize();
+            }
+            catch (System.Exception ex) when (StartupGuard.IsStorageError(ex))
+            {
+                // ログインの後に台帳（landeria.db）を開けない時（一時記憶でのログインなど）は、黙って終えずに案内する
+                AppLog.Error("起動：共通ログインの台帳", ex);
+                BrilevioDialog.Show(StartupGuard.NasUnreachableText, "IXVOFEN", MessageBoxButton.OK, MessageBoxImage.Warning);
+                app.Shutdown();
+                return;
+            }
             var authority = new SqliteAuthSessionAuthority(authDb);
             var handles = new List<IssuedAuthSession>();
             // 開いたプロジェクト管理（引き渡しと動いている処理）。止めの見張り・再ログイン・存在の知らせが見る
@@ -143,7 +165,7 @@ public static class Program
                 window.SetUsage(TokenUsageClient.OwnText(await usage.OwnAsync()));
             };
             bool Allowed(string id) => authority.IsAppAllowed(user.Id, id);
-            void OpenPassword() => LandeRia.Wpf.ChangeOwnPassword.Open(window);
+            void OpenPassword() => LandeRia.Wpf.ChangeOwnPassword.Open(window, authDb, user.UserName);
             void OpenAiPrompt() => MyAiPrompt.Open(window);
             AdminAppEntry Entry(string id) => new(
                 id,
@@ -380,8 +402,11 @@ public static class Program
                     },
                     () =>
                     {
-                        AuthFolderRecheck.Relaunch(args);
-                        app.MainWindow?.Close();
+                        // 開き直せなかった時は、そう伝えて窓を残す
+                        if (AuthFolderRecheck.Relaunch(args))
+                            app.MainWindow?.Close();
+                        else
+                            BrilevioDialog.Show(AuthFolderRecheck.RelaunchFailedMessage, "IXVOFEN", MessageBoxButton.OK, MessageBoxImage.Warning);
                     });
                 MobileSync.StartPolling(() => BrilevioLoginWindow.LastCentralSession, authRoot);
                 // AIメールを許された人だけ、許可の札を置いて見張り（--mail-only）を起こす

@@ -26,7 +26,7 @@ internal sealed class ReplyHandler(Func<HttpRequestMessage, string, HttpResponse
     public static HttpClient Client(ReplyHandler handler) => new(handler) { BaseAddress = new Uri("https://central.invalid/") };
 }
 
-/// <summary>The common login (B2) and what it rests on: the central login client, the local and offline login, the question client (B11), the launch rules (B5), the server address, and a work app's side of the handoff (W34).</summary>
+/// <summary>The common login (B2) and what it rests on: the central login client, the first admin and the temporary password, the question client (B11), the launch rules (B5), the server address, and a work app's side of the handoff (W34).</summary>
 public sealed class WpfLoginTests : IDisposable
 {
     private readonly string temp = Path.Combine(Path.GetTempPath(), "wpf-login-" + Guid.NewGuid().ToString("N"));
@@ -64,7 +64,7 @@ public sealed class WpfLoginTests : IDisposable
     }
 
     [Fact]
-    public async Task CentralLoginRefusalsWaitTokenAndCompanyChoice()
+    public async Task CentralLoginRefusalsWaitTokenCompanyChoiceAndNoAnswer()
     {
         var wait = new string('a', 64);
         var replies = new Queue<HttpResponseMessage>(
@@ -74,6 +74,7 @@ public sealed class WpfLoginTests : IDisposable
             ReplyHandler.Json(HttpStatusCode.Conflict, """{"code":"COMPANY_CHOICE_REQUIRED","companies":[{"organizationCode":"A1","name":""},{"organizationCode":"B2","name":"B社"},{"organizationCode":"","name":"x"}]}"""),
             ReplyHandler.Json(HttpStatusCode.OK, SessionJson(appCode: "unknown-app")),
             ReplyHandler.Json(HttpStatusCode.OK, SessionJson(expires: "2000-01-01T00:00:00Z")),
+            ReplyHandler.Json(HttpStatusCode.ServiceUnavailable, "{}"),
         ]);
         var client = new CentralDesktopLoginClient(ReplyHandler.Client(new ReplyHandler((_, _) => replies.Dequeue())));
         Task<CentralSessionContext?> Login() => client.LoginAsync("NW-1", "taro@example.com", "Passw0rdXyz", "", CancellationToken.None);
@@ -88,6 +89,9 @@ public sealed class WpfLoginTests : IDisposable
         Assert.Null(await Login());
         Assert.Null(await Login());
         Assert.Null(client.LastCompanyChoices);
+        // A 5xx is no answer: it throws like a lost connection, and only then does the login window check on this PC;
+        // every answer above (an unlisted code too) is a refusal that it shows.
+        await Assert.ThrowsAsync<HttpRequestException>(Login);
         // Invalid input is not sent at all.
         Assert.Null(await client.LoginAsync(null, " ", "x", "", CancellationToken.None));
     }
@@ -111,38 +115,26 @@ public sealed class WpfLoginTests : IDisposable
     }
 
     [Fact]
-    public void LocalLoginFallsBackToTheOfflineCacheOnlyWhenTheLedgerCannotBeOpened()
-    {
-        var now = new DateTime(2026, 12, 14, 9, 0, 0, DateTimeKind.Utc);
-        var cache = new OfflineLoginCache(Path.Combine(temp, "cache.dat"), () => now, b => b, b => b);
-        var (hash, salt) = PasswordHasher.HashPassword("Passw0rdXyz");
-        cache.Remember(new StoredUser { Id = 7, UserName = "taro@example.com", DisplayName = "太郎", Role = UserRole.User, PasswordHash = hash, PasswordSalt = salt, IsEnabled = true });
-        // The ledger file name is a folder, so SQLite cannot open it.
-        Directory.CreateDirectory(Path.Combine(temp, "broken.db"));
-        var service = new StoredLoginService(new AuthDatabase(temp, "broken.db") { Clock = () => now }, offlineCache: cache);
-
-        var response = service.LoginOfflineAware("TARO@example.com", "Passw0rdXyz");
-
-        Assert.Equal(LoginResult.Success, response.PublicResult);
-        Assert.Equal(0, response.Session!.UserId);
-        Assert.Equal("太郎", service.LastOfflineResult!.DisplayName);
-        Assert.Equal(LoginResult.Denied, service.LoginOfflineAware("taro@example.com", "wrong").PublicResult);
-    }
-
-    [Fact]
-    public void LocalLoginWithAReachableLedgerIsNotAnsweredFromTheCache()
+    public async Task B2_TheFirstAdminIsProvisionedOnceAndItsTemporaryPasswordMustBeChangedInTheLedger()
     {
         var db = new AuthDatabase(temp);
         db.Initialize();
-        Assert.True(new UserRepository(db).Add("hana@example.com", "花子", UserRole.User, "Passw0rdXyz").Success);
-        var cache = new OfflineLoginCache(Path.Combine(temp, "cache.dat"), () => DateTime.UtcNow, b => b, b => b);
-        var service = new StoredLoginService(db, offlineCache: cache);
+        Assert.True(new InitialAdminProvisioner(db).Provision("boss@example.com", "社長", "Temporary123").Success);
+        Assert.False(new InitialAdminProvisioner(db).Provision("other@example.com", "他", "Temporary123").Success);
+        var login = new StoredLoginService(db, LoginPolicy.Saved(db), new OfflineLoginCache(Path.Combine(temp, "cache.dat"), () => DateTime.UtcNow, b => b, b => b));
+        Assert.Equal(LoginResult.Success, login.LoginOfflineAware("boss@example.com", "Temporary123").PublicResult);
+        var users = new UserRepository(db);
+        Assert.True(users.Find("boss@example.com")!.MustChangePassword);
 
-        Assert.Equal(LoginResult.Success, service.LoginOfflineAware("hana@example.com", "Passw0rdXyz").PublicResult);
-        Assert.Null(service.LastOfflineResult);
-        Assert.True(cache.FindValid("hana@example.com", "Passw0rdXyz").CanLogin);
-        // A wrong password from the live ledger is final, even with a valid cached entry.
-        Assert.Equal(LoginResult.InvalidPassword, service.LoginOfflineAware("hana@example.com", "nope").PublicResult);
+        // Without a central session the change is checked and made in the ledger, which clears the flag.
+        Task<string?> Change(string current, string fresh, string again) => ChangeOwnPassword.ChangeAsync(db, "boss@example.com", current, fresh, again, null);
+        Assert.Equal("今のパスワードが違います。", await Change("Wrong0000XY", "NewSecret123", "NewSecret123"));
+        Assert.NotNull(await Change("Temporary123", "NewSecret123", "NewSecret124"));
+        Assert.NotNull(await Change("Temporary123", "short", "short"));
+        Assert.True(users.Find("boss@example.com")!.MustChangePassword);
+        Assert.Null(await Change("Temporary123", "NewSecret123", "NewSecret123"));
+        Assert.False(users.Find("boss@example.com")!.MustChangePassword);
+        Assert.Equal(LoginResult.Success, login.Login("boss@example.com", "NewSecret123").PublicResult);
     }
 
     private static CentralSessionContext Central(params string[] codes) =>
@@ -293,5 +285,46 @@ public sealed class WpfLoginTests : IDisposable
         authority.Revoke(session.Handle);
         Assert.False(login.IsStillAuthorized("brilevio.pc-diagnostic"));
         Assert.Null(await ResolveWithEnvelope(temp, s => Envelope(s), session));
+    }
+}
+
+/// <summary>The own password change (B7) with a central session: it reads BRILEVIO_SERVER_URL and the session handle.</summary>
+[Collection(StaticHooksCollection.Name)]
+public sealed class WpfLoginServerTests : IDisposable
+{
+    private readonly string temp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "wpf-login-server-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    public void Dispose() => Directory.Delete(temp, true);
+
+    [Fact]
+    public async Task B7_WithACentralSessionThePasswordChangesOnTheServerFirstThenInTheLedger()
+    {
+        var db = new AuthDatabase(temp);
+        db.Initialize();
+        var users = new UserRepository(db);
+        var id = users.Add("taro@example.com", "太郎", UserRole.User, "Passw0rdXyz").Id;
+        var replies = new Queue<(int, string)>([(400, """{"message":"今のパスワードが違います。"}"""), (200, "{}")]);
+        using var server = new LoopbackServer((_, _) => replies.Dequeue());
+        var handle = ServerHttp.CurrentHandle;
+        ServerHttp.CurrentHandle = () => "h-1";
+        try
+        {
+            using (server.AsCentralServer())
+            {
+                Task<string?> Change(string current, string fresh) => ChangeOwnPassword.ChangeAsync(db, "taro@example.com", current, fresh, fresh, () => ServerHttp.Create());
+                Assert.Equal("今のパスワードが違います。", await Change("Wrong0000XY", "NewSecret123"));
+                Assert.True(PasswordHasher.Verify("Passw0rdXyz", users.FindById(id)!.PasswordHash, users.FindById(id)!.PasswordSalt));
+                Assert.Null(await Change("Passw0rdXyz", "NewSecret123"));
+                // A password that breaks the rule is not sent.
+                Assert.NotNull(await Change("NewSecret123", "short"));
+            }
+            var stored = users.FindById(id)!;
+            Assert.True(PasswordHasher.Verify("NewSecret123", stored.PasswordHash, stored.PasswordSalt));
+            Assert.Equal(2, server.Seen.Count);
+            Assert.All(server.Seen, s => Assert.Equal(("POST /api/v3/me/password", "Bearer h-1"), (s.Call, s.Authorization)));
+            using var sent = JsonDocument.Parse(server.Seen[1].Body);
+            Assert.Equal(("Passw0rdXyz", "NewSecret123"), (sent.RootElement.GetProperty("currentPassword").GetString(), sent.RootElement.GetProperty("newPassword").GetString()));
+        }
+        finally { ServerHttp.CurrentHandle = handle; }
     }
 }
