@@ -803,7 +803,7 @@ public partial class BrilevioAdminTopWindow : Window, IOnboardingHost
                 if (app != null) OpenSettings(app);
                 break;
             case NoticeAction.Backup:
-                new BrilevioCompanySettingsWindow(null, client) { Owner = this }.ShowDialog();
+                new BrilevioCompanySettingsWindow(null, client, database, who) { Owner = this }.ShowDialog();
                 await RefreshAsync();
                 break;
             case NoticeAction.ImportUpdate:
@@ -835,7 +835,7 @@ public partial class BrilevioAdminTopWindow : Window, IOnboardingHost
                 }
                 break;
             case NoticeAction.Devices:
-                new BrilevioDevicesWindow(database, null, null, null) { Owner = this }.ShowDialog();
+                new BrilevioDevicesWindow(database) { Owner = this }.ShowDialog();
                 await RefreshAsync();
                 break;
             case NoticeAction.AppUsers:
@@ -847,7 +847,7 @@ public partial class BrilevioAdminTopWindow : Window, IOnboardingHost
                 await RefreshAsync();
                 break;
             case NoticeAction.Company:
-                new BrilevioCompanySettingsWindow(null, client) { Owner = this }.ShowDialog();
+                new BrilevioCompanySettingsWindow(null, client, database, who) { Owner = this }.ShowDialog();
                 await RefreshAsync();
                 break;
             case NoticeAction.Users:
@@ -953,13 +953,13 @@ public partial class BrilevioAdminTopWindow : Window, IOnboardingHost
     private async void Devices_Click(object sender, RoutedEventArgs e)
     {
         if (Gate("devices")) return;
-        new BrilevioDevicesWindow(database, null, null, null) { Owner = this }.ShowDialog();
+        new BrilevioDevicesWindow(database) { Owner = this }.ShowDialog();
         await RefreshAsync();
     }
 
     private async void Company_Click(object sender, RoutedEventArgs e)
     {
-        new BrilevioCompanySettingsWindow(null, client) { Owner = this }.ShowDialog();
+        new BrilevioCompanySettingsWindow(null, client, database, who) { Owner = this }.ShowDialog();
         await RefreshAsync();
     }
 

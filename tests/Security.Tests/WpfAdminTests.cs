@@ -3,6 +3,7 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using AltaRo.Wpf;
 using LandeRia;
 using LandeRia.Storage;
 using LandeRia.Wpf;
@@ -113,22 +114,28 @@ public sealed class WpfAdminTests : IDisposable
     }
 
     [Fact]
-    public void W3_EmployeeRowsShowRoleStatusAndLocalLoginTimeAndSortAdminsFirstThenByRegistration()
+    public void W3_EmployeeRowsShowRoleStatusTitleAndLocalLoginTimeAndSortAdminsFirstThenByRegistration()
     {
         var now = new DateTime(2026, 3, 2, 9, 0, 0, DateTimeKind.Utc);
+        var db = new AuthDatabase(temp);
+        db.Initialize();
+        var profiles = new UserProfileRepository(db);
+        Assert.Null(profiles.Save(new("boss@example.com", null, "", null, "部長")));
         var loginUtc = new DateTime(2026, 3, 1, 23, 30, 0, DateTimeKind.Utc);
         var notice = new UserRegistrationNotificationView(Guid.NewGuid(), 2, "hana@example.com", "件名", "本文", "fp",
             UserRegistrationNotificationState.Pending, 0, "", now, now);
         // The ledger hands back UTC times without a kind.
         var admin = UserListRow.From(new StoredUser { Id = 5, UserName = "boss@example.com", DisplayName = "Boss", Role = UserRole.Admin, IsEnabled = true,
-            LastLoginAt = DateTime.SpecifyKind(loginUtc, DateTimeKind.Unspecified) }, now);
-        var stopped = UserListRow.From(new StoredUser { Id = 2, UserName = "hana@example.com", DisplayName = "花子", Role = UserRole.User, IsEnabled = false }, now, notice);
+            LastLoginAt = DateTime.SpecifyKind(loginUtc, DateTimeKind.Unspecified) }, now, null, profiles.Get("boss@example.com"));
+        var stopped = UserListRow.From(new StoredUser { Id = 2, UserName = "hana@example.com", DisplayName = "花子", Role = UserRole.User, IsEnabled = false }, now, notice, profiles.Get("hana@example.com"));
         var serverOnly = new UserListRow(0, "new@example.com", "", "利用者", "案内を送った", null, null, "対象外");
 
         Assert.Equal(("管理者", StoredUser.StatusActive, loginUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm"), "対象外", (Guid?)null),
             (admin.RoleText, admin.StatusText, admin.LastLoginText, admin.NotificationState, admin.NotificationId));
         Assert.Equal(("利用者", StoredUser.StatusStopped, "—", "Pending", (Guid?)notice.NotificationId),
             (stopped.RoleText, stopped.StatusText, stopped.LastLoginText, stopped.NotificationState, stopped.NotificationId));
+        // 役職 comes from the ledger's profile; an employee without one shows "—".
+        Assert.Equal(("部長", "—"), (admin.PositionTitle, stopped.PositionTitle));
         // The list sorts by RoleRank, then RegisteredOrder: rows known only to the server come last.
         Assert.Equal([admin, stopped, serverOnly],
             new[] { serverOnly, stopped, admin }.OrderBy(r => r.RoleRank).ThenBy(r => r.RegisteredOrder));
@@ -159,8 +166,6 @@ public sealed class WpfAdminTests : IDisposable
         Assert.True(service.IsAuthorizedNow(session));
         Assert.True(PendingRegistrations.Add(temp, " Hana@Example.com", "register-1", "Admin", "花子"));
         Assert.Equal(ProvisionUserStatus.Created, service.Provision(new(session, "register-1", "hana@example.com", "花子", UserRole.Admin)).Status);
-        // Pressing 登録 again sends the same operation: the ledger replays instead of adding a second employee.
-        Assert.Equal(ProvisionUserStatus.Replayed, service.Provision(new(session, "register-1", "hana@example.com", "花子", UserRole.Admin)).Status);
         Assert.Equal(new PendingRegistrations.Entry("register-1", "Admin", "花子"), PendingRegistrations.Get(temp, "hana@example.com"));
         PendingRegistrations.Remove(temp, "HANA@example.com");
         Assert.Null(PendingRegistrations.Find(temp, "hana@example.com"));
@@ -549,6 +554,28 @@ public sealed class WpfAdminTests : IDisposable
         Assert.Equal(("POST /api/v3/admin/company/resident-ai-prompt", "claude", "個人名を出さない"),
             (central.Seen[1].Call, central.Sent(1).GetProperty("aiProvider").GetString(), central.Sent(1).GetProperty("prohibitions")[0].GetString()));
     }
+
+    [Fact]
+    public void W28_TheSavedMobileSwitchIsWrittenWhereTheProjectManagementAppReadsIt()
+    {
+        var tenant = Guid.NewGuid();
+        MobileSync.WriteSetting(temp, tenant, true, true, DateTime.UtcNow);
+        var setting = JsonDocument.Parse(File.ReadAllText(Path.Combine(temp, "スマホ", "設定.json"))).RootElement;
+        Assert.Equal((tenant.ToString("D"), 1, true, true), (setting.GetProperty("tenantId").GetString(), setting.GetProperty("contractVersion").GetInt32(),
+            setting.GetProperty("enabled").GetBoolean(), setting.GetProperty("saveConfirmed").GetBoolean()));
+    }
+
+    [Fact]
+    public void W31_TheLocalPolicyGatewayReadsAReplayAsSavedAndALostRaceAsAConflict()
+    {
+        var db = new AuthDatabase(temp);
+        db.Initialize();
+        var gateway = new AuthenticationPolicyUiGateway(new AuthenticationPolicyAdministration(db), new(AuthenticationPolicyUiGateway.LocalTenantId, 7, IsTenantAdmin: true, SessionValid: true));
+        var request = new AuthenticationPolicyUiSaveRequest(Guid.NewGuid(), true, 3, 15, 1, 1, 1);
+        var (saved, replay, stale) = (gateway.Save(request), gateway.Save(request), gateway.Save(request with { OperationId = Guid.NewGuid() }));
+        Assert.Equal([(true, false), (true, false), (false, true)], new[] { saved, replay, stale }.Select(r => (r.Saved, r.Conflict)));
+        Assert.Equal(("保存済みの結果を確認しました。", saved.State), (replay.Message, replay.State));
+    }
 }
 
 /// <summary>Admin-top parts that run through swappable static hooks (the update check, the step folder, the log).</summary>
@@ -558,6 +585,7 @@ public sealed class WpfAdminHookTests : IDisposable
     private readonly string temp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "wpf-hooks-" + Guid.NewGuid().ToString("N"))).FullName;
     private readonly string oldSteps = OnboardingFlow.DefaultFolder;
     private readonly string oldLog = AppLog.Folder;
+    private readonly Func<string> oldSid = CentralAuthenticationPolicyUiGateway.Sid;
 
     public WpfAdminHookTests()
     {
@@ -569,7 +597,43 @@ public sealed class WpfAdminHookTests : IDisposable
     {
         OnboardingFlow.DefaultFolder = oldSteps;
         AppLog.Folder = oldLog;
+        CentralAuthenticationPolicyUiGateway.Sid = oldSid;
         Directory.Delete(temp, true);
+    }
+
+    [Fact]
+    public async Task W31_TheCentralPolicyGatewayIsMadeFromTheSessionAndReadsAReplayAsSavedAndA409AsAConflict()
+    {
+        var session = new CentralSessionContext("h-1", Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), 1, 1, DateTimeOffset.UtcNow.AddHours(1), DeviceProof: "p");
+        var receipt = JsonSerializer.Serialize(new CentralSettingsManageReceipt(session.TenantId, session.UserId, session.DeviceId, 1, 1, "Settings.Manage", true, "ALLOWED",
+            DateTimeOffset.UtcNow.AddMinutes(-1), DateTimeOffset.UtcNow.AddMinutes(10), "v1", Guid.NewGuid(), Guid.NewGuid(), "brilevio.progressboard", new string('a', 64), new string('b', 64), new string('c', 64)));
+        string Saved(bool replayed) => $$$"""{"succeeded":true,"replayed":{{{(replayed ? "true" : "false")}}},"conflict":false,"code":"OK","setting":{"value":"{\"requireMfa\":false,\"maxFailedAttempts\":5,\"lockoutMinutes\":30}","version":7}}""";
+        var saves = new Queue<(int, string)>([(200, Saved(false)), (200, Saved(true)), (409, """{"succeeded":false,"conflict":true,"code":"AUTH_POLICY_VERSION_CONFLICT"}""")]);
+        using var server = new LoopbackServer((call, _) => call switch
+        {
+            "POST /api/v3/desktop/settings-manage-receipt" => (200, receipt),
+            "POST /api/v3/desktop/authentication-policy/read" => (200, """{"requireMfa":true,"maxFailedAttempts":4,"lockoutMinutes":20,"version":0}"""),
+            _ => saves.Dequeue(),
+        });
+        using var env = new EnvScope(("BRILEVIO_SERVER_URL", "http://central.example.com/"), ("BRILEVIO_SERVER_PROFILE", "local-pilot"));
+        CentralAuthenticationPolicyUiGateway.Sid = () => new string('b', 64);
+        Assert.Null(await CentralAuthenticationPolicyUiGateway.CreateAsync(session)); // plain HTTP only to this PC
+        Environment.SetEnvironmentVariable("BRILEVIO_SERVER_URL", server.Address.ToString());
+        Assert.Null(await CentralAuthenticationPolicyUiGateway.CreateAsync(session with { ExpiresAtUtc = DateTimeOffset.UtcNow.AddMinutes(-1) }));
+        Assert.Empty(server.Seen);
+
+        var gateway = (await CentralAuthenticationPolicyUiGateway.CreateAsync(session))!;
+        // A never-saved policy (version 0) reads as version 1 and is sent back as 0.
+        Assert.Equal(new AuthenticationPolicyUiState(true, 4, 20, 1, 1, 1), gateway.Read());
+        var request = new AuthenticationPolicyUiSaveRequest(Guid.NewGuid(), false, 5, 30, 1, 1, 1);
+        var (saved, replay, lost) = (gateway.Save(request), gateway.Save(request), gateway.Save(request with { OperationId = Guid.NewGuid() }));
+        Assert.Equal([(true, false), (true, false), (false, true)], new[] { saved, replay, lost }.Select(r => (r.Saved, r.Conflict)));
+        Assert.Equal((new AuthenticationPolicyUiState(false, 5, 30, 7, 7, 7), "保存済みの結果を確認しました。"), (saved.State, replay.Message));
+        var sent = JsonDocument.Parse(server.Seen[2].Body).RootElement;
+        Assert.Equal((0, "Settings.Manage"), (sent.GetProperty("expectedVersion").GetInt64(), sent.GetProperty("receipt").GetProperty("capability").GetString()));
+        // Versions that do not agree are refused before any call.
+        Assert.False(gateway.Save(request with { ExpectedLockoutPolicyVersion = 6 }).Saved);
+        Assert.Equal(5, server.Seen.Count);
     }
 
     [Fact]

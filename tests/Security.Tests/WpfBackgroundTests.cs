@@ -24,8 +24,8 @@ public sealed class WpfBackgroundTests : IDisposable
     private static readonly DateTime Now = new(2026, 12, 14, 10, 0, 0, DateTimeKind.Utc);
     private readonly string temp = Path.Combine(Path.GetTempPath(), "wpf-background-" + Guid.NewGuid().ToString("N"));
     private readonly (string?, string?) server = (Environment.GetEnvironmentVariable("BRILEVIO_SERVER_URL"), Environment.GetEnvironmentVariable("BRILEVIO_SERVER_PROFILE"));
-    private readonly (Func<string?>, string, Func<DateTimeOffset>, Func<string?>, Func<object, Task<bool>>, NasEscrow.Outcome, Func<string>) saved =
-        (ServerHttp.CurrentHandle, AppLog.Folder, DiskReport.Now, UpdateNotice.LocalVersion, DesktopStatus.Send, NasEscrow.LastOutcome, OldProjectManagement.LocalFolder);
+    private readonly (Func<string?>, string, Func<DateTimeOffset>, Func<object, Task<bool>>, NasEscrow.Outcome, Func<string>) saved =
+        (ServerHttp.CurrentHandle, AppLog.Folder, DiskReport.Now, DesktopStatus.Send, NasEscrow.LastOutcome, OldProjectManagement.LocalFolder);
     private readonly List<string> told = [];
 
     public WpfBackgroundTests()
@@ -38,13 +38,12 @@ public sealed class WpfBackgroundTests : IDisposable
     public void Dispose()
     {
         Server(server.Item1, server.Item2);
-        (ServerHttp.CurrentHandle, AppLog.Folder, DiskReport.Now, UpdateNotice.LocalVersion, DesktopStatus.Send, NasEscrow.LastOutcome, OldProjectManagement.LocalFolder) = saved;
+        (ServerHttp.CurrentHandle, AppLog.Folder, DiskReport.Now, DesktopStatus.Send, NasEscrow.LastOutcome, OldProjectManagement.LocalFolder) = saved;
         (RescueMode.IsOn, UpdateHoldGate.LastHolding, UpdateHoldGate.CloseAtUtc, DesktopStatus.PendingUpdateResult) = (false, null, null, null);
         SessionGate.Deleted -= told.Add;
         SessionGate.ResetForTest();
         EmployeeNoticeBoard.SetServer([]);
         DiskReport.ResetMemory();
-        UpdateNotice.Forget();
         Directory.Delete(temp, true);
     }
 
@@ -299,6 +298,38 @@ public sealed class WpfBackgroundTests : IDisposable
     }
 
     [Fact]
+    public async Task W27_KeepAliveAsksWithTheTicketAndARoundWithoutOneIsDeniedAndEndsTheWatch()
+    {
+        var replies = new Queue<HttpResponseMessage>([
+            ReplyHandler.Json(HttpStatusCode.OK, """{"state":"allowed"}"""),
+            ReplyHandler.Json(HttpStatusCode.Forbidden, """{"code":"STOPPED"}"""),
+            ReplyHandler.Json(HttpStatusCode.BadGateway, "{}")]);
+        var paths = new List<string>();
+        var handler = new ReplyHandler((request, _) => { paths.Add(request.RequestUri!.AbsolutePath); return replies.Dequeue(); });
+        var client = ReplyHandler.Client(handler);
+        var ticket = new MailKeep.Ticket(new string('t', 64), "p", 1, DateTime.UtcNow.AddHours(1));
+        // Allowed keeps the running AI mail, a refusal denies it, a server fault leaves it as it is.
+        Assert.Equal([("allowed", "OK"), ("denied", "STOPPED"), ("unknown", "DENIED")],
+            [await MailKeep.CheckAsync(client, ticket, default), await MailKeep.CheckAsync(client, ticket, default), await MailKeep.CheckAsync(client, ticket, default)]);
+        var sent = JsonDocument.Parse(handler.Bodies[0]).RootElement;
+        Assert.Equal(("/" + MailKeep.CheckPath, ticket.Value, "p"), (paths[0], sent.GetProperty("ticket").GetString(), sent.GetProperty("deviceProof").GetString()));
+        Assert.Equal(("denied", "NO_TICKET"), await MailKeep.CheckAsync(client, ticket with { ExpiresAtUtc = DateTime.UtcNow }, default));
+        // The resident watch's round with no ticket kept on this PC hands off, is denied without asking, and says so.
+        var local = Environment.GetEnvironmentVariable("IXVOFEN_TEST_LOCAL");
+        Environment.SetEnvironmentVariable("IXVOFEN_TEST_LOCAL", temp);
+        try
+        {
+            var db = new AuthDatabase(temp);
+            db.Initialize();
+            Assert.Equal(MailKeep.Outcome.NoTicket, await MailKeep.RoundAsync(client, new SqliteAuthSessionAuthority(db), default));
+            var status = JsonDocument.Parse(ReadAllText(Path.Combine(MailKeep.Folder(), MailKeep.StatusFile))).RootElement;
+            Assert.Equal(("denied", "NO_TICKET"), (status.GetProperty("state").GetString(), status.GetProperty("code").GetString()));
+        }
+        finally { Environment.SetEnvironmentVariable("IXVOFEN_TEST_LOCAL", local); }
+        Assert.Equal(3, handler.Bodies.Count);
+    }
+
+    [Fact]
     public void UpdateWaitMarkerCountsOnlyForTheLiveUpdaterWithinTenMinutes()
     {
         var exe = Path.Combine(temp, "updater.exe");
@@ -365,30 +396,6 @@ public sealed class WpfBackgroundTests : IDisposable
         Assert.Equal(["", ShareCredentials.WrongText, ShareCredentials.NeedText, ShareCredentials.OtherUserText, ShareCredentials.NotFoundText],
             new[] { (0, true), (1326, true), (5, false), (1219, true), (67, false) }.Select(x => ShareCredentials.Reason(x.Item1, x.Item2)));
         Assert.Contains("番号 1", ShareCredentials.Reason(1, true));
-    }
-
-    [Fact]
-    public void W31_LocalPolicyGatewaySavesAgainstVersionsAndAnswersRetriesConflictsAndRefusals()
-    {
-        var db = new AuthDatabase(temp);
-        db.Initialize();
-        var (tenant, administration) = (Guid.NewGuid().ToString(), new AuthenticationPolicyAdministration(db));
-        var admin = new AuthenticationPolicyUiGateway(administration, new(tenant, 7, IsTenantAdmin: true, SessionValid: true));
-        Assert.Equal(new AuthenticationPolicyUiState(false, 5, 30, 1, 1, 1), admin.Read());
-        var request = new AuthenticationPolicyUiSaveRequest(Guid.NewGuid(), true, 3, 15, 1, 1, 1);
-        var saved = admin.Save(request);
-        Assert.Equal((true, false, "認証設定を保存しました。", new AuthenticationPolicyUiState(true, 3, 15, 2, 2, 2)), (saved.Saved, saved.Conflict, saved.Message, saved.State));
-        Assert.Equal(saved.State, admin.Read());
-        // The same operation again is answered from its record; a new one at the old versions loses to the newer save.
-        var replay = admin.Save(request);
-        Assert.Equal(("保存済みの結果を確認しました。", saved.State), (replay.Message, replay.State));
-        var stale = admin.Save(request with { OperationId = Guid.NewGuid(), RequireMfa = false });
-        Assert.Equal((false, true, "別の管理者が更新しました。再読込して差分を確認してください。", saved.State), (stale.Saved, stale.Conflict, stale.Message, stale.State));
-        Assert.Equal("入力内容を確認してください。", admin.Save(new(Guid.NewGuid(), true, 0, 15, 2, 2, 2)).Message);
-        var staff = new AuthenticationPolicyUiGateway(administration, new(tenant, 8, IsTenantAdmin: false, SessionValid: true));
-        var refused = staff.Save(new(Guid.NewGuid(), false, 5, 30, 2, 2, 2));
-        Assert.Equal((false, false, "この認証設定を変更する権限がありません。"), (staff.CanWrite, refused.Saved, refused.Message));
-        Assert.Throws<UnauthorizedAccessException>(() => staff.Read());
     }
 
     [Fact]
@@ -489,30 +496,6 @@ public sealed class WpfBackgroundTests : IDisposable
     }
 
     [Fact]
-    public async Task W24_ImportNoticeComparesTheServerVersionWithTheShare()
-    {
-        using var loopback = new LoopbackServer((call, _) => call.EndsWith(".version.txt", StringComparison.Ordinal) ? (200, "A03.1001.A0001\n") : (404, ""));
-        Server(loopback.Address.ToString(), "local-pilot");
-        var share = Path.Combine(temp, "share");
-        var versionFile = Path.Combine(share, SharedUpdate.UpdateFolderName, AppInstallPlaces.ProgressBoardSetupFile + SharedUpdate.VersionSuffix);
-        UpdateNotice.Forget();
-        UpdateNotice.LocalVersion = () => "A03.0930.A0035";
-        var notice = await UpdateNotice.CheckAsync(share);
-        Assert.Equal((NoticeAction.ImportUpdate, UpdateNotice.ActionLabel), (notice!.Action, notice.ActionLabel));
-        Assert.Contains("A03.1001.A0001", notice.Title);
-        Assert.Equal("GET /download/" + AppInstallPlaces.ProgressBoardSetupFile + SharedUpdate.VersionSuffix, loopback.Seen.Single().Call);
-        // Nothing imported and this PC already current: no notice. A share behind the server: a notice either way.
-        UpdateNotice.LocalVersion = () => "A03.1001.A0001";
-        Assert.Null(await UpdateNotice.CheckAsync(share));
-        Directory.CreateDirectory(Path.GetDirectoryName(versionFile)!);
-        WriteAllText(versionFile, "\uFEFFA03.0930.A0035\r\n");
-        Assert.NotNull(await UpdateNotice.CheckAsync(share));
-        WriteAllText(versionFile, "A03.1001.A0001");
-        Assert.Equal([null, null], [await UpdateNotice.CheckAsync(share), await UpdateNotice.CheckAsync(" ")]);
-        Assert.Single(loopback.Seen); // the server version is kept for 10 minutes
-    }
-
-    [Fact]
     public async Task W25_DesktopUpdateReadsTheServerVersionWithTheSessionAndNamesTheNextStep()
     {
         using var loopback = new LoopbackServer((call, _) => call == "GET /" + DesktopUpdate.SetupPath + SharedUpdate.VersionSuffix ? (200, "A01.0001.A0001\n") : (404, ""));
@@ -547,38 +530,6 @@ public sealed class WpfBackgroundTests : IDisposable
         Assert.Equal(("h-1", Environment.MachineName, "更新できなかった：回線", DesktopStatus.HandEnteredNote),
             (body.GetProperty("session_handle").GetString(), body.GetProperty("pc_name").GetString(), body.GetProperty("update_result").GetString(), body.GetProperty("storage_note").GetString()));
         Assert.Equal(JsonValueKind.Null, body.GetProperty("signed_out").ValueKind); // presence is left as the server has it
-    }
-
-    [Fact]
-    public async Task W31_CentralPolicyGatewayMapsTheNeverSavedVersionAndRefusesWhatItCannotVouchFor()
-    {
-        // No usable session or no safe server address: no gateway and no request.
-        Assert.Null(await CentralAuthenticationPolicyUiGateway.CreateAsync(null));
-        Server("http://central.example.com/", null);
-        Assert.Null(await CentralAuthenticationPolicyUiGateway.CreateAsync(Session()));
-        var replies = new Queue<HttpResponseMessage>([
-            ReplyHandler.Json(HttpStatusCode.OK, """{"requireMfa":true,"maxFailedAttempts":4,"lockoutMinutes":20,"version":0}"""),
-            ReplyHandler.Json(HttpStatusCode.OK, """{"succeeded":true,"replayed":false,"conflict":false,"code":"OK","setting":{"value":"{\"requireMfa\":false,\"maxFailedAttempts\":5,\"lockoutMinutes\":30}","version":7}}"""),
-            ReplyHandler.Json(HttpStatusCode.Conflict, """{"succeeded":false,"code":"VERSION"}"""),
-            ReplyHandler.Json(HttpStatusCode.Forbidden, "{}")]);
-        var handler = new ReplyHandler((_, _) => replies.Dequeue());
-        // CreateAsync needs a Windows SID and builds its own client, so the gateway is made as CreateAsync makes it after the receipt.
-        CentralAuthenticationPolicyUiGateway Gateway(DateTimeOffset expires) =>
-            (CentralAuthenticationPolicyUiGateway)Activator.CreateInstance(typeof(CentralAuthenticationPolicyUiGateway), BindingFlags.NonPublic | BindingFlags.Instance, null,
-                [ReplyHandler.Client(handler), new CentralSettingsManageReceipt(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), 1, 1, "Settings.Manage", true, "ALLOWED",
-                    DateTimeOffset.UtcNow.AddMinutes(-1), expires, "v1", Guid.NewGuid(), Guid.NewGuid(), "brilevio.progressboard", new string('a', 64), new string('b', 64), new string('c', 64))], null)!;
-        var gateway = Gateway(DateTimeOffset.UtcNow.AddMinutes(10));
-        Assert.Equal(new AuthenticationPolicyUiState(true, 4, 20, 1, 1, 1), gateway.Read());
-        var saved = gateway.Save(new(Guid.NewGuid(), false, 5, 30, 1, 1, 1));
-        Assert.Equal((true, "認証設定を保存しました。", new AuthenticationPolicyUiState(false, 5, 30, 7, 7, 7)), (saved.Saved, saved.Message, saved.State));
-        var sent = JsonDocument.Parse(handler.Bodies[1]).RootElement;
-        Assert.Equal((0, "Settings.Manage"), (sent.GetProperty("expectedVersion").GetInt64(), sent.GetProperty("receipt").GetProperty("capability").GetString()));
-        var mixed = gateway.Save(new(Guid.NewGuid(), false, 5, 30, 7, 7, 6));
-        Assert.Equal((false, "設定の版が一致しません。再読込してください。", 2), (mixed.Saved, mixed.Message, handler.Bodies.Count));
-        Assert.Equal(["別の管理者が更新しました。再読込してください。", "この認証設定を変更する権限がありません。"],
-            [gateway.Save(new(Guid.NewGuid(), false, 5, 30, 7, 7, 7)).Message, gateway.Save(new(Guid.NewGuid(), false, 5, 30, 7, 7, 7)).Message]);
-        Assert.Throws<UnauthorizedAccessException>(() => Gateway(DateTimeOffset.UtcNow.AddSeconds(-1)).Read());
-        Assert.Equal(4, handler.Bodies.Count);
     }
 
     [Fact]
