@@ -7,14 +7,11 @@ public sealed class LoginPolicy
     public int LockMinutes { get; init; } = 30;
     public int SessionHours { get; init; } = 12;
 
-    /// <summary>The AuthenticationPolicies.TenantId under which this PC's ledger keeps its own sign-in policy.</summary>
-    public const string LocalTenantId = "00000000-0000-0000-0000-000000000001";
-
     /// <summary>
-    /// The policy saved in the ledger (failed attempts before the lock, lock minutes). With nothing saved, or a
+    /// The policy saved in the ledger under tenantId (failed attempts before the lock, lock minutes). With nothing saved, or a
     /// ledger that cannot be opened (the offline cache answers that login), the defaults stay.
     /// </summary>
-    public static LoginPolicy Saved(AuthDatabase database, string tenantId = LocalTenantId)
+    public static LoginPolicy Saved(AuthDatabase database, string tenantId)
     {
         try
         {

@@ -197,10 +197,11 @@ public sealed class StorageLoginTests : StorageTestBase
     {
         var db = NewDb();
         var id = AddUser(db, "ann@example.com");
-        Assert.Equal((5, 30), (LoginPolicy.Saved(db).MaxFailedAttempts, LoginPolicy.Saved(db).LockMinutes)); // nothing saved yet
-        var context = new AuthenticationPolicyAdminContext(LoginPolicy.LocalTenantId, id, IsTenantAdmin: true, SessionValid: true);
+        const string tenant = LandeRia.Wpf.AuthenticationPolicyUiGateway.LocalTenantId; // where the policy window saves this PC's policy
+        Assert.Equal((5, 30), (LoginPolicy.Saved(db, tenant).MaxFailedAttempts, LoginPolicy.Saved(db, tenant).LockMinutes)); // nothing saved yet
+        var context = new AuthenticationPolicyAdminContext(tenant, id, IsTenantAdmin: true, SessionValid: true);
         new AuthenticationPolicyAdministration(db).Save(context, new(1, 1, 1), "op-1", new(false, 2, 15));
-        var login = new StoredLoginService(db, LoginPolicy.Saved(db), Cache());
+        var login = new StoredLoginService(db, LoginPolicy.Saved(db, tenant), Cache());
         Assert.Equal(LoginResult.InvalidPassword, login.Login("ann@example.com", "Wrong12345X").PublicResult);
         Assert.Equal(LoginResult.TemporarilyLocked, login.Login("ann@example.com", "Wrong12345X").PublicResult);
         Assert.Equal(Clock.Now.AddMinutes(15), new UserRepository(db).FindById(id)!.LockedUntil);

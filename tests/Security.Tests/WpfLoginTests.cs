@@ -121,7 +121,7 @@ public sealed class WpfLoginTests : IDisposable
         db.Initialize();
         Assert.True(new InitialAdminProvisioner(db).Provision("boss@example.com", "社長", "Temporary123").Success);
         Assert.False(new InitialAdminProvisioner(db).Provision("other@example.com", "他", "Temporary123").Success);
-        var login = new StoredLoginService(db, LoginPolicy.Saved(db), new OfflineLoginCache(Path.Combine(temp, "cache.dat"), () => DateTime.UtcNow, b => b, b => b));
+        var login = new StoredLoginService(db, null, new OfflineLoginCache(Path.Combine(temp, "cache.dat"), () => DateTime.UtcNow, b => b, b => b));
         Assert.Equal(LoginResult.Success, login.LoginOfflineAware("boss@example.com", "Temporary123").PublicResult);
         var users = new UserRepository(db);
         Assert.True(users.Find("boss@example.com")!.MustChangePassword);
