@@ -193,6 +193,21 @@ public sealed class StorageLoginTests : StorageTestBase
     }
 
     [Fact]
+    public void W31_TheLocalLoginLocksAfterTheSavedNumberOfAttemptsForTheSavedMinutes()
+    {
+        var db = NewDb();
+        var id = AddUser(db, "ann@example.com");
+        const string tenant = LandeRia.Wpf.AuthenticationPolicyUiGateway.LocalTenantId; // where the policy window saves this PC's policy
+        Assert.Equal((5, 30), (LoginPolicy.Saved(db, tenant).MaxFailedAttempts, LoginPolicy.Saved(db, tenant).LockMinutes)); // nothing saved yet
+        var context = new AuthenticationPolicyAdminContext(tenant, id, IsTenantAdmin: true, SessionValid: true);
+        new AuthenticationPolicyAdministration(db).Save(context, new(1, 1, 1), "op-1", new(false, 2, 15));
+        var login = new StoredLoginService(db, LoginPolicy.Saved(db, tenant), Cache());
+        Assert.Equal(LoginResult.InvalidPassword, login.Login("ann@example.com", "Wrong12345X").PublicResult);
+        Assert.Equal(LoginResult.TemporarilyLocked, login.Login("ann@example.com", "Wrong12345X").PublicResult);
+        Assert.Equal(Clock.Now.AddMinutes(15), new UserRepository(db).FindById(id)!.LockedUntil);
+    }
+
+    [Fact]
     public void S2_UnknownUsersAreDeniedAndADisabledUserIsRefusedAndDroppedFromTheOfflineCache()
     {
         var db = NewDb();
