@@ -115,6 +115,24 @@ public sealed class BrokerTests : IDisposable
     }
 
     [Fact]
+    public void B1_B5_TheBuiltManifestValidatesEveryMenuAppAgainstTheFilesPlacedBesideTheBroker()
+    {
+        // The broker's build places apps/, brilevio-app-manifest.json and バージョン.txt beside it; they reach this output as well.
+        var root = AppContext.BaseDirectory;
+        var manifest = AppLaunchManifest.Load(root);
+        Assert.Equal(Program.MenuAppIds.Order(), manifest.Apps.Select(a => a.AppId).Order());
+        // The marker, the hash and the executable of each, where the program looks first; every app takes the handoff.
+        foreach (var id in Program.MenuAppIds)
+        {
+            manifest.ValidateTarget(root, id);
+            Assert.True(manifest.UsesHandoff(id));
+        }
+        // The program's version is the placed file, in the server's shape.
+        Assert.Equal(DesktopStatus.CommonLoginVersion(), AltaRo.BrilevioVersion.Current);
+        Assert.Matches(@"^A\d{2}\.\d{4}\.A\d{4}$", AltaRo.BrilevioVersion.Current);
+    }
+
+    [Fact]
     public void B3_TheMenuListsAllowedAppsInMenuOrderAndALiveCentralListDecidesOverTheLocalOne()
     {
         var now = DateTimeOffset.UtcNow;

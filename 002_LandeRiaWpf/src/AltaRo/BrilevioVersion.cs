@@ -4,8 +4,9 @@ using System.Text.RegularExpressions;
 namespace AltaRo;
 
 /// <summary>
-/// The version of the running program, taken from the entry assembly's informational (else file)
-/// version, and the check that a text is a version at all (such as "A03.0930.A0035").
+/// The version of the running program, taken from バージョン.txt beside it (else the entry
+/// assembly's informational or file version), and the check that a text is a version at all (such
+/// as "A03.0930.A0035").
 /// </summary>
 public static class BrilevioVersion
 {
@@ -13,8 +14,10 @@ public static class BrilevioVersion
     private static readonly Regex Shape = new(@"^[A-Za-z0-9]+(\.[A-Za-z0-9]+)+$", RegexOptions.CultureInvariant);
 
     /// <summary>
-    /// The version of the running program. Build metadata after "+" (the source revision) is
-    /// dropped; an assembly without any version gives "0.0.0".
+    /// The version of the running program: バージョン.txt beside it, which the build places and
+    /// DesktopStatus.CommonLoginVersion reads. Without that file, the assembly's version, with
+    /// build metadata after "+" (the source revision) dropped; an assembly without any version
+    /// gives "0.0.0".
     /// </summary>
     public static string Current { get; } = Read();
 
@@ -27,6 +30,7 @@ public static class BrilevioVersion
 
     private static string Read()
     {
+        if (LandeRia.Wpf.DesktopStatus.CommonLoginVersion() is { Length: > 0 } file) return file;
         var assembly = Assembly.GetEntryAssembly() ?? typeof(BrilevioVersion).Assembly;
         var text = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
                    ?? assembly.GetCustomAttribute<AssemblyFileVersionAttribute>()?.Version
