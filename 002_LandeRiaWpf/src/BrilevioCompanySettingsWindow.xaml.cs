@@ -19,7 +19,7 @@ public partial class BrilevioCompanySettingsWindow : Window
     private const string FarText =
         "この場所に届きません。IP アドレスと共有名（フォルダーの名前）、社内のネットワーク、NAS の電源とケーブルを確かめてください。";
     private const string MoveText =
-        "データの保存領域を新しい場所に変えます。今の場所のファイルは、新しい場所へ移りません（元のフォルダーは残ります）。\n\n変えますか？";
+        "データの保存領域を新しい場所に変えます。今の場所のファイルを新しい場所へコピーしてから切り替えます（元のフォルダーは残ります）。\n\n変えますか？";
 
     /// <summary>つながるか・書けるか・空きを待つ長さ。</summary>
     private static readonly TimeSpan CheckLimit = TimeSpan.FromSeconds(20);
@@ -131,6 +131,7 @@ public partial class BrilevioCompanySettingsWindow : Window
                 // The server's place wins; a place chosen only on this PC stays in the box so it
                 // can be saved to the server.
                 if (!string.IsNullOrWhiteSpace(savedFolder)) FolderBox.Text = savedFolder;
+                MoveButton.Visibility = string.IsNullOrWhiteSpace(savedFolder) ? Visibility.Collapsed : Visibility.Visible;
             }
         }
         SaveButton.IsEnabled = canSave;
@@ -223,15 +224,19 @@ public partial class BrilevioCompanySettingsWindow : Window
     {
         tested = false;
         TestResultText.Visibility = Visibility.Collapsed;
-        PlaceText.Text = FolderBox.Text.Trim().Length == 0 ? "" : CompanyFolderRules.Describe(FolderBox.Text);
+        PlaceText.Text = PlaceOf(FolderBox.Text);
     }
 
     private void BackupFolder_Changed(object sender, TextChangedEventArgs e)
     {
         backupTested = false;
         BackupTestResultText.Visibility = Visibility.Collapsed;
-        BackupPlaceText.Text = BackupFolderBox.Text.Trim().Length == 0 ? "" : CompanyFolderRules.Describe(BackupFolderBox.Text);
+        BackupPlaceText.Text = PlaceOf(BackupFolderBox.Text);
     }
+
+    /// <summary>場所の言い方。この PC の資格情報マネージャーがその NAS の資格を覚えている時は「保存済み」と添える。</summary>
+    private static string PlaceOf(string folder) => folder.Trim().Length == 0 ? "" : CompanyFolderRules.Describe(folder)
+        + (ShareCredentials.ServerOf(folder) is { } server && ShareCredentials.Exists(server) ? "（ユーザー名とパスワード：保存済み）" : "");
 
     /// <summary>左の［参照…］はデータの保存領域、右の［参照…］はバックアップ先の欄へ入れる。</summary>
     private async void Pick_Click(object sender, RoutedEventArgs e)
@@ -278,13 +283,14 @@ public partial class BrilevioCompanySettingsWindow : Window
     /// <summary>確かめて、結果を［TEST］のすぐ下に出す（緑＝つながった・赤＝つながらない）。backup なら右のバックアップ先。</summary>
     private async Task<bool> TestAsync(string folder, bool backup = false)
     {
-        var (button, result) = backup ? (BackupTestButton, BackupTestResultText) : (TestButton, TestResultText);
+        var (button, result, place) = backup ? (BackupTestButton, BackupTestResultText, BackupPlaceText) : (TestButton, TestResultText, PlaceText);
         button.IsEnabled = false;
         ShowResult(result, "InkSub", "確かめています…");
         try
         {
             var (ok, text) = backup && folder.Length == 0 ? (false, "バックアップ先を入れてください。") : await CheckAsync(folder);
             ShowResult(result, ok ? "OkInk" : "NgInk", text);
+            place.Text = PlaceOf(folder);   // 確かめる間に資格を覚えさせたら「保存済み」になる
             if (backup) backupTested = true;
             else tested = true;
             return ok;
@@ -334,7 +340,7 @@ public partial class BrilevioCompanySettingsWindow : Window
     private async void Save_Click(object sender, RoutedEventArgs e)
     {
         if (!canSave) return;
-        SaveButton.IsEnabled = false;
+        SaveButton.IsEnabled = MoveButton.IsEnabled = false;
         try
         {
             // The rules go first: the panel sends the data folder it loaded, so it must not run
@@ -351,7 +357,7 @@ public partial class BrilevioCompanySettingsWindow : Window
             if (FolderChanged) await SaveFolderAsync();
             else StatusText.Text = rules || backup ? "保存しました。次のログインから効きます。" : "変わった所はありません。";
         }
-        finally { SaveButton.IsEnabled = canSave; }
+        finally { SaveButton.IsEnabled = MoveButton.IsEnabled = canSave; }
     }
 
     /// <summary>とる時は、データの保存領域と同じに確かめてから、バックアップの設定を NWSサーバーに保存する。</summary>
@@ -380,6 +386,19 @@ public partial class BrilevioCompanySettingsWindow : Window
             BrilevioDialog.Show(this, MoveText, "IXVOFEN 設定", MessageBoxButton.YesNo, MessageBoxImage.Warning,
                 MessageBoxResult.No) != MessageBoxResult.Yes) return false;
         if (!await TestAsync(folder)) return false;
+        // 決めてあった場所のファイルは、切り替える前に新しい場所へコピーする（元のフォルダーは残す）
+        if (!string.IsNullOrWhiteSpace(savedFolder))
+        {
+            StatusText.Text = "ファイルをコピーしています…";
+            var from = savedFolder;
+            try { await Task.Run(() => OldProjectManagement.CopyAll(from, folder)); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                AppLog.Error("データの保存領域のファイルをコピーする", ex);
+                StatusText.Text = "ファイルをコピーできなかったので、場所は変えていません。今の場所に届くか、新しい場所に同じ名前のファイルが無いかを確かめてください。";
+                return false;
+            }
+        }
         // The other settings are read again just before saving, so this save keeps what the rules
         // tab holds on the server.
         var now = await settings!.LoadAsync();
@@ -389,6 +408,7 @@ public partial class BrilevioCompanySettingsWindow : Window
             s.WindowMinutes, s.WindowScope, s.WindowMaxDevices);
         if (!saved.Succeeded) { ShowNotice(saved.Message, ""); return false; }
         savedFolder = folder;
+        MoveButton.Visibility = Visibility.Visible;
         HideNotice();
         BrilevioLoginWindow.LastCentralSession = WithSavedFolder(BrilevioLoginWindow.LastCentralSession, folder);
         bool moved;

@@ -167,7 +167,8 @@ public static class OldProjectManagement
         }
     }
 
-    private static void CopyAll(string from, string to)
+    /// <summary>フォルダーの中身を、上書きせずに丸ごとコピーする（IXVOFEN 設定の［ファイルを移動］も使う）。</summary>
+    internal static void CopyAll(string from, string to)
     {
         Directory.CreateDirectory(to);
         foreach (var f in Directory.EnumerateFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)), false);

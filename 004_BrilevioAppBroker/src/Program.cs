@@ -474,7 +474,7 @@ public static class Program
             window.Show();
         }
         // 框の横のアプリの一覧（brilevio-app-manifest.json）が無い・壊れている時は、黙って終えずに知らせる
-        catch (System.Exception ex) when (ex is System.IO.InvalidDataException or FileNotFoundException)
+        catch (System.Exception ex) when (ex is System.IO.InvalidDataException or FileNotFoundException or System.Text.Json.JsonException)
         {
             System.Windows.MessageBox.Show(
                 "IXVOFEN のアプリが見つかりません。会社の管理者にご連絡ください。",

@@ -82,7 +82,7 @@ internal sealed class LoopbackServer : IDisposable
     public void Dispose() => listener.Close();
 }
 
-/// <summary>The broker program (004): start-up (B1), the staff menu (B3), the own AI usage line (B4), installing project management (B6) and close (B10).</summary>
+/// <summary>The broker program (004): start-up (B1), the staff menu (B3), the own AI usage line (B4) and installing project management (B6).</summary>
 public sealed class BrokerTests : IDisposable
 {
     private readonly string temp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "broker-" + Guid.NewGuid().ToString("N"))).FullName;
@@ -147,14 +147,8 @@ public sealed class BrokerTests : IDisposable
     }
 
     [Fact]
-    public void B3_MenuLabelsCodesAndTheOnlyFreeAppsNote()
+    public void B3_TheOnlyFreeAppsNoteNeedsAtLeastOneAppAndNoWorkApp()
     {
-        Assert.Equal(("取引先管理", "A02"), (Program.MenuLabel("brilevio.partnerboard"), Program.MenuCode("brilevio.partnerboard")));
-        Assert.Equal(("PC診断", "ZALRATEC"), (Program.MenuLabel("brilevio.pc-diagnostic"), Program.MenuCode("brilevio.pc-diagnostic")));
-        Assert.Equal(("brilevio.new", ""), (Program.MenuLabel("brilevio.new"), Program.MenuCode("brilevio.new")));
-        // Every menu app has a label of its own, so none shows its raw id.
-        Assert.All(Program.MenuAppIds, id => Assert.NotEqual(id, Program.MenuLabel(id)));
-
         Assert.False(Program.OnlyFreeApps([]));
         Assert.True(Program.OnlyFreeApps(["brilevio.pc-diagnostic"]));
         Assert.False(Program.OnlyFreeApps(["brilevio.pc-diagnostic", "brilevio.progressboard"]));

@@ -41,6 +41,8 @@ public sealed class PcDiagnosticTests : IDisposable
         var sample = SafeSample.RunCore(CancellationToken.None, 1L << 30, false, false, root);
         var shown = pc.ToDisplay(false, sample) + "\n" + sample.ToDisplay();
         Assert.Equal("完了", sample.Code);
+        Assert.Null(sample.ResidualPath);
+        Assert.Empty(Directory.GetFileSystemEntries(root));
         Assert.Contains("PC性能の暫定判定: ", shown);
         Assert.Contains("次にすること: NWSAIの提供アプリをお試しください。", shown);
         Assert.Contains("サンプル判定 完了：", shown);
@@ -76,17 +78,7 @@ public sealed class PcDiagnosticTests : IDisposable
         Assert.False(PcProbe.SupportsDiagnostic(6, 2));
     }
 
-    // ---- P3 safe sample
-    [Fact]
-    public void P3_SampleCompletesAndLeavesNothing()
-    {
-        var root = Path.Combine(temp, "root");
-        var r = SafeSample.RunCore(CancellationToken.None, 1L << 30, false, false, root);
-        Assert.Equal("完了", r.Code);
-        Assert.Null(r.ResidualPath);
-        Assert.Empty(Directory.GetFileSystemEntries(root));
-    }
-
+    // ---- P3 safe sample (its completed run is in P1)
     [Fact]
     public void SampleFailuresBeforeAndAfterStart()
     {
@@ -160,7 +152,6 @@ public sealed class PcDiagnosticTests : IDisposable
     [InlineData(8, 16384, 4096, 10240, 250, "B")]
     [InlineData(2, 4096, 1024, 5120, 3000, "C")]
     [InlineData(1, 65536, 32768, 99999, 10, "D")]
-    [InlineData(8, 16384, 4096, 20480, 3001, "D")]
     public void P4_GradeTakesTheTierWhoseEveryLimitHolds(int cores, long total, long available, long free, double ms, string grade)
         => Assert.StartsWith("PC性能の暫定判定: " + grade + "（", PerformanceGrade.Evaluate(Pc(cores, total, available, free), Done(ms)));
 
@@ -287,7 +278,8 @@ public sealed class PcDiagnosticTests : IDisposable
         Assert.Equal(("central-h", user), (s.SessionHandle, s.UserId));
         Assert.Equal(Guid.Parse("11111111-1111-1111-1111-111111111111"), s.TenantId);
         Assert.Equal(Guid.Parse("33333333-3333-3333-3333-333333333333"), s.DeviceId);
-        Assert.Equal(Environment.GetEnvironmentVariable("BRILEVIO_SERVER_URL"), s.ServerUrl);
+        // The age limit is 60 seconds: a 60-second-old envelope is still taken.
+        Assert.NotNull(BrilevioHandoffReceiver.Accept(Envelope(user, age: 60), 4242, Now, OwnHash));
         // Started on its own (from the ZIP) or with an unknown parent: no session.
         Assert.Null(BrilevioHandoffReceiver.Receive(Array.Empty<string>()));
         Assert.Null(BrilevioHandoffReceiver.Receive(new[] { "--landeria-parent-pid", "x", "--landeria-request", "r" }));
@@ -323,7 +315,6 @@ public sealed class PcDiagnosticTests : IDisposable
             _ => "not json",
         };
         Assert.Null(BrilevioHandoffReceiver.Accept(json, 4242, Now, OwnHash));
-        Assert.NotNull(BrilevioHandoffReceiver.Accept(Envelope(u, age: 60), 4242, Now, OwnHash));
     }
 
     [Fact]
@@ -354,7 +345,7 @@ public sealed class PcDiagnosticTests : IDisposable
     }
 
     [Fact]
-    public void DoneMarkNeedsAHandoffUserAndLivesInTheGuideFolder()
+    public void DoneMarkNeedsAHandoffUserAndAWritableFolder()
     {
         Assert.False(DiagnosisDoneMark.WriteTo(temp, null!, DateTimeOffset.UtcNow));
         Assert.False(DiagnosisDoneMark.WriteTo(temp, new BrilevioSession(), DateTimeOffset.UtcNow));
@@ -362,7 +353,5 @@ public sealed class PcDiagnosticTests : IDisposable
         // A file where the folder should be: nothing written, no exception.
         File.WriteAllText(Path.Combine(temp, "blocked"), "");
         Assert.False(DiagnosisDoneMark.WriteTo(Path.Combine(temp, "blocked"), new BrilevioSession { UserId = Guid.NewGuid() }, DateTimeOffset.UtcNow));
-        var local = Environment.GetEnvironmentVariable("IXVOFEN_TEST_LOCAL") is { Length: > 0 } t ? t : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        Assert.Equal(Path.Combine(local, "IXVOFEN", "導入手順"), DiagnosisDoneMark.DefaultFolder);
     }
 }

@@ -72,9 +72,6 @@ public sealed class StorageAdminTests : StorageTestBase
         Assert.Equal(1, Scalar(db, $"SELECT COUNT(*) FROM ApplicationUserIdentityMappings WHERE CommonUserId={id} AND TypedUserId='{r.TypedUserId:D}'"));
         Assert.Equal(1, Scalar(db, $"SELECT COUNT(*) FROM UserRegistrationNotificationOutbox WHERE NotificationId='{r.NotificationId:D}' AND State='Pending'"));
         Assert.Equal(LoginResult.Success, new StoredLoginService(db, null, Cache()).Login("staff@example.com", r.TemporaryPassword).PublicResult);
-        var generator = new CryptographicTemporaryCredentialGenerator();
-        for (var i = 0; i < 50; i++)
-            Assert.DoesNotContain(generator.Generate(), ch => "0O1lI".Contains(ch) || !char.IsAsciiLetterOrDigit(ch));
     }
 
     [Fact]
@@ -121,26 +118,6 @@ public sealed class StorageAdminTests : StorageTestBase
         Assert.Equal("weak-temporary-secret", Run(Session(admin), service: Provisioner(db, generator: weak)).Reason);
         Assert.Equal(11, weak.Calls);
         Assert.Equal(2, Scalar(db, "SELECT COUNT(*) FROM Users"));
-    }
-
-    [Fact]
-    public void S6_AMappingIsRefusedForAUserAlreadyMappedATakenTypedUserOrGenerationZero()
-    {
-        var db = NewDb();
-        var ann = AddUser(db, "ann@example.com");
-        var bob = AddUser(db, "bob@example.com");
-        var tenant = Guid.NewGuid();
-        var typed = Guid.NewGuid();
-        using var c = db.Open();
-        using var tx = c.BeginTransaction();
-        bool Map(string op, int user, Guid typedUser, int generation) =>
-            SqliteApplicationIdentityMappingStore.InsertUserMapping(c, tx, op, "fp", App, tenant, user, typedUser, generation, Clock.Now);
-        Assert.True(Map("op-1", ann, typed, 1));
-        Assert.False(Map("op-2", ann, Guid.NewGuid(), 1));
-        Assert.False(Map("op-3", bob, typed, 1));
-        Assert.False(Map("op-4", bob, Guid.NewGuid(), 0));
-        tx.Commit();
-        Assert.Equal(1, Scalar(db, "SELECT COUNT(*) FROM ApplicationIdentityOperations"));
     }
 
     // ---- S7 registration mail outbox

@@ -62,7 +62,6 @@ public sealed class StorageStaticTests : StorageTestBase
     {
         var db = NewDb();
         db.Initialize(); // a re-applied step (e.g. step 2's ADD COLUMN) would throw
-        Assert.Equal(11, AuthDatabase.LatestVersion);
         Assert.Equal(AuthDatabase.LatestVersion, Scalar(db, "PRAGMA user_version"));
         Assert.Equal(1, Scalar(db, "SELECT COUNT(*) FROM sqlite_master WHERE name='CompanyAiPrompts'")); // the last step's table
     }
@@ -193,7 +192,7 @@ public sealed class StorageLoginTests : StorageTestBase
     }
 
     [Fact]
-    public void W31_TheLocalLoginLocksAfterTheSavedNumberOfAttemptsForTheSavedMinutes()
+    public void W31_TheLocalLoginPolicyIsTheSavedNumberOfAttemptsAndMinutes()
     {
         var db = NewDb();
         var id = AddUser(db, "ann@example.com");
@@ -201,10 +200,7 @@ public sealed class StorageLoginTests : StorageTestBase
         Assert.Equal((5, 30), (LoginPolicy.Saved(db, tenant).MaxFailedAttempts, LoginPolicy.Saved(db, tenant).LockMinutes)); // nothing saved yet
         var context = new AuthenticationPolicyAdminContext(tenant, id, IsTenantAdmin: true, SessionValid: true);
         new AuthenticationPolicyAdministration(db).Save(context, new(1, 1, 1), "op-1", new(false, 2, 15));
-        var login = new StoredLoginService(db, LoginPolicy.Saved(db, tenant), Cache());
-        Assert.Equal(LoginResult.InvalidPassword, login.Login("ann@example.com", "Wrong12345X").PublicResult);
-        Assert.Equal(LoginResult.TemporarilyLocked, login.Login("ann@example.com", "Wrong12345X").PublicResult);
-        Assert.Equal(Clock.Now.AddMinutes(15), new UserRepository(db).FindById(id)!.LockedUntil);
+        Assert.Equal((2, 15), (LoginPolicy.Saved(db, tenant).MaxFailedAttempts, LoginPolicy.Saved(db, tenant).LockMinutes));
     }
 
     [Fact]

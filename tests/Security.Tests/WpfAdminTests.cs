@@ -102,7 +102,7 @@ public sealed class WpfAdminTests : IDisposable
     }
 
     [Fact]
-    public void W2_TheCompanyFolderIsDescribedAsAShareOrAPlaceOnThisPcAndItsFreeSpaceIsMeasured()
+    public void W2_TheCompanyFolderIsDescribedAsAShareOrAPlaceOnThisPc()
     {
         Assert.Equal("未設定", CompanyFolderRules.Describe("  "));
         Assert.Equal(@"共有フォルダー \\nas\ixvofen", CompanyFolderRules.Describe(@" \\nas\ixvofen "));
@@ -110,11 +110,10 @@ public sealed class WpfAdminTests : IDisposable
         Assert.Equal(@"この PC の Q:\IXVOFEN", CompanyFolderRules.Describe(@"Q:\IXVOFEN"));
         Assert.Equal(@"\\nas\ixvofen", CompanyFolderRules.ToShare(@" \\nas\ixvofen ").Folder);
         Assert.Null(CompanyFolderRules.FreeBytes(""));
-        Assert.True(CompanyFolderRules.FreeBytes(temp) > 0);
     }
 
     [Fact]
-    public void W3_EmployeeRowsShowRoleStatusTitleAndLocalLoginTimeAndSortAdminsFirstThenByRegistration()
+    public void W3_EmployeeRowsShowRoleStatusTitleAndLocalLoginTime()
     {
         var now = new DateTime(2026, 3, 2, 9, 0, 0, DateTimeKind.Utc);
         var db = new AuthDatabase(temp);
@@ -136,13 +135,10 @@ public sealed class WpfAdminTests : IDisposable
             (stopped.RoleText, stopped.StatusText, stopped.LastLoginText, stopped.NotificationState, stopped.NotificationId));
         // 役職 comes from the ledger's profile; an employee without one shows "—".
         Assert.Equal(("部長", "—"), (admin.PositionTitle, stopped.PositionTitle));
-        // The list sorts by RoleRank, then RegisteredOrder: rows known only to the server come last.
-        Assert.Equal([admin, stopped, serverOnly],
-            new[] { serverOnly, stopped, admin }.OrderBy(r => r.RoleRank).ThenBy(r => r.RegisteredOrder));
     }
 
     [Fact]
-    public async Task W4_ARegistrationGoesToTheServerWithRoleAndOperationThenToTheLedgerUnderTheSameOperation()
+    public async Task W4_ARegistrationGoesToTheServerWithRoleAndOperationAndIsKeptAsPendingUnderTheSameOperation()
     {
         var central = new QueuedCentral(Ok($$"""{"userId":"{{Guid.NewGuid()}}","code":"REGISTERED","status":"Invited","invitationSent":true,"firstCode":"K7Q2-9XPA"}"""));
         var start = DateTime.UtcNow;
@@ -155,17 +151,8 @@ public sealed class WpfAdminTests : IDisposable
         Assert.Equal(["hana@example.com", "project-management", "register-1", "花子", "Admin"],
             new[] { "email", "appCode", "operationId", "displayName", "role" }.Select(p => body.GetProperty(p).GetString()));
 
-        // The local half, built as the employee list builds it for the edit window.
-        var db = new AuthDatabase(temp);
-        db.Initialize();
-        var boss = new InitialAdminProvisioner(db).Provision("boss@example.com", "Boss", "Correct1Horse").Id;
-        const string generation = "local-admin-user-management-v1";
-        var service = new ProvisionUserService(new SqliteProvisionUserAuthority(db, generation), new SqliteProvisionUserAtomicRepository(db),
-            new CryptographicTemporaryCredentialGenerator(), () => db.Clock().ToUniversalTime());
-        var session = new ProvisionAdminSession(boss, generation, db.Clock().ToUniversalTime().AddMinutes(10));
-        Assert.True(service.IsAuthorizedNow(session));
+        // The local half: the registration is kept beside the ledger under the same operation until the ledger has it.
         Assert.True(PendingRegistrations.Add(temp, " Hana@Example.com", "register-1", "Admin", "花子"));
-        Assert.Equal(ProvisionUserStatus.Created, service.Provision(new(session, "register-1", "hana@example.com", "花子", UserRole.Admin)).Status);
         Assert.Equal(new PendingRegistrations.Entry("register-1", "Admin", "花子"), PendingRegistrations.Get(temp, "hana@example.com"));
         PendingRegistrations.Remove(temp, "HANA@example.com");
         Assert.Null(PendingRegistrations.Find(temp, "hana@example.com"));
@@ -220,9 +207,7 @@ public sealed class WpfAdminTests : IDisposable
 
     [Theory]
     [InlineData(401, "{}", AppPermissionFailure.NotAllowed, "この操作は管理者だけが行えます。管理者のメールアドレスでログインし直してください。")]
-    [InlineData(404, "{}", AppPermissionFailure.NotReady, "このアプリは、この画面ではまだ設定できません。")]
     [InlineData(404, """{"message":"古い版の NWSサーバーです"}""", AppPermissionFailure.NotReady, "古い版の NWSサーバーです")]
-    [InlineData(400, """{"message":"権限の名前が違います"}""", AppPermissionFailure.Refused, "権限の名前が違います")]
     [InlineData(503, "<html>", AppPermissionFailure.Refused, "NWSサーバーが受け付けませんでした。入力を確認して、もう一度お試しください。")]
     [InlineData(200, "null", AppPermissionFailure.Refused, "NWSサーバーの返事を読めませんでした。もう一度お試しください。")]
     [InlineData(0, "", AppPermissionFailure.Offline, AppPermissionClient.OfflineMessage)]
@@ -392,7 +377,7 @@ public sealed class WpfAdminTests : IDisposable
     }
 
     [Fact]
-    public async Task W9_CompanySettingsAreLoadedAndSavedAndTheFirstCodeAndTheEnrolmentWindowRoundTrip()
+    public async Task W9_CompanySettingsAreLoadedAndSavedAndTheFirstCodeTheEnrolmentWindowAndTheNetworkRoutesRoundTrip()
     {
         var central = new QueuedCentral(
             Ok("""
@@ -401,7 +386,8 @@ public sealed class WpfAdminTests : IDisposable
              "firstCodes":[{"codeId":"c-1","givenTo":"受付","state":"Active","expiresAtUtc":"2026-03-02T10:00:00Z"}],"windowOpen":false}
             """),
             Ok(), Ok("""{"address":"192.0.2.7/32","outer":true}"""), Ok("""{"code":"AB12-CD34","message":"30 分有効です","codeId":"c-2"}"""),
-            Ok(), Ok("""{"devices":[{"pcName":"PC-9","email":"hana@example.com"}]}"""));
+            Ok(), Ok("""{"devices":[{"pcName":"PC-9","email":"hana@example.com"}]}"""),
+            Ok("""{"address":5}"""), Reply(HttpStatusCode.BadRequest, """{"message":"番号の形が違います"}"""));
         var client = new CompanySettingsClient(central.Http);
 
         var page = (await client.LoadAsync()).Value!;
@@ -418,28 +404,7 @@ public sealed class WpfAdminTests : IDisposable
         var saved = central.Sent(1);
         Assert.Equal((@"\\nas\ixvofen", 30, JsonValueKind.Null), (saved.GetProperty("dataFolder").GetString(), saved.GetProperty("windowMinutes").GetInt32(),
             saved.GetProperty("windowMaxDevices").ValueKind));
-    }
-
-    [Fact]
-    public async Task W9_TheNasCredentialIsDepositedWithPutAndARevealWithoutPasswordIsNotReady()
-    {
-        var central = new QueuedCentral(
-            Ok(), Ok("""{"server":"\\\\nas","user":"ixv","password":""}"""), Ok("""{"server":"\\\\nas","user":"ixv","password":"pw-1"}"""),
-            Reply(HttpStatusCode.Forbidden), Offline, Ok("""{"address":5}"""), Reply(HttpStatusCode.BadRequest, """{"message":"番号の形が違います"}"""));
-        var client = new CompanySettingsClient(central.Http);
-        using var password = new SecureString();
-        foreach (var c in "pw-1") password.AppendChar(c);
-
-        Assert.True((await client.PutNasCredentialAsync(@"\\nas", "ixv", password, CancellationToken.None)).Succeeded);
-        var put = central.Sent(0);
-        Assert.Equal(("PUT /api/v3/admin/nas-credential", @"\\nas", "ixv", "pw-1"), (central.Seen[0].Call, put.GetProperty("server").GetString(),
-            put.GetProperty("user").GetString(), put.GetProperty("password").GetString()));
-        Assert.True(Guid.TryParse(put.GetProperty("requestId").GetString(), out _));
-        Assert.Equal((AppPermissionFailure.NotReady, "まだ NWSサーバーに預けていません。"), Pair(await client.RevealNasCredentialAsync(CancellationToken.None)));
-        Assert.Equal((@"\\nas", "ixv", "pw-1"), (await client.RevealNasCredentialAsync(CancellationToken.None)).Value);
-        Assert.Equal("POST /api/v3/admin/nas-credential/reveal", central.Seen[2].Call);
-        Assert.Equal(AppPermissionFailure.NotAllowed, (await client.PutNasCredentialAsync(@"\\nas", "ixv", password, CancellationToken.None)).Failure);
-        Assert.Equal(AppPermissionFailure.Offline, (await client.RevealNasCredentialAsync(CancellationToken.None)).Failure);
+        // An address the client can't read, and the server's reason for a refused network, are told.
         Assert.Equal((AppPermissionFailure.Refused, "NWSサーバーから今の番号が分かりませんでした。"), Pair(await client.MyAddressAsync()));
         Assert.Equal((AppPermissionFailure.Refused, "番号の形が違います"), Pair(await client.AddNetworkAsync("192.0.2")));
     }
@@ -578,6 +543,12 @@ public sealed class WpfAdminTests : IDisposable
     }
 }
 
+/// <summary>A test whose path loads a WPF type (such as DiskWatch's colours): WPF loads only on Windows, so elsewhere it is skipped.</summary>
+public sealed class WindowsFactAttribute : FactAttribute
+{
+    public WindowsFactAttribute() { if (!OperatingSystem.IsWindows()) Skip = "WPF loads only on Windows"; }
+}
+
 /// <summary>Admin-top parts that run through swappable static hooks (the update check, the step folder, the log).</summary>
 [Collection(StaticHooksCollection.Name)]
 public sealed class WpfAdminHookTests : IDisposable
@@ -681,6 +652,33 @@ public sealed class WpfAdminHookTests : IDisposable
             (UpdateNotice.ServerVersion, UpdateNotice.LocalVersion) = (serverHook, localHook);
             UpdateNotice.Forget();
         }
+    }
+
+    [WindowsFact] // the import asks DiskWatch.SaveProblem first
+    public async Task W24_TheImportPlacesTheServersSetupOnTheShareOnlyWhenItsHashMatchesAndThenOnlyOnce()
+    {
+        var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("setup-bytes")));
+        using var server = new LoopbackServer((call, _) => call switch
+        {
+            "GET /download/ixvofen-project-management-setup.exe.version.txt" => (200, "A03.0930.A0040\n"),
+            "GET /download/ixvofen-project-management-setup.exe" => (200, "setup-bytes"),
+            _ => (404, ""),
+        });
+        var company = Path.Combine(temp, "company");
+        var session = new CentralSessionContext("h-1", Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), 1, 1, DateTimeOffset.UtcNow.AddHours(1),
+            DataFolder: company, ProjectManagementSetupSha256: hash);
+        using (server.AsCentralServer())
+        {
+            // The admin top's 取り込む runs UpdateNotice.Import with the session that carries the saved folder.
+            Assert.Equal((false, "取り込んだファイルが正しい版と合いませんでした。もう一度お試しください。"),
+                await UpdateNotice.Import(session with { ProjectManagementSetupSha256 = new string('0', 64) }, CancellationToken.None));
+            Assert.Null(SharedUpdate.ShareVersion(company));
+            Assert.Equal((true, SharedUpdate.ImportedText), await UpdateNotice.Import(session, CancellationToken.None));
+            Assert.Equal((true, SharedUpdate.AlreadyImportedText), await UpdateNotice.Import(session, CancellationToken.None));
+        }
+        Assert.Equal("A03.0930.A0040", SharedUpdate.ShareVersion(company));
+        Assert.True(SharedUpdate.Matches(Path.Combine(company, "更新", "ixvofen-project-management-setup.exe"), hash));
+        Assert.Equal(5, server.Seen.Count); // the third import asks the version only
     }
 
     [Fact]

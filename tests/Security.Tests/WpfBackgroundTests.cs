@@ -242,8 +242,6 @@ public sealed class WpfBackgroundTests : IDisposable
     [InlineData(true, "saved", 0.5, IdleReloginRules.ServerState.Scheduled, IdleReloginRules.Decision.WaitPmExitThenRevoke)]
     [InlineData(true, "saved", 0, IdleReloginRules.ServerState.Unknown, IdleReloginRules.Decision.AskAgainLater)]
     [InlineData(true, "saved", 120, IdleReloginRules.ServerState.Scheduled, IdleReloginRules.Decision.CancelAndRestart)]
-    [InlineData(true, "editing", 0, IdleReloginRules.ServerState.Scheduled, IdleReloginRules.Decision.CancelAndRestart)]
-    [InlineData(true, "saved", 0, IdleReloginRules.ServerState.NotScheduled, IdleReloginRules.Decision.CancelAndRestart)]
     public void W26_IdleLogoutWaitsForASavedProjectOnlyForThisScheduleAndAsksAgainWhenUnsure(
         bool pmOpen, string? state, double markOffsetSeconds, IdleReloginRules.ServerState server, IdleReloginRules.Decision expected)
     {

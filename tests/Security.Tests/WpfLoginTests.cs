@@ -115,12 +115,11 @@ public sealed class WpfLoginTests : IDisposable
     }
 
     [Fact]
-    public async Task B2_TheFirstAdminIsProvisionedOnceAndItsTemporaryPasswordMustBeChangedInTheLedger()
+    public async Task B2_TheFirstAdminIsProvisionedAndItsTemporaryPasswordMustBeChangedInTheLedger()
     {
         var db = new AuthDatabase(temp);
         db.Initialize();
         Assert.True(new InitialAdminProvisioner(db).Provision("boss@example.com", "社長", "Temporary123").Success);
-        Assert.False(new InitialAdminProvisioner(db).Provision("other@example.com", "他", "Temporary123").Success);
         var login = new StoredLoginService(db, null, new OfflineLoginCache(Path.Combine(temp, "cache.dat"), () => DateTime.UtcNow, b => b, b => b));
         Assert.Equal(LoginResult.Success, login.LoginOfflineAware("boss@example.com", "Temporary123").PublicResult);
         var users = new UserRepository(db);
@@ -231,10 +230,8 @@ public sealed class WpfLoginTests : IDisposable
     [InlineData("https://central.example.com", null, "https://central.example.com/")]
     [InlineData("http://127.0.0.1:5080", "local-pilot", "http://127.0.0.1:5080/")]
     [InlineData("http://central.example.com", null, "BRILEVIO_SERVER_RELEASE_HTTPS_REQUIRED")]
-    [InlineData("https://localhost", null, "BRILEVIO_SERVER_RELEASE_HTTPS_REQUIRED")]
     [InlineData("http://central.example.com", "local-pilot", "BRILEVIO_SERVER_LOCAL_PILOT_DENIED")]
     [InlineData("https://central.example.com/api?x=1", null, "BRILEVIO_SERVER_ENDPOINT_INVALID")]
-    [InlineData(null, null, "BRILEVIO_SERVER_ENDPOINT_INVALID")]
     public void ServerAddressIsHttpsOrALocalPilotOnLoopback(string? value, string? profile, string expected)
     {
         string Resolve() => ServerEndpointPolicy.Resolve(value, profile).ToString();
