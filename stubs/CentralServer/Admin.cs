@@ -50,7 +50,7 @@ public static class Admin
                     Email = email, Name = Str(b, "displayName") is { Length: > 0 } n ? n : email, Role = role, RegistrationOp = op, InviteSent = false,
                     Code = new FirstCode { GivenTo = email, ExpiresAtUtc = until },
                 });
-                if (Store.AppCodes.Contains(Str(b, "appCode"))) e.App(Str(b, "appCode")!).Uses = true;
+                if (Store.AppCodes.Contains(Str(b, "appCode")) && !s.AppFull(Str(b, "appCode")!)) e.App(Str(b, "appCode")!).Uses = true;
             }
             return Results.Ok(new
             {
@@ -62,14 +62,14 @@ public static class Admin
         web.MapPost(E + "/resend-invite", (HttpContext c, JsonElement b) => WithEmployee(c, Str(b, "email"), (_, _) =>
             Done("スタンドインの NWSサーバーはメールを送りません。初回コードを本人に伝えてください。")));
         web.MapGet(E + "/ai-prompt", (HttpContext c, string email) => WithEmployee(c, email, (_, e) => Results.Ok(new { prompt = e.Prompt })));
-        web.MapPut(E + "/ai-prompt", (HttpContext c, JsonElement b) => WithEmployee(c, Str(b, "email"), (_, e) =>
+        web.MapPut(E + "/ai-prompt", (HttpContext c, JsonElement b) => WithEmployee(c, Str(b, "email"), (me, e) =>
         {
-            (e.Prompt, e.PromptByAdmin) = (Str(b, "prompt") ?? "", true);
+            (e.Prompt, e.PromptNote) = (Str(b, "prompt") ?? "", $"管理者（{me.Name}）が {DateTime.UtcNow.AddHours(9):M 月 d 日}に直しました。");
             return Done("保存しました。");
         }));
         web.MapPost(E + "/unlock", (HttpContext c, JsonElement b) => WithEmployee(c, Str(b, "email"), (_, e) =>
         {
-            (e.Locked, e.Failures) = (false, 0);
+            (e.LockedUntilUtc, e.Failures) = (null, 0);
             return Done("ロックを解きました。");
         }));
         web.MapGet(E + "/stopped", (HttpContext c) => h.Admin(c, _ => Results.Ok(new { emails = s.Employees.Where(e => !e.Active).Select(e => e.Email) })));
@@ -140,6 +140,7 @@ public static class Admin
             if (s.Deleted.FirstOrDefault(r => r.DeletionId == Id(b, "deletionId")) is not { } row)
                 return Refuse(404, "NOT_FOUND", "消した記録がありません。");
             if (s.Find(row.Employee.Email) is not null) return Refuse(409, "EMAIL_IN_USE", "同じメールアドレスの社員がいます。");
+            foreach (var a in row.Employee.AppCodes.Where(s.AppFull).ToList()) row.Employee.App(a).Uses = false;   // お試しの人数に来たアプリは戻さない
             s.Deleted.Remove(row);
             s.Employees.Add(row.Employee);
             return Done("戻しました。");
@@ -196,25 +197,31 @@ public static class Admin
         web.MapPost(A + "uses", (HttpContext c, string app, JsonElement b) => ForApp(c, app, _ =>
         {
             if (s.ById(Id(b, "userId") ?? Guid.Empty) is not { } e) return Missing();
+            if (Bool(b, "uses") == true && !e.App(app).Uses && s.AppFull(app)) return Refuse(409, "TRIAL_USER_LIMIT", Store.TrialUsersText);
             e.App(app).Uses = Bool(b, "uses") ?? e.App(app).Uses;
             return Done("保存しました。");
         }));
         web.MapPost(A + "permissions/batch", (HttpContext c, string app, JsonElement b) => ForApp(c, app, _ =>
         {
-            var results = new List<object>();
-            foreach (var u in b.TryGetProperty("users", out var list) && list.ValueKind == JsonValueKind.Array ? list.EnumerateArray() : default)
+            List<JsonElement> users = b.TryGetProperty("users", out var list) && list.ValueKind == JsonValueKind.Array ? [.. list.EnumerateArray()] : [];
+            var results = new object[users.Count];
+            // 外す人を先に書く（入れ替えがお試しの人数に当たらないように）。答えは送られた順。
+            foreach (var i in Enumerable.Range(0, users.Count).OrderBy(i => Bool(users[i], "uses") == true))
             {
+                var u = users[i];
                 var e = s.ById(Id(u, "userId") ?? Guid.Empty);
-                if (e is not null)
+                var full = e is not null && Bool(u, "uses") == true && !e.App(app).Uses && s.AppFull(app);
+                if (e is not null && !full)
                 {
                     e.App(app).Uses = Bool(u, "uses") ?? e.App(app).Uses;
                     e.App(app).Granted = Strings(u, "granted");
                 }
-                results.Add(new
+                results[i] = new
                 {
-                    userId = Id(u, "userId"), succeeded = e is not null, code = e is null ? "NOT_FOUND" : "SAVED", message = e is null ? "その社員は登録されていません。" : null,
+                    userId = Id(u, "userId"), succeeded = e is not null && !full, code = e is null ? "NOT_FOUND" : full ? "TRIAL_USER_LIMIT" : "SAVED",
+                    message = e is null ? "その社員は登録されていません。" : full ? Store.TrialUsersText : null,
                     uses = e?.App(app).Uses ?? false, granted = e?.App(app).Granted ?? [],
-                });
+                };
             }
             return Results.Ok(new { results, userCount = s.Employees.Count(e => e.App(app).Uses), withoutAnyApp = s.Employees.Count(e => !e.AppCodes.Any()) });
         }));
@@ -328,9 +335,11 @@ public static class Admin
             Results.Ok(Page(s.Devices.Where(d => c.Request.Query["key"].Contains(d.Key))))));
         web.MapPost("api/v3/admin/devices/approve", (HttpContext c, JsonElement b) => h.Admin(c, me => Results.Ok(new
         {
-            results = Strings(b, "deviceKeys").Select(key => s.DeviceOf(key) is { } d
-                ? Run(() => s.Approve(d, me.Email), new { deviceKey = key, pcName = d.PcName, approved = true, code = "APPROVED", message = "承認しました。" })
-                : new { deviceKey = key, pcName = "", approved = false, code = "NOT_FOUND", message = "その PC はありません。" }).ToList(),
+            results = Strings(b, "deviceKeys").Select(key => s.DeviceOf(key) is not { } d
+                ? new { deviceKey = key, pcName = "", approved = false, code = "NOT_FOUND", message = "その PC はありません。" }
+                : d.State != "Approved" && s.DevicesFull(d.UserId)
+                ? new { deviceKey = key, pcName = d.PcName, approved = false, code = "DEVICE_LIMIT_REACHED", message = "この社員が使える PC の台数に来ています。" }
+                : Run(() => s.Approve(d, me.Email), new { deviceKey = key, pcName = d.PcName, approved = true, code = "APPROVED", message = "承認しました。" })).ToList(),
         })));
         IResult WithDevice(HttpContext c, string key, Action<Device, Employee> f) => h.Admin(c, me => s.DeviceOf(key) is { } d
             ? Run(() => { f(d, me); (d.UpdatedBy, d.UpdatedAtUtc) = (me.Email, Store.Now); })

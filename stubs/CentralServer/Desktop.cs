@@ -22,7 +22,7 @@ public static class Desktop
             var e = s.Find(Str(b, "identifier"));
             if (e is null || org is { Length: > 0 } && !string.Equals(org, s.CompanyCode, StringComparison.OrdinalIgnoreCase))
                 return Refuse(401, "INVALID_CREDENTIALS", "メールアドレスかパスワードが違います。");
-            if (e.Locked) return Refuse(401, "ACCOUNT_LOCKED", "続けて間違えたため、止めています。管理者に解除を頼んでください。");
+            if (e.Locked) return Refuse(401, "ACCOUNT_LOCKED", "続けて間違えたため、止めています。決まりの時間が過ぎるか、管理者が解除すると入れます。");
             var password = Str(b, "password") ?? "";
             var typed = Str(b, "firstCode")?.Trim();
             var code = typed is { Length: > 0 } ? Match(s, e, typed) : null;
@@ -35,13 +35,17 @@ public static class Desktop
             }
             else if (e.Password != password)
             {
-                e.Locked = Policy(s)["maxFailedAttempts"]!.GetValue<long>() is > 0 and var most && ++e.Failures >= most;
+                // 手元の決まりと同じ：決まりの回数で、決まりの分だけロック。ロックが切れた後の間違いは 1 回目から数え直す。
+                var p = Policy(s);
+                if (e.LockedUntilUtc is not null) (e.LockedUntilUtc, e.Failures) = (null, 0);
+                if (p["maxFailedAttempts"]!.GetValue<long>() is > 0 and var most && ++e.Failures >= most)
+                    e.LockedUntilUtc = DateTime.UtcNow.AddMinutes(p["lockoutMinutes"]!.GetValue<long>());
                 return e.Locked ? Refuse(401, "ACCOUNT_LOCKED", "続けて間違えたため、止めました。")
                     : Refuse(401, "INVALID_CREDENTIALS", "メールアドレスかパスワードが違います。");
             }
             if (typed is { Length: > 0 } && code is null) return Refuse(401, "FIRST_CODE_INVALID", "初回コードが違うか、期限が過ぎています。");
             if (!e.Active) return Refuse(401, "ACCOUNT_STOPPED", "このアカウントは止められています。");
-            e.Failures = 0;
+            (e.Failures, e.LockedUntilUtc) = (0, null);
 
             var facts = b.TryGetProperty("device", out var f) ? f : default;
             var (mac, windowsId) = (Str(facts, "macAddress") ?? "", Str(facts, "windowsId") ?? "");
@@ -53,8 +57,11 @@ public static class Desktop
             if (d.State == "Stopped") return Refuse(401, "DEVICE_STOPPED", "この PC は止められています。");
             if (d.State == "Pending")
             {
-                if (e.MaxDevices is { } max && s.Devices.Count(x => x.UserId == e.Id && x.State == "Approved") >= max)
+                if (s.DevicesFull(e.Id))
+                {
+                    s.Devices.Remove(d);   // 断った PC は持たない（承認待ちにも出さない）
                     return Refuse(401, "DEVICE_LIMIT_REACHED", "使える PC の台数を超えています。");
+                }
                 var settings = s.Settings();
                 if (code is not null) s.Approve(d, "初回コード");
                 else if (s.WindowOpen && settings["enrollmentMethod"]?.GetValue<string>() == "Window"
@@ -311,13 +318,13 @@ public static class Desktop
     static bool Named(FirstCode x, Employee e) =>
         string.Equals(x.GivenTo.Trim(), e.Email, StringComparison.OrdinalIgnoreCase) || x.GivenTo.Trim() == e.Name;
 
-    /// <summary>まだ一度も保存していない決まりは版 0（クライアントは 0 を「保存前」として送る）。</summary>
+    /// <summary>まだ一度も保存していない決まりは版 0（クライアントは 0 を「保存前」として送る）。初めの値は手元の LoginPolicy と同じ 5 回・30 分。</summary>
     static JsonObject Policy(Store s)
     {
         var p = s.Doc("auth-policy");
         p["requireMfa"] ??= false;
         p["maxFailedAttempts"] ??= 5L;
-        p["lockoutMinutes"] ??= 0;
+        p["lockoutMinutes"] ??= 30L;
         p["version"] ??= 0L;
         return p;
     }

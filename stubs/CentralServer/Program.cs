@@ -1,7 +1,8 @@
 // スタンドイン：中央サーバー（NWSサーバー）の代わり。本物のサーバーではない。
 // 手元（127.0.0.1）だけで聞き、データはメモリだけに持つ。始めのデータはコマンドラインから受け取る：
 //   dotnet run --project stubs/CentralServer -- --port 5080 --company-code C001 --company-name "会社名"
-//     --admin-email admin@example.test --admin-name "管理者名" --admin-password "..." [--download-folder DIR] [--trial-days 30]
+//     --admin-email admin@example.test --admin-name "管理者名" --admin-password "..." [--download-folder DIR] [--trial-days 日数]
+//   --trial-days はお試しを短くするだけ（1〜30、決めなければ 30）。長くはできない。
 // ブローカー側：BRILEVIO_SERVER_URL=http://127.0.0.1:5080/ と BRILEVIO_SERVER_PROFILE=local-pilot
 using System.Net;
 using System.Text.Json;
@@ -11,9 +12,11 @@ var given = new Dictionary<string, string>(StringComparer.Ordinal);
 for (var i = 0; i + 1 < args.Length; i += 2)
     if (args[i].StartsWith("--", StringComparison.Ordinal)) given[args[i][2..]] = args[i + 1];
 string[] required = ["port", "company-code", "company-name", "admin-email", "admin-name", "admin-password"];
-if (required.FirstOrDefault(k => !given.ContainsKey(k)) is { } missing || !int.TryParse(given["port"], out var port))
+var trialDays = 30;
+if (required.FirstOrDefault(k => !given.ContainsKey(k)) is { } missing || !int.TryParse(given["port"], out var port)
+    || given.TryGetValue("trial-days", out var days) && (!int.TryParse(days, out trialDays) || trialDays is < 1 or > 30))
 {
-    Console.Error.WriteLine("使い方: --port N --company-code C --company-name 名前 --admin-email メール --admin-name 名前 --admin-password パスワード [--download-folder フォルダ] [--trial-days 日数]");
+    Console.Error.WriteLine("使い方: --port N --company-code C --company-name 名前 --admin-email メール --admin-name 名前 --admin-password パスワード [--download-folder フォルダ] [--trial-days 日数（1〜30）]");
     return 2;
 }
 
@@ -22,7 +25,7 @@ var store = new Store
     CompanyCode = given["company-code"],
     CompanyName = given["company-name"],
     DownloadFolder = given.GetValueOrDefault("download-folder") ?? "",
-    TrialDays = given.TryGetValue("trial-days", out var days) && int.TryParse(days, out var d) ? d : 30,
+    TrialDays = trialDays,
 };
 var admin = new Employee { Email = given["admin-email"].Trim(), Name = given["admin-name"], Role = "Admin", Password = given["admin-password"] };
 foreach (var app in Store.AppCodes) admin.App(app).Uses = true;

@@ -28,11 +28,11 @@ public static class Staff
             });
         }));
 
-        // #9 #10 自分の AI への決まり。管理者が書き換えたら adminEdited。
-        web.MapGet("api/v3/me/ai-prompt", (HttpContext c) => h.Me(c, (_, e) => Results.Ok(new { prompt = e.Prompt, adminEdited = e.PromptByAdmin })));
+        // #9 #10 自分の AI への決まり。管理者が書き換えたら adminEdited に本人への案内（本人が保存すると無くなる）。
+        web.MapGet("api/v3/me/ai-prompt", (HttpContext c) => h.Me(c, (_, e) => Results.Ok(new { prompt = e.Prompt, adminEdited = e.PromptNote })));
         web.MapPost("api/v3/me/ai-prompt", (HttpContext c, JsonElement b) => h.Me(c, (_, e) =>
         {
-            (e.Prompt, e.PromptByAdmin) = (Str(b, "prompt") ?? "", false);
+            (e.Prompt, e.PromptNote) = (Str(b, "prompt") ?? "", null);
             return Done("保存しました。");
         }));
 
@@ -67,21 +67,21 @@ public static class Staff
             return Done("パスワードを変えました。");
         }));
 
-        // #14 #14' 質問・不具合。デスクトップ（bodyText…、Bearer）と PC 診断（body…、本文の会期だけ）の両方の形を受け、
+        // #14 #14' 質問・不具合。デスクトップも PC 診断も同じ形（bodyText…、本文の sessionHandle）で送る。
         // どちらのクライアントも読める答え（200 と message、allowed・code）を返す。
         web.MapPost("api/v3/improvements", (HttpContext c, JsonElement b) => h.Locked(() =>
         {
             var x = s.Live(Str(b, "sessionHandle") ?? Bearer(c));
             if (x is null || Id(b, "userId") is { } u && u != x.UserId)
                 return Refuse(403, "SESSION_DENIED", "ログインを確かめられませんでした。");
-            var text = (Str(b, "bodyText") ?? Str(b, "body") ?? "").Trim();
+            var text = (Str(b, "bodyText") ?? "").Trim();
             if (text.Length is 0 or > 4000) return Refuse(400, "INVALID_REQUEST", "内容が空か、長すぎます。");
             var op = Str(b, "operationId") ?? "";
             var row = s.Questions.FirstOrDefault(q => op.Length > 0 && q.OperationId == op && q.UserId == x.UserId);
             if (row is null)
                 s.Questions.Add(row = new QuestionRow(Guid.NewGuid(), x.UserId, Str(b, "productId") ?? "",
-                    Str(b, "windowCaption") ?? Str(b, "screenName") ?? "", Str(b, "brilevioStatus") ?? Str(b, "screenId") ?? "",
-                    DateTime.TryParse(Str(b, "userOccurredAt") ?? Str(b, "occurredAtUtc"), null, System.Globalization.DateTimeStyles.RoundtripKind, out var at) ? at.ToUniversalTime() : DateTime.UtcNow,
+                    Str(b, "windowCaption") ?? "", Str(b, "brilevioStatus") ?? "",
+                    DateTime.TryParse(Str(b, "userOccurredAt"), null, System.Globalization.DateTimeStyles.RoundtripKind, out var at) ? at.ToUniversalTime() : DateTime.UtcNow,
                     Str(b, "category") ?? "質問", text, op));
             return Results.Ok(new { allowed = true, code = "ACCEPTED", improvementId = row.Id, message = "受け付けました（スタンドインの NWSサーバーが控えました）。" });
         }));

@@ -11,18 +11,18 @@ public sealed class Employee
     public Guid Id = Guid.NewGuid();
     public string Email = "", Name = "", Role = "User";
     public string? Password;                       // null = まだ決めていない（初回コードで入る時に決まる）
-    public bool Active = true, Locked, Mobile, PersonalPcAllowed;
+    public bool Active = true, Mobile, PersonalPcAllowed;
     public int Failures;
     public int? MaxDevices;
     public bool? InviteSent;                       // スタンドインはメールを送らない：登録した人は false
     public string? RegistrationOp, LastPcName, CommonLoginVersion, PmVersion, StorageNote, LastUpdateResult, OldPm;
-    public DateTime RegisteredAtUtc = DateTime.UtcNow;
-    public DateTime? LastLoginAtUtc;
+    public DateTime? LastLoginAtUtc, LockedUntilUtc;   // ロックは決まりの分だけ（管理者はその前にも解ける）
     public FirstCode? Code;                        // この人だけの初回コード
     public Dictionary<string, AppGrant> Apps = new(StringComparer.Ordinal);
     public string Prompt = "";
-    public bool PromptByAdmin;
+    public string? PromptNote;                     // 管理者が書き換えた時の本人への案内。本人が保存すると消える
     public bool Admin => Role == "Admin";
+    public bool Locked => DateTime.UtcNow < LockedUntilUtc;
     public IEnumerable<string> AppCodes => Store.AppCodes.Where(a => Apps.TryGetValue(a, out var g) && g.Uses);
     public AppGrant App(string code) => Apps.TryGetValue(code, out var g) ? g : Apps[code] = new AppGrant();
 }
@@ -158,6 +158,14 @@ public sealed class Store
     }
 
     public bool WindowOpen => WindowUntilUtc is { } u && DateTime.UtcNow < u;
+
+    /// <summary>その人の承認した PC が、決めた台数に来ているか（ログインでも承認でも同じ上限）。</summary>
+    public bool DevicesFull(Guid user) =>
+        ById(user)?.MaxDevices is { } max && Devices.Count(x => x.UserId == user && x.State == "Approved") >= max;
+
+    /// <summary>契約はいつもお試し：一つのアプリを使えるのは、管理者も含めて 2 人まで（持っている「使う」から数える）。</summary>
+    public const string TrialUsersText = "お試しの間は、管理者も含めて 2 人までです。";
+    public bool AppFull(string app) => Employees.Count(e => e.App(app).Uses) >= 2;
 
     public void Approve(Device d, string by)
     {
