@@ -42,6 +42,7 @@ public static class Admin
             if (e is not null && (e.RegistrationOp != op || op.Length == 0))
                 return Refuse(409, "ALREADY_REGISTERED", "このメールアドレスは、もう登録されています。");
             if (e is not null && e.Role != role) return Refuse(409, "OPERATION_CONFLICT", "前の登録と役割が違います。");
+            if (e is null && role == "Admin" && s.NoRoomForAdmin(null)) return Refuse(409, "TRIAL_USER_LIMIT", Store.TrialUsersText);
             if (e is null)
             {
                 var until = DateTime.TryParse(Str(b, "expiresAtUtc"), null, System.Globalization.DateTimeStyles.RoundtripKind, out var x) ? x.ToUniversalTime() : DateTime.UtcNow.AddHours(72);
@@ -50,7 +51,6 @@ public static class Admin
                     Email = email, Name = Str(b, "displayName") is { Length: > 0 } n ? n : email, Role = role, RegistrationOp = op, InviteSent = false,
                     Code = new FirstCode { GivenTo = email, ExpiresAtUtc = until },
                 });
-                if (Store.AppCodes.Contains(Str(b, "appCode")) && !s.AppFull(Str(b, "appCode")!)) e.App(Str(b, "appCode")!).Uses = true;
             }
             return Results.Ok(new
             {
@@ -87,6 +87,7 @@ public static class Admin
         web.MapPost(E + "/role", (HttpContext c, JsonElement b) => WithEmployee(c, Str(b, "email"), (_, e) =>
         {
             if (Bool(b, "expectedAdmin") is { } was && was != e.Admin) return Changed();
+            if (Bool(b, "admin") == true && s.NoRoomForAdmin(e)) return Refuse(409, "TRIAL_USER_LIMIT", Store.TrialUsersText);
             if (Bool(b, "admin") is { } admin) e.Role = admin ? "Admin" : "User";
             return Done("役割を変えました。");
         }));
@@ -131,7 +132,7 @@ public static class Admin
             items = s.Deleted.Select(r => new
             {
                 deletionId = r.DeletionId, email = r.Employee.Email, displayName = r.Employee.Name, role = r.Employee.Role,
-                usedProjectManagement = r.Employee.Apps.TryGetValue("project-management", out var g) && g.Uses,
+                usedProjectManagement = r.Employee.Uses("project-management"),
                 deletedAtUtc = r.AtUtc.ToString("O"), deletedBy = r.By,
             }),
         })));
@@ -140,6 +141,7 @@ public static class Admin
             if (s.Deleted.FirstOrDefault(r => r.DeletionId == Id(b, "deletionId")) is not { } row)
                 return Refuse(404, "NOT_FOUND", "消した記録がありません。");
             if (s.Find(row.Employee.Email) is not null) return Refuse(409, "EMAIL_IN_USE", "同じメールアドレスの社員がいます。");
+            if (row.Employee.Admin && s.NoRoomForAdmin(null)) return Refuse(409, "TRIAL_USER_LIMIT", Store.TrialUsersText);
             foreach (var a in row.Employee.AppCodes.Where(s.AppFull).ToList()) row.Employee.App(a).Uses = false;   // お試しの人数に来たアプリは戻さない
             s.Deleted.Remove(row);
             s.Employees.Add(row.Employee);
@@ -184,9 +186,9 @@ public static class Admin
             appCode = app, permissions = Array.Empty<object>(), useCode = (string?)null,
             users = s.Employees.Select(e => new
             {
-                userId = e.Id, email = e.Email, role = e.Role, uses = e.App(app).Uses, granted = e.App(app).Granted, displayName = e.Name, inviteSentAtUtc = (DateTime?)null,
+                userId = e.Id, email = e.Email, role = e.Role, uses = e.Uses(app), granted = e.App(app).Granted, displayName = e.Name, inviteSentAtUtc = (DateTime?)null,
             }),
-            userCount = s.Employees.Count(e => e.App(app).Uses), withoutAnyApp = s.Employees.Count(e => !e.AppCodes.Any()), showInPermissionScreen = true,
+            userCount = s.Employees.Count(e => e.Uses(app)), withoutAnyApp = s.Employees.Count(e => e.NoWorkApp), showInPermissionScreen = true,
         })));
         web.MapPost(A + "permissions", (HttpContext c, string app, JsonElement b) => ForApp(c, app, _ =>
         {
@@ -197,7 +199,7 @@ public static class Admin
         web.MapPost(A + "uses", (HttpContext c, string app, JsonElement b) => ForApp(c, app, _ =>
         {
             if (s.ById(Id(b, "userId") ?? Guid.Empty) is not { } e) return Missing();
-            if (Bool(b, "uses") == true && !e.App(app).Uses && s.AppFull(app)) return Refuse(409, "TRIAL_USER_LIMIT", Store.TrialUsersText);
+            if (Bool(b, "uses") == true && !e.Uses(app) && s.AppFull(app)) return Refuse(409, "TRIAL_USER_LIMIT", Store.TrialUsersText);
             e.App(app).Uses = Bool(b, "uses") ?? e.App(app).Uses;
             return Done("保存しました。");
         }));
@@ -210,7 +212,7 @@ public static class Admin
             {
                 var u = users[i];
                 var e = s.ById(Id(u, "userId") ?? Guid.Empty);
-                var full = e is not null && Bool(u, "uses") == true && !e.App(app).Uses && s.AppFull(app);
+                var full = e is not null && Bool(u, "uses") == true && !e.Uses(app) && s.AppFull(app);
                 if (e is not null && !full)
                 {
                     e.App(app).Uses = Bool(u, "uses") ?? e.App(app).Uses;
@@ -220,10 +222,10 @@ public static class Admin
                 {
                     userId = Id(u, "userId"), succeeded = e is not null && !full, code = e is null ? "NOT_FOUND" : full ? "TRIAL_USER_LIMIT" : "SAVED",
                     message = e is null ? "その社員は登録されていません。" : full ? Store.TrialUsersText : null,
-                    uses = e?.App(app).Uses ?? false, granted = e?.App(app).Granted ?? [],
+                    uses = e?.Uses(app) ?? false, granted = e?.App(app).Granted ?? [],
                 };
             }
-            return Results.Ok(new { results, userCount = s.Employees.Count(e => e.App(app).Uses), withoutAnyApp = s.Employees.Count(e => !e.AppCodes.Any()) });
+            return Results.Ok(new { results, userCount = s.Employees.Count(e => e.Uses(app)), withoutAnyApp = s.Employees.Count(e => e.NoWorkApp) });
         }));
         web.MapGet(A + "backup", (HttpContext c, string app) => ForApp(c, app, _ =>
         {

@@ -80,7 +80,6 @@ public static class Desktop
                 }
             }
             if (d.Ownership == "Personal" && !e.PersonalPcAllowed) return Refuse(401, "PERSONAL_PC_NOT_ALLOWED", "個人の PC は使えません。");
-            if (!e.AppCodes.Any()) return Refuse(401, "NO_APP_GRANTED", "使えるアプリがまだありません。管理者に頼んでください。");
             if (code is not null) code.State = "Used";
             if (e.Password is null) e.Password = password;
             e.LastLoginAtUtc = DateTime.UtcNow;

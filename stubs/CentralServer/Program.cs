@@ -28,7 +28,6 @@ var store = new Store
     TrialDays = trialDays,
 };
 var admin = new Employee { Email = given["admin-email"].Trim(), Name = given["admin-name"], Role = "Admin", Password = given["admin-password"] };
-foreach (var app in Store.AppCodes) admin.App(app).Uses = true;
 admin.Code = new FirstCode { GivenTo = admin.Email };
 store.Employees.Add(admin);
 
@@ -98,7 +97,7 @@ namespace CentralServer
             b.ValueKind == JsonValueKind.Object && b.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Array
                 ? [.. v.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString()!)] : [];
 
-        /// <summary>会期の答え（ログインと AIメールの会期で同じ形）。アプリの一覧は管理者がその人に許した物だけ。</summary>
+        /// <summary>会期の答え（ログインと AIメールの会期で同じ形）。アプリの一覧は PC診断と、その人が使う物（Employee.Uses）。</summary>
         public object SessionBody(Session s, Employee e, HttpContext c)
         {
             var codes = s.AppCode == "" ? e.AppCodes.ToList() : [s.AppCode];

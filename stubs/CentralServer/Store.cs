@@ -23,7 +23,10 @@ public sealed class Employee
     public string? PromptNote;                     // 管理者が書き換えた時の本人への案内。本人が保存すると消える
     public bool Admin => Role == "Admin";
     public bool Locked => DateTime.UtcNow < LockedUntilUtc;
-    public IEnumerable<string> AppCodes => Store.AppCodes.Where(a => Apps.TryGetValue(a, out var g) && g.Uses);
+    public IEnumerable<string> AppCodes => Store.AppCodes.Where(Uses);
+    /// <summary>PC診断は全員の物。管理者は選ばなくても全部を使う。ほかは「使う」を付けた人だけ（登録しただけでは使えない）。</summary>
+    public bool Uses(string app) => app == Store.FreeApp || Admin || Apps.TryGetValue(app, out var g) && g.Uses;
+    public bool NoWorkApp => AppCodes.All(a => a == Store.FreeApp);
     public AppGrant App(string code) => Apps.TryGetValue(code, out var g) ? g : Apps[code] = new AppGrant();
 }
 
@@ -94,7 +97,8 @@ public sealed class Skill
 
 public sealed class Store
 {
-    public static readonly string[] AppCodes = ["project-management", "partner-management", "customer-mail-ai", "pc-diagnostic"];
+    public static readonly string[] AppCodes = ["project-management", "partner-management", "customer-mail-ai", Store.FreeApp];
+    public const string FreeApp = "pc-diagnostic";
 
     public readonly object Gate = new();
     public readonly Guid TenantId = Guid.NewGuid();
@@ -163,9 +167,11 @@ public sealed class Store
     public bool DevicesFull(Guid user) =>
         ById(user)?.MaxDevices is { } max && Devices.Count(x => x.UserId == user && x.State == "Approved") >= max;
 
-    /// <summary>契約はいつもお試し：一つのアプリを使えるのは、管理者も含めて 2 人まで（持っている「使う」から数える）。</summary>
+    /// <summary>契約はいつもお試し：一つの仕事のアプリを使えるのは、管理者も含めて 2 人まで（PC診断は数えない）。</summary>
     public const string TrialUsersText = "お試しの間は、管理者も含めて 2 人までです。";
-    public bool AppFull(string app) => Employees.Count(e => e.App(app).Uses) >= 2;
+    public bool AppFull(string app) => app != FreeApp && Employees.Count(e => e.Uses(app)) >= 2;
+    /// <summary>この人（null なら新しい人）を管理者にすると、どれかのアプリがお試しの人数を超えるか。</summary>
+    public bool NoRoomForAdmin(Employee? e) => AppCodes.Any(a => e?.Uses(a) != true && AppFull(a));
 
     public void Approve(Device d, string by)
     {
