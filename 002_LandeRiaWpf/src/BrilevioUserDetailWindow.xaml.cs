@@ -222,6 +222,16 @@ public partial class BrilevioUserDetailWindow : Window
         }
         useBox.Checked += (_, _) => Refresh();
         useBox.Unchecked += (_, _) => Refresh();
+        column.Children.Insert(0, useBox);
+        AppsPanel.Children.Add(column);
+        blocks.Add(new AppBlock
+        {
+            AppCode = page.AppCode,
+            UseCode = page.UseCode ?? "",
+            Was = new UserAppState(page.AppCode, me.Uses, me.Granted.Where(x => x != page.UseCode).ToHashSet(System.StringComparer.Ordinal)),
+            UseBox = useBox,
+            PermissionBoxes = permissionBoxes,
+        });
 
         // スマホのスイッチ。プロジェクト管理の枠にだけ並ぶ。
         // 読み込むまでは触れない。読む前に触ると、確かめもしない変更が出る。
@@ -501,10 +511,10 @@ public partial class BrilevioUserDetailWindow : Window
             }
             if (failed.Count > 0)
             {
-                ShowNotice("保存できなかった物があります。", string.Join("　", failed));
                 // The reload replaces all edits with what the server now holds. The notice shows
                 // which parts did not save.
                 await RefreshAsync();
+                ShowNotice("保存できなかった物があります。", string.Join("　", failed));
                 return false;
             }
 
