@@ -330,7 +330,12 @@ public partial class BrilevioUserEditWindow : Window
             Busy = false;
             // Busy = false does not turn Save back on, so the button state is recomputed here. The
             // IsVisible check skips this once Finish has closed the window.
-            if (IsVisible) UpdateSaveButton();
+            if (IsVisible)
+            {
+                var shownError = ErrorBox.Visibility == Visibility.Visible ? ErrorText.Text : null;
+                UpdateSaveButton();
+                if (shownError is not null && ErrorBox.Visibility != Visibility.Visible) ShowError(shownError);
+            }
         }
     }
 
