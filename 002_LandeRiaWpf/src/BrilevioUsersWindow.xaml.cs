@@ -829,7 +829,7 @@ public partial class BrilevioUsersWindow : Window
             {
                 InviteSentText = UserListRow.LocalTimeText(DateTime.SpecifyKind(sent, DateTimeKind.Utc)),
                 StatusText = row.StatusText == "案内を送った（まだパスワードを決めていない）"
-                    && sent.ToUniversalTime() + InviteLifetime < now
+                    && DateTime.SpecifyKind(sent, DateTimeKind.Utc) + InviteLifetime < now
                         ? InviteExpiredStatus
                         : row.StatusText,
             };
