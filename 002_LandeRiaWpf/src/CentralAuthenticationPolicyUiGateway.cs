@@ -57,10 +57,10 @@ public sealed class CentralAuthenticationPolicyUiGateway : IAuthenticationPolicy
         using var response = http.PostAsJsonAsync("api/v3/desktop/authentication-policy/read", new { receipt }, Json).GetAwaiter().GetResult();
         if (!response.IsSuccessStatusCode) throw new UnauthorizedAccessException("SETTINGS_MANAGE_DENIED");
         var p = response.Content.ReadFromJsonAsync<CentralPolicy>(Json).GetAwaiter().GetResult() ?? throw new InvalidOperationException("AUTH_POLICY_RESPONSE_INVALID");
-        // Read reports a missing or non-positive server version as 1, and Save maps an expected
-        // version of 1 back to 0. The UI therefore always holds a positive version while the
-        // server sees 0 for a policy that has never been saved.
-        var version = p.Version <= 0 ? 1L : p.Version;
+        // Read and Save report the server version plus one, with a missing or non-positive
+        // version as 1, and Save subtracts one from the expected version. The UI therefore always
+        // holds a positive version while the server sees 0 for a policy that has never been saved.
+        var version = p.Version <= 0 ? 1L : p.Version + 1;
         return new AuthenticationPolicyUiState(p.RequireMfa, p.MaxFailedAttempts, p.LockoutMinutes, version, version, version);
     }
 
@@ -78,7 +78,7 @@ public sealed class CentralAuthenticationPolicyUiGateway : IAuthenticationPolicy
             requireMfa = request.RequireMfa,
             maxFailedAttempts = request.MaxFailedAttempts,
             lockoutMinutes = request.LockoutMinutes,
-            expectedVersion = request.ExpectedAuthPolicyVersion == 1 ? 0 : request.ExpectedAuthPolicyVersion,
+            expectedVersion = request.ExpectedAuthPolicyVersion - 1,
             operationId = request.OperationId
         };
         using var response = http.PostAsJsonAsync("api/v3/desktop/authentication-policy/save", body, Json).GetAwaiter().GetResult();
@@ -96,7 +96,7 @@ public sealed class CentralAuthenticationPolicyUiGateway : IAuthenticationPolicy
         var root = doc.RootElement;
         var state = new AuthenticationPolicyUiState(
             root.GetProperty("requireMfa").GetBoolean(), root.GetProperty("maxFailedAttempts").GetInt32(), root.GetProperty("lockoutMinutes").GetInt32(),
-            save.Setting.Version, save.Setting.Version, save.Setting.Version);
+            save.Setting.Version + 1, save.Setting.Version + 1, save.Setting.Version + 1);
         // A replay is the earlier save answered again: saved, and no conflict.
         return new AuthenticationPolicyUiSaveResult(true, false,
             save.Replayed ? "保存済みの結果を確認しました。" : "認証設定を保存しました。", state);

@@ -301,8 +301,7 @@ public static class Desktop
             p["requireMfa"] = Bool(b, "requireMfa") ?? false;
             p["maxFailedAttempts"] = Long(b, "maxFailedAttempts") ?? 0;
             p["lockoutMinutes"] = Long(b, "lockoutMinutes") ?? 0;
-            // クライアントは版 1 を 0 として送り返す（まだ保存していない印）。だから保存した版は 2 から数える。
-            p["version"] = Math.Max(2, p["version"]!.GetValue<long>() + 1);
+            p["version"] = p["version"]!.GetValue<long>() + 1;
             p["operationId"] = op;
             s.Save("auth-policy", p);
             return Results.Ok(Reply(false, false, "SAVED"));

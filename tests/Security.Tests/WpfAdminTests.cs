@@ -578,7 +578,7 @@ public sealed class WpfAdminHookTests : IDisposable
         var session = new CentralSessionContext("h-1", Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), 1, 1, DateTimeOffset.UtcNow.AddHours(1), DeviceProof: "p");
         var receipt = JsonSerializer.Serialize(new CentralSettingsManageReceipt(session.TenantId, session.UserId, session.DeviceId, 1, 1, "Settings.Manage", true, "ALLOWED",
             DateTimeOffset.UtcNow.AddMinutes(-1), DateTimeOffset.UtcNow.AddMinutes(10), "v1", Guid.NewGuid(), Guid.NewGuid(), "brilevio.progressboard", new string('a', 64), new string('b', 64), new string('c', 64)));
-        string Saved(bool replayed) => $$$"""{"succeeded":true,"replayed":{{{(replayed ? "true" : "false")}}},"conflict":false,"code":"OK","setting":{"value":"{\"requireMfa\":false,\"maxFailedAttempts\":5,\"lockoutMinutes\":30}","version":7}}""";
+        string Saved(bool replayed) => $$$"""{"succeeded":true,"replayed":{{{(replayed ? "true" : "false")}}},"conflict":false,"code":"OK","setting":{"value":"{\"requireMfa\":false,\"maxFailedAttempts\":5,\"lockoutMinutes\":30}","version":1}}""";
         var saves = new Queue<(int, string)>([(200, Saved(false)), (200, Saved(true)), (409, """{"succeeded":false,"conflict":true,"code":"AUTH_POLICY_VERSION_CONFLICT"}""")]);
         using var server = new LoopbackServer((call, _) => call switch
         {
@@ -597,11 +597,12 @@ public sealed class WpfAdminHookTests : IDisposable
         // A never-saved policy (version 0) reads as version 1 and is sent back as 0.
         Assert.Equal(new AuthenticationPolicyUiState(true, 4, 20, 1, 1, 1), gateway.Read());
         var request = new AuthenticationPolicyUiSaveRequest(Guid.NewGuid(), false, 5, 30, 1, 1, 1);
-        var (saved, replay, lost) = (gateway.Save(request), gateway.Save(request), gateway.Save(request with { OperationId = Guid.NewGuid() }));
+        // A policy saved once (server version 1) is sent back as 1.
+        var (saved, replay, lost) = (gateway.Save(request), gateway.Save(request), gateway.Save(new AuthenticationPolicyUiSaveRequest(Guid.NewGuid(), false, 5, 30, 2, 2, 2)));
         Assert.Equal([(true, false), (true, false), (false, true)], new[] { saved, replay, lost }.Select(r => (r.Saved, r.Conflict)));
-        Assert.Equal((new AuthenticationPolicyUiState(false, 5, 30, 7, 7, 7), "保存済みの結果を確認しました。"), (saved.State, replay.Message));
-        var sent = JsonDocument.Parse(server.Seen[2].Body).RootElement;
-        Assert.Equal((0, "Settings.Manage"), (sent.GetProperty("expectedVersion").GetInt64(), sent.GetProperty("receipt").GetProperty("capability").GetString()));
+        Assert.Equal((new AuthenticationPolicyUiState(false, 5, 30, 2, 2, 2), "保存済みの結果を確認しました。"), (saved.State, replay.Message));
+        var (sent, again) = (JsonDocument.Parse(server.Seen[2].Body).RootElement, JsonDocument.Parse(server.Seen[4].Body).RootElement);
+        Assert.Equal((0, 1, "Settings.Manage"), (sent.GetProperty("expectedVersion").GetInt64(), again.GetProperty("expectedVersion").GetInt64(), sent.GetProperty("receipt").GetProperty("capability").GetString()));
         // Versions that do not agree are refused before any call.
         Assert.False(gateway.Save(request with { ExpectedLockoutPolicyVersion = 6 }).Saved);
         Assert.Equal(5, server.Seen.Count);
