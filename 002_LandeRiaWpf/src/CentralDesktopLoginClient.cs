@@ -56,11 +56,13 @@ public sealed class CentralDesktopLoginClient
         // stay untouched.
         if (!request.IsValid()) return null;
 
-        // All three results are cleared before sending, so a 401, 409 or other failure never
-        // leaves the previous attempt's refusal, wait token or company list readable.
+        // All four results are cleared before sending, so a 401, 409 or other failure never
+        // leaves the previous attempt's refusal, wait token, company list or NAS credential readable.
         LastCompanyChoices = null;            // 上一次的選單不留到下一次（即使這次不是選單）
         LastRefusal = null;
         LastWaitToken = null;
+        LastNasCredential?.Dispose();
+        LastNasCredential = null;
         // Exceptions from the post and from deserializing a 2xx body are not caught in this
         // method.
         using var response = await _http.PostAsJsonAsync(

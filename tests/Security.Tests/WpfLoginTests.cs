@@ -46,14 +46,14 @@ public sealed class WpfLoginTests : IDisposable
     [Fact]
     public async Task B2_CentralLoginSendsTheDeviceAndGivesTheSessionAndNasCredential()
     {
-        var handler = new ReplyHandler((_, _) => ReplyHandler.Json(HttpStatusCode.OK, SessionJson()));
+        var handler = new ReplyHandler((_, body) => body.Contains("hana@") ? ReplyHandler.Json(HttpStatusCode.Unauthorized, "{}") : ReplyHandler.Json(HttpStatusCode.OK, SessionJson()));
         var client = new CentralDesktopLoginClient(ReplyHandler.Client(handler));
 
         var session = await client.LoginAsync(null, "taro@example.com", "Passw0rdXyz", "", CancellationToken.None);
 
         Assert.NotNull(session);
         Assert.Equal("NW-1", session.OrganizationCode);
-        using var sent = JsonDocument.Parse(handler.Bodies.Single());
+        using var sent = JsonDocument.Parse(handler.Bodies[0]);
         Assert.Equal("taro@example.com", sent.RootElement.GetProperty("identifier").GetString());
         Assert.Equal(Environment.MachineName, sent.RootElement.GetProperty("pcName").GetString());
         Assert.True(sent.RootElement.TryGetProperty("device", out _));
@@ -61,6 +61,10 @@ public sealed class WpfLoginTests : IDisposable
         Assert.Equal("ixv", nas!.User);
         Assert.Null(client.TakeNasCredential());
         Assert.Equal("2026-12-01", NasEscrow.KnownUpdatedAt());
+        // A refused login leaves no earlier, untaken credential to take.
+        await client.LoginAsync(null, "taro@example.com", "Passw0rdXyz", "", CancellationToken.None);
+        Assert.Null(await client.LoginAsync(null, "hana@example.com", "Passw0rdXyz", "", CancellationToken.None));
+        Assert.Null(client.TakeNasCredential());
     }
 
     [Fact]
