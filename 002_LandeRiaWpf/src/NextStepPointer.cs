@@ -82,13 +82,13 @@ public static class NextStepPointer
         if (target is System.Windows.Controls.Primitives.ButtonBase button)
         {
             // Handlers are never detached, so a target pointed at again gains another handler;
-            // later clicks only run Clear, which returns at once when the window has no entry.
-            button.Click += (_, _) => Clear(w);
+            // later clicks only run Clear while this handler's own mark is still the window's entry.
+            button.Click += (_, _) => { if (shown.TryGetValue(w, out var s) && s.Mark == mark) Clear(w); };
         }
         else
         {
             // フォーカスが当たっただけでは消さない。クリックした時に初めて消える。
-            target.PreviewMouseDown += (_, _) => Clear(w);
+            target.PreviewMouseDown += (_, _) => { if (shown.TryGetValue(w, out var s) && s.Mark == mark) Clear(w); };
         }
 
         // 画面を閉じたら記録を捨てる。
