@@ -117,8 +117,7 @@ public sealed class StoredLoginService
         if (user == null)
         {
             // Equalize timing between the valid-user and missing-user paths.
-            (var dummyHash, var dummySalt) = PasswordHasher.HashPassword("missing-account-dummy");
-            PasswordHasher.Verify(password, dummyHash, dummySalt);
+            _ = PasswordHasher.HashPassword("missing-account-dummy");
             return Finish(userName, LoginResult.Denied, null, "Authentication failed.", now);
         }
         // A disabled account is rejected without the password hashing work.
