@@ -14,7 +14,7 @@ public sealed record AdminNotice(
 /// </summary>
 public static class AdminNotices
 {
-    /// <summary>「バックアップがありません」1 件だけの知らせの文（足場は出さない。GH#27 相当）。</summary>
+    /// <summary>「バックアップがありません」1 件だけの知らせの文（足場は出さない）。</summary>
     public const string BackupMissingShort = "バックアップ未設定";
 
     /// <summary>末尾に「承認の待ち」の知らせを足す（project-management 版の Nm に合わせる）。</summary>
@@ -37,7 +37,7 @@ public static class AdminNotices
     }
 
     /// <summary>
-    /// 「バックアップがありません」の知らせと、バックアップの足場（GH#27）の並び替え
+    /// 「バックアップがありません」の知らせと、バックアップの足場の並び替え
     /// （project-management 版の Mm に合わせる）。
     /// 一度バックアップを取ったあとはこの知らせを出さず、足場の「バックアップ」入口を使ってもらう。
     /// </summary>
@@ -122,8 +122,8 @@ public static class AdminNotices
                     "7 日以上なし" => new AdminNotice(NoticeLevel.Red,
                         $"バックアップが {7} 日以上取れていません", pm.Backup.Detail,
                         "バックアップが古い", NoticeAction.Backup, "IXVOFEN 設定を開く"),
-                    // GH#28：設計の前提（別のハードディスクに保存すること）まで書き、
-                    // GH#27：バックアップの足場へ送る（設定で取る／先を直す）。
+                    // 設計の前提（別のハードディスクに保存すること）まで書き、
+                    // バックアップの足場へ送る（設定で取る／先を直す）。
                     _ => new AdminNotice(NoticeLevel.Orange,
                         "バックアップ先が決まっていません",
                         "データの保存領域の PC や NAS が壊れた時に、プロジェクトのデータを戻せません。"
@@ -165,7 +165,7 @@ public static class AdminNotices
         if (item.Color != StatusColor.Bad) return null;
         return kind switch
         {
-            // GH#16 の扱い：表示は注意のまま、知らせは重く。
+            // 表示は注意のまま、知らせは重く。
             "health" => AppAdminStatus.HealthBroken(item.Detail) ? NoticeLevel.Red : null,
             "contract" => item.Value switch
             {

@@ -96,16 +96,16 @@ public sealed class CentralDesktopLoginClient
         // Only a session that passed AcceptsResponse replaces the stored credential; the old one
         // is disposed first.
         LastNasCredential?.Dispose();
-        LastNasCredential = NasEscrow.Parse(json);   // 合約訪談 K4'：登入 = 解開金鑰的那一次
+        LastNasCredential = NasEscrow.Parse(json);   // 登入 = 解開金鑰的那一次
         json = "";                                   // best-effort：局部字串只復寫這一次
         return session;
     }
 
-    /// <summary>這次登入為使用者解開的 NAS 憑證（合約訪談 K4'）；沒有或失敗皆 null——
+    /// <summary>這次登入為使用者解開的 NAS 憑證；沒有或失敗皆 null——
     /// NAS 顯式登入走「可省略、可失敗」。資料已由呼叫端接走，別直接讀這裡。</summary>
     public NasEscrow.Received? LastNasCredential { get; private set; }
 
-    /// <summary>交出去而非只讀一次：登入有多個出口（2026-07-16 站台盤點：
+    /// <summary>交出去而非只讀一次：登入有多個出口（
     /// 他渠道／首次設密碼／MainWindow 三條路都走第二因子，卻只有主線看這格——
     /// 第二因子登入會洗成「沒有／過期」，憑證閃過原本秘密再被釘、NAS 小圖標亮綠。
     /// 這格每次登入都開頭就清空，別處還讀著上一個人的憑證=被錯的人解開）。</summary>
@@ -119,10 +119,10 @@ public sealed class CentralDesktopLoginClient
     }
 
     /// <summary>這次沒授權的人化原因；不在清單的碼、organization_required 都回 null，
-    /// 呼叫端就顯示原本泛訊息（合約訪談 F2：不編造原因）。network／5xx 不到這裡：LoginAsync 會 throw。</summary>
+    /// 呼叫端就顯示原本泛訊息（不編造原因）。network／5xx 不到這裡：LoginAsync 會 throw。</summary>
     public string? LastRefusal { get; private set; }
 
-    // ── 裝置身分（任務 V1-4）──
+    // ── 裝置身分 ──
     /// <summary>DEVICE_NOT_APPROVED 那次的候補憑證；別到是別輪的就丟（呼叫端驗輪號）。</summary>
     public string? LastWaitToken { get; private set; }
 
@@ -252,7 +252,7 @@ public sealed class CentralDesktopLoginClient
         // manifest id.
         if (requestedAppCode == "")
             // 不是介面上的 AppCode：
-            // 不用它做憑證作用域（DesktopLoginRequest.IsValid 的 ValidCode(disposition) 已擋，截至 248）
+            // 不用它做憑證作用域（DesktopLoginRequest.IsValid 的 ValidCode(disposition) 已擋）
             return DesktopLoginContract.ManifestAppId(session.AuthorizedAppCode) is not null;
         // 選了工具才進介面的呼叫端：回來的 App Code 必須就是那一個，不接受 server 悄悄改掛別的憑證
         return DesktopLoginContract.AllowedAppCodes.Contains(requestedAppCode)

@@ -8,7 +8,7 @@ using LandeRia.Storage;
 namespace LandeRia.Wpf;
 
 /// <summary>
-/// この PC の今を、「最後に開いた時」を待たずに運用コントロールへ知らせる（改訂d #200）。
+/// この PC の今を、「最後に開いた時」を待たずに運用コントロールへ知らせる。
 /// 共通ログインのバージョンは自分の框自身を見ればわかるが、プロジェクト管理は別の
 /// EXE なので、最後にこの PC で開いた版を控えから読んで一緒に送る。
 /// </summary>
@@ -32,7 +32,7 @@ public static class DesktopStatus
 
     /// <summary>
     /// プロジェクト管理（IXVOFEN のほうが起動し、その床に入れた EXE）の版。
-    /// 施策格納庫（brilevio-compliance）は起動もここで行うインストーラ（改訂f #228）なので対象外。
+    /// 施策格納庫（brilevio-compliance）は起動もここで行うインストーラなので対象外。
     /// </summary>
     public static string ProjectManagementVersion()
     {
@@ -63,7 +63,7 @@ public static class DesktopStatus
         return "";
     }
 
-    /// <summary>送る中身。順と意味は契約（改訂d #200）。</summary>
+    /// <summary>送る中身。順と意味は契約。</summary>
     public static object Body(
         string sessionHandle,
         string pcName,
@@ -84,7 +84,7 @@ public static class DesktopStatus
             storage_note = storageNote,
             update_result = updateResult,
             old_project_management = oldProjectManagement,
-            // #251 このPCの「今」の2つ。null なら据え置く（旧クライアント互換、#126 §2）。
+            // このPCの「今」の2つ。null なら据え置く（旧クライアント互換）。
             project_management_open = projectManagementOpen,
             signed_out = signedOut
         };
@@ -114,13 +114,13 @@ public static class DesktopStatus
     }
 
     /// <summary>
-    /// この PC が一番新しい IXVOFEN の版を取りにいった結果（寿f #202）。次の送るに一度だけ
+    /// この PC が一番新しい IXVOFEN の版を取りにいった結果。次の送るに一度だけ
     /// 乗せ、置いてから空にする。
     /// </summary>
     public static string? PendingUpdateResult { get; set; }
 
     /// <summary>
-    /// この PC の今の状態を一度だけ送る（寿化commonloginper [P10]）。直近の EscrowOutcome
+    /// この PC の今の状態を一度だけ送る。直近の EscrowOutcome
     /// から出す文と、取っておいた更新の結果を、運用コントロールの「PC」列へ届ける。ネットワーク
     /// の結果を待たなくてよい経路なので投げっぱなしにして、起動を止めない。
     /// </summary>
@@ -139,8 +139,7 @@ public static class DesktopStatus
         // the task is caught here, because nobody awaits the task.
         _ = Task.Run(async () =>
         {
-            // 古いプロジェクト管理の片付けの結果を同じ通信で知らせる（寿化F-4f-3c
-            // [D-C23-1-規条42]）。
+            // 古いプロジェクト管理の片付けの結果を同じ通信で知らせる。
             string? oldProjectManagement = null;
             // A failure while clearing out the old tool is only logged. The report still goes out
             // without that part.
@@ -179,25 +178,24 @@ public static class DesktopStatus
     }
 
     /// <summary>
-    /// NAS（テナント別。改訂e #212 D4）の状態から、この PC の運用コントロールへ送る文
-    /// （寿化commonloginper [P-20-B11 a8/a9]）。手で入れた NAS の名前でつながっているときだけ
+    /// NAS（テナント別）の状態から、この PC の運用コントロールへ送る文。手で入れた NAS の名前でつながっているときだけ
     /// 文を返し、それ以外は null。
     /// </summary>
     public static string? StorageNote(NasEscrow.Outcome outcome) =>
         outcome == NasEscrow.Outcome.SkippedForeign ? HandEnteredNote : null;
 
     /// <summary>
-    /// 手で入れた NAS の名前のときの、運用コントロールに乗せる文（寿caf-shared-def）。
+    /// 手で入れた NAS の名前のときの、運用コントロールに乗せる文。
     /// 「パスワードが使えなくなる」とは言わない（手引きは並んで出る経路で書く）。
     /// </summary>
     public const string HandEnteredNote = "この PC は、手で入れた NAS の名前でつながっています（配った名前とパスワードは使っていません）";
 
     /// <summary>
-    /// 一覧（改訂d #201・#200）に出す「この PC の接続」の状態——案内を送った／パスワード
+    /// 一覧に出す「この PC の接続」の状態——案内を送った／パスワード
     /// を決めた／最後に使った：PC名（框の版・プロジェクト管理の版）／PCの承認を待って
     /// いる N 台。
     /// </summary>
-    /// <param name="OldProjectManagement">このPCの古いプロジェクト管理の片付けの報告（#244）</param>
+    /// <param name="OldProjectManagement">このPCの古いプロジェクト管理の片付けの報告</param>
     public sealed record Connection(
         string Email,
         bool? InviteSent,
@@ -213,7 +211,7 @@ public static class DesktopStatus
         string? OldProjectManagement = null);
 
     /// <summary>
-    /// 一覧（寿f #201）に出す「この PC の接続」の文。案内を送れなかった／更新できなかった／
+    /// 一覧に出す「この PC の接続」の文。案内を送れなかった／更新できなかった／
     /// パスワードがまだ／PCの承認待ち／保存領域につながらない／まだログインしていない、
     /// のどれでもなければ「使えています」に PC名と版を並べる。
     /// </summary>

@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace LandeRia.Wpf;
 
 /// <summary>
-/// NWSサーバーに預けた NAS の資格を、ログインの返事から受け取る所（合約訪談 K4'：ログイン＝資格を開ける時）。
+/// NWSサーバーに預けた NAS の資格を、ログインの返事から受け取る所（ログイン＝資格を開ける時）。
 /// 受け取った資格は <see cref="Received"/> に入れて渡し、使い終わったら Dispose でパスワードを消す。
 /// </summary>
 public static class NasEscrow
