@@ -31,7 +31,7 @@ public static class Admin
         };
 
         // ── 社員 ──
-        // #23 登録。同じ operationId は同じ答え、役割が違えば OPERATION_CONFLICT。メールは送らない。
+        // 登録。同じ operationId は同じ答え、役割が違えば OPERATION_CONFLICT。メールは送らない。
         web.MapPost(E, (HttpContext c, JsonElement b) => h.Admin(c, me =>
         {
             var email = (Str(b, "email") ?? "").Trim();
@@ -98,7 +98,7 @@ public static class Admin
             e.Name = Str(b, "displayName") ?? e.Name;
             return Done("名前を変えました。");
         }));
-        // #36 登録の取り消し：まだ一度も入っていない登録だけ。
+        // 登録の取り消し：まだ一度も入っていない登録だけ。
         web.MapPost(E + "/cancel", (HttpContext c, JsonElement b) => h.Admin(c, _ =>
         {
             var op = Str(b, "operationId") ?? "";
@@ -114,7 +114,7 @@ public static class Admin
             s.CancelOps.Add(op);
             return Results.Ok(new { code = "CANCELLED", message = e is null ? "登録はありませんでした。" : "登録を取り消しました。" });
         }));
-        // #37 #38 #39 消す・消した社員・戻す。
+        // 消す・消した社員・戻す。
         web.MapPost(E + "/delete", (HttpContext c, JsonElement b) => h.Admin(c, me =>
         {
             if (s.Find(Str(b, "email")) is not { } e)
@@ -147,7 +147,7 @@ public static class Admin
             s.Employees.Add(row.Employee);
             return Done("戻しました。");
         }));
-        // #40 #41 その人だけの初回コード。
+        // その人だけの初回コード。
         web.MapPost(E + "/first-code", (HttpContext c, JsonElement b) => WithEmployee(c, Str(b, "email"), (_, e) =>
         {
             e.Code = new FirstCode { GivenTo = e.Email };
@@ -307,7 +307,7 @@ public static class Admin
         web.MapPost("api/v3/admin/skills/{id:guid}/edit", (HttpContext c, Guid id, JsonElement b) => WithSkill(c, id, k => k.Text = Str(b, "text") ?? k.Text));
         web.MapPost("api/v3/admin/skills/enabled", (HttpContext c, JsonElement b) => h.Admin(c, _ => Run(() => s.SkillsEnabled = Bool(b, "enabled") ?? s.SkillsEnabled)));
         web.MapGet("api/v3/admin/company/ai-requests", (HttpContext c) => h.Admin(c, _ => Results.Ok(new { items = s.AiRequests.Select(Item) })));
-        // #83 採用すると会社の覚えた事になる。
+        // 採用すると会社の覚えた事になる。
         web.MapPost("api/v3/admin/company/ai-requests/{id}/{act:regex(^(adopt|decline)$)}", (HttpContext c, string id, string act) => h.Admin(c, me =>
         {
             if (s.AiRequests.FirstOrDefault(r => r.Id == id) is not { } r) return Refuse(404, "NOT_FOUND", "その要望はありません。");
@@ -441,7 +441,7 @@ public static class Admin
             return Done("保存しました。");
         }));
 
-        // #77 PC の健康：ディスクの報告（api/v1/disk/report）から作る。ほかの出どころはここに無い。
+        // PC の健康：ディスクの報告（api/v1/disk/report）から作る。ほかの出どころはここに無い。
         web.MapGet(C + "health", (HttpContext c) => h.Admin(c, _ => Results.Ok(new
         {
             devices = s.DiskNotes.GroupBy(n => (n.Pc, n.Email)).Select(g => new
@@ -489,7 +489,7 @@ public static class Admin
             return Results.Ok(Hold());
         }));
 
-        // #84 #85 登録メール：管理者の会社コード・ID・パスワードで確かめ、控えるだけ。メールは送らない。
+        // 登録メール：管理者の会社コード・ID・パスワードで確かめ、控えるだけ。メールは送らない。
         Employee? Sender(JsonElement b) =>
             string.Equals(Str(b, "organizationCode"), s.CompanyCode, StringComparison.OrdinalIgnoreCase) && s.Find(Str(b, "adminIdentifier")) is { Admin: true, Active: true } a
             && a.Password == Str(b, "adminPassword") ? a : null;

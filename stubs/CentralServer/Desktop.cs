@@ -15,7 +15,7 @@ public static class Desktop
     {
         var s = h.S;
 
-        // #1 ログイン。断る時は 401 と、クライアントが知っている code。
+        // ログイン。断る時は 401 と、クライアントが知っている code。
         web.MapPost("api/v3/desktop/login", (HttpContext c, JsonElement b) => h.Locked(() =>
         {
             var org = Str(b, "organizationCode");
@@ -88,7 +88,7 @@ public static class Desktop
             return Results.Ok(h.SessionBody(s.Open(e, d, ""), e, c));
         }));
 
-        // #2 PC の承認待ち。承認されれば approved、止められれば denied、1 日過ぎれば expired。
+        // PC の承認待ち。承認されれば approved、止められれば denied、1 日過ぎれば expired。
         web.MapGet("api/v3/desktop/device-wait/{token}", (string token) => h.Locked(() =>
             s.Devices.FirstOrDefault(x => x.WaitToken == token) is not { } d ? Results.NotFound()
             : Results.Ok(new
@@ -101,7 +101,7 @@ public static class Desktop
                 },
             })));
 
-        // #3 会期の様子：消された・止められた・使える、止めている更新、再ログインの予定。
+        // 会期の様子：消された・止められた・使える、止めている更新、再ログインの予定。
         web.MapPost("api/v3/desktop/session-state", (JsonElement b) => h.Locked(() =>
         {
             if (!s.Sessions.TryGetValue(Str(b, "handle") ?? "", out var x)) return Results.Ok(new { state = "unknown" });
@@ -117,13 +117,13 @@ public static class Desktop
             });
         }));
 
-        // #4 消された社員のメールのハッシュ（LocalUserArchive と同じ決まり）。
+        // 消された社員のメールのハッシュ（LocalUserArchive と同じ決まり）。
         web.MapPost("api/v3/desktop/deleted-employees", (JsonElement b) => h.Locked(() =>
             s.Sessions.ContainsKey(Str(b, "handle") ?? "")
                 ? Results.Ok(new { emailHashes = s.Deleted.Select(r => LandeRia.Storage.LocalUserArchive.EmailHash(r.Employee.Email)).Distinct() })
                 : Results.Unauthorized()));
 
-        // #5 PC の今の様子（snake_case）。null の値は前のまま。
+        // PC の今の様子（snake_case）。null の値は前のまま。
         web.MapPost("api/v3/desktop/status-report", (JsonElement b) => h.Locked(() =>
         {
             if (s.Live(Str(b, "session_handle")) is not { } x) return Results.Unauthorized();
@@ -140,7 +140,7 @@ public static class Desktop
             return Results.Ok(new { received = true });
         }));
 
-        // #6 #7 使わないままの再ログイン：60 秒後に閉じる予定を書く／消す。
+        // 使わないままの再ログイン：60 秒後に閉じる予定を書く／消す。
         web.MapPost("api/v3/desktop/relogin-schedule", (HttpContext c) => h.Me(c, (x, _) =>
             Results.Ok(new { reloginAtUtc = (x.ReloginAtUtc = DateTime.UtcNow.AddSeconds(60))?.ToString("O") })));
         web.MapPost("api/v3/desktop/relogin-cancel", (HttpContext c, JsonElement b) => h.Me(c, (x, _) =>
@@ -149,7 +149,7 @@ public static class Desktop
             return Results.Ok(new { cancelled = true, reason = Str(b, "reason") });
         }));
 
-        // #90-#93 AIメールの札。札はこの PC と本人に結び付き、本人が AIメールを使える間だけ通る。
+        // AIメールの札。札はこの PC と本人に結び付き、本人が AIメールを使える間だけ通る。
         web.MapPost("api/v3/desktop/mail-allowance/issue", (HttpContext c) => h.Me(c, (x, e) =>
         {
             if (!e.AppCodes.Contains("customer-mail-ai")) return Refuse(403, "NOT_GRANTED", "AIメールは許されていません。");
@@ -180,7 +180,7 @@ public static class Desktop
             return Results.Ok(new { revoked = n });
         }));
 
-        // #94-#96 モバイル：社員の一覧。電話はここに無いので、変更の流れは入った物だけ（今は空）。
+        // モバイル：社員の一覧。電話はここに無いので、変更の流れは入った物だけ（今は空）。
         web.MapGet("api/v3/apps/project-management/people", (HttpContext c) => h.Me(c, (_, _) => Results.Ok(new
         {
             tenantId = s.TenantId,
@@ -196,7 +196,7 @@ public static class Desktop
             return Results.Ok(new { seq = s.MobileAcks[pc] });
         }));
 
-        // #16 AI の札：会期に結び付く。AIチャットは loginId、ディスクの報告は user で送るので、どちらも受ける。
+        // AI の札：会期に結び付く。AIチャットは loginId、ディスクの報告は user で送るので、どちらも受ける。
         web.MapPost("api/v1/auth/token", (HttpContext c, JsonElement b) => h.Locked(() =>
         {
             var x = s.Live(Str(b, "session") ?? Bearer(c));
@@ -216,7 +216,7 @@ public static class Desktop
                    || g.Total is { } tl && s.TokensOf(e.Id, app, DateTime.MinValue) >= tl ? g.OnLimit : null;
         }
 
-        // #17 AI への質問。スタンドインの AI は、問いをそのまま返して、本物の AI ではないと書く。
+        // AI への質問。スタンドインの AI は、問いをそのまま返して、本物の AI ではないと書く。
         web.MapPost("api/v1/ai/ask", (HttpContext c, JsonElement b) => h.Locked(() =>
         {
             if (ByToken(c) is not { } x) return Results.Unauthorized();
@@ -238,7 +238,7 @@ public static class Desktop
             return Results.Ok(new { ok = true, text = answer, reason = (string?)null });
         }));
 
-        // #18 AI の用意：札が使えれば ready、上限に来ていれば limited。
+        // AI の用意：札が使えれば ready、上限に来ていれば limited。
         web.MapPost("api/v1/ai/ready", (HttpContext c, JsonElement b) => h.Locked(() =>
         {
             if (ByToken(c) is not { } x) return Results.Unauthorized();
@@ -246,7 +246,7 @@ public static class Desktop
             return Results.Ok(new { ready = !limited, limited, ok = true, text = limited ? "上限に来ています。" : "スタンドインの AI が答えます。" });
         }));
 
-        // #89 ディスクの報告：受けた物は管理者の「健康」に出る。
+        // ディスクの報告：受けた物は管理者の「健康」に出る。
         web.MapPost("api/v1/disk/report", (HttpContext c, JsonElement b) => h.Locked(() =>
         {
             var e = ByToken(c) is { } x ? s.ById(x.UserId) : null;
@@ -255,7 +255,7 @@ public static class Desktop
             return Results.Ok(new { received = true });
         }));
 
-        // #86-#88 サインインの決まり（中央）：管理者の会期に受取証を出し、版つきの決まりを読み書きする。
+        // サインインの決まり（中央）：管理者の会期に受取証を出し、版つきの決まりを読み書きする。
         web.MapPost("api/v3/desktop/settings-manage-receipt", (JsonElement b) => h.Locked(() =>
         {
             var x = s.Live(Str(b, "sessionHandle"));

@@ -12,7 +12,7 @@ public static class Staff
     {
         var s = h.S;
 
-        // #8 自分の AI の使用量（AI への問いで記録した量）。
+        // 自分の AI の使用量（AI への問いで記録した量）。
         web.MapGet("api/v3/me/token-usage", (HttpContext c) => h.Me(c, (_, e) =>
         {
             var now = DateTime.UtcNow;
@@ -28,7 +28,7 @@ public static class Staff
             });
         }));
 
-        // #9 #10 自分の AI への決まり。管理者が書き換えたら adminEdited に本人への案内（本人が保存すると無くなる）。
+        // 自分の AI への決まり。管理者が書き換えたら adminEdited に本人への案内（本人が保存すると無くなる）。
         web.MapGet("api/v3/me/ai-prompt", (HttpContext c) => h.Me(c, (_, e) => Results.Ok(new { prompt = e.Prompt, adminEdited = e.PromptNote })));
         web.MapPost("api/v3/me/ai-prompt", (HttpContext c, JsonElement b) => h.Me(c, (_, e) =>
         {
@@ -36,14 +36,14 @@ public static class Staff
             return Done("保存しました。");
         }));
 
-        // #11 自分に効く覚えた事（会社の覚えた事は、採用した AI への要望から）。
+        // 自分に効く覚えた事（会社の覚えた事は、採用した AI への要望から）。
         web.MapGet("api/v3/me/skills", (HttpContext c) => h.Me(c, (_, _) => Results.Ok(new
         {
             enabled = s.SkillsEnabled,
             items = s.Skills.Where(k => !k.Retired).Select(k => new { text = k.Text, approvedAtUtc = k.ApprovedAtUtc.ToString("O"), usedCount = k.UsedCount }),
         })));
 
-        // #12 #13 AI に勉強してほしい事。同じ op は一度だけ。
+        // AI に勉強してほしい事。同じ op は一度だけ。
         web.MapGet("api/v3/me/ai-requests", (HttpContext c) => h.Me(c, (_, e) =>
             Results.Ok(new { items = s.AiRequests.Where(r => r.UserId == e.Id).Select(Admin.Item) })));
         web.MapPost("api/v3/me/ai-requests", (HttpContext c, JsonElement b) => h.Me(c, (_, e) =>
@@ -67,7 +67,7 @@ public static class Staff
             return Done("パスワードを変えました。");
         }));
 
-        // #14 #14' 質問・不具合。デスクトップも PC 診断も同じ形（bodyText…、本文の sessionHandle）で送る。
+        // 質問・不具合。デスクトップも PC 診断も同じ形（bodyText…、本文の sessionHandle）で送る。
         // どちらのクライアントも読める答え（200 と message、allowed・code）を返す。
         web.MapPost("api/v3/improvements", (HttpContext c, JsonElement b) => h.Locked(() =>
         {
@@ -86,7 +86,7 @@ public static class Staff
             return Results.Ok(new { allowed = true, code = "ACCEPTED", improvementId = row.Id, message = "受け付けました（スタンドインの NWSサーバーが控えました）。" });
         }));
 
-        // #15 自分が出した質問と返事。
+        // 自分が出した質問と返事。
         web.MapPost("api/v3/improvements/own/search", (HttpContext c, JsonElement b) => h.Me(c, (_, e) => Results.Ok(
             s.Questions.Where(q => q.UserId == e.Id && (Str(b, "productId") is not { } p || q.Product == p)).OrderByDescending(q => q.AtUtc)
                 .Select(q => new
