@@ -120,7 +120,7 @@ public static class AdminNotices
                         "バックアップ先の空き容量がありません", pm.Backup.Detail,
                         "バックアップ先の空き", NoticeAction.Backup, "IXVOFEN 設定を開く"),
                     "7 日以上なし" => new AdminNotice(NoticeLevel.Red,
-                        $"バックアップが {7} 日以上取れていません", pm.Backup.Detail,
+                        $"バックアップが {AppAdminStatus.BackupStaleDays} 日以上取れていません", pm.Backup.Detail,
                         "バックアップが古い", NoticeAction.Backup, "IXVOFEN 設定を開く"),
                     // 設計の前提（別のハードディスクに保存すること）まで書き、
                     // バックアップの足場へ送る（設定で取る／先を直す）。
