@@ -165,14 +165,14 @@ public sealed class BrilevioQuestionWindow : Window
         if (body.Length == 0) return null;
         var owner = QuestionDraft.Owner();
         if (owner is null) return null;
-        var (rid, uid) = owner.Value;
+        var (tenantId, userId) = owner.Value;
         return new QuestionDraft.Draft(
             screenId,
             bugRadio.IsChecked == true ? "不具合" : "質問",
             body,
             DateTime.UtcNow,
-            rid,
-            uid);
+            tenantId,
+            userId);
     }
 
     public BrilevioQuestionWindow(QuestionClient client, string screenId, string screenName, BitmapSource? shot)

@@ -181,7 +181,7 @@ public partial class BrilevioTokenUsageWindow : Window
 
         foreach (var u in users)
         {
-            var displayName = ledger.TryGetValue(u.Email, out var stored) ? stored : null;
+            var storedUser = ledger.TryGetValue(u.Email, out var stored) ? stored : null;
             // A null limit becomes an empty string. TryParseLimit turns that back into null, which
             // means no limit.
             var daily = u.DailyLimit?.ToString() ?? "";
@@ -192,7 +192,7 @@ public partial class BrilevioTokenUsageWindow : Window
             rows.Add(new Row
             {
                 UserId = u.UserId,
-                DisplayName = BrilevioUserDetailWindow.ShownName(displayName?.DisplayName, u.Email),
+                DisplayName = BrilevioUserDetailWindow.ShownName(storedUser?.DisplayName, u.Email),
                 TodayText = UsageText(u.Today, usageAvailable),
                 MonthText = UsageText(u.ThisMonth, usageAvailable),
                 TotalText = UsageText(u.Total, usageAvailable),

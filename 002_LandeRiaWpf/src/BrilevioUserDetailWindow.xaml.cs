@@ -706,9 +706,9 @@ public partial class BrilevioUserDetailWindow : Window
         {
             return;
         }
-        var length = UserAiPromptCanSave(UserAiPromptText.Text);
-        UserAiPromptSaveButton.IsEnabled = client is not null && UserAiPromptDirty && length;
-        if (!length)
+        var withinLimit = UserAiPromptCanSave(UserAiPromptText.Text);
+        UserAiPromptSaveButton.IsEnabled = client is not null && UserAiPromptDirty && withinLimit;
+        if (!withinLimit)
         {
             UserAiPromptHint.Text = $"AI への指示は {UserAiPromptLimit} 文字までです。減らすと保存できます。";
         }

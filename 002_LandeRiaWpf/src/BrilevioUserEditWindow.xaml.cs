@@ -403,9 +403,9 @@ public partial class BrilevioUserEditWindow : Window
     /// <summary>入れた項目を読む。日や項目に問題があれば、その文を添えて欄に印をつける。</summary>
     private (UserProfile? Profile, string? Problem) ReadProfile(string userName)
     {
-        string V(ComboBox box) => box.SelectedItem as string ?? "";
+        string Selected(ComboBox box) => box.SelectedItem as string ?? "";
 
-        var (birth, birthProblem) = DateFrom(V(BirthYear), V(BirthMonth), V(BirthDay), "生年月日");
+        var (birth, birthProblem) = DateFrom(Selected(BirthYear), Selected(BirthMonth), Selected(BirthDay), "生年月日");
         MarkDate(BirthYear, birthProblem is not null);
         // When the birth date is incomplete or impossible, the join date is not read, and its mark
         // is cleared so an old mark does not stay.
@@ -414,12 +414,12 @@ public partial class BrilevioUserEditWindow : Window
             MarkDate(JoinYear, false);
             return (null, birthProblem);
         }
-        var (join, joinProblem) = DateFrom(V(JoinYear), V(JoinMonth), V(JoinDay), "入社日");
+        var (join, joinProblem) = DateFrom(Selected(JoinYear), Selected(JoinMonth), Selected(JoinDay), "入社日");
         MarkDate(JoinYear, joinProblem is not null);
         if (joinProblem is not null)
             return (null, joinProblem);
 
-        var profile = new UserProfile(userName, birth, V(GenderBox), join, TitleBox.Text.Trim());
+        var profile = new UserProfile(userName, birth, Selected(GenderBox), join, TitleBox.Text.Trim());
         var problem = UserProfileRepository.Problem(profile, DateOnly.FromDateTime(DateTime.Today));
         // Which field gets marked depends on the problem text containing the field's label.
         MarkDate(BirthYear, problem?.Contains("生年月日") ?? false);

@@ -1005,8 +1005,8 @@ public partial class BrilevioUsersWindow : Window
         var local = users.Find(key) is { } found
             ? UserListRow.From(found, database.Clock(), registrationNotifications?.PreviewForUser(found.Id), profiles?.Get(found.UserName))
             : null;
-        var dirOne = System.IO.Path.GetDirectoryName(database.DatabasePath ?? "") ?? "";
-        var row = RowFor(local, key, r, pending: mail => PendingRegistrations.Find(dirOne, mail) is not null, nowUtc: DateTime.UtcNow);
+        var ledgerDir = System.IO.Path.GetDirectoryName(database.DatabasePath ?? "") ?? "";
+        var row = RowFor(local, key, r, pending: mail => PendingRegistrations.Find(ledgerDir, mail) is not null, nowUtc: DateTime.UtcNow);
         if (serverEmails is null)
         {
             serverEmails = new();
@@ -1492,7 +1492,7 @@ public partial class BrilevioUsersWindow : Window
     }
 
     /// <summary>
-    /// Cancelling needs the password saved in this PC's pending registration record. Without it the
+    /// Cancelling needs the operation id saved in this PC's pending registration record. Without it the
     /// server cannot be asked, and the administrator is pointed to Stop instead.
     /// </summary>
     private async Task<bool> CancelHalfAsync(UserListRow row)
@@ -1514,7 +1514,7 @@ public partial class BrilevioUsersWindow : Window
             return false;
         }
 
-        if (PendingRegistrations.Find(dir, row.UserName) is not { } password)
+        if (PendingRegistrations.Find(dir, row.UserName) is not { } registrationOperationId)
         {
             ConfirmDialog.Show(this, "取り消す",
                 [
@@ -1528,7 +1528,7 @@ public partial class BrilevioUsersWindow : Window
         var result = await client.CancelEmployeeAsync(
             row.UserName,
             "cancel-half-" + Guid.NewGuid().ToString("N"),
-            password);
+            registrationOperationId);
         if (result.Succeeded)
         {
             PendingRegistrations.Remove(dir, row.UserName);
@@ -1897,14 +1897,14 @@ public partial class BrilevioUsersWindow : Window
         {
             if (System.IO.File.Exists(SortFile))
             {
-                var text = System.IO.File.ReadAllText(SortFile).Trim().Split('|', StringSplitOptions.None);
-                if (text is { Length: 2 })
+                var parts = System.IO.File.ReadAllText(SortFile).Trim().Split('|', StringSplitOptions.None);
+                if (parts is { Length: 2 })
                 {
-                    var member = text[0];
+                    var member = parts[0];
                     var memberOk = member == DefaultSortMember
                         || typeof(UserListRow).GetProperty(member) is not null;
                     if (memberOk
-                        && Enum.TryParse<System.ComponentModel.ListSortDirection>(text[1], out var direction))
+                        && Enum.TryParse<System.ComponentModel.ListSortDirection>(parts[1], out var direction))
                     {
                         return (member, direction);
                     }
