@@ -202,8 +202,7 @@ public static class BrilevioDialog
         root.Children.Add(buttons);
 
         // Message line — the icon strip is a LEFT border of the message area only.
-        var msgAccent = AccentOf(r.Image);
-        var accent = new Border { BorderBrush = msgAccent, BorderThickness = new Thickness(4, 0, 0, 0), Padding = new Thickness(12, 2, 0, 2) };
+        var accent = new Border { BorderBrush = AccentOf(r.Image), BorderThickness = new Thickness(4, 0, 0, 0), Padding = new Thickness(12, 2, 0, 2) };
         // MaxWidth 480 plus the 4 px border, 12 px padding and 40 px root margins stays inside the
         // window's 560 maximum, so long text wraps instead of being clipped.
         var msg = new TextBlock { Text = r.Text, TextWrapping = TextWrapping.Wrap, FontSize = 14, LineHeight = 22, MaxWidth = 480 };

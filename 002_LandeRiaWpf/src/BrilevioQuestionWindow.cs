@@ -281,8 +281,7 @@ public sealed class BrilevioQuestionWindow : Window
         panel.Children.Add(new TextBlock { Text = "送った質問", FontSize = 15, FontWeight = FontWeights.SemiBold, Margin = new(0, 20, 0, 6) });
         panel.Children.Add(sentList);
 
-        var scroll = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        return scroll;
+        return new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     }
 
     private void StartDrag(object sender, MouseButtonEventArgs e)

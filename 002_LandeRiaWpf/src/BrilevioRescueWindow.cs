@@ -372,8 +372,7 @@ public sealed class BrilevioRescueWindow : Window
 
         panel.Children.Add(body);
 
-        var scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = panel };
-        return scroll;
+        return new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = panel };
     }
 
     private static string PracticeNote() =>
