@@ -499,7 +499,7 @@ public sealed class BrilevioRescueWindow : Window
                 startedAt,
                 Environment.MachineName,
                 first.Target,
-                first.FreeBytes is { } firstFree ? firstFree / 1_000_000 : -1,
+                first.FreeBytes is { } firstFree ? firstFree / DiskWatch.MB : -1,
                 string.Join("・", pressed.Distinct()),
                 IxvofenCleanup.Summary(removedAll)));
         }
@@ -712,7 +712,7 @@ public sealed class BrilevioRescueWindow : Window
                 DateTimeOffset.Now,
                 Environment.MachineName,
                 DiskTarget.Share,
-                reading.FreeBytes is { } free ? free / 1_000_000 : -1,
+                reading.FreeBytes is { } free ? free / DiskWatch.MB : -1,
                 "データの保存領域の整理",
                 IxvofenCleanup.Summary(removed))));
 
