@@ -37,20 +37,20 @@ namespace ZALRATEC.PcDiagnostic
                 // Free space is read from the temp path's drive, not from testRoot, so a test root
                 // elsewhere is still judged by the temp drive unless testAvailableBytes is given.
                 string preflight = CheckPreflight(testAvailableBytes ?? drive.AvailableFreeSpace);
-                if (preflight != null) return X(preflight);
+                if (preflight != null) return NotRun(preflight);
                 // A root that is a reparse point is refused before CreateDirectory, so nothing is
                 // created through a link.
-                if (Directory.Exists(root) && (File.GetAttributes(root) & FileAttributes.ReparsePoint) != 0) return X("専用一時領域がリンク先を指しています。安全を確認できないため実行しません。");
+                if (Directory.Exists(root) && (File.GetAttributes(root) & FileAttributes.ReparsePoint) != 0) return NotRun("専用一時領域がリンク先を指しています。安全を確認できないため実行しません。");
                 Directory.CreateDirectory(root);
                 dir = Path.Combine(root, Guid.NewGuid().ToString("N"));
                 // The GUID name should never collide. If it does, the run stops rather than reuse
                 // a folder it did not create.
-                if (Directory.Exists(dir) || File.Exists(dir)) return X("専用領域の実行IDが既存データと重複しました。上書きせず中止します。");
+                if (Directory.Exists(dir) || File.Exists(dir)) return NotRun("専用領域の実行IDが既存データと重複しました。上書きせず中止します。");
                 Directory.CreateDirectory(dir);
                 // Only after this flag is set may finally delete dir. An earlier exit leaves any
                 // pre-existing path untouched.
                 ownedDirCreated = true;
-                if ((File.GetAttributes(dir) & FileAttributes.ReparsePoint) != 0) return X("専用領域を安全に確保できません。");
+                if ((File.GetAttributes(dir) & FileAttributes.ReparsePoint) != 0) return NotRun("専用領域を安全に確保できません。");
                 if (testBeforeMarker != null) testBeforeMarker();
                 // The marker text must match exactly what TryCleanOwnedRun compares against, the
                 // prefix plus the 32-char folder name, or cleanup will refuse the folder.
@@ -164,6 +164,6 @@ namespace ZALRATEC.PcDiagnostic
             Directory.Delete(runDir);
             return true;
         }
-        static SampleResult X(string reason) { return new SampleResult { Reason = reason }; }
+        static SampleResult NotRun(string reason) { return new SampleResult { Reason = reason }; }
     }
 }

@@ -181,10 +181,10 @@ public static class NextStepPointer
 
         protected override Size ArrangeOverride(Size finalSize)
         {
-            var host = AdornedElement.RenderSize;
+            var targetSize = AdornedElement.RenderSize;
 
             // 枠は対象の外側に少し広げて置く。
-            frame.Arrange(new Rect(-6, -6, host.Width + 12, host.Height + 12));
+            frame.Arrange(new Rect(-6, -6, targetSize.Width + 12, targetSize.Height + 12));
 
             // The callout size only decides placement; the adorner itself stays the size of the
             // target.
@@ -194,7 +194,7 @@ public static class NextStepPointer
             bool rightSide = AdornedElement is FrameworkElement host2
                              && VisualTreeHelper.GetParent(this) is AdornerLayer layer2
                              && host2.TranslatePoint(
-                                    new Point(host.Width + 12 + s.Width, 0),
+                                    new Point(targetSize.Width + 12 + s.Width, 0),
                                     layer2).X < layer2.ActualWidth - 8;
 
             // 上に出す時、吹き出しが窓の右端から溢れ、対象の右端に揃えれば
@@ -212,13 +212,13 @@ public static class NextStepPointer
                 // With a 200-wide target and a 120-wide callout, dx becomes 80, so the callout's
                 // right edge meets the target's right edge.
                 bool leftFits = host3.TranslatePoint(
-                                    new Point(host.Width - s.Width, 0), layer3).X >= 0;
+                                    new Point(targetSize.Width - s.Width, 0), layer3).X >= 0;
                 if (rightOverflow && leftFits)
-                    dx = host.Width - s.Width;
+                    dx = targetSize.Width - s.Width;
             }
             callout.Arrange(rightSide
-                ? new Rect(host.Width + 12,
-                           (host.Height - s.Height) / 2,
+                ? new Rect(targetSize.Width + 12,
+                           (targetSize.Height - s.Height) / 2,
                            s.Width, s.Height)
                 : new Rect(dx, -s.Height - 10, s.Width, s.Height));
             return finalSize;

@@ -120,11 +120,11 @@ public static class OldProjectManagement
         // Only a strictly older version is moved.
         if (!BrilevioUpdate.IsOlder(version, mark.Version))
             return new Result(State.Nothing, lastError);
-        var mb = 0L;
+        var bytes = 0L;
         try
         {
             // The size is only logged; a failure leaves 0.
-            mb = new DirectoryInfo(oldApp).EnumerateFiles("*", SearchOption.AllDirectories).Sum(f => f.Length);
+            bytes = new DirectoryInfo(oldApp).EnumerateFiles("*", SearchOption.AllDirectories).Sum(f => f.Length);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { /* 数えられなくても動かす */ }
         var time = File.GetLastWriteTimeUtc(oldExe);
@@ -135,7 +135,7 @@ public static class OldProjectManagement
         for (var n = 2; Directory.Exists(to) || File.Exists(to); n++)
             to = Path.Combine(keep, OldPrefix + time.ToLocalTime().ToString("yyyyMMdd_HHmmss") + "_" + n);
         // Integer division: anything under 1 MiB logs as 0 MB.
-        AppLog.Write($"古いプロジェクト管理を片付ける：{oldApp}（版 {version}・{mb / 1048576} MB）→ {to}（今の版 {mark.Version}）");
+        AppLog.Write($"古いプロジェクト管理を片付ける：{oldApp}（版 {version}・{bytes / 1048576} MB）→ {to}（今の版 {mark.Version}）");
         try
         {
             Directory.CreateDirectory(keep);

@@ -302,7 +302,7 @@ public static class OnboardingFlow
     private static string ManualFile(string folder, string person)
         => Path.Combine(folder, Who(person) + "_手動済_順番2.txt");
 
-    private static string Before19File(string folder, string person)
+    private static string OldOrderManualFile(string folder, string person)
         => Path.Combine(folder, Who(person) + "_手動済_全画面.txt");
 
     private static string OldManualFile(string folder, string person, string screen)
@@ -329,11 +329,11 @@ public static class OnboardingFlow
             // counts as done.
             var result = File.Exists(manual) ? ReadNumbers(manual, 0) : new HashSet<int>();
 
-            var before19 = Before19File(folder, person);
+            var oldOrder = OldOrderManualFile(folder, person);
             // Entries in this file are already one-based but use the old order. The table maps old
             // 2 to 1, old 3 to 4 and old 4 to 2.
-            if (File.Exists(before19))
-                result.UnionWith(ReadNumbers(before19, 0).Select(n => 前の番号から[n]));
+            if (File.Exists(oldOrder))
+                result.UnionWith(ReadNumbers(oldOrder, 0).Select(n => 前の番号から[n]));
 
             var old = OldManualFile(folder, person, screen);
             if (File.Exists(old))

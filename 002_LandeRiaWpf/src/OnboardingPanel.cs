@@ -324,20 +324,20 @@ public sealed class OnboardingPanel
         // できた手順：一行に畳む。
         if (doneCount > 0)
         {
-            var allFilesToggle = new Border { Background = GreenBg, CornerRadius = new CornerRadius(4), Padding = new Thickness(4, 2, 4, 2), Margin = new Thickness(0, 0, 0, 8) };
-            allFilesToggle.Child = (Toggle($"✓ 済んだ手順（{doneCount} つ）　{(doneOpen ? "▾ とじる" : "▸ ひらく")}", Green, "ONBOARDING-DONE-TOGGLE", () => { doneOpen = !doneOpen; Build(done, current, manual); }));
-            body.Children.Add(allFilesToggle);
+            var doneFold = new Border { Background = GreenBg, CornerRadius = new CornerRadius(4), Padding = new Thickness(4, 2, 4, 2), Margin = new Thickness(0, 0, 0, 8) };
+            doneFold.Child = (Toggle($"✓ 済んだ手順（{doneCount} つ）　{(doneOpen ? "▾ とじる" : "▸ ひらく")}", Green, "ONBOARDING-DONE-TOGGLE", () => { doneOpen = !doneOpen; Build(done, current, manual); }));
+            body.Children.Add(doneFold);
         }
 
-        var appList = new StackPanel { Visibility = doneOpen ? Visibility.Visible : Visibility.Collapsed, Margin = new Thickness(6, 0, 0, 6) };
+        var doneRows = new StackPanel { Visibility = doneOpen ? Visibility.Visible : Visibility.Collapsed, Margin = new Thickness(6, 0, 0, 6) };
         // Only rows before the current one go in the folded list. The current row and the next row
         // are drawn separately below.
         for (var j = 0; j < currentIndex; j++)
         {
-            appList.Children.Add(entries[j]);
+            doneRows.Children.Add(entries[j]);
         }
 
-        body.Children.Add(appList);
+        body.Children.Add(doneRows);
 
         // 現在地：大きく、説明つき
         var nowBox = new StackPanel();

@@ -43,8 +43,8 @@ public static class OptionalScreen
         }
 
         // 同じ画面はすでに開いていれば前に出す。
-        var ownerWindow = System.Windows.Application.Current?.Windows.OfType<Window>() ?? [];
-        if (AlreadyOpen(type, ownerWindow) is { } opened)
+        var openWindows = System.Windows.Application.Current?.Windows.OfType<Window>() ?? [];
+        if (AlreadyOpen(type, openWindows) is { } opened)
         {
             if (opened.WindowState == WindowState.Minimized)
             {

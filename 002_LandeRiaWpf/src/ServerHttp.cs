@@ -34,12 +34,12 @@ namespace LandeRia.Wpf;
         /// <summary>Where the handle comes from. One login session ⇒ one handle.</summary>
         public static Func<string?> CurrentHandle { get; set; } = () =>
         {
-            var confirmation = BrilevioLoginWindow.LastCentralSession;
+            var session = BrilevioLoginWindow.LastCentralSession;
             // A revoked or expired session yields no handle, so no header is attached. This is
             // evaluated on every request.
-            return confirmation is null || confirmation.Revoked || confirmation.ExpiresAtUtc <= DateTimeOffset.UtcNow
+            return session is null || session.Revoked || session.ExpiresAtUtc <= DateTimeOffset.UtcNow
                 ? null
-                : confirmation.SessionHandle;
+                : session.SessionHandle;
         };
 
         /// <summary>

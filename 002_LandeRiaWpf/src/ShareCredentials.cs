@@ -227,13 +227,13 @@ namespace LandeRia.Wpf
             // Success and non-credential failures both return true here; only credential problems
             // lead on to the guard and the prompt.
             if (!IsCredentialProblem(first)) return true;
-            var case3 = Check(owner, root, server);
-            if (case3 == Guard.UsedCurrent)
+            var guard = Check(owner, root, server);
+            if (guard == Guard.UsedCurrent)
             {
                 // 今の接続のまま開けた時。資格を書かず、そのまま入れます。
                 return true;
             }
-            if (case3 == Guard.Stop)
+            if (guard == Guard.Stop)
             {
                 // 今の接続を変えないため、資格を書かずにやめます。
                 Tell(owner, ForeignText + "\n\n" + ForeignWaysText);

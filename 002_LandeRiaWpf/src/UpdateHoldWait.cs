@@ -201,7 +201,7 @@ public static class UpdateHoldWait
             w.Asking = false;
         }
         // 聞いている間に待ちが終わった・替わった
-        if (current is not { } now || !ReferenceEquals(now, w))
+        if (current is not { } latest || !ReferenceEquals(latest, w))
         {
             return false;
         }

@@ -16,8 +16,8 @@ public static class Admin
 
     public static void Map(WebApplication web, Http h)
     {
-        var s = h.S;
-        const string E = "api/v3/admin/employees";
+        var s = h.Store;
+        const string EmployeeRoutes = "api/v3/admin/employees";
         IResult Missing() => Refuse(404, "NOT_FOUND", "その社員は登録されていません。");
         IResult WithEmployee(HttpContext c, string? email, Func<Employee, Employee, IResult> f) =>
             h.Admin(c, me => s.Find(email) is { } e ? f(me, e) : Missing());
@@ -32,7 +32,7 @@ public static class Admin
 
         // ── 社員 ──
         // 登録。同じ operationId は同じ答え、役割が違えば OPERATION_CONFLICT。メールは送らない。
-        web.MapPost(E, (HttpContext c, JsonElement b) => h.Admin(c, me =>
+        web.MapPost(EmployeeRoutes, (HttpContext c, JsonElement b) => h.Admin(c, me =>
         {
             var email = (Str(b, "email") ?? "").Trim();
             var role = Str(b, "role") == "Admin" ? "Admin" : "User";
@@ -59,47 +59,47 @@ public static class Admin
                 firstCodeHours = e.Code is { } k ? Math.Max(1, (int)Math.Round((k.ExpiresAtUtc - DateTime.UtcNow).TotalHours)) : 72, invitationKind = (string?)null,
             });
         }));
-        web.MapPost(E + "/resend-invite", (HttpContext c, JsonElement b) => WithEmployee(c, Str(b, "email"), (_, _) =>
+        web.MapPost(EmployeeRoutes + "/resend-invite", (HttpContext c, JsonElement b) => WithEmployee(c, Str(b, "email"), (_, _) =>
             Done("スタンドインの NWSサーバーはメールを送りません。初回コードを本人に伝えてください。")));
-        web.MapGet(E + "/ai-prompt", (HttpContext c, string email) => WithEmployee(c, email, (_, e) => Results.Ok(new { prompt = e.Prompt })));
-        web.MapPut(E + "/ai-prompt", (HttpContext c, JsonElement b) => WithEmployee(c, Str(b, "email"), (me, e) =>
+        web.MapGet(EmployeeRoutes + "/ai-prompt", (HttpContext c, string email) => WithEmployee(c, email, (_, e) => Results.Ok(new { prompt = e.Prompt })));
+        web.MapPut(EmployeeRoutes + "/ai-prompt", (HttpContext c, JsonElement b) => WithEmployee(c, Str(b, "email"), (me, e) =>
         {
             (e.Prompt, e.PromptNote) = (Str(b, "prompt") ?? "", $"管理者（{me.Name}）が {DateTime.UtcNow.AddHours(9):M 月 d 日}に直しました。");
             return Done("保存しました。");
         }));
-        web.MapPost(E + "/unlock", (HttpContext c, JsonElement b) => WithEmployee(c, Str(b, "email"), (_, e) =>
+        web.MapPost(EmployeeRoutes + "/unlock", (HttpContext c, JsonElement b) => WithEmployee(c, Str(b, "email"), (_, e) =>
         {
             (e.LockedUntilUtc, e.Failures) = (null, 0);
             return Done("ロックを解きました。");
         }));
-        web.MapGet(E + "/stopped", (HttpContext c) => h.Admin(c, _ => Results.Ok(new { emails = s.Employees.Where(e => !e.Active).Select(e => e.Email) })));
-        web.MapGet(E + "/locked", (HttpContext c) => h.Admin(c, _ => Results.Ok(new { emails = s.Employees.Where(e => e.Locked).Select(e => e.Email) })));
-        web.MapGet(E + "/row", (HttpContext c, string email) => h.Admin(c, _ => s.Find(email) is not { } e
+        web.MapGet(EmployeeRoutes + "/stopped", (HttpContext c) => h.Admin(c, _ => Results.Ok(new { emails = s.Employees.Where(e => !e.Active).Select(e => e.Email) })));
+        web.MapGet(EmployeeRoutes + "/locked", (HttpContext c) => h.Admin(c, _ => Results.Ok(new { emails = s.Employees.Where(e => e.Locked).Select(e => e.Email) })));
+        web.MapGet(EmployeeRoutes + "/row", (HttpContext c, string email) => h.Admin(c, _ => s.Find(email) is not { } e
             ? Results.Ok(new { exists = false, role = "", active = false, displayName = (string?)null, inviteSentAtUtc = (DateTime?)null, locked = false, connection = (object?)null })
             : Results.Ok(new { exists = true, role = e.Role, active = e.Active, displayName = e.Name, inviteSentAtUtc = (DateTime?)null, locked = e.Locked, connection = Connection(e) })));
-        web.MapGet(E + "/connections", (HttpContext c) => h.Admin(c, _ => Results.Ok(new { employees = s.Employees.Select(Connection) })));
-        web.MapPost(E + "/status", (HttpContext c, JsonElement b) => WithEmployee(c, Str(b, "email"), (_, e) =>
+        web.MapGet(EmployeeRoutes + "/connections", (HttpContext c) => h.Admin(c, _ => Results.Ok(new { employees = s.Employees.Select(Connection) })));
+        web.MapPost(EmployeeRoutes + "/status", (HttpContext c, JsonElement b) => WithEmployee(c, Str(b, "email"), (_, e) =>
         {
             if (Bool(b, "expectedActive") is { } was && was != e.Active) return Changed();
             e.Active = Bool(b, "active") ?? e.Active;
             return Done(e.Active ? "使えるように戻しました。" : "止めました。");
         }));
-        web.MapPost(E + "/role", (HttpContext c, JsonElement b) => WithEmployee(c, Str(b, "email"), (_, e) =>
+        web.MapPost(EmployeeRoutes + "/role", (HttpContext c, JsonElement b) => WithEmployee(c, Str(b, "email"), (_, e) =>
         {
             if (Bool(b, "expectedAdmin") is { } was && was != e.Admin) return Changed();
             if (Bool(b, "admin") == true && s.NoRoomForAdmin(e)) return Refuse(409, "TRIAL_USER_LIMIT", Store.TrialUsersText);
             if (Bool(b, "admin") is { } admin) e.Role = admin ? "Admin" : "User";
             return Done("役割を変えました。");
         }));
-        web.MapGet(E + "/features", (HttpContext c) => h.Admin(c, _ => Results.Ok(new { expectedChecks = true })));
-        web.MapPost(E + "/name", (HttpContext c, JsonElement b) => WithEmployee(c, Str(b, "email"), (_, e) =>
+        web.MapGet(EmployeeRoutes + "/features", (HttpContext c) => h.Admin(c, _ => Results.Ok(new { expectedChecks = true })));
+        web.MapPost(EmployeeRoutes + "/name", (HttpContext c, JsonElement b) => WithEmployee(c, Str(b, "email"), (_, e) =>
         {
             if (Str(b, "expectedDisplayName") is { } was && was != e.Name) return Changed();
             e.Name = Str(b, "displayName") ?? e.Name;
             return Done("名前を変えました。");
         }));
         // 登録の取り消し：まだ一度も入っていない登録だけ。
-        web.MapPost(E + "/cancel", (HttpContext c, JsonElement b) => h.Admin(c, _ =>
+        web.MapPost(EmployeeRoutes + "/cancel", (HttpContext c, JsonElement b) => h.Admin(c, _ =>
         {
             var op = Str(b, "operationId") ?? "";
             if (op.Length > 0 && s.CancelOps.Contains(op)) return Results.Ok(new { code = "REPLAY", message = "登録を取り消しました。" });
@@ -115,7 +115,7 @@ public static class Admin
             return Results.Ok(new { code = "CANCELLED", message = e is null ? "登録はありませんでした。" : "登録を取り消しました。" });
         }));
         // 消す・消した社員・戻す。
-        web.MapPost(E + "/delete", (HttpContext c, JsonElement b) => h.Admin(c, me =>
+        web.MapPost(EmployeeRoutes + "/delete", (HttpContext c, JsonElement b) => h.Admin(c, me =>
         {
             if (s.Find(Str(b, "email")) is not { } e)
                 return s.Deleted.LastOrDefault(r => string.Equals(r.Employee.Email, Str(b, "email")?.Trim(), StringComparison.OrdinalIgnoreCase)) is { } gone
@@ -127,7 +127,7 @@ public static class Admin
             foreach (var x in s.Sessions.Values.Where(x => x.UserId == e.Id)) x.Revoked = true;
             return Results.Ok(new { deletionId = row.DeletionId, message = "消しました。" });
         }));
-        web.MapGet(E + "/deleted", (HttpContext c) => h.Admin(c, _ => Results.Ok(new
+        web.MapGet(EmployeeRoutes + "/deleted", (HttpContext c) => h.Admin(c, _ => Results.Ok(new
         {
             items = s.Deleted.Select(r => new
             {
@@ -136,7 +136,7 @@ public static class Admin
                 deletedAtUtc = r.AtUtc.ToString("O"), deletedBy = r.By,
             }),
         })));
-        web.MapPost(E + "/restore", (HttpContext c, JsonElement b) => h.Admin(c, _ =>
+        web.MapPost(EmployeeRoutes + "/restore", (HttpContext c, JsonElement b) => h.Admin(c, _ =>
         {
             if (s.Deleted.FirstOrDefault(r => r.DeletionId == Id(b, "deletionId")) is not { } row)
                 return Refuse(404, "NOT_FOUND", "消した記録がありません。");
@@ -148,12 +148,12 @@ public static class Admin
             return Done("戻しました。");
         }));
         // その人だけの初回コード。
-        web.MapPost(E + "/first-code", (HttpContext c, JsonElement b) => WithEmployee(c, Str(b, "email"), (_, e) =>
+        web.MapPost(EmployeeRoutes + "/first-code", (HttpContext c, JsonElement b) => WithEmployee(c, Str(b, "email"), (_, e) =>
         {
             e.Code = new FirstCode { GivenTo = e.Email };
             return Results.Ok(new { code = e.Code.Value, message = "初回コードを出しました。", expiresAtUtc = e.Code.ExpiresAtUtc });
         }));
-        web.MapPost(E + "/first-code/revoke", (HttpContext c, JsonElement b) => WithEmployee(c, Str(b, "email"), (_, e) =>
+        web.MapPost(EmployeeRoutes + "/first-code/revoke", (HttpContext c, JsonElement b) => WithEmployee(c, Str(b, "email"), (_, e) =>
         {
             if (e.Code is { } k) k.State = "Revoked";
             return Done("初回コードを止めました。");
@@ -179,9 +179,9 @@ public static class Admin
         // ── アプリごと（権限・使う人・バックアップ・オプション・AI の使用量）──
         IResult ForApp(HttpContext c, string app, Func<Employee, IResult> f) =>
             Store.AppCodes.Contains(app) ? h.Admin(c, f) : Refuse(404, "UNKNOWN_APP", "このアプリは、この画面ではまだ設定できません。");
-        const string A = "api/v3/admin/apps/{app}/";
+        const string AppRoutes = "api/v3/admin/apps/{app}/";
         // このスタンドインは細かい権限の一覧を持たない：どのアプリも「使う・使わない」だけ（granted は受けた物を持つ）。
-        web.MapGet(A + "permissions", (HttpContext c, string app) => ForApp(c, app, _ => Results.Ok(new
+        web.MapGet(AppRoutes + "permissions", (HttpContext c, string app) => ForApp(c, app, _ => Results.Ok(new
         {
             appCode = app, permissions = Array.Empty<object>(), useCode = (string?)null,
             users = s.Employees.Select(e => new
@@ -190,20 +190,20 @@ public static class Admin
             }),
             userCount = s.Employees.Count(e => e.Uses(app)), withoutAnyApp = s.Employees.Count(e => e.NoWorkApp), showInPermissionScreen = true,
         })));
-        web.MapPost(A + "permissions", (HttpContext c, string app, JsonElement b) => ForApp(c, app, _ =>
+        web.MapPost(AppRoutes + "permissions", (HttpContext c, string app, JsonElement b) => ForApp(c, app, _ =>
         {
             if (s.ById(Id(b, "userId") ?? Guid.Empty) is not { } e) return Missing();
             e.App(app).Granted = Strings(b, "granted");
             return Done("保存しました。");
         }));
-        web.MapPost(A + "uses", (HttpContext c, string app, JsonElement b) => ForApp(c, app, _ =>
+        web.MapPost(AppRoutes + "uses", (HttpContext c, string app, JsonElement b) => ForApp(c, app, _ =>
         {
             if (s.ById(Id(b, "userId") ?? Guid.Empty) is not { } e) return Missing();
             if (Bool(b, "uses") == true && !e.Uses(app) && s.AppFull(app)) return Refuse(409, "TRIAL_USER_LIMIT", Store.TrialUsersText);
             e.App(app).Uses = Bool(b, "uses") ?? e.App(app).Uses;
             return Done("保存しました。");
         }));
-        web.MapPost(A + "permissions/batch", (HttpContext c, string app, JsonElement b) => ForApp(c, app, _ =>
+        web.MapPost(AppRoutes + "permissions/batch", (HttpContext c, string app, JsonElement b) => ForApp(c, app, _ =>
         {
             List<JsonElement> users = b.TryGetProperty("users", out var list) && list.ValueKind == JsonValueKind.Array ? [.. list.EnumerateArray()] : [];
             var results = new object[users.Count];
@@ -227,29 +227,29 @@ public static class Admin
             }
             return Results.Ok(new { results, userCount = s.Employees.Count(e => e.Uses(app)), withoutAnyApp = s.Employees.Count(e => e.NoWorkApp) });
         }));
-        web.MapGet(A + "backup", (HttpContext c, string app) => ForApp(c, app, _ =>
+        web.MapGet(AppRoutes + "backup", (HttpContext c, string app) => ForApp(c, app, _ =>
         {
             var d = s.Doc($"apps/{app}/backup");
             return Results.Ok(new { enabled = d["enabled"] ?? false, slots = d["slots"] ?? new JsonArray(), destination = d["destination"], lastRunAtUtc = (string?)null, lastRunResult = (string?)null });
         }));
-        web.MapPost(A + "backup", (HttpContext c, string app, JsonElement b) => ForApp(c, app, _ =>
+        web.MapPost(AppRoutes + "backup", (HttpContext c, string app, JsonElement b) => ForApp(c, app, _ =>
         {
             s.Save($"apps/{app}/backup", JsonNode.Parse(b.GetRawText())!.AsObject());
             return Done("保存しました。");
         }));
-        web.MapGet(A + "options", (HttpContext c, string app) => ForApp(c, app, _ =>
+        web.MapGet(AppRoutes + "options", (HttpContext c, string app) => ForApp(c, app, _ =>
         {
             var d = s.Doc($"apps/{app}/options");
             return Results.Ok(new { useNotebookLm = d["useNotebookLm"] ?? false, noteCount = (int?)null, noteLimit = 0, saveTargets = d["saveTargets"] ?? new JsonArray(), useAiWorkspace = d["useAiWorkspace"] ?? false });
         }));
-        web.MapPost(A + "options", (HttpContext c, string app, JsonElement b) => ForApp(c, app, _ =>
+        web.MapPost(AppRoutes + "options", (HttpContext c, string app, JsonElement b) => ForApp(c, app, _ =>
         {
             var d = JsonNode.Parse(b.GetRawText())!.AsObject();
             foreach (var t in (d["saveTargets"] as JsonArray ?? []).OfType<JsonObject>()) t["name"] ??= t["code"]?.DeepClone();
             s.Save($"apps/{app}/options", d);
             return Done("保存しました。");
         }));
-        web.MapGet(A + "token-usage", (HttpContext c, string app) => ForApp(c, app, _ =>
+        web.MapGet(AppRoutes + "token-usage", (HttpContext c, string app) => ForApp(c, app, _ =>
         {
             var now = DateTime.UtcNow;
             var month = new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc);
@@ -269,14 +269,14 @@ public static class Admin
                 usageAvailable = true,
             });
         }));
-        web.MapPost(A + "token-limits", (HttpContext c, string app, JsonElement b) => ForApp(c, app, _ =>
+        web.MapPost(AppRoutes + "token-limits", (HttpContext c, string app, JsonElement b) => ForApp(c, app, _ =>
         {
             if (s.ById(Id(b, "userId") ?? Guid.Empty) is not { } e) return Missing();
             var g = e.App(app);
             (g.Daily, g.Monthly, g.Total, g.OnLimit) = (Long(b, "dailyLimit"), Long(b, "monthlyLimit"), Long(b, "totalLimit"), Str(b, "onLimit") ?? g.OnLimit);
             return Done("保存しました。");
         }));
-        web.MapPost(A + "token-company", (HttpContext c, string app, JsonElement b) => ForApp(c, app, _ =>
+        web.MapPost(AppRoutes + "token-company", (HttpContext c, string app, JsonElement b) => ForApp(c, app, _ =>
         {
             s.Save($"apps/{app}/token-company", new JsonObject { ["overageCap"] = Long(b, "overageCap") });
             return Done("保存しました。");
@@ -357,8 +357,8 @@ public static class Admin
         }));
 
         // ── 会社の設定 ──
-        const string C = "api/v3/admin/company/";
-        web.MapGet(C + "settings", (HttpContext c) => h.Admin(c, _ => Results.Ok(new
+        const string CompanyRoutes = "api/v3/admin/company/";
+        web.MapGet(CompanyRoutes + "settings", (HttpContext c) => h.Admin(c, _ => Results.Ok(new
         {
             settings = s.Settings(),
             networks = s.Networks.Select(n => new { cidr = n.Cidr, active = true, updatedBy = n.By, updatedAtUtc = n.AtUtc }),
@@ -366,48 +366,48 @@ public static class Admin
             firstCodes = s.CompanyCodes.Select(k => new { codeId = k.Id, givenTo = k.GivenTo, state = k.Usable ? "Active" : k.State == "Active" ? "Expired" : k.State, expiresAtUtc = k.ExpiresAtUtc.ToString("O") }),
             windowOpen = s.WindowOpen,
         })));
-        web.MapPost(C + "settings", (HttpContext c, JsonElement b) => h.Admin(c, me =>
+        web.MapPost(CompanyRoutes + "settings", (HttpContext c, JsonElement b) => h.Admin(c, me =>
         {
             var d = JsonNode.Parse(b.GetRawText())!.AsObject();
             (d["updatedBy"], d["updatedAtUtc"]) = (me.Email, Store.Now);
             s.Save("company/settings", d);
             return Done("保存しました。");
         }));
-        web.MapPost(C + "networks", (HttpContext c, JsonElement b) => h.Admin(c, me =>
+        web.MapPost(CompanyRoutes + "networks", (HttpContext c, JsonElement b) => h.Admin(c, me =>
         {
             if (!IPNetwork.TryParse(Str(b, "cidr") ?? "", out var net)) return Refuse(400, "CIDR_INVALID", "回線の番号の書き方を確かめてください（例 192.0.2.0/24）。");
             s.Networks.RemoveAll(n => n.Cidr == net.ToString());
             if (Bool(b, "remove") != true) s.Networks.Add((net.ToString(), me.Email, Store.Now));
             return Done("保存しました。");
         }));
-        web.MapGet(C + "my-address", (HttpContext c) => h.Admin(c, _ =>
+        web.MapGet(CompanyRoutes + "my-address", (HttpContext c) => h.Admin(c, _ =>
         {
             var ip = c.Connection.RemoteIpAddress is { IsIPv4MappedToIPv6: true } m ? m.MapToIPv4() : c.Connection.RemoteIpAddress;
             return Results.Ok(new { address = ip is null ? "" : $"{ip}/{(ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork ? 32 : 128)}", outer = s.Outside(ip) == true });
         }));
-        web.MapPost(C + "first-code", (HttpContext c, JsonElement b) => h.Admin(c, _ =>
+        web.MapPost(CompanyRoutes + "first-code", (HttpContext c, JsonElement b) => h.Admin(c, _ =>
         {
             var k = new FirstCode { GivenTo = Str(b, "givenTo") ?? "" };
             s.CompanyCodes.Add(k);
             return Results.Ok(new { code = k.Value, codeId = k.Id, message = $"初回コードを出しました（{k.ExpiresAtUtc:yyyy-MM-dd HH:mm} UTC まで、1 回だけ使えます）。" });
         }));
-        web.MapPost(C + "first-code/{codeId}/revoke", (HttpContext c, string codeId) => h.Admin(c, _ =>
+        web.MapPost(CompanyRoutes + "first-code/{codeId}/revoke", (HttpContext c, string codeId) => h.Admin(c, _ =>
             s.CompanyCodes.FirstOrDefault(k => k.Id == codeId) is { } k ? Run(() => k.State = "Revoked") : Refuse(404, "NOT_FOUND", "そのコードはありません。")));
-        web.MapPost(C + "window/open", (HttpContext c) => h.Admin(c, _ =>
+        web.MapPost(CompanyRoutes + "window/open", (HttpContext c) => h.Admin(c, _ =>
         {
             s.WindowOpenedAtUtc = DateTime.UtcNow;
             s.WindowUntilUtc = DateTime.UtcNow.AddMinutes(s.Settings()["windowMinutes"]?.GetValue<int>() ?? 30);
             s.WindowJoins.Clear();
             return Done("受付を開けました。");
         }));
-        web.MapPost(C + "window/close", (HttpContext c) => h.Admin(c, _ =>
+        web.MapPost(CompanyRoutes + "window/close", (HttpContext c) => h.Admin(c, _ =>
         {
             s.WindowUntilUtc = null;
             return Results.Ok(new { devices = s.WindowJoins.Select(d => new { pcName = d.PcName, email = s.EmailOf(d.UserId) }) });
         }));
 
         // ── 自社情報 ──
-        web.MapGet(C + "profile", (HttpContext c) => h.Admin(c, _ =>
+        web.MapGet(CompanyRoutes + "profile", (HttpContext c) => h.Admin(c, _ =>
         {
             var p = s.Doc("company/profile");
             p["companyName"] ??= s.CompanyName;
@@ -421,12 +421,12 @@ public static class Admin
             foreach (var k in new[] { "logo", "memory", "expertise" }) p.Remove(k);
             return Results.Ok(new { profile = p, industries = p["industry"] is { } i ? [i.ToString()] : Array.Empty<string>(), canEdit = true, memory, expertise });
         }));
-        web.MapGet(C + "profile/logo", (HttpContext c) => h.Admin(c, _ =>
+        web.MapGet(CompanyRoutes + "profile/logo", (HttpContext c) => h.Admin(c, _ =>
         {
             var l = s.Doc("company/logo");
             return l["data"] is { } data ? Results.Bytes(Convert.FromBase64String(data.GetValue<string>()), l["type"]?.GetValue<string>() ?? "image/png") : Results.NotFound();
         }));
-        web.MapPost(C + "profile", (HttpContext c, JsonElement b) => h.Admin(c, me =>
+        web.MapPost(CompanyRoutes + "profile", (HttpContext c, JsonElement b) => h.Admin(c, me =>
         {
             if (string.IsNullOrWhiteSpace(Str(b, "companyName"))) return Refuse(400, "NAME_REQUIRED", "会社名を入れてください。");
             var p = JsonNode.Parse(b.GetRawText())!.AsObject();
@@ -442,7 +442,7 @@ public static class Admin
         }));
 
         // PC の健康：ディスクの報告（api/v1/disk/report）から作る。ほかの出どころはここに無い。
-        web.MapGet(C + "health", (HttpContext c) => h.Admin(c, _ => Results.Ok(new
+        web.MapGet(CompanyRoutes + "health", (HttpContext c) => h.Admin(c, _ => Results.Ok(new
         {
             devices = s.DiskNotes.GroupBy(n => (n.Pc, n.Email)).Select(g => new
             {
@@ -471,9 +471,9 @@ public static class Admin
                 },
             };
         }
-        web.MapGet(C + "update-hold", (HttpContext c) => h.Admin(c, _ => Results.Ok(Hold())));
-        web.MapGet(C + "update-check", (HttpContext c) => h.Admin(c, _ => Results.Ok(Check())));
-        web.MapPost(C + "update-hold/stop", (HttpContext c, JsonElement b) => h.Admin(c, me =>
+        web.MapGet(CompanyRoutes + "update-hold", (HttpContext c) => h.Admin(c, _ => Results.Ok(Hold())));
+        web.MapGet(CompanyRoutes + "update-check", (HttpContext c) => h.Admin(c, _ => Results.Ok(Check())));
+        web.MapPost(CompanyRoutes + "update-hold/stop", (HttpContext c, JsonElement b) => h.Admin(c, me =>
         {
             var check = JsonSerializer.SerializeToElement(Check(), JsonSerializerOptions.Web);
             if (!check.GetProperty("canUpdate").GetBoolean())
@@ -482,7 +482,7 @@ public static class Admin
             (s.Holding, s.HoldGeneration, s.HoldBy, s.HoldAtUtc, s.MinimumClientReason) = (true, s.HoldGeneration + 1, me.Email, Store.Now, null);
             return Results.Ok(Hold());
         }));
-        web.MapPost(C + "update-hold/complete", (HttpContext c, JsonElement b) => h.Admin(c, me =>
+        web.MapPost(CompanyRoutes + "update-hold/complete", (HttpContext c, JsonElement b) => h.Admin(c, me =>
         {
             (s.Holding, s.HoldGeneration, s.HoldBy, s.HoldAtUtc) = (false, s.HoldGeneration + 1, me.Email, Store.Now);
             s.MinimumClientReason = Bool(b, "keepMinimum") == true ? "いまの最低の版をそのまま保ちます。" : null;

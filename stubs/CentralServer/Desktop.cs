@@ -13,7 +13,7 @@ public static class Desktop
 {
     public static void Map(WebApplication web, Http h)
     {
-        var s = h.S;
+        var s = h.Store;
 
         // ログイン。断る時は 401 と、クライアントが知っている code。
         web.MapPost("api/v3/desktop/login", (HttpContext c, JsonElement b) => h.Locked(() =>

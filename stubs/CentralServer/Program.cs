@@ -62,7 +62,7 @@ namespace CentralServer
     /// <summary>要求の読み取りと、会期・管理者の確かめ。どの答えも Gate の中で作る。</summary>
     public sealed class Http(Store store)
     {
-        public Store S => store;
+        public Store Store => store;
 
         public IResult Locked(Func<IResult> f) { lock (store.Gate) return f(); }
 

@@ -10,7 +10,7 @@ public static class Staff
 {
     public static void Map(WebApplication web, Http h)
     {
-        var s = h.S;
+        var s = h.Store;
 
         // 自分の AI の使用量（AI への問いで記録した量）。
         web.MapGet("api/v3/me/token-usage", (HttpContext c) => h.Me(c, (_, e) =>
