@@ -134,8 +134,8 @@ public sealed class CompanyProfileClient
 
             // A successful save returns the reply's "message" value, or an empty string when the
             // reply has none or cannot be read, so a success result always carries a string.
-            var queueId = await ReadMessageAsync(response, cancellationToken);
-            return AppPermissionResult<string>.Ok(queueId ?? "");
+            var savedMessage = await ReadMessageAsync(response, cancellationToken);
+            return AppPermissionResult<string>.Ok(savedMessage ?? "");
         }
         catch (Exception ex) when (Unreachable(ex))
         {

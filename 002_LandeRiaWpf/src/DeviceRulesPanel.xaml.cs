@@ -132,10 +132,10 @@ public partial class DeviceRulesPanel : UserControl
         CodePanel.Visibility = Method == "FirstCode" ? Visibility.Visible : Visibility.Collapsed;
         WindowPanel.Visibility = Method == "Window" ? Visibility.Visible : Visibility.Collapsed;
         ProvisionalText.Visibility = Method == "Provisional" ? Visibility.Visible : Visibility.Collapsed;
-        var window = page?.Settings.EnrollmentMethod == "Window";
+        var savedAsWindow = page?.Settings.EnrollmentMethod == "Window";
         // Enabling this looks at the saved method in page.Settings, not the radio button now
         // checked. Choosing Window without saving leaves the button off until a save and reload.
-        OpenWindowButton.IsEnabled = canEdit && window && page?.WindowOpen == false;
+        OpenWindowButton.IsEnabled = canEdit && savedAsWindow && page?.WindowOpen == false;
         CloseWindowButton.IsEnabled = canEdit && page?.WindowOpen == true;
     }
 

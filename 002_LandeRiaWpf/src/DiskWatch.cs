@@ -481,26 +481,26 @@ public static class DiskWatch
     /// <summary>対処法を案内する。データの保存領域の帯からは共有フォルダーの案内、パソコンのハードディスクの帯からは C の案内を開く</summary>
     public static void OpenGuide(Window? owner, DiskTarget target)
     {
-        var meta = (target == DiskTarget.Share ? Last.FirstOrDefault(x => x.Target == DiskTarget.Share) : null)
+        var reading = (target == DiskTarget.Share ? Last.FirstOrDefault(x => x.Target == DiskTarget.Share) : null)
                    ?? Last.FirstOrDefault(x => x.Target == DiskTarget.C)
                    ?? ReadC();
-        BrilevioRescueWindow.ShowFor(meta, owner);
+        BrilevioRescueWindow.ShowFor(reading, owner);
     }
 
     /// <summary>管理者向けの知らせから、直せる画面を開く</summary>
     public static void OpenGuideForNotice(Window? owner)
     {
-        var meta = Last.FirstOrDefault(r => r.Target == DiskTarget.Share && r.Level != DiskLevel.Ok);
+        var shareReading = Last.FirstOrDefault(r => r.Target == DiskTarget.Share && r.Level != DiskLevel.Ok);
         // A share that is low but not full opens the OS tool for its location; a full share, or no
         // share problem, goes to the rescue window.
-        if (meta is not null && !IsShareFull(meta))
+        if (shareReading is not null && !IsShareFull(shareReading))
         {
-            if (IsLocalPlace(meta.Place))
+            if (IsLocalPlace(shareReading.Place))
             {
                 OpenStorageSettings();
                 return;
             }
-            OpenShareFolder(meta.Place);
+            OpenShareFolder(shareReading.Place);
             return;
         }
         OpenGuide(owner, Last.Any(r => r.Target == DiskTarget.Share && r.Level != DiskLevel.Ok)

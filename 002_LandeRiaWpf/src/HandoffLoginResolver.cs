@@ -106,12 +106,12 @@ public static class HandoffLoginResolver
 
     /// <summary>
     /// The element right after the first occurrence of the flag is taken. A missing flag, a flag in
-    /// last position, or an empty value gives false with v = "".
+    /// last position, or an empty value gives false with value = "".
     /// </summary>
-    private static bool Arg(string[] a, string n, out string v)
+    private static bool Arg(string[] args, string name, out string value)
     {
-        var index = Array.IndexOf(a, n);
-        v = index >= 0 && index + 1 < a.Length ? a[index + 1] : "";
-        return v.Length > 0;
+        var index = Array.IndexOf(args, name);
+        value = index >= 0 && index + 1 < args.Length ? args[index + 1] : "";
+        return value.Length > 0;
     }
 }

@@ -35,7 +35,7 @@ public sealed class IdleClock
         // The newest two entries are always kept. Older ones are dropped only after the second
         // entry has been front for more than 600 seconds, so FrontAt can still answer for recent
         // input.
-        while (fronts.Count > 2 && (int)(tick - fronts[1].Tick) > TrimSameOrLarger * 1000)
+        while (fronts.Count > 2 && (int)(tick - fronts[1].Tick) > TrimAfterSeconds * 1000)
             fronts.RemoveAt(0);
     }
 
@@ -92,5 +92,5 @@ public sealed class IdleClock
         unchecked((int)(b - a)) > 0 ? b : a;
 
     public const uint SwitchGuardMs = 50;
-    private const uint TrimSameOrLarger = 600; // 前面を十分長く持ってから捨てる
+    private const uint TrimAfterSeconds = 600; // 前面を十分長く持ってから捨てる
 }

@@ -9,8 +9,8 @@ public static class LocalUserData
     /// 環境変数 IXVOFEN_TEST_LOCAL が空でなければそれを、無ければアプリケーション データ・ローカルを返す
     /// </summary>
     public static string Root()
-        => Environment.GetEnvironmentVariable("IXVOFEN_TEST_LOCAL") is { Length: > 0 } f1
-            ? f1
+        => Environment.GetEnvironmentVariable("IXVOFEN_TEST_LOCAL") is { Length: > 0 } testRoot
+            ? testRoot
             : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
     /// <summary>

@@ -48,13 +48,13 @@ public static class MailKeep
         // RoundtripKind keeps a "Z" or an offset. The value is then converted to UTC; a time with
         // no zone is taken as local.
         if (!DateTime.TryParse(lines[1], null, System.Globalization.DateTimeStyles.RoundtripKind,
-            out var startedNow)) return false;
-        startedNow = startedNow.ToUniversalTime();
+            out var startedAt)) return false;
+        startedAt = startedAt.ToUniversalTime();
         // A start time more than one minute ahead of now is rejected, which leaves room for small
         // clock differences. A marker older than WaitMarkerLife also stops counting, so a crashed
         // updater cannot block starts forever. For example, a marker started at 10:00 is no longer
         // valid at 10:11, because 11 minutes is more than the 10-minute life.
-        if (startedNow > nowUtc.AddMinutes(1) || nowUtc - startedNow > WaitMarkerLife) return false;
+        if (startedAt > nowUtc.AddMinutes(1) || nowUtc - startedAt > WaitMarkerLife) return false;
         // The pid must still be running and its executable must match the third line. Otherwise a
         // recycled pid owned by another program could keep the marker alive.
         var actual = exeOfPid(pid);

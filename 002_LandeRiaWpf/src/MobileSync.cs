@@ -614,11 +614,11 @@ public static class MobileSync
             string sha = o["sha256"]?.GetValue<string>() ?? "";
             if (id.Length == 0) continue;
             /* 期限が過ぎた添付は取りに行かず、期限切れの印を付ける */
-            bool expiredAtUtc =
+            bool expired =
                 DateTime.TryParse(o["expiresAtUtc"]?.GetValue<string>(), null,
                     DateTimeStyles.RoundtripKind, out DateTime exp)
                 && exp.ToUniversalTime() <= nowUtc;
-            if (expiredAtUtc)
+            if (expired)
             {
                 done[id] = (null, true);
                 continue;

@@ -183,8 +183,8 @@ namespace LandeRia.Wpf.Controls
 
                 // For three parts, index 0 gets 2, index 1 gets 1 and the last gets 0, and that is
                 // the number of windows GoBack closes.
-                var back = parts.Length - 1 - i;        // 今見ている画面から、この見出しまで何画面さかのぼるか
-                if (back == 0)
+                var stepsBack = parts.Length - 1 - i;        // 今見ている画面から、この見出しまで何画面さかのぼるか
+                if (stepsBack == 0)
                 {
                     // Only the current part is plain text, but it still carries a Tag so
                     // ShownCrumb includes it.
@@ -214,9 +214,9 @@ namespace LandeRia.Wpf.Controls
                     ToolTip = parts[i] + "へ戻る",
                 };
                 AutomationProperties.SetAutomationId(crumb, $"ADMIN-BAR-CRUMB-{i}");
-                // back is declared inside the loop, so each lambda keeps its own count rather than
+                // stepsBack is declared inside the loop, so each lambda keeps its own count rather than
                 // the last one.
-                crumb.Click += (_, _) => GoBack(back);
+                crumb.Click += (_, _) => GoBack(stepsBack);
                 CrumbPanel.Children.Add(crumb);
             }
 
