@@ -33,13 +33,12 @@ namespace ZALRATEC.PcDiagnostic
         {
             get
             {
-                int count=(Os.StartsWith("未確認", StringComparison.Ordinal)?1:0)
+                return (Os.StartsWith("未確認", StringComparison.Ordinal)?1:0)
                     + (Architecture.StartsWith("未確認", StringComparison.Ordinal)?1:0)
                     + ((Cpu.StartsWith("未確認", StringComparison.Ordinal)||!LogicalCores.HasValue)?1:0)
                     + ((Memory.StartsWith("未確認", StringComparison.Ordinal)||!TotalMemoryMiB.HasValue||!AvailableMemoryMiB.HasValue)?1:0)
                     + (Disk.StartsWith("未確認", StringComparison.Ordinal)?1:0)
                     + ((SampleStorage.StartsWith("未確認", StringComparison.Ordinal)||!SampleDiskFreeMiB.HasValue)?1:0);
-                return count;
             }
         }
         /// <summary>

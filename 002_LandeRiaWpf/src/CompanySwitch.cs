@@ -62,8 +62,7 @@ public static class CompanySwitch
         // With no place decided, Switch is true only if something is currently chosen, so that
         // choice is moved off. Otherwise Switch is true when nothing is chosen or the chosen place
         // differs from the current one.
-        var d = new Decision(chosen, chosen is null ? !string.IsNullOrWhiteSpace(currentChosen) : string.IsNullOrWhiteSpace(currentChosen) || !CompanyMark.SamePlace(chosen, currentChosen), first);
-        return d;
+        return new Decision(chosen, chosen is null ? !string.IsNullOrWhiteSpace(currentChosen) : string.IsNullOrWhiteSpace(currentChosen) || !CompanyMark.SamePlace(chosen, currentChosen), first);
     }
 
     /// <summary>行き先の無い会社に使う、この端末での会社ごとの場所。差し替えられる。</summary>

@@ -59,7 +59,7 @@ public static class CrossProcessLoginHandoff
                 var currentPath = Path.GetFullPath(child.MainModule?.FileName ?? "");
                 if (!string.Equals(currentPath, childPath, StringComparison.OrdinalIgnoreCase)) return;
                 if (!CryptographicOperations.FixedTimeEquals(
-                        Convert.FromHexString(Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(currentPath)))),
+                        SHA256.HashData(File.ReadAllBytes(currentPath)),
                         Convert.FromHexString(childHash))) return;  // 起動時に記録した実行ファイルと中身が同一か再確認
                 var snapshot = new Snapshot(user.Id, user.UserName, user.DisplayName, user.Role,
                     Environment.ProcessId, targetApp, DateTime.UtcNow, childHash);
@@ -91,7 +91,7 @@ public static class CrossProcessLoginHandoff
             var exePath = Environment.ProcessPath ?? "";
             // The child checks its own binary against the hash sent by the parent, so both sides
             // verify the same file.
-            if (!CryptographicOperations.FixedTimeEquals(Convert.FromHexString(Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(exePath)))),
+            if (!CryptographicOperations.FixedTimeEquals(SHA256.HashData(File.ReadAllBytes(exePath)),
                     Convert.FromHexString(snapshot.TargetBinarySha256))) return null;
             return new StoredUser { Id = snapshot.UserId, UserName = snapshot.UserName, DisplayName = snapshot.DisplayName,
                 Role = snapshot.Role, IsEnabled = true };

@@ -452,7 +452,7 @@ public static class DiskWatch
             {
                 var list = new List<DiskReading> { ReadC() };
                 if (ReadShare() is { } share) list.Add(share);
-                return ((List<DiskReading> Readings, IReadOnlyList<DiskRecord> Records))(list, DiskLog.Recent(DateTimeOffset.Now, 7));
+                return (list, DiskLog.Recent(DateTimeOffset.Now, 7));
             });
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException)

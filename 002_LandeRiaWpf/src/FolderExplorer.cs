@@ -243,11 +243,10 @@ public sealed class FolderExplorer
         Folder = folder;
         placeText.Text = CompanyFolderRules.Describe(folder);
         tree.Items.Clear();
-        string full = folder;
         // For a drive root such as "D:\" the trimmed name is empty, so the full path is used as
         // the label.
         string? leaf = Path.GetFileName(folder.TrimEnd('\\'));
-        var rootItem = Item(full, leaf is { Length: > 0 } ? leaf : folder);
+        var rootItem = Item(folder, leaf is { Length: > 0 } ? leaf : folder);
         tree.Items.Add(rootItem);
         rootItem.IsExpanded = true;
         return Task.WhenAll(spaceTask, LoadAsync(rootItem, folder));

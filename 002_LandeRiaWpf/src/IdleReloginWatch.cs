@@ -164,8 +164,7 @@ public static class IdleReloginWatch
                     // Server state, the local IXVOFEN mark and whether project management is open
                     // together choose the decision.
                     var state = await ServerStateAsync(sessionHandle(), at);
-                    var markPath = Path.Combine(LocalUserData.Root(), "IXVOFEN");
-                    var mark = IdleReloginRules.ReadMark(markPath);
+                    var mark = IdleReloginRules.ReadMark(Path.Combine(LocalUserData.Root(), "IXVOFEN"));
                     var decision = IdleReloginRules.Decide(pmOpen(), mark, at, state);
                     AppLog.Write($"1 時間半の再ログイン：閉じる時刻の決め＝{decision}");
                     if (decision == IdleReloginRules.Decision.AskAgainLater)

@@ -359,13 +359,11 @@ public static class MobileSync
         try
         {
             string current = Path.Combine(authFolder, PeopleFile);
-            JsonArray? previous;
             if (!File.Exists(current)
-                || JsonNode.Parse(File.ReadAllText(current, Encoding.UTF8))?["people"] is not JsonArray r)
+                || JsonNode.Parse(File.ReadAllText(current, Encoding.UTF8))?["people"] is not JsonArray previous)
             {
                 return;
             }
-            previous = r;
             // Rows marked deleted in the new list count as gone, and rows already marked deleted
             // in the old list are not backed up.
             var still = next.OfType<JsonObject>()

@@ -65,9 +65,7 @@ public static class QuestionDraft
                 return null;
             }
 
-            string raw = File.ReadAllText(path);
-
-            Draft? d = JsonSerializer.Deserialize<Draft>(raw);
+            Draft? d = JsonSerializer.Deserialize<Draft>(File.ReadAllText(path));
             // A draft whose owner is missing or differs from the current user is moved aside, not
             // deleted. This way it is never offered to another account, and later calls skip it.
             string renamed = Path.Combine(Folder(), "一時保存");

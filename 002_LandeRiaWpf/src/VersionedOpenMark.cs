@@ -31,9 +31,8 @@ public static class VersionedOpenMark
         try
         {
             var path = Path.Combine(baseDirectory, FileName);
-            var now = DateTime.Now;
             // The "O" format keeps the local offset, so the time parses back exactly.
-            File.WriteAllText(path, now.ToString("O")); // ローカル時刻の往復形式
+            File.WriteAllText(path, DateTime.Now.ToString("O")); // ローカル時刻の往復形式
             return true;
         }
         catch (Exception ex) when (ex is System.IO.IOException

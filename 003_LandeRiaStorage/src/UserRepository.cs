@@ -111,8 +111,7 @@ public sealed class UserRepository
 
         // last_insert_rowid is 64-bit. Convert.ToInt32 throws OverflowException above
         // int.MaxValue.
-        int id = Convert.ToInt32(command.ExecuteScalar());
-        return AddUserResult.Succeeded(id);
+        return AddUserResult.Succeeded(Convert.ToInt32(command.ExecuteScalar()));
     }
 
     /// <summary>その名前があるか。メールなら大文字小文字は問わない。</summary>
@@ -128,8 +127,7 @@ public sealed class UserRepository
         using SqliteCommand command = connection.CreateCommand();
         command.CommandText = "SELECT COUNT(*) FROM Users WHERE UserName = $name COLLATE NOCASE;";
         command.Parameters.AddWithValue("$name", userName.Trim());
-        int count = Convert.ToInt32(command.ExecuteScalar());
-        return count > 0;
+        return Convert.ToInt32(command.ExecuteScalar()) > 0;
     }
 
     /// <summary>

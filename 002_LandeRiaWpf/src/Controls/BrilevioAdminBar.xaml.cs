@@ -257,8 +257,7 @@ namespace LandeRia.Wpf.Controls
         {
             // The template holds only a ContentPresenter, so the crumb buttons have no chrome or
             // hover background.
-            var t = new ControlTemplate(typeof(Button)) { VisualTree = new FrameworkElementFactory(typeof(ContentPresenter)) };
-            return t;
+            return new ControlTemplate(typeof(Button)) { VisualTree = new FrameworkElementFactory(typeof(ContentPresenter)) };
         }
     }
 }
