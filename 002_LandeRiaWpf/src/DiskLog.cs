@@ -114,7 +114,7 @@ public static class DiskLog
         var share = ShareFolder();
         if (share is not null) Append(share, Line(r));
         _ = DiskReport.SendBodyAsync(DiskReport.Body(
-            "recovered", new DiskReading(r.Target, "", r.FreeMb * 1_000_000L, DiskLevel.Red),
+            "recovered", new DiskReading(r.Target, "", r.FreeMb * DiskWatch.MB, DiskLevel.Red),
             r.Buttons, r.Removed, r.At));
     }
 }

@@ -34,7 +34,7 @@ public static class DiskReport
         new(
             kind,
             TargetCode(r.Target),
-            r.FreeBytes / 1_000_000 ?? -1,
+            r.FreeBytes / DiskWatch.MB ?? -1,
             LevelCode(r.Level),
             Environment.MachineName,
             button,

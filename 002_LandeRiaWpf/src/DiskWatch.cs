@@ -579,7 +579,7 @@ public static class DiskWatch
                 FontSize = 12,
                 Padding = new Thickness(14, 3, 14, 3),
                 TextWrapping = TextWrapping.Wrap,
-                Foreground = new SolidColorBrush(Color.FromRgb(68, 75, 85)),
+                Foreground = new SolidColorBrush(NormalInk),
                 Background = new SolidColorBrush(Color.FromRgb(241, 243, 245))
             }
             : null;

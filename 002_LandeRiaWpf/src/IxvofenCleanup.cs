@@ -369,7 +369,7 @@ namespace LandeRia.Wpf
         public static long Total(IEnumerable<CleanupItem> items) => items.Sum(i => i.Bytes);
 
         // 見せる言葉に整える（10億バイト未満は MB、以上は GB）
-        public static string SizeText(long bytes) => bytes < 1_000_000_000L ? DiskWatch.MbText(bytes) : DiskWatch.GbText(bytes);
+        public static string SizeText(long bytes) => bytes < DiskWatch.GB ? DiskWatch.MbText(bytes) : DiskWatch.GbText(bytes);
 
         // 取り除いたものを種類ごとに「古い版 3 件・古い記録 2 件」とまとめる
         public static string Summary(IReadOnlyList<CleanupItem> removed) => removed.Count == 0

@@ -76,7 +76,7 @@ public sealed class OnboardingPanel
     private readonly int[] steps;
 
     /// <summary>各手順のできて／できていないの印。</summary>
-    public bool[] Done { get; private set; } = new bool[10];
+    public bool[] Done { get; private set; } = new bool[OnboardingFlow.StepCount];
     private readonly TextBlock detailHeading = new()
     {
         FontWeight = FontWeights.Bold, Margin = new Thickness(0, 12, 0, 4), TextWrapping = TextWrapping.Wrap

@@ -126,7 +126,7 @@ public static class PcDiagnosticDone
         if (finished | closed) lock (gate) pending.Remove(launch);
         if (!finished) return false;
         // すでに済の時は書き直さない
-        if (OnboardingFlow.ReadManualDone(OnboardingFlow.DefaultFolder, launch.Owner, "BrilevioAdminTopWindow").Contains(3)) return false;
+        if (OnboardingFlow.ReadManualDone(OnboardingFlow.DefaultFolder, launch.Owner, "BrilevioAdminTopWindow").Contains(OnboardingFlow.PcDiagnosticStep)) return false;
         Mark(launch.Owner);
         return true;
     }
@@ -157,7 +157,7 @@ public static class PcDiagnosticDone
     {
         // A failed write is only logged, and RaiseChanged still runs so listeners re-read the
         // current state.
-        try { OnboardingFlow.MarkManualDone(OnboardingFlow.DefaultFolder, person, "BrilevioAdminTopWindow", 3); }
+        try { OnboardingFlow.MarkManualDone(OnboardingFlow.DefaultFolder, person, "BrilevioAdminTopWindow", OnboardingFlow.PcDiagnosticStep); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             AppLog.Write("PC 診断の済の印を書けなかった：" + e.GetType().Name);

@@ -28,6 +28,6 @@ public static class PcDiagnosticNotice
 
     /// <summary>管理者トップか設定のどちらかで 3 番目が済なら済。</summary>
     public static Func<bool> DoneOnThisPc { get; set; } = () =>
-        OnboardingFlow.ReadManualDone(OnboardingFlow.DefaultFolder, FirstHelpGate.CurrentPerson(), "BrilevioAdminTopWindow").Contains(3)
-        || OnboardingFlow.ReadManualDone(OnboardingFlow.DefaultFolder, FirstHelpGate.CurrentPerson(), "BrilevioAppSettingsWindow").Contains(3);
+        OnboardingFlow.ReadManualDone(OnboardingFlow.DefaultFolder, FirstHelpGate.CurrentPerson(), "BrilevioAdminTopWindow").Contains(OnboardingFlow.PcDiagnosticStep)
+        || OnboardingFlow.ReadManualDone(OnboardingFlow.DefaultFolder, FirstHelpGate.CurrentPerson(), "BrilevioAppSettingsWindow").Contains(OnboardingFlow.PcDiagnosticStep);
 }
