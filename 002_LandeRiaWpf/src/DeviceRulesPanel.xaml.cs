@@ -151,7 +151,7 @@ public partial class DeviceRulesPanel : UserControl
     private void Dirty(object sender, RoutedEventArgs e) { if (!loading) UpdateDirty(); }
     private void Dirty(object sender, TextChangedEventArgs e) { if (!loading) UpdateDirty(); }
 
-    /// <summary>いま画面にある値が、読み込んだときと違うか（おい 1b）。</summary>
+    /// <summary>いま画面にある値が、読み込んだときと違うか。</summary>
     public bool HasChanges =>
         page is not null &&
         BrilevioCompanySettingsWindow.IsDirty(
@@ -266,7 +266,7 @@ public partial class DeviceRulesPanel : UserControl
     private async void IssueCode_Click(object sender, RoutedEventArgs e)
     {
         if (client is null) return;
-        // おい 1c: 相手の名前が分からないと
+        // 相手の名前が分からないと
         //   どの行を止めるか決められないので、発行の時点で入力を求める（02_…§4）。
         if (GivenToBox.Text.Trim().Length == 0)
         {
@@ -284,7 +284,7 @@ public partial class DeviceRulesPanel : UserControl
         // be set and shown after RefreshAsync or it is hidden at once.
         var code = issued.Value.PlainCode;
         await RefreshAsync();
-        // おい 1c: 「どこへ」「何を」渡せばいいのかが分かるように、02_…§4 の文言に従って出す。
+        // 「どこへ」「何を」渡せばいいのかが分かるように、02_…§4 の文言に従って出す。
         IssuedCodeText.Text = "初回コード：" + code + "　画面を閉じると見えなくなります。相手にお伝えください。";
         IssuedCodeText.Visibility = Visibility.Visible;
         StatusText.Text = issued.Value.Message;
@@ -300,7 +300,7 @@ public partial class DeviceRulesPanel : UserControl
                                      CodeList.SelectedIndex >= 0 && CodeList.SelectedIndex < page.FirstCodes.Count &&
                                      page.FirstCodes[CodeList.SelectedIndex].State == "Active";
 
-    /// <summary>おい 1c: 止める行がどの行かを見て確認できるように、
+    /// <summary>止める行がどの行かを見て確認できるように、
     /// どんな初回コードを止めるのかを、相手の名前入りで出す。</summary>
     public static string RevokeConfirmText(string? givenTo) =>
         (string.IsNullOrWhiteSpace(givenTo) ? "この" : givenTo!.Trim() + " の") + "初回コードを止めますか？\n止めると、このコードでは登録できなくなります。";
@@ -318,7 +318,7 @@ public partial class DeviceRulesPanel : UserControl
         StatusText.Text = "初回コードを止めました。";
     }
 
-    // ==== 上限つき一時受付（01 §5、おい 1d で日本語化）====
+    // ==== 上限つき一時受付（01 §5）====
     private async void OpenWindow_Click(object sender, RoutedEventArgs e)
     {
         if (client is null) return;

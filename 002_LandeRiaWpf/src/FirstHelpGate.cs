@@ -239,7 +239,7 @@ public static class FirstHelpGate
         w.ContentRendered += onRendered;
     }
 
-    [Obsolete("2026-10-04 ボスの NAS 試験 42・47：門はやめた。Attach を使う。")]
+    [Obsolete("門はやめた。Attach を使う。")]
     public static void AttachBlockingGate(Window w, string screen, Button helpButton)
     {
         if (Array.IndexOf(Screens, screen) < 0) return;

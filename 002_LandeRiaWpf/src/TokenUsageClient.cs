@@ -7,7 +7,7 @@ using System.Text.Json.Serialization;
 namespace LandeRia.Wpf;
 
 /// <summary>
-/// 各アプリの管理画面で出す、トークン利用状況の行（④11d‑2）。
+/// 各アプリの管理画面で出す、トークン利用状況の行。
 /// サーバーの `/api/v3/admin/apps/{code}/token-usage` の入れ物と同じ形。
 /// UsageAvailable が false なら利用記録がまだ無い。
 /// </summary>
@@ -19,7 +19,7 @@ public sealed record TokenUsagePage
 );
 
 /// <summary>
-/// 一人分の上限の入れ物（④11d‑3）。token-limits で送る。null の欄は「上限なし」。
+/// 一人分の上限の入れ物。token-limits で送る。null の欄は「上限なし」。
 /// OnLimit は "notice"（お知らせ）か "stop"（止める）。
 /// </summary>
 public sealed record TokenUserLimit
@@ -43,7 +43,7 @@ public sealed record TokenOwnApp
 );
 
 /// <summary>
-/// 自分の利用状況（④11d‑2）。サーバーの `/api/v3/me/token-usage` の入れ物と同じ形。
+/// 自分の利用状況。サーバーの `/api/v3/me/token-usage` の入れ物と同じ形。
 /// </summary>
 public sealed record TokenOwnUsage
 (
@@ -53,7 +53,7 @@ public sealed record TokenOwnUsage
     IReadOnlyList<TokenOwnApp> Apps
 );
 
-/// <summary>自分の AI 使用量（作業メニュー）と管理画面のトークン利用状況（④11d‑2）をサーバーに聞く窓口。</summary>
+/// <summary>自分の AI 使用量（作業メニュー）と管理画面のトークン利用状況をサーバーに聞く窓口。</summary>
 public sealed class TokenUsageClient
 {
     private readonly HttpClient http;
@@ -153,7 +153,7 @@ public sealed class TokenUsageClient
         PostAsync(appCode, "token-company", new { OverageCap = overageCap }, cancellationToken);
 
     /// <summary>
-    /// 保存の窓口（④11d‑3‑3）。token-limits・token-company のどちらも同じ作り
+    /// 保存の窓口。token-limits・token-company のどちらも同じ作り
     /// （中身を JSON で送り、通れば「保存しました」を返す）なので、ここを共通にしてズレが出ないように。
     /// </summary>
     private async Task<AppPermissionResult<string>> PostAsync(string appCode, string tail, object body, CancellationToken cancellationToken)

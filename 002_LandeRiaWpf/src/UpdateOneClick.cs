@@ -255,7 +255,7 @@ public static class UpdateOneClick
         try {
             // If a button-driven import is already running, return at once so this release cannot
             // run while it holds the pause.
-            if (!UpdateNotice.TryBeginImport()) return; // ボタン操作が進行中（M01-UPDATE-OVERLAP-LOCK）
+            if (!UpdateNotice.TryBeginImport()) return; // ボタン操作が進行中
             try {
             var check = await Load(CancellationToken.None);
             if (check == null || !check.Holding) return;
