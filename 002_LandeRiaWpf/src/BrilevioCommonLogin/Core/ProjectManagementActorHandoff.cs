@@ -6,7 +6,7 @@ namespace BrilevioCommonLogin.Core;
 
 /// <summary>
 /// What the common login hands to project management so it can act for the signed-in person: the
-/// request and the receipt that answers it (W34).
+/// request and the receipt that answers it.
 /// </summary>
 public sealed record ProjectManagementActorHandoff(
     ProjectManagementActorHandoffRequest Request,
