@@ -289,7 +289,7 @@ public static class AiChat
         }
 
         var instruction = Instruction(screenTitle, body, forStaff);
-        var turns = new List<(string Q, string A)>();
+        var turns = new List<(string Who, string Text)>();
 
         var session = new BrilevioChatSession(
             async (question, _) =>

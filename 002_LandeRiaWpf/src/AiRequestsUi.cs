@@ -30,7 +30,7 @@ public static class AiRequestsUi
     public sealed record Item(string Id, string Line, string Status, string RequestedBy, string CreatedAtUtc, string DecidedAtUtc);
 
     /// <summary>
-    /// テストを ESET の gRPC 検査（E-013）の外で動かす口（CompanyAgentsUi と同じ）。
+    /// テストを ESET の gRPC 検査の外で動かす口（CompanyAgentsUi と同じ）。
     /// </summary>
     public static Func<HttpClient>? HttpOverride;
 
@@ -152,7 +152,7 @@ public static class AiRequestsUi
 
     private static (Window w, StackPanel panel, TextBlock note, StackPanel list) Frame(Window owner, string title, string lead)
     {
-        var source = new StackPanel();
+        var list = new StackPanel();
         var note = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0), Visibility = Visibility.Collapsed };
         var panel = new StackPanel { Margin = new Thickness(22) };
         panel.Children.Add(new TextBlock { Text = title, FontSize = 20, FontWeight = FontWeights.Bold });
@@ -168,7 +168,7 @@ public static class AiRequestsUi
             Content = panel,
         };
         // The list panel is not added to the frame; each builder puts it in its own ScrollViewer.
-        return (w, panel, note, source);
+        return (w, panel, note, list);
     }
 
     private static void Note(TextBlock note, string text, bool bad)

@@ -240,11 +240,11 @@ public sealed class AppPermissionClient
 
             if (response.StatusCode == HttpStatusCode.OK)
             {
-                var ok = await response.Content.ReadFromJsonAsync<RegisteredEmployee>(Json, cancellationToken);
-                return ok is null
+                var employee = await response.Content.ReadFromJsonAsync<RegisteredEmployee>(Json, cancellationToken);
+                return employee is null
                     ? AppPermissionResult<RegisteredEmployee>.Fail(
                         AppPermissionFailure.Refused, "NWSサーバーの返事を読めませんでした。もう一度お試しください。")
-                    : AppPermissionResult<RegisteredEmployee>.Ok(ok);
+                    : AppPermissionResult<RegisteredEmployee>.Ok(employee);
             }
 
             // The body is read once as a string so that both code and message can be taken from

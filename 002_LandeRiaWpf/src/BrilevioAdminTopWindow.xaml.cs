@@ -810,7 +810,7 @@ public partial class BrilevioAdminTopWindow : Window, IOnboardingHost
                 if (!UpdateNotice.TryBeginImport()) { StatusText.Text = "新しい版を取り込んでいます…（数分かかることがあります）"; break; }
                 UIElement? pausedPane = Content as UIElement;
                 if (actionButton != null) { actionButton.IsEnabled = false; actionButton.Content = "取り込んでいます…"; }
-                TextBlock? live = null; var vbParent = (actionButton?.Parent as System.Windows.Controls.Panel); if (vbParent != null) { live = UpdateOneClick.ImportingBig((Brush?)TryFindResource("NgInk") ?? Brushes.Firebrick); vbParent.Children.Insert(Math.Max(0, vbParent.Children.IndexOf(actionButton!)), live); 枠の高さを合わせる(); }
+                TextBlock? live = null; var actionPanel = (actionButton?.Parent as System.Windows.Controls.Panel); if (actionPanel != null) { live = UpdateOneClick.ImportingBig((Brush?)TryFindResource("NgInk") ?? Brushes.Firebrick); actionPanel.Children.Insert(Math.Max(0, actionPanel.Children.IndexOf(actionButton!)), live); 枠の高さを合わせる(); }
                 if (pausedPane != null) pausedPane.IsEnabled = false;
                 UpdateOneClick.Result outcome;
                 try { outcome = await UpdateOneClick.RunAsync(this, ct => UpdateNotice.Import(BrilevioCompanySettingsWindow.WithSavedFolder(BrilevioLoginWindow.LastCentralSession, CompanyFolderGate.CurrentFolder()), ct), CancellationToken.None, 行 => { var p = (live?.Parent as System.Windows.Controls.Panel); if (p != null) { var tb = UpdateOneClick.UsingBlock(行); if (tb != null) { p.Children.Insert(p.Children.IndexOf(live!) + 1, tb); 枠の高さを合わせる(); } } }); }
@@ -999,8 +999,7 @@ public partial class BrilevioAdminTopWindow : Window, IOnboardingHost
     /// <summary>中身だけを描くボタンの型。</summary>
     private static ControlTemplate PlainButtonTemplate()
     {
-        var t = new ControlTemplate(typeof(Button)) { VisualTree = new FrameworkElementFactory(typeof(ContentPresenter)) };
-        return t;
+        return new ControlTemplate(typeof(Button)) { VisualTree = new FrameworkElementFactory(typeof(ContentPresenter)) };
     }
 
     public sealed record HealthProblem(string Product, string Text, int Count);

@@ -151,15 +151,15 @@ public partial class BrilevioAppPermissionsWindow : Window
             IsReadOnly = true,
             Binding = new System.Windows.Data.Binding("DisplayName")
         });
-        var 列 = TryFindResource("A01GridHeader") as Style;
-        var normal = HeaderStyle(列, null);
-        var secure = HeaderStyle(列, TryFindResource("WarnBg") as Brush);
+        var headerBase = TryFindResource("A01GridHeader") as Style;
+        var normal = HeaderStyle(headerBase, null);
+        var secure = HeaderStyle(headerBase, TryFindResource("WarnBg") as Brush);
         // OrderBy is stable, so within a tier the server order is kept, and tier 2 columns come
         // after the lower tiers.
         foreach (var p in permissions.OrderBy(x => x.Tier))
         {
-            var 候所 = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center };
-            候所.Children.Add(new TextBlock
+            var header = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center };
+            header.Children.Add(new TextBlock
             {
                 Text = p.Tier == 2 ? "【重要な権限】" : "ふつうの権限",
                 FontSize = 10,
@@ -167,7 +167,7 @@ public partial class BrilevioAppPermissionsWindow : Window
                 Foreground = TryFindResource(p.Tier == 2 ? "WarnInk" : "InfoInk") as Brush,
                 Margin = new Thickness(0, 0, 0, 2)
             });
-            候所.Children.Add(new TextBlock
+            header.Children.Add(new TextBlock
             {
                 Text = ShortHeader(DisplayName(p.Name)),
                 TextAlignment = TextAlignment.Center,
@@ -176,7 +176,7 @@ public partial class BrilevioAppPermissionsWindow : Window
             });
             columns.Add(new DataGridCheckBoxColumn
             {
-                Header = 候所,
+                Header = header,
                 HeaderStyle = p.Tier == 2 ? secure : normal,
                 Width = new DataGridLength(ColumnWidth),
                 Binding = new System.Windows.Data.Binding("[" + p.Code + "]")

@@ -139,12 +139,12 @@ public partial class BrilevioBackupSettingsWindow : Window
         if (list.Count == 0) return null;
         // Convert .NET's Sunday-first DayOfWeek to the grid's Monday-first index, then flatten the
         // week to hours. Example: Friday 21:00 gives ((5+6)%7)*24+21 = 4*24+21 = 117.
-        int now_ = ((int)now.DayOfWeek + 6) % 7 * 24 + now.Hour;   // 月=0 … 日=6（DayOfWeek は日曜が 0）
+        int nowHourOfWeek = ((int)now.DayOfWeek + 6) % 7 * 24 + now.Hour;   // 月=0 … 日=6（DayOfWeek は日曜が 0）
         IReadOnlyList<BackupSlot> sorted = Sorted(list);
         // The comparison is strictly greater, so a slot at the current hour counts as already
         // passed. At Friday 22:30, a Friday 22:00 slot gives 117+1 = 118, which is not greater
         // than 118, so it is skipped.
-        foreach (BackupSlot s in sorted) if (s.Day * 24 + s.Hour > now_) return s;
+        foreach (BackupSlot s in sorted) if (s.Day * 24 + s.Hour > nowHourOfWeek) return s;
         // Nothing is left later this week, so wrap around to next week's first slot. A non-empty
         // list always yields a slot, which is why callers need the null branch only when the list
         // is empty.
@@ -332,9 +332,9 @@ public partial class BrilevioBackupSettingsWindow : Window
     {
         // Opacity follows the checkbox even when editing is not allowed. Editable adds canEdit for
         // the buttons and the grid.
-        bool reserve = EnabledBox.IsChecked == true;
-        CalendarCard.Opacity = reserve ? 1 : 0.5;
-        DestinationCard.Opacity = reserve ? 1 : 0.5;
+        bool enabled = EnabledBox.IsChecked == true;
+        CalendarCard.Opacity = enabled ? 1 : 0.5;
+        DestinationCard.Opacity = enabled ? 1 : 0.5;
         foreach (Button b in new[] { WeekdayButton, EverydayButton, ClearButton }) b.IsEnabled = Editable;
         PickButton.IsEnabled = canEdit;
         PaintCells();
@@ -358,7 +358,7 @@ public partial class BrilevioBackupSettingsWindow : Window
             DeletedFolderText.Text = DeletedFolder(destination, DateTime.Today) + "（例：今日の分）";
         }
 
-        PaintState(reserve, sorted);
+        PaintState(enabled, sorted);
     }
 
     private void PaintCells()

@@ -345,17 +345,17 @@ public partial class BrilevioCompanySettingsWindow : Window
         {
             // The rules go first: the panel sends the data folder it loaded, so it must not run
             // after a new folder was saved.
-            var rules = Rules.HasChanges;
-            if (rules && !await Rules.SaveAsync())
+            var rulesChanged = Rules.HasChanges;
+            if (rulesChanged && !await Rules.SaveAsync())
             {
                 Tabs.SelectedItem = RulesTab;
                 StatusText.Text = "ネットワークと PC の登録を保存できませんでした。";
                 return;
             }
-            var backup = BackupChanged;
-            if (backup && !await SaveBackupAsync()) return;
+            var backupChanged = BackupChanged;
+            if (backupChanged && !await SaveBackupAsync()) return;
             if (FolderChanged) await SaveFolderAsync();
-            else StatusText.Text = rules || backup ? "保存しました。次のログインから効きます。" : "変わった所はありません。";
+            else StatusText.Text = rulesChanged || backupChanged ? "保存しました。次のログインから効きます。" : "変わった所はありません。";
         }
         finally { SaveButton.IsEnabled = MoveButton.IsEnabled = canSave; }
     }
