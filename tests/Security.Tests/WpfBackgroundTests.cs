@@ -147,7 +147,7 @@ public sealed class WpfBackgroundTests : IDisposable
     public void ManualStepMarksFromOlderFormatsAreRenumberedAndRewrittenInTheCurrentFile()
     {
         var who = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("taro")))[..12];
-        // Before step 19 the order was different (old 2 is now 1, old 4 is now 2); the per-screen file was zero-based.
+        // The old order differed (old 2 is now 1, old 4 is now 2); the per-screen file was zero-based.
         WriteAllText(Path.Combine(temp, who + "_手動済_全画面.txt"), "2, 4, x, 99");
         WriteAllText(Path.Combine(temp, who + "_BrilevioAdminTopWindow_手動済.txt"), "0");
         Assert.Equal([1, 2, 3], OnboardingFlow.ReadManualDone(temp, " Taro ", "BrilevioAdminTopWindow").Order());
