@@ -98,7 +98,7 @@ public static class NextHereGuide
             new Target("CP-CE-FOLDER", "対象フォルダを入れる", EmptyBox),
             new Target("CP-FOLDER-TEST", "外部確認を押す", FolderNotTested),
         ],
-        [(5, Backup)] =
+        [(5, Company)] =
         [
             new Target("BACKUP-CE-FOLDER", "バックアップ先を入れる", BackupEmpty),
             new Target("BACKUP-FOLDER-TEST", "外部確認を押す", BackupNotTested),
